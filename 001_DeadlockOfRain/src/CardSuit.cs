@@ -1,0 +1,10 @@
+namespace DeadlockOfRain
+{
+    public enum CardSuit
+    {
+        Bleed,
+        Crit,
+        Stun,
+        Burn
+    }
+}
