@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
-using SteamDatabase.ValvePak;
+using ValvePak;
 using ValveResourceFormat;
 using ValveResourceFormat.Blocks;
 using ValveResourceFormat.IO;
