@@ -368,6 +368,13 @@ namespace DeadlockOfRain
         private static readonly Color sevenZap = Hex("F3B137");
 
         private static readonly Color sevenBlue = Hex("6AB2FF");
+        static readonly Color hazePink = new(1f, 0.37f, 0.64f);
+        static readonly Color hazeViolet = new(0.62f, 0.42f, 1f);
+        static readonly Color abramsRed = new(1f, 0.35f, 0.15f);
+        static readonly Color abramsDust = new(0.62f, 0.52f, 0.42f);
+        static readonly Color chargeYellow = new(1f, 0.80f, 0.20f);
+        static readonly Color chargeHot = new(1f, 0.95f, 0.70f);
+        static readonly Color sevenYellow = new(1f, 0.85f, 0.20f);
 
         private static readonly Color sevenWhite = Hex("CBDCFF");
 
