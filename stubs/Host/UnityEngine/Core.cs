@@ -105,7 +105,17 @@ namespace UnityEngine
         }
         public GameObject(string name, params Type[] types) : this(name)
         {
-            foreach (var t in types) AddComponent(t);
+            foreach (var t in types)
+            {
+                // A RectTransform named here takes the place of the plain Transform, as in the engine.
+                if (typeof(Transform).IsAssignableFrom(t) && t != typeof(Transform))
+                {
+                    var rt = (Transform)Activator.CreateInstance(t, true);
+                    rt.go = this;
+                    components[0] = rt;
+                }
+                else AddComponent(t);
+            }
         }
 
         public Transform transform => (Transform)components[0];
