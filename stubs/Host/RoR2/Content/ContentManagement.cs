@@ -1,0 +1,107 @@
+// Stand-in for the host game's content loading (RoR2.ContentManagement): providers register, load their packs, the manager merges them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2.ContentManagement
+{
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public class ProgressArgs
+    {
+        public float progress { get; private set; }
+        public void ReportProgress(float value) => progress = Mathf.Clamp01(value);
+    }
+    public class LoadStaticContentAsyncArgs : ProgressArgs { }
+    public class GetContentPackAsyncArgs : ProgressArgs
+    {
+        public ContentPack output = new ContentPack();
+        public int retriesRemaining;
+    }
+    public class FinalizeAsyncArgs : ProgressArgs { }
+
+    public class NamedAssetCollection<T> : IEnumerable<T>
+    {
+        readonly List<T> items = new List<T>();
+        public int Length => items.Count;
+        public T this[int i] => items[i];
+        public void Add(T[] more) { foreach (var x in more) if (x != null && !items.Contains(x)) items.Add(x); }
+        public void Clear() => items.Clear();
+        public void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+
+    public class ContentPack
+    {
+        public string identifier = "";
+        public readonly NamedAssetCollection<GameObject> bodyPrefabs = new();
+        public readonly NamedAssetCollection<GameObject> masterPrefabs = new();
+        public readonly NamedAssetCollection<GameObject> projectilePrefabs = new();
+        public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new();
+        public readonly NamedAssetCollection<UnlockableDef> unlockableDefs = new();
+        public readonly NamedAssetCollection<Skills.SkillDef> skillDefs = new();
+        public readonly NamedAssetCollection<Skills.SkillFamily> skillFamilies = new();
+        public readonly NamedAssetCollection<Type> entityStateTypes = new();
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            dest.bodyPrefabs.CopyFrom(src.bodyPrefabs);
+            dest.masterPrefabs.CopyFrom(src.masterPrefabs);
+            dest.projectilePrefabs.CopyFrom(src.projectilePrefabs);
+            dest.survivorDefs.CopyFrom(src.survivorDefs);
+            dest.unlockableDefs.CopyFrom(src.unlockableDefs);
+            dest.skillDefs.CopyFrom(src.skillDefs);
+            dest.skillFamilies.CopyFrom(src.skillFamilies);
+            dest.entityStateTypes.CopyFrom(src.entityStateTypes);
+        }
+    }
+
+    public static class ContentManager
+    {
+        public delegate void AddContentPackProviderDelegate(IContentPackProvider provider);
+        public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
+        public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+
+        static readonly List<ContentPack> packs = new List<ContentPack>();
+        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
+
+        /// <summary>Asks every subscriber for providers, then runs each provider's three steps to the end and keeps its pack.</summary>
+        public static void LoadAll()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(providers.Add);
+            foreach (var p in providers)
+            {
+                Drain(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
+                var get = new GetContentPackAsyncArgs();
+                get.output.identifier = p.identifier;
+                Drain(p.GenerateContentPackAsync(get));
+                Drain(p.FinalizeAsync(new FinalizeAsyncArgs()));
+                packs.Add(get.output);
+                foreach (var s in get.output.survivorDefs) SurvivorCatalog.Register(s);
+                foreach (var b in get.output.bodyPrefabs) BodyCatalog.Register(b);
+            }
+        }
+
+        static void Drain(IEnumerator e)
+        {
+            var stack = new Stack<IEnumerator>();
+            stack.Push(e);
+            while (stack.Count > 0)
+            {
+                var top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                if (top.Current is IEnumerator inner) stack.Push(inner);
+            }
+        }
+    }
+}

@@ -1,0 +1,81 @@
+// Stand-in for the host game's survivor/body/unlockable definitions and their catalogs (RoR2 SurvivorDef, SurvivorCatalog, BodyCatalog, UnlockableDef).
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum SurvivorIndex { None = -1 }
+    public enum BodyIndex { None = -1 }
+
+    public class UnlockableDef : Object
+    {
+        public string cachedName = "";
+        public string nameToken = "";
+        public bool hidden;
+        public Sprite achievementIcon;
+        public int index = -1;
+    }
+
+    public class SurvivorDef : Object
+    {
+        public string cachedName = "";
+        public GameObject bodyPrefab;
+        public GameObject displayPrefab;
+        public UnlockableDef unlockableDef;
+        public string displayNameToken = "";
+        public string descriptionToken = "";
+        public string outroFlavorToken = "";
+        public string mainEndingEscapeFailureFlavorToken = "";
+        public string loreToken = "";
+        public Color primaryColor;
+        public float desiredSortPosition;
+        public bool hidden;
+        public SurvivorIndex survivorIndex { get; internal set; } = SurvivorIndex.None;
+    }
+
+    public static class SurvivorCatalog
+    {
+        static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
+
+        internal static void Register(SurvivorDef def)
+        {
+            if (defs.Contains(def)) return;
+            def.survivorIndex = (SurvivorIndex)defs.Count;
+            defs.Add(def);
+        }
+
+        public static IEnumerable<SurvivorDef> orderedSurvivorDefs
+        {
+            get { var l = new List<SurvivorDef>(defs); l.Sort((a, b) => a.desiredSortPosition.CompareTo(b.desiredSortPosition)); return l; }
+        }
+
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => (int)index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
+
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
+        {
+            foreach (var d in defs) if (d.bodyPrefab && d.bodyPrefab == body) return d;
+            return null;
+        }
+    }
+
+    public static class BodyCatalog
+    {
+        static readonly List<GameObject> bodies = new List<GameObject>();
+
+        internal static void Register(GameObject body) { if (body && !bodies.Contains(body)) bodies.Add(body); }
+
+        public static GameObject FindBodyPrefab(string bodyName)
+        {
+            foreach (var b in bodies) if (b.name == bodyName) return b;
+            return null;
+        }
+
+        public static BodyIndex FindBodyIndex(string bodyName)
+        {
+            for (int i = 0; i < bodies.Count; i++) if (bodies[i].name == bodyName) return (BodyIndex)i;
+            return BodyIndex.None;
+        }
+
+        public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < bodies.Count ? bodies[(int)index] : null;
+    }
+}
