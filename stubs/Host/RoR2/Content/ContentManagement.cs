@@ -50,6 +50,8 @@ namespace RoR2.ContentManagement
         public readonly NamedAssetCollection<Skills.SkillDef> skillDefs = new();
         public readonly NamedAssetCollection<Skills.SkillFamily> skillFamilies = new();
         public readonly NamedAssetCollection<Type> entityStateTypes = new();
+        public readonly NamedAssetCollection<BuffDef> buffDefs = new();
+        public readonly NamedAssetCollection<EquipmentDef> equipmentDefs = new();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
@@ -62,6 +64,8 @@ namespace RoR2.ContentManagement
             dest.skillDefs.CopyFrom(src.skillDefs);
             dest.skillFamilies.CopyFrom(src.skillFamilies);
             dest.entityStateTypes.CopyFrom(src.entityStateTypes);
+            dest.buffDefs.CopyFrom(src.buffDefs);
+            dest.equipmentDefs.CopyFrom(src.equipmentDefs);
         }
     }
 
@@ -88,7 +92,7 @@ namespace RoR2.ContentManagement
                 Drain(p.FinalizeAsync(new FinalizeAsyncArgs()));
                 packs.Add(get.output);
                 foreach (var s in get.output.survivorDefs) SurvivorCatalog.Register(s);
-                foreach (var b in get.output.bodyPrefabs) BodyCatalog.Register(b);
+                BodyCatalog.SetBodyPrefabs(new List<GameObject>(get.output.bodyPrefabs).ToArray());
             }
         }
 

@@ -1,11 +1,10 @@
-// Stand-in for the host game's survivor/body/unlockable definitions and their catalogs (RoR2 SurvivorDef, SurvivorCatalog, BodyCatalog, UnlockableDef).
+// Stand-in for the host game's survivor/unlockable definitions and the survivor catalog (RoR2 SurvivorDef, SurvivorCatalog, UnlockableDef).
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace RoR2
 {
     public enum SurvivorIndex { None = -1 }
-    public enum BodyIndex { None = -1 }
 
     public class UnlockableDef : Object
     {
@@ -56,26 +55,5 @@ namespace RoR2
             foreach (var d in defs) if (d.bodyPrefab && d.bodyPrefab == body) return d;
             return null;
         }
-    }
-
-    public static class BodyCatalog
-    {
-        static readonly List<GameObject> bodies = new List<GameObject>();
-
-        internal static void Register(GameObject body) { if (body && !bodies.Contains(body)) bodies.Add(body); }
-
-        public static GameObject FindBodyPrefab(string bodyName)
-        {
-            foreach (var b in bodies) if (b.name == bodyName) return b;
-            return null;
-        }
-
-        public static BodyIndex FindBodyIndex(string bodyName)
-        {
-            for (int i = 0; i < bodies.Count; i++) if (bodies[i].name == bodyName) return (BodyIndex)i;
-            return BodyIndex.None;
-        }
-
-        public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < bodies.Count ? bodies[(int)index] : null;
     }
 }
