@@ -1,5 +1,5 @@
 using DeadlockOfRain.Sheets;
-using DeadlockSkills;
+using DeadlockOfRain.States;
 using EntityStates;
 using RoR2;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using RoR2;
 using UnityEngine; using UnityEngine.Networking;
 using DeadlockOfRain.Sheets;
-using DeadlockOfRain.Core;
+using DeadlockOfRain;
 
 namespace DeadlockOfRain.States {
     [Kind("card_trick")]

@@ -3,7 +3,7 @@ using UnityEngine; using UnityEngine.Networking;
 using EntityStates;
 using DeadlockOfRain.Sheets;
 using System.Collections.Generic;
-using DeadlockOfRain.Core;
+using DeadlockOfRain;
 
 namespace DeadlockOfRain.States {
     [Kind("goo_cube")]

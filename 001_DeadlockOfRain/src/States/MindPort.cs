@@ -1,5 +1,5 @@
 using System;
-using DeadlockSkills;
+using DeadlockOfRain.States;
 using EntityStates;
 using RoR2;
 using UnityEngine;

@@ -2,7 +2,7 @@ using RoR2;
 using UnityEngine; using UnityEngine.Networking;
 using EntityStates;
 using DeadlockOfRain.Sheets;
-using DeadlockOfRain.Core;
+using DeadlockOfRain;
 
 namespace DeadlockOfRain.States {
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DeadlockOfRain.Sheets;
-using DeadlockSkills;
+using DeadlockOfRain.States;
 using EntityStates;
 using KinematicCharacterController;
 using RoR2;

@@ -2,7 +2,7 @@ using RoR2; using UnityEngine; using UnityEngine.Networking;
 using DeadlockOfRain.Sheets;
 using System.Collections.Generic;
 using System.Linq;
-using DeadlockOfRain.Core;
+using DeadlockOfRain;
 
 namespace DeadlockOfRain.States {
     // Goo Cube's ult: the caster rolls as a ball that bounces off floors and walls and slams after a hop.
