@@ -27,6 +27,9 @@ namespace EntityStates
         protected T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
         protected Component GetComponent(Type type) => outer ? outer.GetComponent(type) : null;
 
+        public virtual void OnSerialize(UnityEngine.Networking.NetworkWriter writer) { }
+        public virtual void OnDeserialize(UnityEngine.Networking.NetworkReader reader) { }
+
         protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
     }
 
