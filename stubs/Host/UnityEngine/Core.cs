@@ -143,6 +143,8 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
+            // As in the engine, a particle system comes with its renderer.
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
             if (c is MonoBehaviour mb && activeInHierarchy) mb.RunAwake();
             return c;
         }
@@ -218,6 +220,7 @@ namespace UnityEngine
                 var copy = (Component)CopyFields(c, (Component)Activator.CreateInstance(c.GetType(), true));
                 copy.destroyed = false;
                 copy.go = g;
+                copy.OnCloned();
                 g.components.Add(copy);
             }
             foreach (var child in src.transform.children.ToArray()) CloneTree(child.gameObject, t);
@@ -250,6 +253,10 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
         public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.SendMessage(method, value, options);
+
+        // Runs on a component copied by Instantiate, after its fields are copied: a component that keeps its values in
+        // an object of its own gives the copy its own object here.
+        internal virtual void OnCloned() { }
 
         internal override void OnDestroyed()
         {
