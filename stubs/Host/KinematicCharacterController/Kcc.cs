@@ -1,6 +1,6 @@
 // Stand-in for the host's character controller library (KinematicCharacterController): the motor component keeps
 // its capsule (height, radius, vertical offset) and its grounding; ForceUnground keeps the motor off the ground for
-// the given time. A BaseCharacterController finds the motor on its own object.
+// the given time; SetPosition moves it at once. A BaseCharacterController finds the motor on its own object.
 using UnityEngine;
 
 namespace KinematicCharacterController
@@ -17,6 +17,9 @@ namespace KinematicCharacterController
 
         // Off the ground for `time` seconds from now (a longer hold already set is kept).
         public void ForceUnground(float time = 0.1f) => ungroundUntil = Mathf.Max(ungroundUntil, Time.fixedTime + time);
+
+        // Puts the character at the position at once (there is no interpolation to bypass here).
+        public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
     }
 
     public abstract class BaseCharacterController : MonoBehaviour

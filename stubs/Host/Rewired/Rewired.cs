@@ -1,6 +1,6 @@
 // Stand-in for the host game's input library (Rewired, Rewired.Data): actions with ids and names, controller maps
 // holding element maps (action -> element), a player's maps per controller type, and the input data whose
-// action list is indexed when it starts. Key codes (keyboard element maps) come with the engine's KeyCode.
+// action list is indexed when it starts. Keyboard bindings and button reads are in Keys.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
