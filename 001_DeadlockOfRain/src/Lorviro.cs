@@ -78,6 +78,9 @@ public sealed class DlrZone : MonoBehaviour
     }
 }
 
+// DlrSandWave and DlrHopper below are lesser copies of those in DlrSandWave.cs and DlrHopper.cs, which are
+// built (issue 8; README, "Left out of the build"). DlrZone above is only here, so the file stays built.
+#if DLR_LEGACY_COPY
 // --- Wall ---------------------------------------------------------------------
 
 /// <summary>Sand Wave: a wall that travels along the ground, widening into a V as it goes. It
@@ -321,3 +324,4 @@ public sealed class DlrHopper : MonoBehaviour
         if (owner && row != null) Buffs.Clear(owner, row.Buff);
     }
 }
+#endif

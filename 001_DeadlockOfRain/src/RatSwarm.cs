@@ -398,6 +398,8 @@ namespace DeadlockOfRain
         }
     }
 
+#if DLR_LEGACY_COPY
+    // A lesser copy of RatBanner; the fuller one in RatBanner.cs is built (issue 8; README, "Left out of the build").
     // A planted banner: it rises from the ground (Deploy), idles (Idle), and on the timer it
     // sinks back in (Undeploy).
     public sealed class RatBanner : MonoBehaviour
@@ -460,4 +462,5 @@ namespace DeadlockOfRain
             if (Time.time - sinkFrom > 1.2f) Destroy(gameObject);
         }
     }
+#endif
 }
