@@ -1,6 +1,7 @@
 // Stand-in for the engine's legacy animation (Animation, AnimationState, AnimationClip): clips keep their curves,
 // the component keeps a state per added clip, and Play/CrossFade/Blend/Stop set which states are enabled and their
-// weights. Nothing is sampled onto bones (no animation system is rebuilt); time moves only when set.
+// weights; AnimationClip.SampleAnimation sets the transforms' local values from the curves at a time. The component
+// itself samples nothing (no animation system is rebuilt); time moves only when set.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,6 +29,39 @@ namespace UnityEngine
             else curves[(relativePath, type, propertyName)] = curve;
         }
         public void ClearCurves() => curves.Clear();
+        // Poses `go`'s hierarchy at `time`: each Transform curve sets its part of the local position, rotation
+        // (normalised) or scale of the transform at its path under `go`.
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var group in curves.Where(kv => kv.Key.type == typeof(Transform)).GroupBy(kv => kv.Key.path))
+            {
+                var t = string.IsNullOrEmpty(group.Key) ? go.transform : go.transform.Find(group.Key);
+                if (t == null) continue;
+                Vector3 p = t.localPosition, sc = t.localScale;
+                var r = t.localRotation;
+                bool moved = false, turned = false, scaled = false;
+                foreach (var kv in group)
+                {
+                    float v = kv.Value.Evaluate(time);
+                    switch (kv.Key.prop)
+                    {
+                        case "localPosition.x": p.x = v; moved = true; break;
+                        case "localPosition.y": p.y = v; moved = true; break;
+                        case "localPosition.z": p.z = v; moved = true; break;
+                        case "localRotation.x": r.x = v; turned = true; break;
+                        case "localRotation.y": r.y = v; turned = true; break;
+                        case "localRotation.z": r.z = v; turned = true; break;
+                        case "localRotation.w": r.w = v; turned = true; break;
+                        case "localScale.x": sc.x = v; scaled = true; break;
+                        case "localScale.y": sc.y = v; scaled = true; break;
+                        case "localScale.z": sc.z = v; scaled = true; break;
+                    }
+                }
+                if (moved) t.localPosition = p;
+                if (turned) t.localRotation = Quaternion.Normalize(r);
+                if (scaled) t.localScale = sc;
+            }
+        }
         public void EnsureQuaternionContinuity() { }
     }
 
