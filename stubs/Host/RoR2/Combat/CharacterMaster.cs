@@ -23,6 +23,8 @@ namespace RoR2
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public bool hasEffectiveAuthority => true;
         public bool hasBody => body;
+        // The AI parts on this master.
+        public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
 
         void Awake() => instances.Add(this);
         void OnDestroy() => instances.Remove(this);

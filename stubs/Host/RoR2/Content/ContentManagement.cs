@@ -52,6 +52,7 @@ namespace RoR2.ContentManagement
         public readonly NamedAssetCollection<Type> entityStateTypes = new();
         public readonly NamedAssetCollection<BuffDef> buffDefs = new();
         public readonly NamedAssetCollection<EquipmentDef> equipmentDefs = new();
+        public readonly NamedAssetCollection<EffectDef> effectDefs = new();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
@@ -66,6 +67,7 @@ namespace RoR2.ContentManagement
             dest.entityStateTypes.CopyFrom(src.entityStateTypes);
             dest.buffDefs.CopyFrom(src.buffDefs);
             dest.equipmentDefs.CopyFrom(src.equipmentDefs);
+            dest.effectDefs.CopyFrom(src.effectDefs);
         }
     }
 
@@ -92,6 +94,7 @@ namespace RoR2.ContentManagement
                 Drain(p.FinalizeAsync(new FinalizeAsyncArgs()));
                 packs.Add(get.output);
                 foreach (var s in get.output.survivorDefs) SurvivorCatalog.Register(s);
+                foreach (var e in get.output.effectDefs) EffectCatalog.Register(e);
                 BodyCatalog.SetBodyPrefabs(new List<GameObject>(get.output.bodyPrefabs).ToArray());
             }
         }
