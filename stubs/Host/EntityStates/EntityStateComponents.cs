@@ -61,6 +61,13 @@ namespace EntityStates
             return locator ? locator.modelTransform : null;
         }
 
+        // The named transforms on the model (none without a model).
+        protected ChildLocator GetModelChildLocator()
+        {
+            var model = GetModelTransform();
+            return model ? model.GetComponent<ChildLocator>() : null;
+        }
+
         // The hit box group of that name among those on the model (none without a model).
         protected HitBoxGroup FindHitBoxGroup(string groupName)
         {
