@@ -84,7 +84,7 @@ namespace RoR2.UI
         private void Update() { if (dirty) Rebuild(); }
 
         // Shows the survivor's body portrait.
-        private void Rebuild()
+        public void Rebuild()
         {
             dirty = false;
             var body = def && def.bodyPrefab ? def.bodyPrefab.GetComponent<CharacterBody>() : null;
