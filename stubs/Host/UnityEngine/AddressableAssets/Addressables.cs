@@ -28,6 +28,24 @@ namespace UnityEngine.AddressableAssets
         public static void Release<T>(T obj) { }
     }
 
+    // A reference to an addressable asset by its GUID key.
+    [Serializable]
+    public class AssetReference
+    {
+        string m_AssetGUID = "";
+        public AssetReference() { }
+        public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
+        public virtual string AssetGUID => m_AssetGUID;
+        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
+    }
+
+    [Serializable]
+    public class AssetReferenceT<TObject> : AssetReference where TObject : Object
+    {
+        public AssetReferenceT(string guid) : base(guid) { }
+        public AsyncOperationHandle<TObject> LoadAssetAsync() => Addressables.LoadAssetAsync<TObject>(AssetGUID);
+    }
+
     public class InvalidKeyException : Exception
     {
         public object Key { get; }

@@ -1,0 +1,67 @@
+// Plain stand-in for the host game's camera rigs and camera modes (CameraRigController, RoR2.CameraModes), with only the
+// members the mod calls: each mode keeps one instance-data object per rig it is installed on.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class CameraRigController : MonoBehaviour
+    {
+        static readonly List<CameraRigController> instances = new List<CameraRigController>();
+        public static IReadOnlyList<CameraRigController> readOnlyInstancesList => instances;
+
+        public CharacterBody targetBody;
+        CameraModes.CameraModeBase mode;
+
+        public CameraModes.CameraModeBase cameraMode
+        {
+            get => mode;
+            set
+            {
+                if (mode == value) return;
+                mode?.Uninstall(this);
+                mode = value;
+                mode?.Install(this);
+            }
+        }
+
+        void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
+        void OnDisable() => instances.Remove(this);
+    }
+}
+
+namespace RoR2.CameraModes
+{
+    public abstract class CameraModeBase
+    {
+        private readonly Dictionary<CameraRigController, object> camToRawInstanceData = new Dictionary<CameraRigController, object>();
+
+        protected abstract object CreateInstanceData(CameraRigController cameraRigController);
+
+        public object GetInstanceData(CameraRigController cameraRigController)
+            => cameraRigController != null && camToRawInstanceData.TryGetValue(cameraRigController, out var d) ? d : null;
+
+        internal void Install(CameraRigController rig) { if (!camToRawInstanceData.ContainsKey(rig)) camToRawInstanceData[rig] = CreateInstanceData(rig); }
+        internal void Uninstall(CameraRigController rig) => camToRawInstanceData.Remove(rig);
+    }
+
+    /// <summary>The player's usual camera: a pitch and yaw per rig.</summary>
+    public class CameraModePlayerBasic : CameraModeBase
+    {
+        public static readonly CameraModePlayerBasic playerBasic = new CameraModePlayerBasic();
+
+        public class InstanceData
+        {
+            public float pitch, yaw;
+
+            public void SetPitchYawFromLookVector(Vector3 lookVector)
+            {
+                var v = lookVector.normalized;
+                yaw = Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
+                pitch = -Mathf.Asin(Mathf.Clamp(v.y, -1f, 1f)) * Mathf.Rad2Deg;
+            }
+        }
+
+        protected override object CreateInstanceData(CameraRigController cameraRigController) => new InstanceData();
+    }
+}
