@@ -184,6 +184,7 @@ namespace RoR2
         void Awake()
         {
             if (!instance) instance = this;
+            R2API.DirectorAPI.OnStageInfoAwake(this, SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : "");
             RebuildCards();
         }
         void OnDestroy() { if (instance == this) instance = null; }
