@@ -122,7 +122,7 @@ namespace DeadlockOfRain
             var tris = new List<int>();
             // prop is non-null here, since poses is only filled inside the check above. All
             // submeshes merge into one index list, so one material covers the whole bat.
-            foreach (var sm in prop.Submeshes.Values) tris.AddRange(sm);
+            foreach (var sm in prop.Submeshes) tris.AddRange(sm.Value);
             var bnd = Bounds(poses[0]);
             // Floored at 0.05 so a degenerate pose cannot blow up the scale in Take.
             meshSpan = Mathf.Max(0.05f, Mathf.Max(Bounds(prop.Positions).size.x, bnd.size.x));

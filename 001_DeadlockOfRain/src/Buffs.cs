@@ -62,18 +62,18 @@ namespace DeadlockOfRain {
     /// A duration of zero or less adds a permanent stack. A max of zero or less means there is no
     /// cap.
     /// </summary>
-    public static void AddTimed(CharacterBody b, string id, float duration, int max = 0) {
+    public static void AddTimed(CharacterBody b, string id, float duration = 0f, int maxStacks = 0) {
       var buff = Get(id);
       if (!b || !buff || !NetworkServer.active) return;
       if (duration <= 0f) {
-        if (max <= 0 || b.GetBuffCount(buff) < max) b.AddBuff(buff);
+        if (maxStacks <= 0 || b.GetBuffCount(buff) < maxStacks) b.AddBuff(buff);
         return;
       }
       // At the cap, the timed stacks are cleared and max fresh ones are added. Another application
       // then refreshes every stack's timer instead of going past the cap.
-      if (max > 0 && b.GetBuffCount(buff) >= max) {
+      if (maxStacks > 0 && b.GetBuffCount(buff) >= maxStacks) {
         b.ClearTimedBuffs(buff);
-        for (var i = 0; i < max; i++) b.AddTimedBuff(buff, duration);
+        for (var i = 0; i < maxStacks; i++) b.AddTimedBuff(buff, duration);
       } else {
         b.AddTimedBuff(buff, duration);
       }
@@ -115,7 +115,7 @@ namespace DeadlockOfRain {
       if (before == 0 && row.Vfx != "none") Relay.Vfx(row.Vfx, "hit", victim.corePosition, 1f, victim.gameObject);
     }
 
-    public static bool Stack(CharacterBody owner, CharacterBody victim, string id, bool crit) {
+    public static bool Stack(CharacterBody owner, CharacterBody victim, string id, bool crit = false) {
       var row = Sheet.Buff(id);
       if (row == null || !owner || !victim || !NetworkServer.active) return false;
       var max   = row.CanStack ? (int)row.MaxStacks : 1;

@@ -136,7 +136,7 @@ public sealed class DlrCard : MonoBehaviour
             Fx.Hit(owner, hb, row.DamagePct / 100f, row.ProcCoefficient, at, default,
                 suit == CardSuit.Crit ? DamageColorIndex.WeakPoint : DamageColorIndex.Default, null, suit == CardSuit.Crit);
             int stacks = Mathf.Max(1, (int)row.BuffStacks);
-            if (suit == CardSuit.Poison) Buffs.Dot(owner, b, DotController.DotIndex.Bleed, row.DotTime, stacks);
+            if (suit == CardSuit.Bleed) Buffs.Dot(owner, b, DotController.DotIndex.Bleed, row.DotTime, stacks);
             else if (suit == CardSuit.Burn) Buffs.Dot(owner, b, DotController.DotIndex.Burn, row.DotTime, stacks);
             else if (suit == CardSuit.Stun) Fx.Stun(hb.healthComponent, row.StunDuration);
             LorviroTest.Report("card:" + suit.ToString().ToLowerInvariant(), true, owner.baseNameToken);
@@ -168,7 +168,7 @@ public sealed class DlrCard : MonoBehaviour
                 mb.coreTransform ? mb.coreTransform : mb.transform, null, (int)suit);
             if (!damage) continue;
             int stacks = Mathf.Max(1, (int)row.BuffStacks);
-            if (suit == CardSuit.Poison) Buffs.Dot(owner, mb, DotController.DotIndex.Bleed, row.DotTime, stacks);
+            if (suit == CardSuit.Bleed) Buffs.Dot(owner, mb, DotController.DotIndex.Bleed, row.DotTime, stacks);
             else if (suit == CardSuit.Burn) Buffs.Dot(owner, mb, DotController.DotIndex.Burn, row.DotTime, stacks);
             else if (suit == CardSuit.Stun) Fx.Stun(hp, row.StunDuration);
             // crit stamps the row's debuff for the buff's own duration

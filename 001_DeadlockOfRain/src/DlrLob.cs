@@ -83,7 +83,7 @@ public sealed class DlrLob : MonoBehaviour
 
     /// <summary>Walks the same arc <see cref="Step"/> fires down and returns where the round
     /// ends up, filling <paramref name="points"/> with every third position along the way.</summary>
-    public static Vector3 Predict(CharacterBody owner, SkillRow row, Vector3 from, Vector3 dir, List<Vector3> points)
+    public static Vector3 Predict(CharacterBody owner, SkillRow row, Vector3 from, Vector3 dir, List<Vector3> points = null)
     {
         var (pos, velocity, age) = (from, dir.normalized * row.Speed, 0f);
         points?.Clear();

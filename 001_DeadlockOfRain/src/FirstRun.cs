@@ -530,7 +530,7 @@ namespace DeadlockOfRain
             if (box == null)
             {
                 box = new GUIStyle(GUI.skin.box) { normal = { background = Fill(new Color(0.06f, 0.05f, 0.04f, 0.88f)) }, padding = new RectOffset(14, 14, 10, 10) };
-                band = new GUIStyle(GUI.skin.box) { normal = { background = Fill(new Color(0.03f, 0.025f, 0.02f, 0.82f)) } };
+                this.band = new GUIStyle(GUI.skin.box) { normal = { background = Fill(new Color(0.03f, 0.025f, 0.02f, 0.82f)) } };
                 title = new GUIStyle(GUI.skin.label) { fontSize = 20, fontStyle = FontStyle.Bold, normal = { textColor = new Color(0.96f, 0.78f, 0.42f) }, wordWrap = true };
                 text = new GUIStyle(GUI.skin.label) { fontSize = 14, normal = { textColor = new Color(0.90f, 0.88f, 0.84f) }, wordWrap = false, clipping = TextClipping.Clip };
                 bigTitle = new GUIStyle(title) { alignment = TextAnchor.MiddleCenter, wordWrap = false };

@@ -232,7 +232,7 @@ public sealed class HeroRuntime : MonoBehaviour
     public bool CanFire => Extra > 0 || (!Reloading && Ammo > 0);
     public int Rounds => Extra + (Reloading ? 0 : Mathf.Max(0, Ammo));
 
-    public void Spend(int n)
+    public void Spend(int n = 1)
     {
         // Rounds come from the Puddle first. Only the remainder comes off the clip, never below 0,
         // and none during a reload.

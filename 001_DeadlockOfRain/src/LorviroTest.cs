@@ -93,7 +93,7 @@ public sealed partial class LorviroTest : MonoBehaviour {
     if (b.characterMotor) b.characterMotor.velocity = Vector3.zero;
   }
 
-  static CharacterBody SpawnEnemy(string id, Vector3 at, bool ai) {
+  static CharacterBody SpawnEnemy(string id, Vector3 at, bool ai = true, bool immovable = false) {
     if (!Enemies.Enemies.Masters.TryGetValue(id, out GameObject master)) return null;
     CharacterMaster m = new MasterSummon { masterPrefab = master, position = Ground(at),
                                            rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster,
@@ -108,6 +108,9 @@ public sealed partial class LorviroTest : MonoBehaviour {
       ba.enemyAttention = ba.enemyAttentionDuration;
     }
     CharacterBody b = m.GetBody();
+    // Immovable: a mass no push or knockback can shift, so distances measured to it stay exact;
+    // its own walking is not slowed by mass.
+    if (immovable && b && b.characterMotor) b.characterMotor.mass = float.MaxValue;
     // Recorded so Clear can kill it later.
     if (b) targets.Add(b);
     return b;

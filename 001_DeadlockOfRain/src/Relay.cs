@@ -15,7 +15,7 @@ namespace DeadlockOfRain;
 /// </summary>
 public static class Relay
 {
-    internal enum Kind : uint { Vfx = 1, Sound, Impact, Flash, Bolt, Shot, Reload }
+    internal enum Kind : uint { Vfx = 1, Sound, Impact, Flash, Bolt, Shot, Reload, Cards }
     internal static readonly string[] Moments = { "cast", "loop", "hit", "end", "wave", "muzzle", "trigger", "aim", "reload", "hop", "slam" };
     /// <summary>Low 4 bits kind, next 4 the moment's index into Moments, the rest the row's
     /// index into its own table.</summary>
@@ -64,13 +64,23 @@ public static class Relay
     }
 
     /// <summary>A reload: its effects on the other clients and the server-side full-auto buff
-    /// reset.</summary>
-    public static void Reload(CharacterBody body)
+    /// reset. The outcome rides in the moment: 0 a reload begun, 1 an active reload hit, 2 a miss.</summary>
+    public static void Reload(CharacterBody body, int outcome = 0)
     {
         if (!body || (!NetworkServer.active && !NetworkClient.active)) return;
         var d = new EffectData { origin = body.corePosition };
         d.SetNetworkedObjectReference(body.gameObject);
-        Send(Kind.Reload, 0, 0, d);
+        Send(Kind.Reload, 0, outcome, d);
+    }
+
+    /// <summary>The Wraith's stored cards: the owner's count (in the index) and maximum, shown by
+    /// WraithCardHalo on the other clients.</summary>
+    public static void Cards(CharacterBody body, int count, int max)
+    {
+        if (!body || (!NetworkServer.active && !NetworkClient.active)) return;
+        var d = new EffectData { origin = body.corePosition, genericFloat = max };
+        d.SetNetworkedObjectReference(body.gameObject);
+        Send(Kind.Cards, count, 0, d);
     }
 
     public static int Received;
@@ -113,11 +123,20 @@ public static class Relay
                     if (!body.hasEffectiveAuthority)
                     {
                         if (kind == Kind.Shot) GunState.ShotFx(body, d.genericBool, d.start);
-                        else GunState.ReloadFx(body);
+                        else if (moment == 0) GunState.ReloadFx(body);
+                        else GunState.ReloadTryFx(body, moment);
                         LorviroTest.Report("coop-remote-" + (kind == Kind.Shot ? "shot" : "reload"),
                             true, body.baseNameToken);
                     }
                 }
+                break;
+            }
+            case Kind.Cards:
+            {
+                var halo = target ? target.GetComponent<WraithCardHalo>() : null;
+                // The owner shows its own count; the others take the relayed one.
+                if (halo && !(target.GetComponent<CharacterBody>() is { hasEffectiveAuthority: true }))
+                    halo.Set(file, (int)d.genericFloat);
                 break;
             }
         }
