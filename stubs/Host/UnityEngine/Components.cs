@@ -158,6 +158,19 @@ namespace UnityEngine
                 case ForceMode.Acceleration: velocity += f * Time.fixedDeltaTime; break;
             }
         }
+        // Torque changes the angular velocity by the same rule as AddForce, with the body's mass standing in for its
+        // inertia (no inertia tensor is kept).
+        public void AddTorque(Vector3 t, ForceMode mode)
+        {
+            if (isKinematic) return;
+            switch (mode)
+            {
+                case ForceMode.Force: angularVelocity += t * (Time.fixedDeltaTime / mass); break;
+                case ForceMode.Impulse: angularVelocity += t / mass; break;
+                case ForceMode.VelocityChange: angularVelocity += t; break;
+                case ForceMode.Acceleration: angularVelocity += t * Time.fixedDeltaTime; break;
+            }
+        }
         public void Sleep() { }
         public void WakeUp() { }
     }

@@ -532,6 +532,7 @@ namespace UnityEngine
             if (space == Space.Self) localRot = localRot * q; else rotation = q * rotation;
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(float x, float y, float z, Space space) => Rotate(new Vector3(x, y, z), space);
         public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space space) => Rotate((Quaternion.AngleAxis(angle, axis)).eulerAngles, space);
         public void RotateAround(Vector3 point, Vector3 axis, float angle)

@@ -59,7 +59,7 @@ namespace UnityEngine
         static readonly List<Vector2> clicks = new List<Vector2>();
         static readonly Stack<Vector2> offsets = new Stack<Vector2>();
         public static void Click(Vector2 screenPoint) => clicks.Add(screenPoint);
-        public static void NextFrame() { Shown.Clear(); clicks.Clear(); offsets.Clear(); }
+        public static void NextFrame() { Shown.Clear(); clicks.Clear(); offsets.Clear(); Event.current = new Event(EventType.Repaint); }
 
         static Vector2 Offset() { var o = Vector2.zero; foreach (var v in offsets) o += v; return o; }
         public static void Label(Rect r, string text, GUIStyle style) => Shown.Add(text);

@@ -125,7 +125,7 @@ namespace UnityEngine
             this.width = width; this.height = height; this.format = format; mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(1, Math.Max(width, height))) : 1;
             pixels = Enumerable.Repeat(new Color(1f, 1f, 1f, 1f), Math.Max(0, width * height)).ToArray();
         }
-        public TextureFormat format { get; }
+        public TextureFormat format { get; private set; }
         public int mipmapCount { get; }
         internal byte[] encoded;
 
@@ -146,6 +146,14 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        // Block compression: the format becomes DXT5 where the format has an alpha channel, else DXT1. The pixels are kept
+        // as they are (no codec is rebuilt).
+        public void Compress(bool highQuality)
+        {
+            bool alpha = format == TextureFormat.Alpha8 || format == TextureFormat.ARGB4444 || format == TextureFormat.RGBA32 || format == TextureFormat.ARGB32
+                || format == TextureFormat.DXT5 || format == TextureFormat.RGBAHalf || format == TextureFormat.RGBAFloat || format == TextureFormat.BC7;
+            format = alpha ? TextureFormat.DXT5 : TextureFormat.DXT1;
+        }
         public bool Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
         public bool Reinitialize(int w, int h) => Resize(w, h);
         public bool LoadImage(byte[] data) { encoded = data; return data != null && data.Length > 0; }
@@ -307,7 +315,7 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public sealed class Camera : Behaviour
     {
@@ -327,6 +335,17 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public void Render() { }
+
+        // Takes the other camera's settings, its place in the world and its layer.
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
+            aspect = other.aspect; orthographic = other.orthographic; orthographicSize = other.orthographicSize;
+            cullingMask = other.cullingMask; depth = other.depth; backgroundColor = other.backgroundColor;
+            clearFlags = other.clearFlags; targetTexture = other.targetTexture;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+            gameObject.layer = other.gameObject.layer;
+        }
 
         // Perspective projection from the camera's transform and field of view (screen origin at the lower left, z = depth).
         public Vector3 WorldToScreenPoint(Vector3 p)
