@@ -204,7 +204,7 @@ namespace UnityEngine
             foreach (var c in components.ToArray()) if (!c.destroyed) Destroy(c);
             foreach (var child in transform.children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);
-            all.Remove(this);
+            all.RemoveAll(g => ReferenceEquals(g, this));
         }
 
         internal static GameObject CloneTree(GameObject src, Transform parent)
@@ -263,7 +263,8 @@ namespace UnityEngine
             if (this is Transform) { if (!go.destroyed) Destroy(go); return; }
             if (this is Behaviour b && b.enabled && go.activeInHierarchy) b.Call("OnDisable");
             if (this is MonoBehaviour mb) mb.Call("OnDestroy");
-            go?.components.Remove(this);
+            // By reference: a destroyed object compares equal to every other destroyed one.
+            go?.components.RemoveAll(c => ReferenceEquals(c, this));
         }
     }
 
@@ -450,7 +451,7 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scl = lossyScale; Quaternion rot = rotation;
-            parentT?.children.Remove(this);
+            parentT?.children.RemoveAll(c => ReferenceEquals(c, this));
             parentT = p;
             p?.children.Add(this);
             if (worldPositionStays)
@@ -463,8 +464,8 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => Math.Abs(b) < 1e-12f ? a : a / b;
 
-        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (parentT == null) return; parentT.children.Remove(this); parentT.children.Insert(Math.Clamp(i, 0, parentT.children.Count), this); }
+        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.FindIndex(c => ReferenceEquals(c, this));
+        public void SetSiblingIndex(int i) { if (parentT == null) return; parentT.children.RemoveAll(c => ReferenceEquals(c, this)); parentT.children.Insert(Math.Clamp(i, 0, parentT.children.Count), this); }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
