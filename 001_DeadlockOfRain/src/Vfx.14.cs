@@ -283,7 +283,7 @@ public static partial class Vfx
         // Vertex layout: index 0 is the centre, and ring r (1..rings), segment s sits at 1 + (r -
         // 1) * segs + s. The defaults give 401 vertices and 40 + 9 * 40 * 2 = 760 triangles. With
         // the default 16-bit index format, rings * segs + 1 must stay under 65536.
-        verts.Add(FloorDisc.Onto(centre, out var n));
+        verts.Add(GroundAt(centre, out var n, centre, radius));
         normals.Add(n);
         for (int r = 1; r <= rings; r++)
         {
@@ -291,8 +291,8 @@ public static partial class Vfx
             {
                 float ang = s * Mathf.PI * 2f / segs;
                 float rr = radius * r / rings;
-                verts.Add(FloorDisc.Onto(centre + new Vector3(
-                    Mathf.Cos(ang) * rr, 0f, Mathf.Sin(ang) * rr), out n));
+                verts.Add(GroundAt(centre + new Vector3(
+                    Mathf.Cos(ang) * rr, 0f, Mathf.Sin(ang) * rr), out n, centre, radius));
                 normals.Add(n);
             }
         }

@@ -307,7 +307,7 @@ namespace DeadlockOfRain
                 case "wave":
                 {
                     var root = Root(at, radius, follow);
-                    Trail(root, wraithViolet, 0.5f, width: 0.35f);
+                    Trail(root, wraithViolet, time: 0.5f, width: 0.35f);
                     Particles(root, "mat_smoke", wraithSmoke, N(38f), 0, 0.9f, 0.3f, 1.7f, 0.5f, true);
                     Particles(root, "mat_glow", wraithViolet, N(22f), 0, 0.4f, 0.2f, 1.25f, 0.4f, true);
                     Particles(root, "mat_spark", wraithMagenta, 30, 0, 0.3f, 1f, 0.05f, 0.4f, true);

@@ -282,8 +282,9 @@ public static partial class Vfx
         fx.Flat = flat;
     }
 
-    public static void Flash(Vector3 at, Color c, float range, float life, float intensity = 4)
+    public static void Flash(Vector3 at, Color c, float range, float life, float brightness = 4)
     {
+        float intensity = brightness;
         // Once Alive is above 110, no flash light is made at all.
         if (Alive > 110)
         {
@@ -294,7 +295,7 @@ public static partial class Vfx
         l.gameObject.GetComponent<FadeLight>().From = intensity;
     }
 
-    private static Light Light(GameObject parent, Color c, float range, float intensity, Vector3 offset)
+    private static Light Light(GameObject parent, Color c, float range, float intensity = 4, Vector3 offset = default)
     {
         GameObject go = new("light");
         go.transform.SetParent(parent.transform, false);
@@ -310,8 +311,9 @@ public static partial class Vfx
     }
 
     // A camera shake around a point, for attack impacts.
-    private static void Shake(Vector3 at, float radius, float amplitude, float duration)
+    private static void Shake(Vector3 at, float radius, float amplitude, float duration = 0f, float sec = 0f)
     {
+        duration += sec;
         ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = amplitude, frequency = 30f }, duration, radius, worldShake: true);
     }
 

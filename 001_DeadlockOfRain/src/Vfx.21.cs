@@ -10,7 +10,7 @@ namespace DeadlockOfRain;
 
 public static partial class Vfx
 {
-    internal enum Shape { Sphere, Ring, Disc, Cone, Up, Point, Box }
+    internal enum Shape { Sphere, Ring, Disc, Cone, Up, Point, Box, Circle = Ring }
     internal enum Face { Camera, Ground, Fixed }
 
     /// <summary>

@@ -385,6 +385,8 @@ public static partial class Vfx
         return mat;
     }
 
+    static Material Soft(string texId) => Soft(texId, Color.white);
+
     static Material Soft(string texId, Color c, Rect? rect = null)
     {
         string key = "s|" + texId + "|" + ColorUtility.ToHtmlStringRGBA(c) + (rect.HasValue ? "|" + rect.Value.ToString() : "");
@@ -409,6 +411,8 @@ public static partial class Vfx
     }
 
     // Sheet texture used as it is, tinted.
+    static Material Raw(string texId) => Raw(texId, Color.white);
+
     static Material Raw(string texId, Color c)
     {
         string key = "r|" + texId + "|" + ColorUtility.ToHtmlStringRGBA(c);

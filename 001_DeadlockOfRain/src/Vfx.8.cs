@@ -316,13 +316,13 @@ namespace DeadlockOfRain
             return c;
         }
 
-        /// <summary>The world surface under a point, lifted by `up`; the point itself if nothing is hit.</summary>
-        static Vector3 Ground(Vector3 at, float up = 0.08f)
+        /// <summary>The world surface under a point, lifted by `lift`; the point itself if nothing is hit.</summary>
+        static Vector3 Ground(Vector3 at, float lift = 0.08f)
         {
             // Starts 2 above and reaches 12, so it finds ground down to 10 below.
             if (!Physics.Raycast(at + Vector3.up * 2f, Vector3.down, out var hit, 12f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 return at;
-            return hit.point + Vector3.up * up;
+            return hit.point + Vector3.up * lift;
         }
 
         /// <summary>Flash light, skipped while too many effects are alive.</summary>

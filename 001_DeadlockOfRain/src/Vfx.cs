@@ -766,7 +766,7 @@ namespace DeadlockOfRain
         /// Every effect hangs under a root carrying VfxLife with its follow target and life. Loop
         /// and aim roots are made with a life of 0.
         /// </summary>
-        private static GameObject Root(Vector3 at, float life, Transform follow)
+        private static GameObject Root(Vector3 at, float life = 0f, Transform follow = null)
         {
             var root = new GameObject("DlrVfx");
             root.transform.position = at;

@@ -148,7 +148,7 @@ public static partial class Vfx
         Log.Info($"effects warmed: {built} prop models, {textures} textures in {sw.ElapsedMilliseconds} ms");
     }
 
-    static GameObject PaigeQuad(GameObject parent, string texId, Color c, float size, bool billboard)
+    static GameObject PaigeQuad(GameObject parent, string texId, Color c, float size, bool billboard = false)
     {
         var mat = PaigeTexMat(texId, c);
         // When the keyed texture is missing there is no material, so no quad is made and callers
@@ -173,7 +173,7 @@ public static partial class Vfx
     // A ghost of a prop model: spirit body plus ghost trim, an optional looping clip, a light,
     // and optionally a mist with rising letters.
     static GameObject PaigeGhostProp(string propId, Vector3 at, Quaternion rot, float scale,
-        string clip, float rate = 1f, bool mist = true)
+        string clip = null, float rate = 1f, bool mist = true)
     {
         var root = Root(at);
         root.transform.rotation = rot;
