@@ -11,8 +11,10 @@ public static partial class Vfx
     #region particle system builder
 
     private static ParticleSystem Particles(GameObject parent, string mat, Color c, float rate = 0, int count = 0, float life = 0.5f, float speed = 1, float size = 0.5f,
-        float shapeRadius = 0, bool world = false, bool flat = false, bool upward = false, bool down = false, float gravity = 0, float stretch = 0, bool ring = false)
+        float shapeRadius = 0, bool world = false, bool flat = false, bool upward = false, bool down = false, float gravity = 0, float stretch = 0, bool ring = false,
+        bool circle = false, bool onSphere = false)
     {
+        ring |= circle;
         // Fire materials go to the flame emitter unless the particles fall straight down. If that
         // emitter gives back nothing, this falls through and builds a plain particle system
         // instead.
@@ -84,6 +86,8 @@ public static partial class Vfx
         else
         {
             shape.shapeType = ParticleSystemShapeType.Sphere;
+            // A thickness of zero emits only from the surface of the sphere.
+            if (onSphere) shape.radiusThickness = 0;
         }
         // The radius is kept above zero, so the default shapeRadius of 0 still gives a tiny valid
         // shape.
@@ -131,8 +135,9 @@ public static partial class Vfx
 
     // A one-shot effect: a still glow becomes a swelling quad (with a star on top when Rich), grey smoke
     // becomes soft cloud puffs, and anything else is a plain particle burst.
-    public static void Burst(Vector3 at, string mat, Color c, int count, float life, float speed, float size, float shapeRadius = 0.2f, bool flat = false, bool upward = false, float gravity = 0)
+    public static void Burst(Vector3 at, string mat, Color c, int count, float life, float speed, float size, float spread = 0.2f, bool flat = false, bool upward = false, float gravity = 0, bool circle = false)
     {
+        float shapeRadius = spread;
         // A glow with no speed and no gravity would only sit still, so it is drawn as one swelling
         // camera-facing quad. The width is capped at 14, so size 20 grows from 7 to 14.7, and
         // alpha is capped at 0.65.
@@ -168,7 +173,7 @@ public static partial class Vfx
         }
         // The holder outlives the particles by 0.2 s so the last ones finish. Particles simulate
         // in world space so they stay put if the holder moves.
-        Particles(Root(at, life + 0.2f), mat, c, 0, N(count), life, speed, size, shapeRadius, true, flat, upward, false, gravity);
+        Particles(Root(at, life + 0.2f), mat, c, 0, N(count), life, speed, size, shapeRadius, true, flat, upward, false, gravity, ring: circle);
     }
 
     private static TrailRenderer Trail(GameObject parent, Color c, float width, float time)
@@ -235,8 +240,18 @@ public static partial class Vfx
 
     // A flat ring that grows and fades: on the ground under the feet (casting down from half a metre
     // up) or, when asked to stand up, facing the camera.
-    public static void Ring(Vector3 at, Color c, float from, float to, float life, float width, bool vertical = false)
+    public static void Ring(Vector3 at, Color c, float from, float to, float life, float width = 0.3f, bool vertical = false, bool circle = false)
     {
+        // As a circle the ring is a swelling line loop instead of a textured quad.
+        if (circle)
+        {
+            var r = Circle(Root(at, life).transform, c, 1f, width, 64);
+            if (vertical) r.transform.localRotation = Quaternion.Euler(90, 0, 0);
+            var g = r.gameObject.AddComponent<RingGrow>();
+            g.From = from; g.To = to; g.Life = life; g.Width = width;
+            r.transform.localScale = Vector3.one * from;
+            return;
+        }
         // Radii are doubled into quad widths. A width of 0.8 or more picks the thick ring texture.
         Material m = Glow(width >= 0.8f ? "fx_ring_thick" : "fx_ring", c);
         if (vertical)

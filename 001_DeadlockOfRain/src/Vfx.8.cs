@@ -195,8 +195,10 @@ namespace DeadlockOfRain
 
         internal static GameObject Quad(GameObject parent, Material mat, float size0, float size1, float life,
             Face face = Face.Camera, float spin = 0f, float fadeIn = 0.08f, float holdUntil = 0.3f,
-            Vector3 offset = default, float roll = 0f, float delay = 0f, bool loop = false)
+            Vector3 offset = default, float roll = 0f, float delay = 0f, bool loop = false, float? fadeOut = null)
         {
+            // fadeOut names where the fade-out starts, holdUntil.
+            holdUntil = fadeOut ?? holdUntil;
             var go = new GameObject("quad");
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = offset;
@@ -215,8 +217,12 @@ namespace DeadlockOfRain
 
         /// <summary>Quad at a world point with its own short-lived root.</summary>
         internal static void QuadAt(Vector3 at, Material mat, float size0, float size1, float life,
-            Face face = Face.Camera, float spin = 0f, float fadeIn = 0.08f, float holdUntil = 0.3f, float roll = 0f, float delay = 0f)
+            Face face = Face.Camera, float spin = 0f, float fadeIn = 0.08f, float holdUntil = 0.3f, float roll = 0f, float delay = 0f,
+            float? growth = null, float? slowAt = null, float? fadeOut = null, float? yaw = null, float yOffset = 0f)
         {
+            // Other names the callers use: growth for fadeIn, slowAt and fadeOut for holdUntil,
+            // yaw for roll.
+            fadeIn = growth ?? fadeIn; holdUntil = slowAt ?? fadeOut ?? holdUntil; roll = yaw ?? roll;
             var root = Root(at, life + delay + 0.1f);
             if (face == Face.Ground)
             {
@@ -231,6 +237,8 @@ namespace DeadlockOfRain
                     root.transform.rotation = Quaternion.FromToRotation(Vector3.up, hit.normal);
                 }
             }
+            // yOffset lifts the quad above where it was placed.
+            root.transform.position += Vector3.up * yOffset;
             Quad(root, mat, size0, size1, life, face, spin, fadeIn, holdUntil, roll: roll, delay: delay);
         }
 
@@ -351,9 +359,9 @@ namespace DeadlockOfRain
             }
         }
 
-        static BatSwarm Swarm(GameObject root, int count, Vector3 at, Transform follow, float radius, bool furious = false, float size = 1f)
+        static BatSwarm Swarm(GameObject root, int count, Vector3 at, Transform follow, float radius, bool furious = false, float scale = 1f)
         {
-            var swarm = BatSwarm.Make(count, at, follow, radius, furious, size);
+            var swarm = BatSwarm.Make(count, at, follow, radius, furious, scale);
             // worldPositionStays keeps the swarm at its spawn point instead of re-offsetting it
             // under the root.
             swarm.transform.SetParent(root.transform, true);
