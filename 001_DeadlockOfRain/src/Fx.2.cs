@@ -110,8 +110,9 @@ namespace DeadlockOfRain
       return playing;
     }
 
-    public static int Loop(string skillId, Vector3? at = null)
+    public static int Loop(string skillId, Vector3? at = null, Vector3? loopingAt = null)
     {
+      at = loopingAt ?? at;
       SoundRow row = Sheet.Sound(skillId);
       return row != null ? DeadlockAudio.Play(row.Loop, at, true, row.Gain) : 0;
     }
@@ -184,8 +185,11 @@ namespace DeadlockOfRain
 
     /// <summary>One weapon hit, by hand: DamageInfo straight into the hurtbox, then the event
     /// manager's own hit passes so items, buffs and loot treat it like any other hit.</summary>
-    public static void Hit(CharacterBody owner, HurtBox target, float coefficient, float proc, Vector3 at, DamageTypeCombo type = default, DamageColorIndex color = DamageColorIndex.Default, GameObject inflictor = null, bool forceCrit = false)
+    public static void Hit(CharacterBody owner, HurtBox target, float coefficient, float proc, Vector3 at = default, DamageTypeCombo type = default, DamageColorIndex color = DamageColorIndex.Default, GameObject inflictor = null, bool forceCrit = false,
+      GameObject killer = null, Vector3? pos = null)
     {
+      // Other names the callers use: killer for inflictor, pos for at.
+      inflictor = killer ? killer : inflictor; at = pos ?? at;
       if (!owner || !target || !target.healthComponent || !NetworkServer.active) return;
       var info = new DamageInfo { attacker = owner.gameObject, inflictor = inflictor ? inflictor : owner.gameObject, damage = owner.damage * coefficient, crit = forceCrit || owner.RollCrit(), position = at, procCoefficient = proc, damageType = type, damageColorIndex = color, force = Vector3.zero, procChainMask = default(ProcChainMask), inflictedHurtbox = target };
       info.ModifyDamageInfo(target.damageModifier);

@@ -351,7 +351,7 @@ namespace DeadlockOfRain
         private float start;
         private Vector3 center;
 
-        public static void Play(Vector3 center, float radius, int count)
+        public static void Play(Vector3 center, float radius, int count = 12)
         {
             var b = new GameObject("DeadlockRatBurst").AddComponent<RatBurst>();
             b.center = center;

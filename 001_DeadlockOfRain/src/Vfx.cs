@@ -37,8 +37,12 @@ namespace DeadlockOfRain
         /// from a builder is logged and also returns null, so a broken effect never reaches the
         /// caller.
         /// </summary>
-        public static GameObject Play(string id, string moment, Vector3 at, float radius = 1f, Transform follow = null, Vector3? to = null, float angle = 0f, float life = 0f)
+        public static GameObject Play(string id, string moment, Vector3 at, float radius = 1f, Transform follow = null, Vector3? to = null, float angle = 0f, float life = 0f,
+            float? lifetime = null, Transform attach = null, Vector3? lookAt = null, int? index = null)
         {
+            // Other names the callers use: lifetime for life, attach for follow, lookAt for to,
+            // and index (a card's suit) for angle.
+            life = lifetime ?? life; follow = attach ? attach : follow; to = lookAt ?? to; angle = index ?? angle;
             if (string.IsNullOrEmpty(id) || id == "none")
             {
                 return null;
