@@ -225,8 +225,13 @@ public static partial class Vfx
     // tile of its 2x2 sheet and sway as they move.
     static ParticleSystem PaigeLetters(GameObject parent, Color c, float rate = 0, int count = 0,
         float life = 0.6f, float speed = 1f, float size = 0.3f, float shapeRadius = 0,
-        bool world = false, bool upward = false, float gravity = 0)
+        bool world = false, bool upward = false, float gravity = 0,
+        float? spin = null, float popLife = 0f, float? radius = null, bool? rise = null, bool pop = false)
     {
+        // Other names the callers use: radius for shapeRadius, rise for upward. Popping letters
+        // each last popLife; spin is each letter's own turn in degrees per second.
+        if (pop) life = popLife;
+        shapeRadius = radius ?? shapeRadius; upward = rise ?? upward;
         var ps = Particles(parent, "mat_glow", c, rate, count, life, speed, size, shapeRadius,
             world, upward: upward, gravity: gravity);
         var atlasMat = SymbolMat("paige_text_tex", Color.white);
@@ -244,7 +249,8 @@ public static partial class Vfx
             var rot = ps.rotationOverLifetime;
             rot.enabled = true;
             // This is about ±115 degrees per second of spin.
-            rot.z = new ParticleSystem.MinMaxCurve(-2f, 2f);                  // radians, each way
+            rot.z = spin.HasValue ? new ParticleSystem.MinMaxCurve(spin.Value * Mathf.Deg2Rad)
+                : new ParticleSystem.MinMaxCurve(-2f, 2f);                  // radians, each way
         }
         return ps;
     }
