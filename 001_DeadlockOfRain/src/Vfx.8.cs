@@ -195,10 +195,12 @@ namespace DeadlockOfRain
 
         internal static GameObject Quad(GameObject parent, Material mat, float size0, float size1, float life,
             Face face = Face.Camera, float spin = 0f, float fadeIn = 0.08f, float holdUntil = 0.3f,
-            Vector3 offset = default, float roll = 0f, float delay = 0f, bool loop = false, float? fadeOut = null)
+            Vector3 offset = default, float roll = 0f, float delay = 0f, bool loop = false, float? fadeOut = null,
+            bool followAlpha = false, bool follow = false)
         {
-            // fadeOut names where the fade-out starts, holdUntil.
-            holdUntil = fadeOut ?? holdUntil;
+            // fadeOut names where the fade-out starts, holdUntil. A quad that follows its holder's
+            // alpha loops at full until Stop fades it with the holder.
+            holdUntil = fadeOut ?? holdUntil; loop |= followAlpha || follow;
             var go = new GameObject("quad");
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = offset;
