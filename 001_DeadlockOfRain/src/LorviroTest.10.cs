@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace DeadlockOfRain {
     public sealed partial class LorviroTest : MonoBehaviour {
-        static IEnumerator SoulOrbCheck(Action<string, bool, string> Check, CharacterBody p) {
+        static IEnumerator SoulOrbTest(CharacterBody p, Action<string, bool, string> Check) {
             var row = SoulOrb.Row;
             if (row == null || !SoulOrb.Body) { Check("trooper-soul-orb", false, "no soul orb built"); yield break; }
             Put(p, arena);

@@ -229,15 +229,6 @@ namespace DeadlockOfRain {
                 while (rt.Reloading) yield return null;
             }
 
-            // One press of the reload key (ReloadInput.TestPress), waited for until the hero's
-            // runtime has read it; a press nobody reads within a second is taken back.
-            IEnumerator PressReload() {
-                ReloadInput.TestPress = true;
-                float pressed = Time.time;
-                while (ReloadInput.TestPress && Time.time - pressed < 1f) yield return null;
-                ReloadInput.TestPress = false;
-            }
-
             while ((HeroRuntime.NoGun(body) || HeroRuntime.Melee(body)) && Time.time - started < 8f) yield return null;
             yield return ReloadDone();
 

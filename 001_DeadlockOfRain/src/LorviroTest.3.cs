@@ -131,7 +131,7 @@ namespace DeadlockOfRain
             if (PreGameController.instance)
                 RoR2.Console.instance.SubmitCmd(null, "pregame_start_run", false);
             t0 = Time.unscaledTime;
-            while ((user.cachedBody == null || !Run.instance) && Time.unscaledTime - t0 < 120f)
+            while ((user.cachedBody == null || !RoR2.Run.instance) && Time.unscaledTime - t0 < 120f)
                 yield return null;
             if (!user.cachedBody) { Write("vanilla-run", false, "the run did not start"); yield break; }
             yield return new WaitForSeconds(4f);

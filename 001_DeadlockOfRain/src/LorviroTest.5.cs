@@ -666,5 +666,39 @@ namespace DeadlockOfRain
             }
             return 6f;
         }
+
+        // Telekinesis thrown out of bounds (HookRow wraith_oob_credit): an enemy she lifted that
+        // dies in a kill zone dies as her kill, by the out-of-bounds damage.
+        IEnumerator TestWraithThrowCredit(CharacterBody body, HeroRow hero, Vector3 fwd, Vector3 spot, string[] why)
+        {
+            SkillRow row = Sheet.SkillsOf(hero.Id).FirstOrDefault(s => s.Kind == "ult_telekinesis");
+            if (row == null) yield break;
+            CharacterBody t = SpawnVanilla("LemurianMaster", spot + fwd * 6f);
+            if (!t) { why[0] += "throw-credit: no target spawned; "; yield break; }
+            yield return new WaitForSeconds(0.3f);
+            GameObject killer = null;
+            bool oob = false;
+            // Only the target's death counts; the last report on it wins.
+            void OnDeath(DamageReport r)
+            {
+                if (r == null || r.victimBody != t) return;
+                killer = r.attacker;
+                oob = (r.damageInfo.damageType.damageType & DamageType.OutOfBounds) != 0;
+            }
+            GlobalEventManager.onCharacterDeathGlobal += OnDeath;
+            WraithThrown.Begin(body, t, row, fwd);
+            yield return new WaitForSeconds(0.2f);
+            // A kill zone of its own, which the lifted body enters.
+            MapZone zone = new GameObject("LorviroTestKillZone").AddComponent<MapZone>();
+            Collider col = t ? t.GetComponent<Collider>() : null;
+            if (col) zone.TryZoneStart(col);
+            yield return new WaitForSeconds(0.3f);
+            GlobalEventManager.onCharacterDeathGlobal -= OnDeath;
+            UnityEngine.Object.Destroy(zone.gameObject);
+            bool ok = killer == body.gameObject && oob;
+            Log.Info($"Lorviro test: {hero.Id} telekinesis out of bounds: killer {(killer ? killer.name : "none")}, out-of-bounds damage {oob}");
+            if (ok) Report("telekinesis-oob-kill", true, body.baseNameToken);
+            if (!ok) why[0] += $"throw-credit: killer {(killer ? killer.name : "none")}, out of bounds {oob}; ";
+        }
     }
 }

@@ -84,6 +84,12 @@ public sealed partial class LorviroTest : MonoBehaviour
             }
         }
 
+        /// <summary>A hit of this fighter's on one of its targets.</summary>
+        public void OnDamage(DamageReport r) => Damage += r.damageDealt;
+
+        /// <summary>A heal on this fighter; only positive amounts count.</summary>
+        public void OnHeal(float amount) { if (amount > 0f) Healed += amount; }
+
         /// <summary>Which of the row's expected effects this fighter's live behavior did not produce.</summary>
         public List<string> Missing(SkillRow row)
         {
@@ -136,7 +142,7 @@ public sealed partial class LorviroTest : MonoBehaviour
     static readonly List<CharacterBody> targets = new List<CharacterBody>();
     static Vector3 arenaForward = Vector3.forward;
 
-    internal static IEnumerator jb() { ReloadInput.TestPress = true; yield return null; yield return null; }
+    internal static IEnumerator PressReload() { ReloadInput.TestPress = true; yield return null; yield return null; }
 
     private IEnumerator Punches(CharacterBody body, Effects fx)
     {

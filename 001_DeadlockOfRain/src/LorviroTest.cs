@@ -323,7 +323,7 @@ public sealed partial class LorviroTest : MonoBehaviour {
         bool onFloor = floor && me && Mathf.Abs(me.footPosition.y - floor.Centre.y) < 1.5f;
         bool clean = !TeleporterInteraction.instance && !FindObjectsOfType<ChestBehavior>().Any();
         // Only equipment rows that have a def are expected to be laid out.
-        int want = LobbyBox.UltLootOn(Run.instance) ? EquipmentRow.All.Count(e => Equipment.Defs.ContainsKey(e.Id)) : 0;
+        int want = LobbyBox.UltLootOn(RoR2.Run.instance) ? EquipmentRow.All.Count(e => Equipment.Defs.ContainsKey(e.Id)) : 0;
         // Only pickups within 4 m of the floor's height are counted.
         int drops = FindObjectsOfType<GenericPickupController>().Count(p => p && floor && Mathf.Abs(p.transform.position.y - floor.Centre.y) < 4f);
         Shot("enemy_test_scene_floor");
