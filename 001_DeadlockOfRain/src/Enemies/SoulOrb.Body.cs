@@ -50,7 +50,7 @@ public static class SoulOrb
         model.transform.SetParent(go.transform, false);
         var locator = go.AddComponent<ModelLocator>();
         locator.modelTransform = model.transform;
-        var box = new GameObject("HurtBox");
+        var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
         box.transform.SetParent(model.transform, false);
         var sphere = box.AddComponent<SphereCollider>();
         sphere.radius = Row.Radius;
