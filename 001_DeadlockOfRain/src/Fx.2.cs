@@ -54,7 +54,7 @@ namespace DeadlockOfRain
     static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     static readonly AccessTools.FieldRef<SetStateOnHurt, AlterBuffDuration[]> stunControllers = AccessTools.FieldRefAccess<SetStateOnHurt, AlterBuffDuration[]>("buffDurationControllers");
 
-    public static void Preload() { foreach (var row in EffectRow.All) Prefab(row.Id); Vfx.Preload(); }
+    public static System.Collections.IEnumerator Preload() { foreach (var row in EffectRow.All) { Prefab(row.Id); yield return null; } Vfx.Preload(); }
 
     public static void Impact(string effectId, Vector3 at, float radius = 1f, Vector3? normal = null)
     {
