@@ -356,7 +356,7 @@ namespace DeadlockOfRain
         float stopAt = -1f;
 
         public static BatSwarm Make(int count, Vector3 at, Transform follow, float radius,
-                                    bool furious = false, float size = 1f)
+                                    bool furious = false, float size = 1f, bool circle = false)
         {
             var go = new GameObject("DlrBatSwarm");
             go.transform.position = at;
@@ -373,14 +373,17 @@ namespace DeadlockOfRain
                     Bat = b,
                     Angle = Random.value * 360f,
                     Spin = Random.Range(0.6f, 1.4f) * (Random.value < 0.5f ? -1f : 1f),
-                    Radius = Random.Range(0.35f, 1.0f),
+                    // On a circle every bat keeps to the ring's rim instead of somewhere inside it.
+                    Radius = circle ? 1f : Random.Range(0.35f, 1.0f),
                     Height = Random.Range(-1f, 1f),
                     Bob = Random.value * 6f,
                     BobSpeed = Random.Range(2f, 5f),
                     Lag = Random.Range(0.6f, 1.4f),
                 };
-                // Bats start within 30% of the radius of the centre and fly out to their stations.
-                s.Pos = at + Random.insideUnitSphere * radius * 0.3f;
+                // Bats start within 30% of the radius of the centre and fly out to their stations;
+                // on a circle they start on the rim at their own angle.
+                s.Pos = circle ? at + Quaternion.Euler(0f, s.Angle, 0f) * Vector3.forward * radius
+                               : at + Random.insideUnitSphere * radius * 0.3f;
                 swarm.slots.Add(s);
             }
             return swarm;

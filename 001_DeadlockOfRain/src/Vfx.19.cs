@@ -163,7 +163,7 @@ namespace DeadlockOfRain
         {
             public float Size0, Size1, Life, Spin, FadeIn, Hold, Roll, Delay;
             public Face FaceMode;
-            public bool Loop;
+            public bool Loop, Additive;
             private float age;
             private UnityEngine.MeshRenderer mr;
             private UnityEngine.MaterialPropertyBlock block;
@@ -204,6 +204,9 @@ namespace DeadlockOfRain
                 // other material with _Color is tinted through a property block.
                 additive = m && glowColor.TryGetValue(m, out vertex);
                 if (!additive) vertex = UnityEngine.Color.white;
+                // A quad asked to be additive fades through its vertex colours too, white where the
+                // material has no glow tint.
+                additive |= Additive && m;
                 hasColor = !additive && m && m.HasProperty(ColorId);
                 if (hasColor) baseColor = m.GetColor(ColorId);
                 angle = Roll;

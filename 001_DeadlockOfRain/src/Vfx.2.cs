@@ -129,26 +129,34 @@ public static partial class Vfx
         ps.Play();
         return ps;
     }
+
+    // The form the Billy effects call it in: stretch on or off, on being a stretch of 2, as most
+    // callers that stretch give. bool? keeps a plain bool in that place binding to world above.
+    private static ParticleSystem Particles(GameObject parent, string mat, Color c, float rate, int count, float life, float speed, float size,
+        float shapeRadius, bool? stretch, bool flat = false, float gravity = 0)
+        => Particles(parent, mat, c, rate, count, life, speed, size, shapeRadius, flat: flat, gravity: gravity, stretch: stretch == true ? 2f : 0f);
     #endregion
 
     #region styled effects, so the mod feels like one thing
 
     // A one-shot effect: a still glow becomes a swelling quad (with a star on top when Rich), grey smoke
     // becomes soft cloud puffs, and anything else is a plain particle burst.
-    public static void Burst(Vector3 at, string mat, Color c, int count, float life, float speed, float size, float spread = 0.2f, bool flat = false, bool upward = false, float gravity = 0, bool circle = false)
+    public static void Burst(Vector3 at, string mat, Color c, int count, float life, float speed, float size, float spread = 0.2f, bool flat = false, bool upward = false, float gravity = 0, bool circle = false, bool additive = true)
     {
         float shapeRadius = spread;
+        // additive picks the glow material for the quads below, else the plain alpha-blended one.
+        Material M(string texId, Color k) => additive ? Glow(texId, k) : Soft(texId, k);
         // A glow with no speed and no gravity would only sit still, so it is drawn as one swelling
         // camera-facing quad. The width is capped at 14, so size 20 grows from 7 to 14.7, and
         // alpha is capped at 0.65.
         if (mat == "mat_glow" && speed <= 0.01f && gravity == 0)
         {
             float w = Mathf.Min(size, 14f);
-            QuadAt(at, Glow("fx_glow", new Color(c.r, c.g, c.b, Mathf.Min(c.a, 0.65f))), w * 0.5f, w * 1.05f, Mathf.Max(0.1f, life), Face.Camera, 0, 0.1f, 0.3f, 0);
+            QuadAt(at, M("fx_glow", new Color(c.r, c.g, c.b, Mathf.Min(c.a, 0.65f))), w * 0.5f, w * 1.05f, Mathf.Max(0.1f, life), Face.Camera, 0, 0.1f, 0.3f, 0);
             // The star is added only for bursts of at least 3 when Rich is on.
             if (count >= 3 && Rich)
             {
-                QuadAt(at, Glow("fx_star", new Color(c.r, c.g, c.b, Mathf.Min(c.a, 0.7f))), w * 0.3f, w * 0.9f, Mathf.Max(0.08f, life * 0.7f), Face.Camera, 0, HitGap, 0.3f, Random.Range(0, 360f));
+                QuadAt(at, M("fx_star", new Color(c.r, c.g, c.b, Mathf.Min(c.a, 0.7f))), w * 0.3f, w * 0.9f, Mathf.Max(0.08f, life * 0.7f), Face.Camera, 0, HitGap, 0.3f, Random.Range(0, 360f));
             }
             return;
         }
@@ -175,6 +183,11 @@ public static partial class Vfx
         // in world space so they stay put if the holder moves.
         Particles(Root(at, life + 0.2f), mat, c, 0, N(count), life, speed, size, shapeRadius, true, flat, upward, false, gravity, ring: circle);
     }
+
+    // The form the Wraith effects call it in: gravity on or off, on being a gravity of 1, the
+    // world's own fall, as other bursts give. bool? keeps a plain bool in that place binding to flat above.
+    public static void Burst(Vector3 at, string mat, Color c, int count, float life, float speed, float size, float spread, bool? gravity)
+        => Burst(at, mat, c, count, life, speed, size, spread, gravity: gravity == true ? 1f : 0f);
 
     private static TrailRenderer Trail(GameObject parent, Color c, float width, float time)
     {

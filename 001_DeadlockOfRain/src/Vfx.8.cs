@@ -196,7 +196,7 @@ namespace DeadlockOfRain
         internal static GameObject Quad(GameObject parent, Material mat, float size0, float size1, float life,
             Face face = Face.Camera, float spin = 0f, float fadeIn = 0.08f, float holdUntil = 0.3f,
             Vector3 offset = default, float roll = 0f, float delay = 0f, bool loop = false, float? fadeOut = null,
-            bool followAlpha = false, bool follow = false)
+            bool followAlpha = false, bool follow = false, bool additive = false)
         {
             // fadeOut names where the fade-out starts, holdUntil. A quad that follows its holder's
             // alpha loops at full until Stop fades it with the holder.
@@ -211,20 +211,27 @@ namespace DeadlockOfRain
             mr.shadowCastingMode = ShadowCastingMode.Off; mr.receiveShadows = false;
             var fx = go.AddComponent<QuadFx>();
             fx.Size0 = size0; fx.Size1 = size1; fx.Life = life; fx.FaceMode = face; fx.Spin = spin;
-            fx.FadeIn = fadeIn; fx.Hold = holdUntil; fx.Roll = roll; fx.Delay = delay; fx.Loop = loop;
+            fx.FadeIn = fadeIn; fx.Hold = holdUntil; fx.Roll = roll; fx.Delay = delay; fx.Loop = loop; fx.Additive = additive;
             // Begin runs only after every field is set.
             fx.Begin();
             return go;
         }
 
+        /// <summary>The form the Mo'Krill effects call it in: up for offset, fade for followAlpha, and life
+        /// named in the slot where the other quads pass holdUntil, after the positional life.</summary>
+        internal static GameObject Quad(GameObject parent, Material mat, float size0, float size1, float span, Face face, bool fade,
+            float spin = 0f, float fadeIn = 0.08f, float life = 0.3f, Vector3 up = default)
+            => Quad(parent, mat, size0, size1, span, face, spin, fadeIn, life, up, followAlpha: fade);
+
         /// <summary>Quad at a world point with its own short-lived root.</summary>
         internal static void QuadAt(Vector3 at, Material mat, float size0, float size1, float life,
             Face face = Face.Camera, float spin = 0f, float fadeIn = 0.08f, float holdUntil = 0.3f, float roll = 0f, float delay = 0f,
-            float? growth = null, float? slowAt = null, float? fadeOut = null, float? yaw = null, float yOffset = 0f)
+            float? growth = null, float? slowAt = null, float? fadeOut = null, float? yaw = null, float yOffset = 0f, float? fadeFrom = null)
         {
             // Other names the callers use: growth for fadeIn, slowAt and fadeOut for holdUntil,
-            // yaw for roll.
-            fadeIn = growth ?? fadeIn; holdUntil = slowAt ?? fadeOut ?? holdUntil; roll = yaw ?? roll;
+            // yaw for roll. fadeFrom, like the particles' FadeOutFrom, names where the fade-out
+            // starts and goes before fadeOut.
+            fadeIn = growth ?? fadeIn; holdUntil = slowAt ?? fadeFrom ?? fadeOut ?? holdUntil; roll = yaw ?? roll;
             var root = Root(at, life + delay + 0.1f);
             if (face == Face.Ground)
             {
@@ -361,9 +368,9 @@ namespace DeadlockOfRain
             }
         }
 
-        static BatSwarm Swarm(GameObject root, int count, Vector3 at, Transform follow, float radius, bool furious = false, float scale = 1f)
+        static BatSwarm Swarm(GameObject root, int count, Vector3 at, Transform follow, float radius, bool furious = false, float scale = 1f, bool circle = false)
         {
-            var swarm = BatSwarm.Make(count, at, follow, radius, furious, scale);
+            var swarm = BatSwarm.Make(count, at, follow, radius, furious, scale, circle);
             // worldPositionStays keeps the swarm at its spawn point instead of re-offsetting it
             // under the root.
             swarm.transform.SetParent(root.transform, true);
