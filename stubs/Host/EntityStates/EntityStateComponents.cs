@@ -16,6 +16,7 @@ namespace EntityStates
         protected HealthComponent healthComponent => GetComponent<HealthComponent>();
         protected TeamComponent teamComponent => GetComponent<TeamComponent>();
         protected ModelLocator modelLocator => GetComponent<ModelLocator>();
+        protected SkillLocator skillLocator => GetComponent<SkillLocator>();
 
         // A body answers for itself; a bare networked object by its identity; an object with neither is only local.
         protected bool isAuthority
@@ -59,6 +60,13 @@ namespace EntityStates
         {
             var locator = modelLocator;
             return locator ? locator.modelTransform : null;
+        }
+
+        // The animator on the model (none without a model).
+        protected Animator GetModelAnimator()
+        {
+            var model = GetModelTransform();
+            return model ? model.GetComponent<Animator>() : null;
         }
 
         // The named transforms on the model (none without a model).

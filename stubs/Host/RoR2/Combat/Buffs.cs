@@ -7,8 +7,7 @@ namespace RoR2
 {
     public enum BuffIndex { None = -1 }
 
-    // TODO(ror2a2): base becomes ScriptableObject once the engine stand-in has it.
-    public class BuffDef : Object
+    public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;

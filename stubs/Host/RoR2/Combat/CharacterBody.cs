@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -70,6 +71,45 @@ namespace RoR2
 
         public class TimedBuff { public BuffIndex buffIndex; public float timer; public float totalDuration; }
 
+        // How well a body of another team sees this one.
+        public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
+
+        // Shared skill assets: disabledSkill is the def a locked slot is overridden with (it starts no state).
+        public static class CommonAssets
+        {
+            static Skills.SkillDef disabled;
+            public static Skills.SkillDef disabledSkill
+            {
+                get
+                {
+                    if (disabled) return disabled;
+                    disabled = ScriptableObject.CreateInstance<Skills.SkillDef>();
+                    disabled.name = "DisabledSkill";
+                    disabled.skillName = "Disabled";
+                    disabled.baseMaxStock = 0;
+                    disabled.requiredStock = 1;
+                    disabled.stockToConsume = 0;
+                    disabled.baseRechargeInterval = 0f;
+                    disabled.isCombatSkill = false;
+                    return disabled;
+                }
+            }
+        }
+
+        // A skill of this body started: told to the server side and to the owner's side (both here, one local game).
+        public event Action<GenericSkill> onSkillActivatedServer;
+        public event Action<GenericSkill> onSkillActivatedAuthority;
+        internal void OnSkillActivated(GenericSkill skill)
+        {
+            onSkillActivatedServer?.Invoke(skill);
+            if (hasEffectiveAuthority) onSkillActivatedAuthority?.Invoke(skill);
+        }
+
+        // Whether the main state moves the body by its model's root motion.
+        public bool rootMotionInMainState;
+        // Asks the equipment slot to use the equipment on its next FixedUpdate.
+        public bool requestEquipmentFire;
+
         public CharacterMaster master { get; set; }
         public GameObject masterObject { get => master ? master.gameObject : null; set => master = value ? value.GetComponent<CharacterMaster>() : null; }
         public HealthComponent healthComponent { get; private set; }
@@ -80,6 +120,9 @@ namespace RoR2
         public ModelLocator modelLocator { get; private set; }
         public Rigidbody rigidbody { get; private set; }
         public EquipmentSlot equipmentSlot { get; private set; }
+        public SkillLocator skillLocator { get; private set; }
+        public NetworkIdentity networkIdentity { get; private set; }
+        public Inventory inventory => master ? master.inventory : null;
 
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
         public Vector3 footPosition => transform.position - Vector3.up * halfHeight;
@@ -103,6 +146,8 @@ namespace RoR2
             modelLocator = GetComponent<ModelLocator>();
             rigidbody = GetComponent<Rigidbody>();
             equipmentSlot = GetComponent<EquipmentSlot>();
+            skillLocator = GetComponent<SkillLocator>();
+            networkIdentity = GetComponent<NetworkIdentity>();
             var capsule = GetComponent<CapsuleCollider>();
             var sphere = GetComponent<SphereCollider>();
             radius = capsule ? capsule.radius : sphere ? sphere.radius : 1f;
@@ -169,6 +214,13 @@ namespace RoR2
                 healthComponent.health = Mathf.Min(healthComponent.health, healthComponent.fullHealth);
                 healthComponent.shield = Mathf.Min(healthComponent.shield, healthComponent.fullShield);
             }
+        }
+
+        // Seen fully by its own team; a cloaked body is only cloaked to the others.
+        public VisibilityLevel GetVisibilityLevel(TeamIndex observerTeam)
+        {
+            if (observerTeam == teamIndex && teamIndex != TeamIndex.None) return VisibilityLevel.Visible;
+            return hasCloakBuff ? VisibilityLevel.Cloaked : VisibilityLevel.Visible;
         }
 
         public void SetAimTimer(float duration) => aimTimer = duration;

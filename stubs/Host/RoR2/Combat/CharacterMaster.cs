@@ -20,13 +20,21 @@ namespace RoR2
         public event Action onBodyDeath;
         CharacterBody body;
 
+        public Inventory inventory { get; private set; }
+        public MinionOwnership minionOwnership { get; private set; }
+
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public bool hasEffectiveAuthority => true;
         public bool hasBody => body;
         // The AI parts on this master.
         public CharacterAI.BaseAI[] AiComponents => GetComponents<CharacterAI.BaseAI>();
 
-        void Awake() => instances.Add(this);
+        void Awake()
+        {
+            inventory = GetComponent<Inventory>();
+            minionOwnership = GetComponent<MinionOwnership>();
+            instances.Add(this);
+        }
         void OnDestroy() => instances.Remove(this);
 
         public CharacterBody GetBody() => body;

@@ -118,6 +118,8 @@ namespace RoR2
         public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
         public readonly float combinedHealthBeforeDamage;
+        // The damage over time that dealt it (None for a direct hit).
+        public DotController.DotIndex dotType => damageInfo != null ? damageInfo.dotIndex : DotController.DotIndex.None;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {

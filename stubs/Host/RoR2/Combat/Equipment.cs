@@ -9,8 +9,7 @@ namespace RoR2
 {
     public enum EquipmentIndex { None = -1 }
 
-    // TODO(ror2a2): base becomes ScriptableObject once the engine stand-in has it.
-    public class EquipmentDef : UnityEngine.Object
+    public class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
         public string nameToken, pickupToken, descriptionToken, loreToken;
@@ -78,13 +77,35 @@ namespace RoR2
 
         public CharacterBody characterBody => body ? body : body = GetComponent<CharacterBody>();
 
-        // Uses the equipment when it is ready: the action runs, and a use that worked starts the cooldown.
+        // A body with an inventory uses the equipment its inventory holds in the active slot.
+        Inventory inventory => characterBody ? characterBody.inventory : null;
+
+        void SyncFromInventory()
+        {
+            var inv = inventory;
+            if (!inv) return;
+            var state = inv.currentEquipmentState;
+            equipmentIndex = state.equipmentIndex;
+            stock = state.charges;
+            cooldownTimer = state.charges > 0 ? 0f : Mathf.Max(0f, state.chargeFinishTime.timeUntil);
+        }
+
+        // Uses the equipment when it is ready: the action runs, and a use that worked starts the cooldown (and
+        // spends a charge of the inventory's equipment).
         public bool ExecuteIfReady()
         {
+            SyncFromInventory();
             if (cooldownTimer > 0f || stock <= 0) return false;
             var def = EquipmentCatalog.GetEquipmentDef(equipmentIndex);
             if (!def || !PerformEquipmentAction(def)) return false;
             cooldownTimer = def.cooldown;
+            var inv = inventory;
+            if (inv)
+            {
+                var state = inv.currentEquipmentState;
+                inv.SetEquipment(new EquipmentState(state.equipmentIndex, Run.FixedTimeStamp.now + def.cooldown, (byte)Math.Max(0, state.charges - 1), state.isDisabled), inv.activeEquipmentLocation);
+                SyncFromInventory();
+            }
             onServerEquipmentActivated?.Invoke(this, equipmentIndex);
             RpcOnClientEquipmentActivationRecieved();
             return true;
@@ -109,8 +130,12 @@ namespace RoR2
         void FixedUpdate()
         {
             if (cooldownTimer > 0f) cooldownTimer = Mathf.Max(0f, cooldownTimer - Time.deltaTime);
-            var input = characterBody ? characterBody.inputBank : null;
-            if (input && input.activateEquipment.justPressed) ExecuteIfReady();
+            SyncFromInventory();
+            var b = characterBody;
+            var input = b ? b.inputBank : null;
+            bool requested = b && b.requestEquipmentFire;
+            if (requested) b.requestEquipmentFire = false;
+            if (requested || input && input.activateEquipment.justPressed) ExecuteIfReady();
         }
     }
 }

@@ -123,11 +123,17 @@ namespace RoR2
     // What a body does when it dies: it notes the time and tells its listeners.
     public class CharacterDeathBehavior : MonoBehaviour
     {
+        // The state the death machine (the one named "Body" when none is set) goes to on death.
+        public EntityStateMachine deathStateMachine;
+        public EntityStates.SerializableEntityStateType deathState;
         public float deathTime { get; private set; } = -1f;
         public event Action<CharacterDeathBehavior> onDeath;
         internal void OnDeath()
         {
             deathTime = Time.time;
+            var machine = deathStateMachine ? deathStateMachine : EntityStateMachine.FindByCustomName(gameObject, "Body");
+            var state = deathState.Instantiate();
+            if (machine && state != null) machine.SetNextState(state);
             onDeath?.Invoke(this);
         }
     }

@@ -2,7 +2,10 @@
 // switches, walk-speed penalties, its movement events), InputBankTest (what the character is told to do this frame),
 // CharacterDirection (where it faces) and ModelLocator (where its model is). No physics runs: the motor keeps values
 // and moves its transform by velocity and root motion in FixedUpdate; a collision is reported by whoever detects it.
+// CharacterMotor is a controller of the character controller library: it has (and adds if missing) a
+// KinematicCharacterMotor, whose forced ungrounding also takes the CharacterMotor off the ground.
 using System.Collections.Generic;
+using KinematicCharacterController;
 using UnityEngine;
 
 namespace RoR2
@@ -16,7 +19,7 @@ namespace RoR2
             => antiGravityNeutralizerCount > 0 || environmentalAntiGravityGranterCount <= 0 && channeledAntiGravityGranterCount <= 0;
     }
 
-    public class CharacterMotor : MonoBehaviour
+    public class CharacterMotor : BaseCharacterController
     {
         public struct HitGroundInfo { public Vector3 velocity; public Vector3 position; public bool isValidForEffect; public CharacterBody ownerBody; }
         public struct MovementHitInfo { public Vector3 velocity; public Vector3 hitNormal; public Vector3 hitPoint; public Collider hitCollider; }
@@ -42,13 +45,18 @@ namespace RoR2
         float ungroundUntil;
         readonly List<WalkSpeedPenaltyModifier> penalties = new List<WalkSpeedPenaltyModifier>();
 
-        public bool isGrounded => grounded && Time.time >= ungroundUntil;
+        public bool isGrounded => grounded && Time.time >= ungroundUntil && !(Motor && Motor.MustUnground());
         public float gravityMultiplier => gravityParameters.CheckShouldUseGravity() ? gravityScale : 0f;
         public float walkSpeedPenaltyCoefficient
         {
             get { float c = 1f; foreach (var p in penalties) c *= 1f - p.penalty; return c; }
         }
         public CharacterBody body => GetComponent<CharacterBody>();
+
+        void Awake()
+        {
+            if (!GetComponent<KinematicCharacterMotor>()) gameObject.AddComponent<KinematicCharacterMotor>();
+        }
 
         public WalkSpeedPenaltyModifier AddWalkSpeedPenalty(float penalty)
         {
@@ -128,6 +136,7 @@ namespace RoR2
     {
         public Vector3 moveVector;
         public Transform targetTransform;
+        public Animator modelAnimator;
         public float turnSpeed = 360f;
         float yawDegrees;
 
@@ -159,12 +168,12 @@ namespace RoR2
         public bool dontDetatchFromParent;
         public bool noCorpse;
         public bool preserveModel;
-        Transform model;
+        Transform _modelTransform;
 
         public Transform modelTransform
         {
-            get => model;
-            set { model = value; onModelChanged?.Invoke(value); }
+            get => _modelTransform;
+            set { _modelTransform = value; onModelChanged?.Invoke(value); }
         }
         public event System.Action<Transform> onModelChanged;
     }

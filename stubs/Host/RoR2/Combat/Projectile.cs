@@ -9,6 +9,8 @@ namespace RoR2.Projectile
     public class ProjectileController : MonoBehaviour
     {
         public GameObject ghostPrefab;
+        // Where the ghost prefab can be loaded from instead (unused while ghostPrefab is set).
+        public UnityEngine.AddressableAssets.AssetReferenceT<GameObject> ghostPrefabAddress;
         public GameObject owner;
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
