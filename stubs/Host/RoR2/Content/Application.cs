@@ -37,6 +37,7 @@ namespace RoR2
         void LateUpdate() { if (instance == this) onLateUpdate?.Invoke(); }
 
         /// <summary>The quit console command.</summary>
+        [ConCommand("quit")]
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void CCQuit() => Application.Quit();
     }

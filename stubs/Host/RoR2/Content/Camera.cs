@@ -1,5 +1,6 @@
-// Plain stand-in for the host game's camera rigs and camera modes (CameraRigController, RoR2.CameraModes), with only the
-// members the mod calls: each mode keeps one instance-data object per rig it is installed on.
+// Plain stand-in for the host game's camera rigs and camera modes (CameraRigController, CameraModes), a body's camera
+// settings (CameraTargetParams, CharacterCameraParams) and camera shakes (ShakeEmitter, Wave), with only the members the
+// mod calls: each mode keeps one instance-data object per rig it is installed on; a shake lasts its duration.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,7 +11,10 @@ namespace RoR2
         static readonly List<CameraRigController> instances = new List<CameraRigController>();
         public static IReadOnlyList<CameraRigController> readOnlyInstancesList => instances;
 
-        public CharacterBody targetBody;
+        // The object the rig follows, and the scene camera it drives.
+        public GameObject target;
+        public Camera sceneCam;
+        public CharacterBody targetBody => target ? target.GetComponent<CharacterBody>() : null;
         CameraModes.CameraModeBase mode;
 
         public CameraModes.CameraModeBase cameraMode
@@ -27,6 +31,69 @@ namespace RoR2
 
         void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
         void OnDisable() => instances.Remove(this);
+    }
+
+    /// <summary>A value a camera blends towards.</summary>
+    [System.Serializable]
+    public struct BlendableFloat { public float value; }
+
+    [System.Serializable]
+    public struct BlendableVector3 { public Vector3 value; }
+
+    [System.Serializable]
+    public struct CharacterCameraParamsData
+    {
+        public BlendableVector3 idealLocalCameraPos;
+        public BlendableFloat pivotVerticalOffset;
+    }
+
+    /// <summary>A body kind's camera settings, shared as an asset.</summary>
+    public class CharacterCameraParams : ScriptableObject
+    {
+        public CharacterCameraParamsData data;
+    }
+
+    /// <summary>A body's camera: the settings a rig following it uses.</summary>
+    public class CameraTargetParams : MonoBehaviour
+    {
+        public CharacterCameraParams cameraParams;
+    }
+
+    /// <summary>A shake: its strength, speed and phase.</summary>
+    [System.Serializable]
+    public struct Wave
+    {
+        public float amplitude;
+        public float frequency;
+        public float cycleOffset;
+    }
+
+    /// <summary>A camera shake around a point: it lasts its duration, then goes.</summary>
+    public class ShakeEmitter : MonoBehaviour
+    {
+        public Wave wave;
+        public float duration;
+        public float radius;
+        public bool worldShake;
+        float age;
+
+        public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool worldShake)
+        {
+            var go = new GameObject("ShakeEmitter");
+            go.transform.position = position;
+            var e = go.AddComponent<ShakeEmitter>();
+            e.wave = wave;
+            e.duration = duration;
+            e.radius = radius;
+            e.worldShake = worldShake;
+            return e;
+        }
+
+        void Update()
+        {
+            age += Time.deltaTime;
+            if (age >= duration) Destroy(gameObject);
+        }
     }
 }
 

@@ -1,5 +1,6 @@
 // Plain stand-in for the host game's run and stage flow (Run, Stage, SceneDef/SceneCatalog, SceneDirector, SceneInfo,
-// TeleporterInteraction, ChestBehavior), with only the members the mod calls.
+// TeleporterInteraction, ChestBehavior), with only the members the mod calls. A run keeps the rule book it started with
+// and builds its equipment drop list from the equipment catalog.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -70,6 +71,8 @@ namespace RoR2
         public SceneDef nextStageScene;
         public bool preventGameOver { get; private set; }
         public readonly List<SceneDef> startingScenes = new List<SceneDef>();
+        public RuleBook ruleBook { get; } = new RuleBook();
+        public readonly List<PickupIndex> availableEquipmentDropList = new List<PickupIndex>();
         readonly HashSet<ExpansionDef> enabledExpansions = new HashSet<ExpansionDef>();
 
         public struct FixedTimeStamp
@@ -106,9 +109,20 @@ namespace RoR2
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => expansionDef && enabledExpansions.Contains(expansionDef);
 
-        /// <summary>Builds the run's drop lists from the catalogs.</summary>
+        /// <summary>Builds the run's drop lists from the catalogs: the equipment list holds the pickup of every equipment
+        /// that can drop.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void BuildDropTable() { }
+        public virtual void BuildDropTable()
+        {
+            availableEquipmentDropList.Clear();
+            for (int i = 0; i < EquipmentCatalog.equipmentCount; i++)
+            {
+                var def = EquipmentCatalog.GetEquipmentDef((EquipmentIndex)i);
+                if (!def || !def.canDrop) continue;
+                var pickup = PickupCatalog.FindPickupIndex(def.equipmentIndex);
+                if (pickup.isValid) availableEquipmentDropList.Add(pickup);
+            }
+        }
 
         /// <summary>The next stage: the first of the choices whose expansion is on, kept in nextStageScene.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,5 @@
-// Stand-in for the host game's survivor/unlockable definitions and the survivor catalog (RoR2 SurvivorDef, SurvivorCatalog, UnlockableDef).
+// Plain stand-in for the host game's survivor and unlockable definitions and its survivor catalog (SurvivorDef, SurvivorCatalog, UnlockableDef).
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,8 +7,11 @@ namespace RoR2
 {
     public enum SurvivorIndex { None = -1 }
 
-    public class UnlockableDef : Object
+    public class UnlockableDef : ScriptableObject
     {
+        // The lines the game shows for a locked and an unlocked entry.
+        public Func<string> getHowToUnlockString;
+        public Func<string> getUnlockedString;
         public string cachedName = "";
         public string nameToken = "";
         public bool hidden;
@@ -15,7 +19,7 @@ namespace RoR2
         public int index = -1;
     }
 
-    public class SurvivorDef : Object
+    public class SurvivorDef : ScriptableObject
     {
         public string cachedName = "";
         public GameObject bodyPrefab;

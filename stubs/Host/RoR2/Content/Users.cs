@@ -38,6 +38,7 @@ namespace RoR2
         public Rewired.Player inputPlayer;
         public NetworkUser currentNetworkUser;
         public bool isUIFocused;
+        public UI.MPEventSystem eventSystem;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
         public int appliedBindings { get; private set; }

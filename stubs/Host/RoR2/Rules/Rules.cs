@@ -1,7 +1,12 @@
-// Plain stand-in for the host game's lobby rules (RuleCatalog, RuleCategoryDef, RuleDef, RuleChoiceDef, RuleBook), with only the members the mod calls: the catalog keeps what is registered, in order.
+// Plain stand-in for the host game's lobby rules (RuleCatalog, RuleCategoryDef, RuleDef, RuleChoiceDef, RuleBook) and its
+// lobby (PreGameController, PreGameRuleVoteController), with only the members the mod calls: the catalog keeps what is
+// registered, in order; each player's votes are kept and the lobby's book holds the most voted choice of each rule;
+// starting the run hands the book to the run and closes the lobby.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace RoR2
 {
@@ -103,10 +108,111 @@ namespace RoR2
 
         public void ApplyChoice(RuleChoiceDef choiceDef) { if (choiceDef?.ruleDef != null) chosen[choiceDef.ruleDef] = choiceDef; }
 
+        internal void CopyFrom(RuleBook other)
+        {
+            chosen.Clear();
+            if (other == null) return;
+            foreach (var kv in other.chosen) chosen[kv.Key] = kv.Value;
+        }
+
         public RuleChoiceDef GetRuleChoice(RuleDef ruleDef)
         {
             if (ruleDef == null) return null;
             return chosen.TryGetValue(ruleDef, out var c) ? c : ruleDef.defaultChoice;
         }
+    }
+
+    // The lobby before a run: its rule book follows the players' votes.
+    public class PreGameController : NetworkBehaviour
+    {
+        public static PreGameController instance { get; private set; }
+        readonly RuleBook ruleBook = new RuleBook();
+        public RuleBook readOnlyRuleBook => ruleBook;
+
+        void OnEnable()
+        {
+            if (!instance) instance = this;
+            foreach (var user in NetworkUser.readOnlyInstancesList) GiveVoteController(user);
+            NetworkUser.onNetworkUserDiscovered += GiveVoteController;
+            RecountVotes();
+        }
+
+        void OnDisable()
+        {
+            NetworkUser.onNetworkUserDiscovered -= GiveVoteController;
+            if (instance == this) instance = null;
+        }
+
+        // Each player in the lobby votes through a controller of their own, held under the lobby.
+        void GiveVoteController(NetworkUser user)
+        {
+            if (!user || PreGameRuleVoteController.FindForUser(user)) return;
+            var go = new GameObject("PreGameRuleVoteController");
+            go.transform.SetParent(transform, false);
+            go.AddComponent<PreGameRuleVoteController>().networkUser = user;
+        }
+
+        // Each rule takes the choice with the most votes (the lower choice on a tie), or its default when nobody voted.
+        internal void RecountVotes()
+        {
+            for (int i = 0; i < RuleCatalog.ruleCount; i++)
+            {
+                var rule = RuleCatalog.GetRuleDef(i);
+                var counts = new int[rule.choices.Count];
+                foreach (var voter in PreGameRuleVoteController.instances)
+                {
+                    int v = voter ? voter.GetVote(i) : -1;
+                    if (v >= 0 && v < counts.Length) counts[v]++;
+                }
+                int best = -1;
+                for (int c = 0; c < counts.Length; c++) if (counts[c] > 0 && (best < 0 || counts[c] > counts[best])) best = c;
+                var choice = best >= 0 ? rule.choices[best] : rule.defaultChoice;
+                if (choice != null) ruleBook.ApplyChoice(choice);
+            }
+        }
+
+        /// <summary>The server starts the run with the lobby's rule book; the lobby closes.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void StartRun()
+        {
+            if (!NetworkServer.active) return;
+            RecountVotes();
+            var run = new GameObject("Run").AddComponent<Run>();
+            run.ruleBook.CopyFrom(ruleBook);
+            Destroy(gameObject);
+        }
+
+        // The pregame_start_run console command.
+        [ConCommand("pregame_start_run")]
+        static void CCPregameStartRun()
+        {
+            if (instance) instance.StartRun();
+        }
+    }
+
+    // One player's votes in the lobby: a choice (its index within the rule) per rule.
+    public class PreGameRuleVoteController : NetworkBehaviour
+    {
+        internal static readonly List<PreGameRuleVoteController> instances = new List<PreGameRuleVoteController>();
+        public NetworkUser networkUser;
+        readonly Dictionary<int, int> votes = new Dictionary<int, int>();
+
+        void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
+        void OnDisable() => instances.Remove(this);
+
+        public static PreGameRuleVoteController FindForUser(NetworkUser networkUser)
+            => networkUser ? instances.Find(v => v && v.networkUser == networkUser) : null;
+
+        /// <summary>Votes for a choice of the rule; a choice outside the rule takes the vote back. The lobby recounts.</summary>
+        public void SetVote(int ruleIndex, int choiceValue)
+        {
+            var rule = RuleCatalog.GetRuleDef(ruleIndex);
+            if (rule == null) return;
+            if (choiceValue >= 0 && choiceValue < rule.choices.Count) votes[ruleIndex] = choiceValue;
+            else votes.Remove(ruleIndex);
+            if (PreGameController.instance) PreGameController.instance.RecountVotes();
+        }
+
+        internal int GetVote(int ruleIndex) => votes.TryGetValue(ruleIndex, out var v) ? v : -1;
     }
 }

@@ -132,9 +132,10 @@ namespace RoR2.UI
         public string actionName = "";
         public AxisRange axisRange = AxisRange.Full;
         string shownAction;
+        string shownLabel = "";
 
-        // The row takes up the action it is set to.
-        public void Awake() { shownAction = actionName; }
+        // The row takes up the action it is set to, and the catalog's label for it.
+        public void Awake() { shownAction = actionName; shownLabel = InputCatalog.GetActionNameToken(actionName, axisRange); }
     }
 
     public class LoadoutPanelController : MonoBehaviour
