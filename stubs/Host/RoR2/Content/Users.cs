@@ -1,6 +1,6 @@
 // Plain stand-in for the host game's players and profiles (LocalUser, LocalUserManager, NetworkUser, UserProfile),
-// its network manager (RoR2.Networking.NetworkManagerSystem) and its platform client (SteamworksClientManager),
-// with only the members the mod calls.
+// its network manager (RoR2.Networking.NetworkManagerSystem) and its platform client and lobby (SteamworksClientManager,
+// PlatformSystems.lobbyManager), with only the members the mod calls.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -100,6 +100,20 @@ namespace RoR2
         }
 
         public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
+    }
+
+    /// <summary>The platform's lobby this player is in: none until one is entered.</summary>
+    public class LobbyManager
+    {
+        public bool isInLobby { get; internal set; }
+        public bool ownsLobby { get; internal set; }
+        internal ulong lobbyId;
+        public ulong GetLobbyID() => isInLobby ? lobbyId : 0UL;
+    }
+
+    public static class PlatformSystems
+    {
+        public static LobbyManager lobbyManager { get; internal set; } = new LobbyManager();
     }
 
     public class SteamworksClientManager : IDisposable
