@@ -16,12 +16,10 @@ namespace RoR2.ConVar
     {
         internal static readonly Dictionary<string, BaseConVar> all = new Dictionary<string, BaseConVar>(StringComparer.OrdinalIgnoreCase);
         public readonly string name;
-        public readonly string helpText;
 
-        protected BaseConVar(string name, string helpText = "")
+        protected BaseConVar(string name)
         {
             this.name = name;
-            this.helpText = helpText;
             if (name != null) all[name] = this;
         }
 

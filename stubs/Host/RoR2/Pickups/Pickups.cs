@@ -60,7 +60,7 @@ namespace RoR2
         public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
     }
 
-    public class PickupDef
+    internal class PickupDef
     {
         public PickupIndex pickupIndex;
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
@@ -72,9 +72,9 @@ namespace RoR2
         static readonly List<PickupDef> defs = new List<PickupDef>();
         static readonly Dictionary<EquipmentIndex, PickupDef> byEquipment = new Dictionary<EquipmentIndex, PickupDef>();
 
-        public static int pickupCount => defs.Count;
+        internal static int pickupCount => defs.Count;
 
-        public static PickupDef GetPickupDef(PickupIndex pickupIndex)
+        internal static PickupDef GetPickupDef(PickupIndex pickupIndex)
             => pickupIndex.value >= 0 && pickupIndex.value < defs.Count ? defs[pickupIndex.value] : null;
 
         /// <summary>The pickup of an equipment in the equipment catalog (numbered the first time it is asked for), else none.</summary>
@@ -119,8 +119,8 @@ namespace RoR2
     /// the height it was thrown from).</summary>
     public class PickupDropletController : MonoBehaviour
     {
-        public PickupIndex pickupIndex = PickupIndex.none;
-        public Vector3 velocity;
+        PickupIndex pickupIndex = PickupIndex.none;
+        Vector3 velocity;
         float launchHeight;
 
         public static void CreatePickupDroplet(PickupIndex pickupIndex, Vector3 position, Vector3 velocity)

@@ -194,7 +194,7 @@ namespace RoR2
     public class PreGameRuleVoteController : NetworkBehaviour
     {
         internal static readonly List<PreGameRuleVoteController> instances = new List<PreGameRuleVoteController>();
-        public NetworkUser networkUser;
+        internal NetworkUser networkUser;
         readonly Dictionary<int, int> votes = new Dictionary<int, int>();
 
         void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
