@@ -1,6 +1,6 @@
 // Stand-in for the host game's character states: GenericCharacterMain (moves and jumps the body from its input
 // bank), StunState and HurtState (hold the body for their duration, then go back to the main state) and
-// GenericCharacterDeath (keeps the model, plays the death sound and animation).
+// GenericCharacterDeath (keeps the model, lets its ragdoll go limp, plays the death sound and animation).
 using RoR2;
 using UnityEngine;
 
@@ -99,6 +99,9 @@ namespace EntityStates
             cachedModelTransform = GetModelTransform();
             var motor = characterMotor;
             if (motor) motor.moveDirection = Vector3.zero;
+            // A model with a ragdoll goes limp, carried on at the body's speed.
+            var ragdoll = cachedModelTransform ? cachedModelTransform.GetComponent<RagdollController>() : null;
+            if (ragdoll) ragdoll.BeginRagdoll(motor ? motor.velocity : Vector3.zero);
             PlayDeathSound();
             PlayDeathAnimation();
         }

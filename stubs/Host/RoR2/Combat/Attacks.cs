@@ -1,7 +1,8 @@
-// Plain stand-in for the host game's BulletAttack and BlastAttack, with only the members the mod calls.
+// Plain stand-in for the host game's BulletAttack, BlastAttack and OverlapAttack, with only the members the mod calls.
 // A bullet is a ray (or a sphere cast when it has a radius) through the physics stand-in: every hurt box it meets
 // goes to its hit callback, which by default damages that hurt box's HealthComponent; world geometry ends it.
 // A blast hits every live body whose core lies within its radius (less the body's own radius).
+// An overlap attack (a melee swing) hits the bodies whose hurt box is inside one of its hit boxes, each once.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -239,6 +240,78 @@ namespace RoR2
                 points.Add(new HitPoint { hurtBox = hurtBox, hitPosition = body.corePosition, hitNormal = -(to.sqrMagnitude > 0f ? to.normalized : Vector3.up), distanceSqr = distance * distance });
             }
             return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
+        }
+    }
+}
+
+namespace RoR2
+{
+    // A melee swing: the bodies whose hurt box lies inside one of the hit box group's boxes (unit cubes under each
+    // hit box's transform) take the damage, each once for the life of the attack; the attacker's own team is left out.
+    public class OverlapAttack
+    {
+        public GameObject attacker;
+        public GameObject inflictor;
+        public TeamIndex teamIndex = TeamIndex.None;
+        public float damage = 1f;
+        public float procCoefficient = 1f;
+        public bool isCrit;
+        public HitBoxGroup hitBoxGroup;
+        public GameObject hitEffectPrefab;
+        public Vector3 forceVector;
+        public DamageTypeCombo damageType;
+        public DamageColorIndex damageColorIndex;
+        public ProcChainMask procChainMask;
+        readonly HashSet<HealthComponent> ignored = new HashSet<HealthComponent>();
+
+        static bool Inside(HitBox box, Vector3 point)
+        {
+            var local = box.transform.InverseTransformPoint(point);
+            return Mathf.Abs(local.x) <= 0.5f && Mathf.Abs(local.y) <= 0.5f && Mathf.Abs(local.z) <= 0.5f;
+        }
+
+        // True when something was hit this time; the hurt boxes hit are added to hitResults.
+        public bool Fire(List<HurtBox> hitResults = null)
+        {
+            if (!hitBoxGroup) return false;
+            var attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
+            bool any = false;
+            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray())
+            {
+                if (!body || body == attackerBody || !body.healthComponent || !body.healthComponent.alive) continue;
+                if (teamIndex != TeamIndex.None && body.teamIndex == teamIndex) continue;
+                if (ignored.Contains(body.healthComponent)) continue;
+                var hurtBox = body.mainHurtBox;
+                Vector3 point = hurtBox ? hurtBox.center : body.corePosition;
+                bool hit = false;
+                foreach (var box in hitBoxGroup.hitBoxes) if (box && box.gameObject.activeInHierarchy && Inside(box, point)) { hit = true; break; }
+                if (!hit) continue;
+                ignored.Add(body.healthComponent);
+                any = true;
+                if (hitResults != null && hurtBox) hitResults.Add(hurtBox);
+                var info = new DamageInfo
+                {
+                    damage = damage,
+                    crit = isCrit,
+                    attacker = attacker,
+                    inflictor = inflictor,
+                    position = point,
+                    force = forceVector,
+                    procChainMask = procChainMask,
+                    procCoefficient = procCoefficient,
+                    damageType = damageType,
+                    damageColorIndex = damageColorIndex,
+                    inflictedHurtbox = hurtBox,
+                };
+                if (hitEffectPrefab) EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = point }, false);
+                body.healthComponent.TakeDamage(info);
+                if (GlobalEventManager.instance)
+                {
+                    GlobalEventManager.instance.OnHitEnemy(info, body.gameObject);
+                    GlobalEventManager.instance.OnHitAll(info, body.gameObject);
+                }
+            }
+            return any;
         }
     }
 }

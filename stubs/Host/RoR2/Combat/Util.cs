@@ -11,8 +11,7 @@ namespace RoR2
         public LayerIndex(int intVal) { this.intVal = intVal; }
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
 
-        // The scenery is on the engine's default layer.
-        public static readonly LayerIndex world = new LayerIndex(0);
+        public static readonly LayerIndex world = new LayerIndex(8);
         public static readonly LayerIndex entityPrecise = new LayerIndex(9);
         public static readonly LayerIndex debris = new LayerIndex(10);
         public static readonly LayerIndex ragdoll = new LayerIndex(11);
