@@ -175,37 +175,4 @@ namespace RoR2
 
     // Turns a model toward the aim (nothing of it is called here but its presence).
     public class AimAnimator : MonoBehaviour { }
-
-    public struct Wave
-    {
-        public float amplitude;
-        public float frequency;
-        public float cycleOffset;
-    }
-
-    // A shake felt within radius of where it is; gone when its duration has passed (no camera here to shake).
-    public class ShakeEmitter : MonoBehaviour
-    {
-        public Wave wave;
-        public float duration;
-        public float radius;
-        float age;
-
-        public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool worldShake)
-        {
-            var go = new GameObject("ShakeEmitter");
-            go.transform.position = position;
-            var e = go.AddComponent<ShakeEmitter>();
-            e.wave = wave;
-            e.duration = duration;
-            e.radius = radius;
-            return e;
-        }
-
-        void FixedUpdate()
-        {
-            age += Time.deltaTime;
-            if (age >= duration) Destroy(gameObject);
-        }
-    }
 }

@@ -155,13 +155,6 @@ namespace RoR2
         }
     }
 
-    /// <summary>A health pack: the heal it gives, a flat amount plus a share of the picker's maximum health.</summary>
-    public class HealthPickup : MonoBehaviour
-    {
-        public float flatHealing;
-        public float fractionalHealing;
-    }
-
     /// <summary>How far a body reaches to interact.</summary>
     public class Interactor : MonoBehaviour
     {
