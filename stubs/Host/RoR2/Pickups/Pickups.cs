@@ -1,5 +1,5 @@
 // Plain stand-in for the host game's pickups (PickupIndex, PickupDef, PickupCatalog, GenericPickupController,
-// PickupDropletController, HealthPickup), its item catalog and own items (ItemCatalog, RoR2Content.Items), interaction
+// PickupDropletController), its item catalog and own items (ItemCatalog, RoR2Content.Items), interaction
 // reach (Interactor) and colour names (ColorCatalog), with only the members the mod calls: the item catalog numbers
 // the items registered, the pickup catalog numbers a pickup for each registered equipment it is asked about, a pickup
 // shows its model, a droplet flies under gravity and becomes a pickup where it lands.
