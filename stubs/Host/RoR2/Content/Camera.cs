@@ -1,6 +1,6 @@
-// Plain stand-in for the host game's camera rigs and camera modes (CameraRigController, CameraModes) and a body's camera
-// settings (CameraTargetParams, CharacterCameraParams), with only the members the mod calls: each mode keeps one
-// instance-data object per rig it is installed on.
+// Plain stand-in for the host game's camera rigs and camera modes (CameraRigController, CameraModes), a body's camera
+// settings (CameraTargetParams, CharacterCameraParams) and camera shakes (ShakeEmitter, Wave), with only the members the
+// mod calls: each mode keeps one instance-data object per rig it is installed on; a shake lasts its duration.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -57,6 +57,43 @@ namespace RoR2
     public class CameraTargetParams : MonoBehaviour
     {
         public CharacterCameraParams cameraParams;
+    }
+
+    /// <summary>A shake: its strength, speed and phase.</summary>
+    [System.Serializable]
+    public struct Wave
+    {
+        public float amplitude;
+        public float frequency;
+        public float cycleOffset;
+    }
+
+    /// <summary>A camera shake around a point: it lasts its duration, then goes.</summary>
+    public class ShakeEmitter : MonoBehaviour
+    {
+        public Wave wave;
+        public float duration;
+        public float radius;
+        public bool worldShake;
+        float age;
+
+        public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool worldShake)
+        {
+            var go = new GameObject("ShakeEmitter");
+            go.transform.position = position;
+            var e = go.AddComponent<ShakeEmitter>();
+            e.wave = wave;
+            e.duration = duration;
+            e.radius = radius;
+            e.worldShake = worldShake;
+            return e;
+        }
+
+        void Update()
+        {
+            age += Time.deltaTime;
+            if (age >= duration) Destroy(gameObject);
+        }
     }
 }
 
