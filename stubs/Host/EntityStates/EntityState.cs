@@ -31,6 +31,7 @@ namespace EntityStates
         public virtual void OnDeserialize(UnityEngine.Networking.NetworkReader reader) { }
 
         protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
+        protected static void Destroy(UnityEngine.Object obj, float t) => UnityEngine.Object.Destroy(obj, t);
     }
 
     // A state that does nothing until it is replaced.

@@ -50,6 +50,17 @@ namespace EntityStates
             direction.forward = aim;
         }
 
+        // Kicks the aim by a pitch and a yaw (degrees) drawn from the ranges given, turned in the aim's own frame
+        // (a negative pitch kicks it up).
+        protected void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax)
+        {
+            var bank = inputBank;
+            if (!bank || bank.aimDirection.sqrMagnitude <= 0f) return;
+            float pitch = Random.Range(verticalMin, verticalMax);
+            float yaw = Random.Range(horizontalMin, horizontalMax);
+            bank.aimDirection = Quaternion.LookRotation(bank.aimDirection) * Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward;
+        }
+
         protected TeamIndex GetTeam()
         {
             var team = teamComponent;

@@ -36,7 +36,7 @@ namespace RoR2
         public Transform aimOriginTransform;
         public Transform coreTransform;
         public HurtBox mainHurtBox;
-        public GameObject currentVehicle;
+        public VehicleSeat currentVehicle;
         public float sprintingSpeedMultiplier = 1.45f;
         public int baseJumpCount = 1;
 

@@ -1,5 +1,5 @@
 // Stand-in for the host game's equipment: EquipmentDef (one kind), EquipmentIndex, EquipmentCatalog (registered defs,
-// the ones random triggers and the Enigma may pick) and EquipmentSlot (a body's use of its equipment).
+// the ones random triggers and the Enigma may pick) and EquipmentSlot (a body's use of its equipment, the one its inventory holds when it has one).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -23,6 +23,7 @@ namespace RoR2
         public Sprite pickupIconSprite;
         public GameObject pickupModelPrefab;
         public BuffDef passiveBuffDef;
+        public ColorCatalog.ColorIndex colorIndex;
     }
 
     public static class EquipmentCatalog

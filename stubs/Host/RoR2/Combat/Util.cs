@@ -43,7 +43,7 @@ namespace RoR2
         public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle = true)
         {
             if (!body) return;
-            if (forceOutOfVehicle) body.currentVehicle = null;
+            if (forceOutOfVehicle && body.currentVehicle) body.currentVehicle.EjectPassenger(body.gameObject);
             Vector3 to = targetFootPosition + (body.transform.position - body.footPosition);
             var motor = body.characterMotor;
             if (motor)
