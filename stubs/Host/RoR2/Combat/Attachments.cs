@@ -1,7 +1,8 @@
 // Plain stand-in for the host game's small combat components, with only the members the mod calls (and what their
 // plain behaviour needs): TeamFilter (an object's team), NetworkedBodyAttachment (an object that follows a body),
-// SiphonNearbyController (drains enemies near its owner), BuffWard (buffs its team in a radius), DestroyOnTimer,
-// DeathRewards, RagdollController (its bones go limp), VehicleSeat and AimAnimator.
+// SiphonNearbyController (drains enemies near its owner), BuffWard (buffs its team in a radius), HealthPickup (heals
+// the first of its team that touches it), DestroyOnTimer, DeathRewards, RagdollController (its bones go limp),
+// VehicleSeat and AimAnimator.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -109,6 +110,30 @@ namespace RoR2
                 if ((b.corePosition - transform.position).sqrMagnitude > radius * radius) continue;
                 b.AddTimedBuff(buffDef, buffDuration);
             }
+        }
+    }
+
+    // Heals the first living body of its team (the TeamFilter on it or a parent) that touches it by flatHealing plus
+    // fractionalHealing of its full health, then the pickup (its base object when set) is gone.
+    public class HealthPickup : MonoBehaviour
+    {
+        public GameObject baseObject;
+        public TeamFilter teamFilter;
+        public float flatHealing;
+        public float fractionalHealing;
+        bool used;
+
+        void OnTriggerStay(Collider other)
+        {
+            if (used || !other) return;
+            var body = other.GetComponent<CharacterBody>();
+            var hc = body ? body.healthComponent : null;
+            if (!hc || !hc.alive) return;
+            var filter = teamFilter ? teamFilter : GetComponentInParent<TeamFilter>();
+            if (filter && body.teamIndex != filter.teamIndex) return;
+            used = true;
+            hc.Heal(flatHealing + fractionalHealing * hc.fullHealth, default);
+            Destroy(baseObject ? baseObject : gameObject);
         }
     }
 
