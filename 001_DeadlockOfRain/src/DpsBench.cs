@@ -201,7 +201,7 @@ namespace DeadlockOfRain
                 ignoreTeamMemberLimit = true }.Perform();
             if (!spawned) return null;
             // Pack masters are dummies: their AI is off.
-            foreach (var ai in spawned.GetComponents<CharacterAI.BaseAI>()) ai.enabled = false;
+            foreach (var ai in spawned.GetComponents<RoR2.CharacterAI.BaseAI>()) ai.enabled = false;
             // Plenty of health so the pack outlasts a pass.
             if (spawned.inventory) spawned.inventory.GiveItem(RoR2Content.Items.BoostHp, 1000);
             var body = spawned.GetBody();
@@ -244,7 +244,7 @@ namespace DeadlockOfRain
                     teamIndexOverride = TeamIndex.Player, ignoreTeamMemberLimit = true,
                     preSpawnSetupCallback = cm => cm.bodyPrefab = bodyPrefab }.Perform();
                 if (!spawned) { Write("x4: a copy did not spawn"); continue; }
-                foreach (var ai in spawned.GetComponents<CharacterAI.BaseAI>()) ai.enabled = false;
+                foreach (var ai in spawned.GetComponents<RoR2.CharacterAI.BaseAI>()) ai.enabled = false;
                 var b = spawned.GetBody();
                 if (b && b.healthComponent) b.healthComponent.godMode = true;
                 var eq = Equipment.OfHero(Survivors.HeroOf(of));
