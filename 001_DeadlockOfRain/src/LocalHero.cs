@@ -18,13 +18,14 @@ namespace DeadlockOfRain {
             // Runs before the file check, so the old folder is cleared even when the hero list is
             // missing.
             ClearOldUnpack();
-            // Both sets are emptied before any early return, so callers never see null after a
-            // failed Init.
+            // Both sets are emptied before any early return; with no file found, Heroes and Dir
+            // stay null, which the callers (Survivors.Released, DeadlockCache.DefaultDir,
+            // MissingHeroes) read as "no own hero files".
             Heroes = new HashSet<string>();
             ComingSoon = new HashSet<string>();
-            // With no file found, Dir still points at the heroes folder.
-            Dir = at ?? dirs[0];
+            Dir = at;
             if (at == null) {
+                Heroes = null;
                 Log.Error("Own hero files: no heroes\\ready.json in " + Plugin.PluginDir);
                 FirstRun.ProblemHeader = "Risk of Deadlock: the hero files are missing";
                 FirstRun.Problem = "The mod's hero files are missing from\n"
