@@ -67,7 +67,7 @@ namespace RoR2
         }
         bool statsDirty = true;
         int[] buffs = new int[0];
-        readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
+        List<TimedBuff> timedBuffs = new List<TimedBuff>();
 
         public class TimedBuff { public BuffIndex buffIndex; public float timer; public float totalDuration; }
 
@@ -138,6 +138,9 @@ namespace RoR2
 
         void Awake()
         {
+            // A copy of a prefab keeps buffs of its own (the copied fields would share the prefab's).
+            buffs = (int[])buffs.Clone();
+            timedBuffs = timedBuffs.ConvertAll(t => new TimedBuff { buffIndex = t.buffIndex, timer = t.timer, totalDuration = t.totalDuration });
             healthComponent = GetComponent<HealthComponent>();
             teamComponent = GetComponent<TeamComponent>();
             inputBank = GetComponent<InputBankTest>();

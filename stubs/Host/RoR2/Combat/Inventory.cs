@@ -45,8 +45,15 @@ namespace RoR2
     {
         public event Action onInventoryChanged;
 
-        readonly Dictionary<ItemIndex, int> items = new Dictionary<ItemIndex, int>();
-        readonly Dictionary<int, EquipmentState> equipment = new Dictionary<int, EquipmentState>();
+        Dictionary<ItemIndex, int> items = new Dictionary<ItemIndex, int>();
+        Dictionary<int, EquipmentState> equipment = new Dictionary<int, EquipmentState>();
+
+        // A copy of a prefab's inventory counts its own items (starting from the prefab's).
+        void Awake()
+        {
+            items = new Dictionary<ItemIndex, int>(items);
+            equipment = new Dictionary<int, EquipmentState>(equipment);
+        }
 
         public EquipmentLocation activeEquipmentLocation { get; set; } = new EquipmentLocation(0);
         public EquipmentState currentEquipmentState => GetEquipment(activeEquipmentLocation);

@@ -96,9 +96,9 @@ namespace RoR2
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, baseRechargeInterval - rechargeStopwatch);
 
-        readonly List<SkillOverride> overrides = new List<SkillOverride>();
+        List<SkillOverride> overrides = new List<SkillOverride>();
         // The stock and recharge of a def the skill switched away from, given back when it switches to it again.
-        readonly Dictionary<Skills.SkillDef, (int stock, float stopwatch)> kept = new Dictionary<Skills.SkillDef, (int, float)>();
+        Dictionary<Skills.SkillDef, (int stock, float stopwatch)> kept = new Dictionary<Skills.SkillDef, (int, float)>();
         // The state this skill last started; with beginSkillCooldownOnSkillEnd the recharge waits while it runs.
         EntityState startedState;
         CharacterBody body;
@@ -108,9 +108,11 @@ namespace RoR2
         // The body's state machine the current def runs its state on.
         public EntityStateMachine stateMachine => skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;
 
-        // The family's default def becomes the base skill.
+        // The family's default def becomes the base skill. A copy of a prefab keeps overrides of its own.
         void Awake()
         {
+            overrides = new List<SkillOverride>(overrides);
+            kept = new Dictionary<Skills.SkillDef, (int, float)>(kept);
             var def = skillFamily ? skillFamily.defaultSkillDef : null;
             if (def) SetBaseSkill(def);
         }
