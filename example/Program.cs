@@ -18,6 +18,7 @@ static class Program
         foreach (var pack in ContentManager.allLoadedContentPacks)
             Console.WriteLine($"content pack {pack.identifier}: {pack.survivorDefs.Length} survivors, {pack.skillDefs.Length} skills, " +
                               $"{pack.entityStateTypes.Length} entity states, {pack.buffDefs.Length} buffs, {pack.equipmentDefs.Length} equipment");
+        new GameObject("Application").AddComponent<RoR2.RoR2Application>(); // the game's load ends on its first frame
         for (int i = 0; i < frames; i++) Loop.Step();
         return 0;
     }
