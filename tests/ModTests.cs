@@ -40,6 +40,26 @@ public class ModTests : IDisposable
     }
 
     [Fact]
+    public void SelfTest_CoopHostRun_WritesItsContentCheck()
+    {
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var report = Path.Combine(Dir, "checks.txt");
+        Directory.CreateDirectory(Path.Combine(Dir, "Lorviro", "test"));
+        File.WriteAllText(Path.Combine(Dir, "Lorviro", "test", "deadlock-of-rain.json"), "{ \"checks\": \"" + report + "\", \"coop\": true }");
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
+            LorviroTest.Init();
+            new GameObject("Application").AddComponent<RoR2.RoR2Application>();
+            for (int i = 0; i < 10; i++) Loop.Step();
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+        Assert.Contains("Lorviro test mode: reporting to " + report + " (co-op test, hosting)", log.ToString());
+        Assert.Contains("Lorviro check: fail deadlock-content: cache ready=", log.ToString());
+        Assert.StartsWith("fail deadlock-content: cache ready=", File.ReadAllText(report));
+    }
+
+    [Fact]
     public void HeroCache_ReadsExtractorOutput_AndReportsWhatIsMissing()
     {
         var dir = Cache();
