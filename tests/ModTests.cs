@@ -55,8 +55,11 @@ public class ModTests : IDisposable
         }
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
         Assert.Contains("Lorviro test mode: reporting to " + report + " (co-op test, hosting)", log.ToString());
-        Assert.Contains("Lorviro check: fail deadlock-content: cache ready=", log.ToString());
-        Assert.StartsWith("fail deadlock-content: cache ready=", File.ReadAllText(report));
+        // What the check sees depends on what the process has loaded before: its line says so either way.
+        var line = DeadlockCache.Ready && Survivors.Bodies.Count == Survivors.Released.Length ? "pass deadlock-content"
+            : $"fail deadlock-content: cache ready={DeadlockCache.Ready}, heroes built={Survivors.Bodies.Count}/{Survivors.Released.Length}";
+        Assert.Contains("Lorviro check: " + line, log.ToString());
+        Assert.Equal(line + Environment.NewLine, File.ReadAllText(report));
     }
 
     [Fact]
