@@ -1,7 +1,7 @@
 using System;
 
 namespace DeadlockOfRain.Sheets {
-public sealed class SkillRow {
+public sealed partial class SkillRow {
     public string Id;
     public string Hero;
     public string Slot;
@@ -73,6 +73,10 @@ public sealed class SkillRow {
     public float NearHang;             // float time (s) added to other floating targets nearby (0 = none)
     public float NearRadius;           // how far (m) the above reaches from the target hit
 
+    /// <summary>
+    /// Readonly fixes only the array reference. Its elements and every row field stay writable, so a
+    /// change made through any reader is seen by all.
+    /// </summary>
     public static readonly SkillRow[] All = new SkillRow[] {
         new SkillRow {
             Id = "haze_gun",

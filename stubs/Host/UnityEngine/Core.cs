@@ -132,8 +132,16 @@ namespace UnityEngine
         {
             if (active == value) return;
             active = value;
-            foreach (var c in components.ToArray())
-                if (c is Behaviour b && b.enabled) { if (value) b.RunEnable(); else b.Call("OnDisable"); }
+            if (transform.parent == null || transform.parent.gameObject.activeInHierarchy) Propagate(this, value);
+        }
+
+        // The objects below that follow this one's state: a component that never woke (added while inactive) wakes now.
+        static void Propagate(GameObject g, bool value)
+        {
+            foreach (var c in g.components.ToArray())
+                if (c is MonoBehaviour mb && value && !mb.awoken) mb.RunAwake();
+                else if (c is Behaviour b && b.enabled) { if (value) b.RunEnable(); else b.Call("OnDisable"); }
+            foreach (var child in g.transform.children.ToArray()) if (child.gameObject.active) Propagate(child.gameObject, value);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -220,6 +228,7 @@ namespace UnityEngine
                 var copy = (Component)CopyFields(c, (Component)Activator.CreateInstance(c.GetType(), true));
                 copy.destroyed = false;
                 copy.go = g;
+                if (copy is MonoBehaviour mb) mb.awoken = mb.started = false;
                 copy.OnCloned();
                 g.components.Add(copy);
             }

@@ -108,6 +108,7 @@ namespace RoR2.ContentManagement
                 var top = stack.Peek();
                 if (!top.MoveNext()) { stack.Pop(); continue; }
                 if (top.Current is IEnumerator inner) stack.Push(inner);
+                else Loop.Step(); // the host loads content over frames: each other yield waits for the next one
             }
         }
     }

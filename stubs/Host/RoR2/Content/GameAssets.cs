@@ -1,0 +1,99 @@
+// Plain stand-in for the host game's asset bundle: blank placeholders for the assets the mod loads by key (the
+// game's art is not here). At boot it registers itself as a resource locator, as the host does; each asset is built
+// on its first load, holding only the plain objects and components its callers read, and kept under an inactive root
+// so that, like a prefab, it never runs as a live object.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.AddressableAssets.ResourceLocators;
+using UnityEngine.ResourceManagement.ResourceLocations;
+
+namespace RoR2.ContentManagement
+{
+    internal sealed class GameAssets : IResourceLocator
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Register() => Addressables.AddResourceLocator(new GameAssets());
+
+        readonly Dictionary<string, (Type type, Func<object> make)> makers;
+        readonly Dictionary<string, object> made = new Dictionary<string, object>();
+        GameObject root;
+
+        GameAssets()
+        {
+            makers = new Dictionary<string, (Type, Func<object>)>
+            {
+                ["RoR2/Base/Commando/CommandoBody.prefab"] = (typeof(GameObject), () => Body("CommandoBody")),
+                ["RoR2/Base/Commando/matCommandoDualies.mat"] = (typeof(Material), () => Blank("matCommandoDualies")),
+            };
+        }
+
+        public string LocatorId => "GameAssets";
+        public IEnumerable<object> Keys => makers.Keys;
+
+        public bool Locate(object key, Type type, out IList<IResourceLocation> locations)
+        {
+            locations = null;
+            if (!(key is string k) || !makers.TryGetValue(k, out var m)) return false;
+            if (type != null && !type.IsAssignableFrom(m.type)) return false;
+            if (!made.TryGetValue(k, out var asset)) made[k] = asset = m.make();
+            locations = new List<IResourceLocation> { new ResourceLocationBase(k, k, m.type, asset) };
+            return true;
+        }
+
+        Transform Root()
+        {
+            if (!root)
+            {
+                root = new GameObject("GameAssets");
+                root.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(root);
+            }
+            return root.transform;
+        }
+
+        static Material Blank(string name) => new Material(Shader.Find("Standard")) { name = name };
+
+        // A survivor body: its parts, a model under a model base with a skinned mesh, a capsule and the four skill slots.
+        GameObject Body(string name)
+        {
+            var body = new GameObject(name);
+            body.transform.SetParent(Root(), false);
+            body.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            body.AddComponent<CapsuleCollider>();
+            body.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
+            body.AddComponent<CharacterDirection>();
+            body.AddComponent<CameraTargetParams>();
+            body.AddComponent<Interactor>();
+
+            var modelBase = new GameObject("ModelBase");
+            modelBase.transform.SetParent(body.transform, false);
+            var model = new GameObject("mdl" + name.Replace("Body", ""));
+            model.transform.SetParent(modelBase.transform, false);
+            model.AddComponent<CharacterModel>();
+            var meshObject = new GameObject("mesh");
+            meshObject.transform.SetParent(model.transform, false);
+            meshObject.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = name + "Mesh" };
+            var locator = body.AddComponent<ModelLocator>();
+            locator.modelBaseTransform = modelBase.transform;
+            locator.modelTransform = model.transform;
+
+            body.AddComponent<CharacterBody>();
+            body.AddComponent<HealthComponent>();
+            var skills = body.AddComponent<SkillLocator>();
+            skills.primary = Slot(body, "Primary");
+            skills.secondary = Slot(body, "Secondary");
+            skills.utility = Slot(body, "Utility");
+            skills.special = Slot(body, "Special");
+            return body;
+        }
+
+        static GenericSkill Slot(GameObject body, string name)
+        {
+            var slot = body.AddComponent<GenericSkill>();
+            slot.skillName = name;
+            return slot;
+        }
+    }
+}
