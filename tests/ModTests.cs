@@ -1,25 +1,49 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using DeadlockOfRain;
+using RoR2.ContentManagement;
 using UnityEngine;
 using Xunit;
 
+// The loader's part, once per run as in the game: the extractor's cache of example/hero.gltf (haze; billy's model
+// missing), the Plugin on a GameObject, then the host's content pack collection.
+public class Started : IDisposable
+{
+    public readonly string Dir = Directory.CreateTempSubdirectory("start").FullName;
+    public readonly StringWriter Log = new StringWriter();
+
+    public Started()
+    {
+        Console.SetOut(TextWriter.Synchronized(Log));
+        Assert.Equal(0, DeadlockExtract.Program.Main(new[] { "--out", Dir, "--build", "6000", "--hero", "haze=" + ModTests.Example(), "--clips", "idle",
+            "--hero", "billy=" + Path.Combine(Dir, "billy.glb") }));
+        Environment.SetEnvironmentVariable("DEADLOCKOFRAIN_CACHE", Dir);
+        new GameObject("loader").AddComponent<Plugin>();
+        ContentManager.LoadAll();
+    }
+
+    public void Dispose() => Directory.Delete(Dir, true);
+}
+
 // The mod's start and its hero cache, through the extractor's output of example/hero.gltf.
-public class ModTests : IDisposable
+public class ModTests : IDisposable, IClassFixture<Started>
 {
     private readonly string Dir = Directory.CreateTempSubdirectory("mod").FullName;
     private readonly StringWriter log = new StringWriter();
+    private readonly Started start;
 
-    public ModTests()
+    public ModTests(Started start)
     {
+        this.start = start;
         Console.SetOut(TextWriter.Synchronized(log));
         Log.Source = BepInEx.Logging.Logger.CreateLogSource("test");
     }
 
     public void Dispose() => Directory.Delete(Dir, true);
 
-    private static string Example([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "..", "example", "hero.gltf");
+    internal static string Example([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "..", "example", "hero.gltf");
 
     private string Cache()
     {
@@ -32,11 +56,24 @@ public class ModTests : IDisposable
     [Fact]
     public void Start_AwakeOpensTheCacheNamedByTheEnvironment()
     {
-        Environment.SetEnvironmentVariable("DEADLOCKOFRAIN_CACHE", Cache());
-        new GameObject("loader").AddComponent<Plugin>();
-        Assert.Contains("Deadlock content from build 6000", log.ToString());
-        Assert.Contains("mod start took", log.ToString());
-        Assert.True(DeadlockCache.Ready);
+        Assert.Contains("Deadlock content from build 6000", start.Log.ToString());
+        Assert.Contains("mod start took", start.Log.ToString());
+    }
+
+    [Fact]
+    public void Survivors_PackHoldsTheReadyHeroWithItsSkills_AndMarksTheFailedOne()
+    {
+        var pack = ContentManager.allLoadedContentPacks.Single(p => p.identifier == "author.deadlockofrain");
+        var haze = Survivors.Bodies["haze"];
+        Assert.Contains(haze, pack.bodyPrefabs);
+        Assert.Contains(Survivors.Defs["haze"], pack.survivorDefs);
+        var primary = haze.GetComponent<RoR2.SkillLocator>().primary.skillFamily;
+        Assert.Contains(primary, pack.skillFamilies);
+        Assert.Contains(primary.variants[0].skillDef.activationState.stateType, pack.entityStateTypes);
+
+        Assert.False(Survivors.Bodies.ContainsKey("billy"));
+        Assert.Contains(MissingHeroes.Defs["billy"], pack.survivorDefs);
+        Assert.Contains("hero billy skipped: Deadlock could not be read for it (", start.Log.ToString());
     }
 
     [Fact]

@@ -89,8 +89,8 @@ namespace RoR2.ContentManagement
             {
                 Drain(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
                 var get = new GetContentPackAsyncArgs();
-                get.output.identifier = p.identifier;
                 Drain(p.GenerateContentPackAsync(get));
+                get.output.identifier = p.identifier; // the manager names each pack by its provider
                 Drain(p.FinalizeAsync(new FinalizeAsyncArgs()));
                 packs.Add(get.output);
                 foreach (var s in get.output.survivorDefs) SurvivorCatalog.Register(s);
