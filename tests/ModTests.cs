@@ -7,28 +7,9 @@ using RoR2.ContentManagement;
 using UnityEngine;
 using Xunit;
 
-// The loader's part, once per run as in the game: the extractor's cache of example/hero.gltf (haze; billy's model
-// missing), the Plugin on a GameObject, then the host's content pack collection.
-public class Started : IDisposable
-{
-    public readonly string Dir = Directory.CreateTempSubdirectory("start").FullName;
-    public readonly StringWriter Log = new StringWriter();
-
-    public Started()
-    {
-        Console.SetOut(TextWriter.Synchronized(Log));
-        Assert.Equal(0, DeadlockExtract.Program.Main(new[] { "--out", Dir, "--build", "6000", "--hero", "haze=" + ModTests.Example(), "--clips", "idle",
-            "--hero", "billy=" + Path.Combine(Dir, "billy.glb") }));
-        Environment.SetEnvironmentVariable("DEADLOCKOFRAIN_CACHE", Dir);
-        new GameObject("loader").AddComponent<Plugin>();
-        ContentManager.LoadAll();
-    }
-
-    public void Dispose() => Directory.Delete(Dir, true);
-}
-
 // The mod's start and its hero cache, through the extractor's output of example/hero.gltf.
-public class ModTests : IDisposable, IClassFixture<Started>
+[Collection("start")]
+public class ModTests : IDisposable
 {
     private readonly string Dir = Directory.CreateTempSubdirectory("mod").FullName;
     private readonly StringWriter log = new StringWriter();
