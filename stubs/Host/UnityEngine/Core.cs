@@ -215,9 +215,47 @@ namespace UnityEngine
             all.RemoveAll(g => ReferenceEquals(g, this));
         }
 
+        // As in the engine, a copy's references to objects inside the copied hierarchy (fields, arrays, lists) point at
+        // their copies; then the copies wake, children first.
         internal static GameObject CloneTree(GameObject src, Transform parent)
         {
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            var order = new List<GameObject>();
+            var g = CopyTree(src, parent, map, order);
+            foreach (var copy in map.Values.OfType<Component>().Where(c => !(c is Transform)).ToArray()) Remap(copy, map);
+            foreach (var o in order)
+                foreach (var mb in o.components.OfType<MonoBehaviour>().ToArray()) if (o.activeInHierarchy) mb.RunAwake();
+            return g;
+        }
+
+        static void Remap(Component copy, Dictionary<object, object> map)
+        {
+            for (var t = copy.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var v = f.GetValue(copy);
+                    if (v is Object o) { if (map.TryGetValue(o, out var to)) f.SetValue(copy, to); }
+                    else if (v is Array a && typeof(Object).IsAssignableFrom(a.GetType().GetElementType()) && a.Cast<object>().Any(e => e != null && map.ContainsKey(e)))
+                    {
+                        var b = (Array)a.Clone();
+                        for (int i = 0; i < b.Length; i++) if (b.GetValue(i) is object e && map.TryGetValue(e, out var to)) b.SetValue(to, i);
+                        f.SetValue(copy, b);
+                    }
+                    else if (v is System.Collections.IList l && !(v is Array) && v.GetType().IsGenericType && typeof(Object).IsAssignableFrom(v.GetType().GetGenericArguments()[0])
+                             && l.Cast<object>().Any(e => e != null && map.ContainsKey(e)))
+                    {
+                        var m = (System.Collections.IList)Activator.CreateInstance(v.GetType());
+                        foreach (var e in l) m.Add(e != null && map.TryGetValue(e, out var to) ? to : e);
+                        f.SetValue(copy, m);
+                    }
+                }
+        }
+
+        static GameObject CopyTree(GameObject src, Transform parent, Dictionary<object, object> map, List<GameObject> order)
+        {
             var g = new GameObject(src.name) { layer = src.layer, tag = src.tag, active = src.active };
+            map[src] = g;
+            map[src.transform] = g.transform;
             var t = g.transform;
             t.SetParent(parent, false);
             t.localPosition = src.transform.localPosition;
@@ -231,9 +269,10 @@ namespace UnityEngine
                 if (copy is MonoBehaviour mb) mb.awoken = mb.started = false;
                 copy.OnCloned();
                 g.components.Add(copy);
+                map[c] = copy;
             }
-            foreach (var child in src.transform.children.ToArray()) CloneTree(child.gameObject, t);
-            foreach (var mb in g.components.OfType<MonoBehaviour>().ToArray()) if (g.activeInHierarchy) mb.RunAwake();
+            foreach (var child in src.transform.children.ToArray()) CopyTree(child.gameObject, t, map, order);
+            order.Add(g);
             return g;
         }
     }
