@@ -54,7 +54,8 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
-        public LayerMask hitMask = Physics.DefaultRaycastLayers;
+        // Bullets meet hurt boxes and world geometry only (not the bodies' own movement capsules).
+        public LayerMask hitMask = LayerIndex.entityPrecise.mask | LayerIndex.world.mask;
         public HitCallback hitCallback;
 
         // Damage multiplier for a hit at the given distance.

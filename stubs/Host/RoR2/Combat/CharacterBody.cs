@@ -151,6 +151,9 @@ namespace RoR2
             equipmentSlot = GetComponent<EquipmentSlot>();
             skillLocator = GetComponent<SkillLocator>();
             networkIdentity = GetComponent<NetworkIdentity>();
+            // Without one set, the main hurt box is its model's group's.
+            var group = !mainHurtBox && modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
+            if (group) mainHurtBox = group.mainHurtBox;
             var capsule = GetComponent<CapsuleCollider>();
             var sphere = GetComponent<SphereCollider>();
             radius = capsule ? capsule.radius : sphere ? sphere.radius : 1f;

@@ -55,7 +55,8 @@ namespace RoR2.ContentManagement
 
         static Material Blank(string name) => new Material(Shader.Find("Standard")) { name = name };
 
-        // A survivor body: its parts, a model under a model base with a skinned mesh, a capsule and the four skill slots.
+        // A survivor body: its parts (team, motor, input, the Body and Weapon state machines), a model under a model base with a
+        // skinned mesh, a capsule and the four skill slots.
         GameObject Body(string name)
         {
             var body = new GameObject(name);
@@ -79,6 +80,11 @@ namespace RoR2.ContentManagement
             locator.modelBaseTransform = modelBase.transform;
             locator.modelTransform = model.transform;
 
+            body.AddComponent<TeamComponent>();
+            body.AddComponent<CharacterMotor>();
+            body.AddComponent<InputBankTest>();
+            Machine(body, "Body", typeof(EntityStates.GenericCharacterMain));
+            Machine(body, "Weapon", typeof(EntityStates.Idle));
             body.AddComponent<CharacterBody>();
             body.AddComponent<HealthComponent>();
             var skills = body.AddComponent<SkillLocator>();
@@ -87,6 +93,13 @@ namespace RoR2.ContentManagement
             skills.utility = Slot(body, "Utility");
             skills.special = Slot(body, "Special");
             return body;
+        }
+
+        static void Machine(GameObject body, string name, Type state)
+        {
+            var machine = body.AddComponent<EntityStateMachine>();
+            machine.customName = name;
+            machine.initialStateType = machine.mainStateType = new EntityStates.SerializableEntityStateType(state);
         }
 
         static GenericSkill Slot(GameObject body, string name)
