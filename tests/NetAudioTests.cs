@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DeadlockOfRain;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+// The mod's network messages, its audio and its voice lines, as the host reaches them on the started mod.
+[Collection("start")]
+public class NetAudioTests
+{
+    private readonly Started start;
+    public NetAudioTests(Started start) => this.start = start;
+
+    // Events the tests play, each with one short clip (16-bit mono at 44.1 kHz).
+    static readonly string[] Events = { "Haze.Finesse.Dagger.Cast", "Haze.Finesse.Dagger.Projectile.Hit", "vo:haze/haze_use_power4" };
+    static readonly object gate = new object();
+    static bool audio;
+
+    // The cache's sounds (sounds/sounds.json and its WAV files), then the mixer started as Plugin.Awake starts it.
+    private void Audio()
+    {
+        lock (gate)
+        {
+            if (audio) return;
+            audio = true;
+            var dir = Path.Combine(DeadlockCache.Dir, "sounds");
+            Directory.CreateDirectory(dir);
+            var index = new StringBuilder("{\n");
+            for (int i = 0; i < Events.Length; i++)
+            {
+                File.WriteAllBytes(Path.Combine(dir, "clip_" + i + ".wav"), Wav(0.1f));
+                index.Append($"  \"{Events[i]}\": {{ \"volume\": 1, \"files\": [\"clip_{i}.wav\"] }},\n");
+            }
+            File.WriteAllText(Path.Combine(dir, "sounds.json"), index.Append("}\n").ToString());
+            DeadlockAudio.Init();
+            for (int i = 0; i < 200 && !DeadlockAudio.Loaded; i++) Thread.Sleep(10);
+            Assert.True(DeadlockAudio.Loaded);
+        }
+    }
+
+    static byte[] Wav(float seconds)
+    {
+        int frames = (int)(44100 * seconds);
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+        w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(44100); w.Write(44100 * 2); w.Write((short)2); w.Write((short)16);
+        w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 2);
+        for (int f = 0; f < frames; f++) w.Write((short)(8000 * Math.Sin(f * 2 * Math.PI * 440 / 44100)));
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void Relay_SoundSent_IsReceivedAndPlaysTheRowsEvent()
+    {
+        Audio();
+        Assert.Contains("lorviro.deadlockofrain;" + Net.CoopVersion + ";haze,", string.Join("|", NetworkModCompatibilityHelper.networkModList));
+        int received = Relay.Received, played = DeadlockAudio.Played;
+        Relay.Sound("haze_sleep_dagger", "hit", Vector3.zero);
+        Loop.Step();
+        Assert.Equal(received + 1, Relay.Received);
+        Assert.Equal(played + 1, DeadlockAudio.Played);
+    }
+}
