@@ -16,7 +16,7 @@ public class NetAudioTests
     public NetAudioTests(Started start) => this.start = start;
 
     // Events the tests play, each with one short clip (16-bit mono at 44.1 kHz).
-    static readonly string[] Events = { "Haze.Finesse.Dagger.Cast", "Haze.Finesse.Dagger.Projectile.Hit", "vo:haze/haze_use_power4" };
+    static readonly string[] Events = { "Haze.Finesse.Dagger.Cast", "Haze.Finesse.Dagger.Projectile.Hit", "vo:haze/haze_select" };
     static readonly object gate = new object();
     static bool audio;
 
@@ -54,6 +54,15 @@ public class NetAudioTests
         return ms.ToArray();
     }
 
+    // A copy of a hero's body, started, played by the local player.
+    private static CharacterBody Body(string hero)
+    {
+        var body = UnityEngine.Object.Instantiate(Survivors.Bodies[hero]).GetComponent<CharacterBody>();
+        body.isPlayerControlled = true;
+        Loop.Step();
+        return body;
+    }
+
     [Fact]
     public void Relay_SoundSent_IsReceivedAndPlaysTheRowsEvent()
     {
@@ -64,5 +73,36 @@ public class NetAudioTests
         Loop.Step();
         Assert.Equal(received + 1, Relay.Received);
         Assert.Equal(played + 1, DeadlockAudio.Played);
+    }
+
+    [Fact]
+    public void Skill_CastPlaysItsSoundRowsEvent()
+    {
+        Audio();
+        var body = Body("haze");
+        int played = DeadlockAudio.Played;
+        Assert.True(body.skillLocator.secondary.ExecuteIfReady());
+        Assert.Equal(played + 1, DeadlockAudio.Played);
+    }
+
+    // The select line waits 2 s after the player's body starts on a new stage; a respawn on the same stage is silent.
+    [Fact]
+    public void Voice_SelectLinePlaysOncePerStage_WhenThePlayersBodyStarts()
+    {
+        Audio();
+        var stage = new GameObject("stage").AddComponent<Stage>();
+        try
+        {
+            int spoken = Voice.Spoken;
+            Body("haze");
+            Loop.Step(1f);
+            Assert.Equal(spoken, Voice.Spoken);
+            Loop.Step(1.5f);
+            Assert.Equal(spoken + 1, Voice.Spoken);
+            Body("haze");
+            Loop.Step(3f);
+            Assert.Equal(spoken + 1, Voice.Spoken);
+        }
+        finally { UnityEngine.Object.Destroy(stage.gameObject); }
     }
 }
