@@ -83,6 +83,15 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        // The plug-ins installed beside the loader (the helper library's, whose stand-ins this assembly holds) are
+        // listed from the start under their GUIDs.
+        static Chainloader()
+        {
+            foreach (var t in typeof(Chainloader).Assembly.GetTypes())
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() is BepInPlugin meta)
+                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = t.Assembly.Location };
+        }
     }
 }
 

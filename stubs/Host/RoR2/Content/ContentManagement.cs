@@ -96,6 +96,7 @@ namespace RoR2.ContentManagement
                 foreach (var s in get.output.survivorDefs) SurvivorCatalog.Register(s);
                 foreach (var e in get.output.effectDefs) EffectCatalog.Register(e);
                 BodyCatalog.SetBodyPrefabs(new List<GameObject>(get.output.bodyPrefabs).ToArray());
+                MasterCatalog.SetEntries(new List<GameObject>(get.output.masterPrefabs).ToArray());
             }
         }
 

@@ -37,6 +37,13 @@ namespace RoR2
     {
         public bool noElites;
         public bool forbiddenAsBoss;
+
+        /// <summary>A master summoned from the prefab, its body spawned at the position.</summary>
+        public override GameObject DoSpawn(Vector3 position, Quaternion rotation)
+        {
+            var master = new MasterSummon { masterPrefab = prefab, position = position, rotation = rotation }.Perform();
+            return master ? master.gameObject : null;
+        }
     }
 
     public class DirectorCore : MonoBehaviour

@@ -26,6 +26,12 @@ namespace RoR2.ContentManagement
             {
                 ["RoR2/Base/Commando/CommandoBody.prefab"] = (typeof(GameObject), () => Body("CommandoBody")),
                 ["RoR2/Base/Commando/matCommandoDualies.mat"] = (typeof(Material), () => Blank("matCommandoDualies")),
+                ["RoR2/Base/Beetle/BeetleBody.prefab"] = (typeof(GameObject), () => Monster("BeetleBody")),
+                ["RoR2/Base/Beetle/BeetleMaster.prefab"] = (typeof(GameObject), () => Master("BeetleMaster", "BeetleBody")),
+                ["RoR2/Base/Beetle/cscBeetle.asset"] = (typeof(CharacterSpawnCard), () => Card("cscBeetle", "BeetleMaster")),
+                ["RoR2/Base/Lemurian/LemurianBody.prefab"] = (typeof(GameObject), () => Monster("LemurianBody")),
+                ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = (typeof(GameObject), () => Master("LemurianMaster", "LemurianBody")),
+                ["RoR2/Base/Lemurian/cscLemurian.asset"] = (typeof(CharacterSpawnCard), () => Card("cscLemurian", "LemurianMaster")),
             };
         }
 
@@ -93,6 +99,47 @@ namespace RoR2.ContentManagement
             skills.utility = Slot(body, "Utility");
             skills.special = Slot(body, "Special");
             return body;
+        }
+
+        // A monster body: the survivor body's parts, with its death, hurt, sound and reward parts.
+        GameObject Monster(string name)
+        {
+            var body = Body(name);
+            var main = EntityStateMachine.FindByCustomName(body, "Body");
+            body.AddComponent<CharacterDeathBehavior>().deathStateMachine = main;
+            body.AddComponent<SetStateOnHurt>().targetStateMachine = main;
+            body.AddComponent<SfxLocator>();
+            body.AddComponent<DeathRewards>();
+            return body;
+        }
+
+        // A monster master: its AI (with no skill drivers of its own here), on the monster team, with the body named.
+        GameObject Master(string name, string bodyKey)
+        {
+            var master = new GameObject(name);
+            master.transform.SetParent(Root(), false);
+            master.AddComponent<UnityEngine.Networking.NetworkIdentity>();
+            master.AddComponent<Inventory>();
+            var m = master.AddComponent<CharacterMaster>();
+            m.teamIndex = TeamIndex.Monster;
+            m.bodyPrefab = (GameObject)Load("RoR2/Base/" + bodyKey.Replace("Body", "") + "/" + bodyKey + ".prefab");
+            master.AddComponent<CharacterAI.BaseAI>();
+            return master;
+        }
+
+        // A monster's spawn card: its master, no cost set.
+        CharacterSpawnCard Card(string name, string masterKey)
+        {
+            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.name = name;
+            card.prefab = (GameObject)Load("RoR2/Base/" + masterKey.Replace("Master", "") + "/" + masterKey + ".prefab");
+            return card;
+        }
+
+        object Load(string key)
+        {
+            if (!made.TryGetValue(key, out var asset)) made[key] = asset = makers[key].make();
+            return asset;
         }
 
         static void Machine(GameObject body, string name, Type state)

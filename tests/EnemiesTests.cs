@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Linq;
+using DeadlockOfRain;
+using DeadlockOfRain.Enemies;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+// The Troopers from the mod's start: built by Enemies.Build as the content load runs it, put into a stage's monster
+// pool through the director plug-in when the stage wakes, spawned by the combat director, killed (a soul orb drops)
+// and healed by the Medic.
+[Collection("start")]
+public class EnemiesTests : IDisposable
+{
+    private readonly System.Collections.Generic.List<GameObject> made = new System.Collections.Generic.List<GameObject>();
+    private readonly Started start;
+
+    public EnemiesTests(Started start)
+    {
+        this.start = start;
+        Troopers.Value.ToString();
+    }
+
+    // The shared start's own hero files list no enemies: the trooper models go beside its heroes in the cache and into
+    // LocalHero.Enemies (what ready.json's "enemies" gives at Plugin.Awake), then Enemies.Build runs as the content
+    // provider runs it, a frame per yield. Once per test run.
+    private static readonly Lazy<string> Troopers = new Lazy<string>(() =>
+    {
+        var models = DeadlockOfRain.Sheets.EnemyRow.All.SelectMany(r => r.Models).ToArray();
+        var dir = Directory.CreateTempSubdirectory("troopers").FullName;
+        var args = new[] { "--out", dir, "--build", "6000" }.Concat(models.SelectMany(m => new[] { "--hero", m + "=" + ModTests.Example(), "--clips", "idle" }));
+        Assert.Equal(0, DeadlockExtract.Program.Main(args.ToArray()));
+        foreach (var m in models)
+        {
+            var to = Directory.CreateDirectory(Path.Combine(DeadlockCache.Dir, "heroes", m)).FullName;
+            foreach (var f in Directory.GetFiles(Path.Combine(dir, "heroes", m))) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
+        }
+        Directory.Delete(dir, true);
+        LocalHero.Enemies.UnionWith(models);
+        var build = Enemies.Build(Survivors.Holder);
+        while (build.MoveNext()) Loop.Step();
+        return dir;
+    });
+
+    public void Dispose()
+    {
+        foreach (var go in made)
+        {
+            var master = go ? go.GetComponent<CharacterMaster>() : null;
+            if (master && master.GetBodyObject()) UnityEngine.Object.Destroy(master.GetBodyObject());
+            UnityEngine.Object.Destroy(go);
+        }
+    }
+
+    // A Trooper summoned from its master, as the test scene's spawner does, its body started.
+    private CharacterBody Summon(string id, Vector3 at)
+    {
+        var master = new MasterSummon { masterPrefab = Enemies.Masters[id], position = at, teamIndexOverride = TeamIndex.Monster }.Perform();
+        made.Add(master.gameObject);
+        Frames(1);
+        return master.GetBody();
+    }
+
+    private static EntityStates.EntityState BodyState(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body").state;
+
+    private static void Frames(int n) { for (int i = 0; i < n; i++) Loop.Step(); }
+
+    private static T Server<T>(Func<T> run)
+    {
+        bool was = NetworkServer.active;
+        NetworkServer.Listen(7777);
+        try { return run(); }
+        finally { if (!was) NetworkServer.Shutdown(); }
+    }
+
+    [Fact]
+    public void Build_EveryTrooperRowGetsItsBodyMasterAndCard()
+    {
+        Assert.Equal(new[] { "trooper_melee", "trooper_ranged", "trooper_medic" }, Enemies.Bodies.Keys);
+        var melee = Enemies.Bodies["trooper_melee"];
+        Assert.Equal("trooper_melee", EnemyTag.Of(melee.GetComponent<CharacterBody>()));
+        Assert.Same(melee, Enemies.Masters["trooper_melee"].GetComponent<CharacterMaster>().bodyPrefab);
+        Assert.Same(Enemies.Masters["trooper_melee"], Enemies.Cards["trooper_melee"].prefab);
+    }
+
+    [Fact]
+    public void Director_WokenStageTakesTheTroopers_AndTheDirectorSpawnsOneInItsSpawnState()
+    {
+        // the stage's pool: the Lemurian (the ranged Trooper's counterpart) at weight 2, and an empty family category
+        var lemurian = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+        lemurian.name = "cscLemurian";
+        var dccs = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+        dccs.AddCard(dccs.AddCategory("Basic Monsters", 1f), new DirectorCard { spawnCard = lemurian, selectionWeight = 2 });
+        var pool = ScriptableObject.CreateInstance<DccsPool>();
+        pool.poolCategories = new[]
+        {
+            new DccsPool.Category { name = "Standard", alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = dccs, weight = 1f } } },
+            new DccsPool.Category { name = "Family" },
+        };
+        var stage = new GameObject("stage");
+        stage.SetActive(false);
+        stage.AddComponent<ClassicStageInfo>().monsterDccsPool = pool;
+        made.Add(stage);
+        stage.SetActive(true);
+
+        var cards = dccs.categories[0].cards;
+        Assert.Equal(2, cards.Single(c => c.spawnCard == Enemies.Cards["trooper_ranged"]).selectionWeight);
+        Assert.Contains(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
+
+        var director = new GameObject("director").AddComponent<CombatDirector>();
+        made.Add(director.gameObject);
+        director.monsterCredit = 100;
+        // a Medic with no other monster near is refused; a Melee Trooper spawns and starts in its spawn state
+        var far = new GameObject("far").transform;
+        far.position = new Vector3(0, 0, 5000);
+        made.Add(far.gameObject);
+        director.PrepareNewMonsterWave(cards.Single(c => c.spawnCard == Enemies.Cards["trooper_medic"]));
+        Assert.False(director.AttemptSpawnOnTarget(far));
+        director.PrepareNewMonsterWave(cards.Single(c => c.spawnCard == Enemies.Cards["trooper_melee"]));
+        Assert.True(director.AttemptSpawnOnTarget(null));
+        made.AddRange(director.spawnedObjects);
+        var body = director.spawnedObjects[0].GetComponent<CharacterMaster>().GetBody();
+        Assert.Equal("trooper_melee", EnemyTag.Of(body));
+        Assert.IsType<EnemySpawn>(BodyState(body));
+    }
+
+    [Fact]
+    public void Death_KilledTrooperDropsItsSoulOrb() => Server(() =>
+    {
+        var body = Summon("trooper_ranged", new Vector3(0, 0, 300));
+        int before = SoulOrb.Spawned;
+        body.healthComponent.Suicide();
+        Assert.IsType<EnemyDeath>(BodyState(body));
+        Assert.Equal(before + 1, SoulOrb.Spawned);
+        var orb = SoulOrb.Live.Last();
+        made.Add(orb.gameObject);
+        Assert.Equal(body.corePosition, orb.transform.position);
+        return orb;
+    });
+
+    [Fact]
+    public void Medic_PulseHealsTheHurtAllyNearIt() => Server(() =>
+    {
+        var ally = Summon("trooper_melee", new Vector3(300, 0, 0));
+        ally.healthComponent.TakeDamage(new DamageInfo { damage = 50f, position = ally.corePosition });
+        float hurt = ally.healthComponent.health;
+        var medic = Summon("trooper_medic", new Vector3(303, 0, 0));
+        Assert.True(medic.GetComponent<MedicPulse>().Pulses > 0);
+        Assert.True(ally.healthComponent.health > hurt);
+        return medic;
+    });
+}
