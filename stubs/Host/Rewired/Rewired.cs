@@ -24,6 +24,14 @@ namespace Rewired
 
         public InputAction() { }
 
+        // An action of the input data, as the game's settings list it.
+        public InputAction(int id, string name, string descriptiveName = "")
+        {
+            _id = id;
+            _name = name ?? "";
+            _descriptiveName = descriptiveName ?? "";
+        }
+
         // A copy of another action's settings.
         public InputAction(InputAction source)
         {

@@ -454,6 +454,8 @@ namespace UnityEngine
             foreach (var t in timers.Where(t => t.at <= Time.time).ToArray()) { timers.Remove(t); if (t.owner.Item1 == null || repeating.Contains(t.owner)) t.run(); }
             foreach (var c in coroutines.ToArray()) Advance(c);
             coroutines.RemoveAll(c => c.done);
+            // A key press counts as down for the one frame it came before.
+            Input.NextFrame();
         }
 
         internal static void Advance(Coroutine c)
@@ -462,7 +464,11 @@ namespace UnityEngine
             while (c.stack.Count > 0)
             {
                 var top = c.stack.Peek();
-                if (!top.MoveNext()) { c.stack.Pop(); continue; }
+                bool more;
+                // As in the engine, a coroutine that throws is logged and ends; the frame goes on.
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); c.stack.Clear(); break; }
+                if (!more) { c.stack.Pop(); continue; }
                 switch (top.Current)
                 {
                     case WaitForSeconds w: c.waitUntil = Time.unscaledTime + w.seconds; return;

@@ -1,5 +1,5 @@
 // Stand-in for the engine's keyboard input: the host program presses keys with Input.Press; GetKeyDown is true for a key
-// pressed since the last Input.NextFrame (no devices are read).
+// pressed since the last Input.NextFrame, which Loop.Step calls at the end of each frame (no devices are read).
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -3,6 +3,7 @@
 // PlatformSystems.lobbyManager), with only the members the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -48,6 +49,11 @@ namespace RoR2
         public void ApplyUserProfileBindingsToRewiredPlayer()
         {
             if (inputPlayer == null || userProfile == null) return;
+            var maps = inputPlayer.controllers.maps;
+            if (userProfile.keyboardMap != null && !maps.GetAllMaps(Rewired.ControllerType.Keyboard).Contains(userProfile.keyboardMap))
+                maps.AddMap(Rewired.ControllerType.Keyboard, 0, userProfile.keyboardMap);
+            if (userProfile.mouseMap != null && !maps.GetAllMaps(Rewired.ControllerType.Mouse).Contains(userProfile.mouseMap))
+                maps.AddMap(Rewired.ControllerType.Mouse, 0, userProfile.mouseMap);
             appliedBindings++;
         }
     }
