@@ -97,6 +97,7 @@ namespace RoR2.ContentManagement
                 foreach (var e in get.output.effectDefs) EffectCatalog.Register(e);
                 BodyCatalog.SetBodyPrefabs(new List<GameObject>(get.output.bodyPrefabs).ToArray());
                 MasterCatalog.SetEntries(new List<GameObject>(get.output.masterPrefabs).ToArray());
+                BuffCatalog.SetBuffDefs(new List<BuffDef>(get.output.buffDefs).ToArray());
             }
         }
 
