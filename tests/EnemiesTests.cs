@@ -151,4 +151,18 @@ public class EnemiesTests : IDisposable
         Assert.True(ally.healthComponent.health > hurt);
         return medic;
     });
+
+    [Fact]
+    public void Swing_MeleeTroopersPrimaryHitsThePlayerInFront() => Server(() =>
+    {
+        var trooper = Summon("trooper_melee", new Vector3(-300, 0, 0));
+        var player = Summon("trooper_ranged", new Vector3(-300, 0, 1.5f));
+        player.teamComponent.teamIndex = TeamIndex.Player;
+        Frames(90); // the spawn-in ends
+        Assert.True(trooper.skillLocator.primary.ExecuteIfReady());
+        Assert.IsType<TrooperSwing>(EntityStateMachine.FindByCustomName(trooper.gameObject, "Weapon").state);
+        Frames(60);
+        Assert.True(player.healthComponent.health < player.healthComponent.fullHealth);
+        return trooper;
+    });
 }

@@ -56,25 +56,15 @@ public static class EnemyModel
         look.Row   = row.Id;
 
         // HurtBox
-        GameObject hb = new("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-        hb.transform.SetParent(model.transform, false);
-        CapsuleCollider capsule = hb.AddComponent<CapsuleCollider>();
+        OneHurtBox<CapsuleCollider>(model, capsule =>
+        {
         // Y-axis capsule with its base at the model origin, sized in local units and so scaled
         // with the model.
         capsule.direction = 1;
         capsule.height    = row.SourceHeight;
         capsule.radius    = row.Width;
         capsule.center    = new Vector3(0f, row.SourceHeight * 0.5f, 0f);
-        HurtBox box     = hb.AddComponent<HurtBox>();
-        // The only hurtbox is both bullseye and main, which keeps bullseyeCount at 1.
-        box.isBullseye  = true;
-        box.damageModifier = HurtBox.DamageModifier.Normal;
-        HurtBoxGroup group = model.AddComponent<HurtBoxGroup>();
-        group.hurtBoxes  = new[] { box };
-        group.mainHurtBox = box;
-        group.bullseyeCount = 1;
-        box.hurtBoxGroup = group;
-        box.indexInGroup = 0;
+        });
 
         // Melee HitBox in front (the attack states use the HitBoxGroup) — melee only.
         if (reach > 0f)
@@ -98,6 +88,25 @@ public static class EnemyModel
             hbg.hitBoxes  = new[] { hb2 };
         }
         return model;
+    }
+
+    /// <summary>The model's only hurtbox (shaped by the collider set up in shape) and its group.</summary>
+    internal static HurtBox OneHurtBox<T>(GameObject model, System.Action<T> shape) where T : Collider
+    {
+        GameObject hb = new("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+        hb.transform.SetParent(model.transform, false);
+        shape(hb.AddComponent<T>());
+        HurtBox box     = hb.AddComponent<HurtBox>();
+        // The only hurtbox is both bullseye and main, which keeps bullseyeCount at 1.
+        box.isBullseye  = true;
+        box.damageModifier = HurtBox.DamageModifier.Normal;
+        HurtBoxGroup group = model.AddComponent<HurtBoxGroup>();
+        group.hurtBoxes  = new[] { box };
+        group.mainHurtBox = box;
+        group.bullseyeCount = 1;
+        box.hurtBoxGroup = group;
+        box.indexInGroup = 0;
+        return box;
     }
 
     // ---- looks -------------------------------------------------------------
