@@ -209,10 +209,19 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
+            // An active object's enabled behaviours, its children's too, get OnDisable before they are destroyed.
+            if (transform.parent == null || transform.parent.gameObject.activeInHierarchy) Disable(this);
             foreach (var c in components.ToArray()) if (!c.destroyed) Destroy(c);
             foreach (var child in transform.children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);
             all.RemoveAll(g => ReferenceEquals(g, this));
+        }
+
+        static void Disable(GameObject g)
+        {
+            if (!g.active) return;
+            foreach (var b in g.components.OfType<Behaviour>().ToArray()) if (b.enabled) b.Call("OnDisable");
+            foreach (var child in g.transform.children.ToArray()) Disable(child.gameObject);
         }
 
         // As in the engine, a copy's references to objects inside the copied hierarchy (fields, arrays, lists) point at
@@ -253,10 +262,14 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject src, Transform parent, Dictionary<object, object> map, List<GameObject> order)
         {
-            var g = new GameObject(src.name) { layer = src.layer, tag = src.tag, active = src.active };
+            // A copy of a RectTransform's object keeps a RectTransform, with its anchors, pivot and size.
+            var g = src.transform is RectTransform ? new GameObject(src.name, typeof(RectTransform)) : new GameObject(src.name);
+            g.layer = src.layer; g.tag = src.tag; g.active = src.active;
             map[src] = g;
             map[src.transform] = g.transform;
             var t = g.transform;
+            if (src.transform is RectTransform sr && t is RectTransform cr)
+            { cr.anchorMin = sr.anchorMin; cr.anchorMax = sr.anchorMax; cr.pivot = sr.pivot; cr.sizeDelta = sr.sizeDelta; cr.anchoredPosition = sr.anchoredPosition; }
             t.SetParent(parent, false);
             t.localPosition = src.transform.localPosition;
             t.localRotation = src.transform.localRotation;
@@ -447,7 +460,7 @@ namespace UnityEngine
             Time.frameCount++;
             behaviours.RemoveAll(b => !b);
             foreach (var b in behaviours.ToArray())
-                if (b && b.isActiveAndEnabled && !b.started) { b.started = true; b.Call("Start"); }
+                if (b && b.isActiveAndEnabled && !b.started) { b.started = true; if (b.Call("Start") is IEnumerator co) b.StartCoroutine(co); } // a Start that yields runs as a coroutine
             foreach (var m in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (var b in behaviours.ToArray())
                     if (b && b.isActiveAndEnabled && b.started) b.Call(m);

@@ -18,7 +18,7 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onLateUpdate;
 
-        void Awake() { if (!instance) instance = this; }
+        void Awake() { if (instance) return; instance = this; UnitySystemConsoleRedirector.Redirect(); }
         void OnDestroy() { if (instance == this) instance = null; }
 
         /// <summary>The game's loading ends: onLoad runs, then the load counts as finished and onLoadFinished runs.</summary>

@@ -1,6 +1,7 @@
 // Plain stand-in for the host game's console (Console, its console variables in RoR2.ConVar, the attribute that marks a
-// console command) and its list of networked mods (NetworkModCompatibilityHelper), with only the members the mod calls:
-// the console runs the commands the game marks, sets and finds the variables that exist, and says so for any other name.
+// console command), its redirection of the process console (UnitySystemConsoleRedirector, found by name) and its list of
+// networked mods (NetworkModCompatibilityHelper), with only the members the mod calls: the console runs the commands the
+// game marks, sets and finds the variables that exist, and says so for any other name.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -99,6 +100,16 @@ namespace RoR2
             all.Add(words);
             return all;
         }
+    }
+
+    /// <summary>The process console's output redirected while the game runs; on the way out (Application.quitting) the game
+    /// disengages it, which sends the output back to the process's own standard output.</summary>
+    internal static class UnitySystemConsoleRedirector
+    {
+        public static void Redirect() { Application.quitting -= Disengage; Application.quitting += Disengage; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Disengage() => System.Console.SetOut(new System.IO.StreamWriter(System.Console.OpenStandardOutput()) { AutoFlush = true });
     }
 
     /// <summary>The list of networked mods a player must share with the host to join.</summary>

@@ -1,0 +1,230 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DeadlockOfRain;
+using RoR2;
+using Console = System.Console;
+using RoR2.UI;
+using RoR2.UI.MainMenu;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+// The other systems Plugin.Awake starts, each reached as the host reaches it: files next to the plug-in, the title
+// scene and its menu, the game's quit command, a kill, the bench's switch file.
+[Collection("start")]
+public class SystemsTests : IDisposable
+{
+    private readonly string Dir = Directory.CreateTempSubdirectory("systems").FullName;
+    private readonly StringWriter log = new StringWriter();
+
+    public SystemsTests()
+    {
+        Console.SetOut(TextWriter.Synchronized(log));
+        Log.Source = BepInEx.Logging.Logger.CreateLogSource("test");
+    }
+
+    public void Dispose() => Directory.Delete(Dir, true);
+
+    // Sets a private static of the mod (the self-test's or the bench's switch, which the started process keeps) and
+    // gives back what it held, so a test can put it back.
+    private static object Swap(Type type, string field, object value)
+    {
+        var f = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static);
+        var was = f.GetValue(null);
+        f.SetValue(null, value);
+        return was;
+    }
+
+    private static void GameLoaded()
+    {
+        if (!RoR2Application.instance) new GameObject("Application").AddComponent<RoR2Application>();
+        Loop.Step();
+    }
+
+    // The title menu as the game builds it: a controller with its title screen, holding one translated button.
+    private static (GameObject menu, Transform screen) TitleMenu()
+    {
+        var menu = new GameObject("MainMenu");
+        var screen = new GameObject("TitleMenu", typeof(RectTransform));
+        screen.transform.SetParent(menu.transform, false);
+        var button = new GameObject("GenericMenuButton (Singleplayer)", typeof(RectTransform));
+        button.transform.SetParent(screen.transform, false);
+        ((RectTransform)button.transform).sizeDelta = new Vector2(320f, 40f);
+        button.AddComponent<HGButton>();
+        var text = new GameObject("ButtonText", typeof(RectTransform));
+        text.transform.SetParent(button.transform, false);
+        text.AddComponent<HGTextMeshProUGUI>().text = "Singleplayer";
+        text.AddComponent<LanguageTextMeshController>().token = "TITLE_SINGLEPLAYER";
+        menu.AddComponent<MainMenuController>().titleMenuScreen = screen.AddComponent<BaseMainMenuScreen>();
+        return (menu, screen.transform);
+    }
+
+    [Fact]
+    public void LocalHero_AndBuiltWith_ReadTheirFilesNextToThePlugin()
+    {
+        var (pluginDir, heroes, soon, dir, enemies) = (Plugin.PluginDir, LocalHero.Heroes, LocalHero.ComingSoon, LocalHero.Dir, LocalHero.Enemies);
+        var (problem, header, dataPath) = (FirstRun.Problem, FirstRun.ProblemHeader, Application.dataPath);
+        var (ror2, deadlock, date, here) = (BuiltWith.Ror2, BuiltWith.Deadlock, BuiltWith.Date, BuiltWith.Ror2Here);
+        try
+        {
+            Plugin.PluginDir = Path.Combine(Dir, "plugin");
+            Directory.CreateDirectory(Path.Combine(Plugin.PluginDir, "heroes"));
+            Assert.False(LocalHero.Init());
+            Assert.Null(LocalHero.Heroes);
+            Assert.Contains(Path.Combine(Plugin.PluginDir, "heroes"), FirstRun.Problem);
+
+            File.WriteAllText(Path.Combine(Plugin.PluginDir, "heroes", "ready.json"),
+                "{ \"heroes\": [\"haze\", \"abrams\", \"haze\"], \"comingSoon\": [\"mina\"], \"enemies\": [\"amber_trooper_01\"] }");
+            Assert.True(LocalHero.Init());
+            Assert.Equal(new[] { "abrams", "haze" }, LocalHero.Heroes.OrderBy(h => h));
+            Assert.Equal(new[] { "mina" }, LocalHero.ComingSoon);
+            Assert.Equal(Path.Combine(Plugin.PluginDir, "heroes"), DeadlockCache.DefaultDir());
+            Assert.Contains("Playing haze, abrams from your own files in " + Path.Combine(Plugin.PluginDir, "heroes")
+                + "; Deadlock is not read; enemies amber_trooper_01", log.ToString());
+
+            // The game's data folder inside a Steam library, whose app manifest names the installed build.
+            Application.dataPath = Path.Combine(Dir, "steamapps", "common", "Game", "Game_Data");
+            Directory.CreateDirectory(Path.Combine(Dir, "steamapps"));
+            File.WriteAllText(Path.Combine(Dir, "steamapps", "appmanifest_632360.acf"), "\"AppState\"\n{\n\t\"buildid\"\t\t\"1234\"\n}\n");
+            File.WriteAllText(Path.Combine(Plugin.PluginDir, "built-with.txt"), "ror2 = 1200\ndeadlock = 7000\ndate = 2026-12-01\n");
+            BuiltWith.Read();
+            Assert.Contains("Built with Risk of Rain 2 build 1200 and Deadlock build 7000 (2026-12-01); this PC: Risk of Rain 2 build 1234", log.ToString());
+            // The started cache is build 6000: older than the one the mod was built with.
+            Assert.Contains("Your Deadlock is older than the one this mod was built with", BuiltWith.Versions());
+        }
+        finally
+        {
+            (Plugin.PluginDir, LocalHero.Heroes, LocalHero.ComingSoon, LocalHero.Dir, LocalHero.Enemies) = (pluginDir, heroes, soon, dir, enemies);
+            (FirstRun.Problem, FirstRun.ProblemHeader, Application.dataPath) = (problem, header, dataPath);
+            (BuiltWith.Ror2, BuiltWith.Deadlock, BuiltWith.Date, BuiltWith.Ror2Here) = (ror2, deadlock, date, here);
+        }
+    }
+
+    [Fact]
+    public void FirstRun_TitleSceneShowsTheProblem_AndTheOverlayLeavesOnceTheHeroesAreBuilt()
+    {
+        Assert.True(UnityEngine.Object.FindObjectOfType<FirstRunOverlay>());
+        FirstRun.Problem = "The Deadlock heroes are missing.";
+        SceneManager.LoadScene("title");
+        for (int i = 0; i < 90; i++) Loop.Step();
+        var box = SimpleDialogBox.instancesList.Last();
+        Assert.Equal("DLR_FIRSTRUN_HEADER", box.headerToken.token);
+        Assert.Equal("DLR_FIRSTRUN_TEXT", box.descriptionToken.token);
+        Assert.Equal("The Deadlock heroes are missing.", Survivors.Tokens["DLR_FIRSTRUN_TEXT"]);
+        Assert.Null(FirstRun.Problem);
+        box.buttons.Single().Press();
+        Assert.DoesNotContain(box, SimpleDialogBox.instancesList);
+
+        // The content load ended the building (FirstRun.DoneAt); the overlay goes 8 s after that.
+        for (int i = 0; i < 20; i++) Loop.Step(1f);
+        Assert.False(UnityEngine.Object.FindObjectOfType<FirstRunOverlay>());
+    }
+
+    [Fact]
+    public void CommunityButton_CopiesATitleButton_AndOpensItsPage()
+    {
+        var checks = Swap(typeof(LorviroTest), "checksFile", null);
+        var (menu, screen) = TitleMenu();
+        try
+        {
+            Loop.Step();
+            Loop.Step();
+            var discord = screen.Find("DeadlockOfRainDiscord");
+            var pages = screen.Find("DeadlockOfRainPages");
+            Assert.Equal("DLR_DISCORD_JOIN", discord.GetComponentInChildren<LanguageTextMeshController>().token);
+            Assert.Equal("DLR_PAGES_OPEN", pages.GetComponentInChildren<LanguageTextMeshController>().token);
+            Assert.Equal(3, screen.childCount);
+            Assert.Contains("DeadlockOfRainPages added to the title screen, row 1 above the bottom-right corner", log.ToString());
+            discord.GetComponent<HGButton>().Press();
+            pages.GetComponent<HGButton>().Press();
+            Assert.Equal(new[] { CommunityButton.Invite, CommunityButton.Pages }, Application.openedUrls.TakeLast(2));
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(menu);
+            Swap(typeof(LorviroTest), "checksFile", checks);
+        }
+    }
+
+    [Fact]
+    public void StartTrail_FollowsTheGameToItsQuitCommand_AndQuitSafetyKeepsTheConsole()
+    {
+        GameLoaded();
+        SceneManager.LoadScene("loadingbasic");
+        var (menu, _) = TitleMenu();
+        Loop.Step();
+        UnityEngine.Object.DestroyImmediate(menu);
+        new SteamworksClientManager().Dispose();
+        if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
+        RoR2.Console.instance.SubmitCmd(null, "quit");
+        Console.WriteLine("after the quit");
+
+        var text = log.ToString();
+        Assert.Contains("start trail: ", text);
+        Assert.Contains("s  RoR2 loading screen", text);
+        Assert.Contains("s  title screen", text);
+        Assert.Contains("s  RoR2 closes its Steam connection (from ", text);
+        Assert.Contains("s  closing (RoR2's quit command), last step: RoR2 closes its Steam connection", text);
+        var trail = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeadlockOfRain", "start-trail.txt"));
+        Assert.Contains("closing (RoR2's quit command)", trail.Last());
+        // The game disengages its console redirector on the way out: QuitSafety's patch keeps the output in the log.
+        Assert.Contains("after the quit", log.ToString());
+    }
+
+    [Fact]
+    public void DlrHopper_AKillGivesTheKrillHopHeroItsTrophyStacks()
+    {
+        bool server = NetworkServer.active;
+        if (!server) NetworkServer.Listen(7777);
+        var hero = UnityEngine.Object.Instantiate(Survivors.Bodies["mokrill"]).GetComponent<CharacterBody>();
+        try
+        {
+            CharacterBody Victim(bool boss)
+            {
+                var v = UnityEngine.Object.Instantiate(Survivors.Bodies["haze"]).GetComponent<CharacterBody>();
+                v.isChampion = boss;
+                v.healthComponent.health = 100f;
+                return v;
+            }
+            Victim(false).healthComponent.Suicide(hero.gameObject);
+            Assert.Equal(1, Buffs.Count(hero, "tag_team_health"));
+            Victim(true).healthComponent.Suicide(hero.gameObject);
+            Assert.Equal(11, Buffs.Count(hero, "tag_team_health"));
+            // Another hero's kill gives it nothing.
+            var other = UnityEngine.Object.Instantiate(Survivors.Bodies["haze"]).GetComponent<CharacterBody>();
+            Victim(false).healthComponent.Suicide(other.gameObject);
+            Assert.Equal(0, Buffs.Count(other, "tag_team_health"));
+        }
+        finally { if (!server) NetworkServer.Shutdown(); }
+    }
+
+    [Fact]
+    public void DpsBench_TurnsOnFromItsFile_AndEmptiesItsResultsOnceTheGameHasLoaded()
+    {
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var results = Path.Combine(Dir, "results.txt");
+        File.WriteAllText(results, "last session\n");
+        Directory.CreateDirectory(Path.Combine(Dir, "DeadlockOfRain"));
+        File.WriteAllText(Path.Combine(Dir, "DeadlockOfRain", "bench.json"), "{ \"out\": \"" + results + "\", \"seconds\": 0 }");
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
+            DpsBench.Init();
+            Assert.True(DpsBench.Active);
+            Assert.Contains("DPS bench: 0s passes, writing to " + results, log.ToString());
+            GameLoaded();
+            Loop.Step();
+            Assert.Equal("", File.ReadAllText(results));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            UnityEngine.Object.DestroyImmediate(GameObject.Find("DeadlockOfRainDpsBench"));
+            Swap(typeof(DpsBench), "outFile", null);
+        }
+    }
+}
