@@ -6,6 +6,7 @@ using System.Threading;
 using DeadlockOfRain;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 // The mod's network messages, its audio and its voice lines, as the host reaches them on the started mod.
@@ -73,6 +74,32 @@ public class NetAudioTests
         Loop.Step();
         Assert.Equal(received + 1, Relay.Received);
         Assert.Equal(played + 1, DeadlockAudio.Played);
+    }
+
+    // On a hosted game the relay goes over the wire: the shot reaches the host's client as a message and, resolved to
+    // the spawned shooter by its id, breaks the shooter's smoke.
+    [Fact]
+    public void Relay_ShotOnAHostedGame_ArrivesAsAMessageAndBreaksTheShootersSmoke()
+    {
+        var network = new GameObject("network").AddComponent<RoR2.Networking.NetworkManagerSystem>();
+        network.StartHost();
+        try
+        {
+            var body = Body("haze");
+            NetworkServer.Spawn(body.gameObject);
+            Buffs.AddTimed(body, "smoke", 5f);
+            Assert.Equal(1, Buffs.Count(body, "smoke"));
+            int received = Relay.Received;
+            Relay.Shot(body, false);
+            Loop.Step();
+            Assert.Equal(received + 1, Relay.Received);
+            Assert.Equal(0, Buffs.Count(body, "smoke"));
+        }
+        finally
+        {
+            network.StopHost();
+            UnityEngine.Object.Destroy(network.gameObject);
+        }
     }
 
     [Fact]

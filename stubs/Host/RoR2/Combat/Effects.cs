@@ -1,7 +1,7 @@
 // Plain stand-in for the host game's effects (EffectDef, EffectIndex, EffectData, EffectCatalog, EffectComponent,
 // VFXAttributes, EffectManager), with only the members the mod calls. Spawning an effect instantiates its prefab at
-// the data's origin and hands the effect's EffectComponent its own copy of the data. No network: a transmitted
-// effect is spawned here only, as for the one local game.
+// the data's origin and hands the effect's EffectComponent its own copy of the data. A transmitted effect in a networked
+// game goes as a message (EffectMessages.cs).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -90,7 +90,7 @@ namespace RoR2
         public bool DoNotPool;
     }
 
-    public static class EffectManager
+    public static partial class EffectManager
     {
         public static GameObject SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
@@ -109,6 +109,7 @@ namespace RoR2
 
         public static GameObject SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit)
         {
+            if (transmit && Transmitted(effectIndex, effectData)) return null;
             var def = EffectCatalog.GetEffectDef(effectIndex);
             return def != null ? SpawnEffect(def.prefab, effectData, transmit) : null;
         }
