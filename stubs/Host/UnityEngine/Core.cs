@@ -19,6 +19,7 @@ namespace UnityEngine
         static int nextId = 1;
         readonly int id = nextId++;
         internal bool destroyed;
+        bool dying; // being destroyed: still itself in its own OnDisable/OnDestroy, as in the engine
         string objName;
         public virtual string name { get => objName; set => objName = value; }
         public HideFlags hideFlags { get; set; }
@@ -38,7 +39,7 @@ namespace UnityEngine
 
         internal virtual void OnDestroyed() { }
 
-        public static void Destroy(Object o) { if (o) { o.destroyed = true; o.OnDestroyed(); } }
+        public static void Destroy(Object o) { if (o && !o.dying) { o.dying = true; o.OnDestroyed(); o.destroyed = true; } }
         public static void Destroy(Object o, float t) => Loop.After(t, () => Destroy(o));
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DestroyImmediate(Object o, bool allowDestroyingAssets) => Destroy(o);

@@ -1,5 +1,5 @@
 // Stand-in for the host game's character movement parts: CharacterMotor (velocity, root motion, jumps, gravity
-// switches, walk-speed penalties, its movement events), InputBankTest (what the character is told to do this frame),
+// switches, walk-speed penalties, walking toward its move direction, its movement events), InputBankTest (what the character is told to do this frame),
 // CharacterDirection (where it faces) and ModelLocator (where its model is). No physics runs: the motor keeps values
 // and moves its transform by velocity and root motion in FixedUpdate; a collision is reported by whoever detects it.
 // CharacterMotor is a controller of the character controller library: it has (and adds if missing) a
@@ -95,9 +95,22 @@ namespace RoR2
             onMovementHit?.Invoke(ref info);
         }
 
+        // Walks: the velocity (flat, or whole when flying) goes toward the wished move direction at the body's move speed
+        // (less the walk penalties), changing by at most its acceleration (times air control off the ground) a second;
+        // off the ground, gravity pulls.
         void FixedUpdate()
         {
             float dt = Time.deltaTime;
+            var b = body;
+            if (b)
+            {
+                Vector3 wish = moveDirection * b.moveSpeed * walkSpeedPenaltyCoefficient;
+                Vector3 now = isFlying ? velocity : new Vector3(velocity.x, 0f, velocity.z);
+                if (!isFlying) wish.y = 0f;
+                float step = b.acceleration * (isGrounded || isFlying ? 1f : airControl) * dt;
+                Vector3 next = Vector3.MoveTowards(now, wish, step);
+                velocity = isFlying ? next : new Vector3(next.x, velocity.y, next.z);
+            }
             if (!isGrounded && !isFlying) velocity += Physics.gravity * gravityMultiplier * dt;
             transform.position += velocity * dt + rootMotion;
             rootMotion = Vector3.zero;

@@ -1,0 +1,155 @@
+using DeadlockOfRain;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+// The heroes' gun, melee and dash skill states, entered on an instantiated hero body through its skill slot as the
+// input would (ExecuteIfReady puts the skill def's state on the body's state machine), against a hero of the other team.
+[Collection("start")]
+public class SkillsGunTests
+{
+    public SkillsGunTests(Started start) { }
+
+    static CharacterBody Spawn(string hero, Vector3 at, TeamIndex team)
+    {
+        var go = Object.Instantiate(Survivors.Bodies[hero], at, Quaternion.identity);
+        go.SetActive(true);
+        go.GetComponent<TeamComponent>().teamIndex = team;
+        var body = go.GetComponent<CharacterBody>();
+        body.baseCrit = 0f; // no crit rolls: each hit deals its row's damage
+        Loop.Step();
+        return body;
+    }
+
+    // The shooter at the origin aiming at a target of the other team straight ahead.
+    static (CharacterBody shooter, CharacterBody target) Pair(string hero, string target, float distance)
+    {
+        var s = Spawn(hero, Vector3.zero, TeamIndex.Player);
+        var t = Spawn(target, new Vector3(0f, 0f, distance), TeamIndex.Monster);
+        s.inputBank.aimDirection = (t.mainHurtBox.center - s.inputBank.aimOrigin).normalized;
+        return (s, t);
+    }
+
+    static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
+
+    // A hosted game for the server-side hits and buffs: the server listening and the game's event manager; only what
+    // this made is taken down again.
+    sealed class Hosted : System.IDisposable
+    {
+        readonly bool listen = !UnityEngine.Networking.NetworkServer.active;
+        readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
+
+        public Hosted() { if (listen) UnityEngine.Networking.NetworkServer.Listen(0); }
+
+        public void Dispose()
+        {
+            if (listen) UnityEngine.Networking.NetworkServer.Shutdown();
+            if (events) Object.Destroy(events);
+        }
+    }
+
+    static void Remove(params CharacterBody[] bodies) { foreach (var b in bodies) Object.Destroy(b.gameObject); }
+
+    // What a hit of the given percent of the shooter's damage leaves the target after its armor.
+    static float Hit(CharacterBody shooter, CharacterBody target, float pct) => shooter.damage * pct / 100f * 100f / (100f + target.armor);
+
+    [Fact]
+    public void AutoGun_HeldFiresRowDamageEachInterval_ReloadsWhenTheMagazineEmpties()
+    {
+        var (haze, target) = Pair("haze", "abrams", 10f);
+        var row = Survivors.RowFor(haze.skillLocator.primary);
+        var rt = haze.GetComponent<HeroRuntime>();
+        float hp = target.healthComponent.health;
+        haze.inputBank.skill1.PushState(true);
+        Assert.True(haze.skillLocator.primary.ExecuteIfReady());
+        Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.GunAuto>(EntityStateMachine.FindByCustomName(haze.gameObject, "Weapon").state);
+        Assert.Equal(hp - Hit(haze, target, row.DamagePct), target.healthComponent.health, 3);
+        Assert.Equal((int)row.ClipSize - 1, rt.Ammo);
+        Steps(row.Interval * 10f);
+        Assert.Equal((int)row.ClipSize - 11, rt.Ammo);
+        Steps(row.Interval * (row.ClipSize - 9));
+        Assert.True(rt.Reloading);
+        haze.inputBank.skill1.PushState(false);
+        Steps(row.ReloadTime + 0.1f);
+        Assert.IsType<EntityStates.Idle>(EntityStateMachine.FindByCustomName(haze.gameObject, "Weapon").state);
+        Assert.False(rt.Reloading);
+        Assert.Equal((int)row.ClipSize, rt.Ammo);
+        Remove(haze, target);
+    }
+
+    [Fact]
+    public void BurstGun_OneTriggerFiresTheRowsBurst_ShotgunFiresItsPellets()
+    {
+        var (seven, target) = Pair("seven", "haze", 5f);
+        var row = Survivors.RowFor(seven.skillLocator.primary);
+        float hp = target.healthComponent.health;
+        seven.inputBank.skill1.PushState(true);
+        Assert.True(seven.skillLocator.primary.ExecuteIfReady());
+        Steps(row.Interval * 0.9f);
+        seven.inputBank.skill1.PushState(false);
+        Assert.Equal((int)row.ClipSize - (int)row.Burst, seven.GetComponent<HeroRuntime>().Ammo);
+        Assert.Equal(hp - row.Burst * Hit(seven, target, row.DamagePct), target.healthComponent.health, 2);
+        Steps(row.Interval);
+        Assert.IsType<EntityStates.Idle>(EntityStateMachine.FindByCustomName(seven.gameObject, "Weapon").state);
+        Remove(seven, target);
+
+        var (abrams, wall) = Pair("abrams", "abrams", 2f);
+        var gun = Survivors.RowFor(abrams.skillLocator.primary);
+        hp = wall.healthComponent.health;
+        abrams.inputBank.skill1.PushState(true);
+        Assert.True(abrams.skillLocator.primary.ExecuteIfReady());
+        Loop.Step();
+        Assert.Equal((int)gun.ClipSize - 1, abrams.GetComponent<HeroRuntime>().Ammo);
+        Assert.Equal(hp - gun.Pellets * Hit(abrams, wall, gun.DamagePct), wall.healthComponent.health, 2);
+        Remove(abrams, wall);
+    }
+
+    [Fact]
+    public void FullAuto_RefillsTheEmptiedGunAndHoldsItsBuff()
+    {
+        using var hosted = new Hosted();
+        var wraith = Spawn("wraith", Vector3.zero, TeamIndex.Player);
+        var rt = wraith.GetComponent<HeroRuntime>();
+        rt.Ammo = 0;
+        float speed = wraith.attackSpeed;
+        Assert.True(wraith.skillLocator.special.ExecuteIfReady());
+        Loop.Step();
+        Assert.Equal((int)Survivors.RowFor(wraith.skillLocator.primary).ClipSize, rt.Ammo);
+        Assert.True(DeadlockOfRain.States.GunState.FullAutoOn(wraith));
+        Assert.True(wraith.attackSpeed > speed);
+        Remove(wraith);
+    }
+
+    [Fact]
+    public void Movement_ChargeRunsIntoTheTarget_HaymakerRushesAndPunches_FlameDashSpeedsAlong()
+    {
+        using (new Hosted())
+        {
+            var (abrams, target) = Pair("abrams", "haze", 8f);
+            var charge = Survivors.RowFor(abrams.skillLocator.utility);
+            float hp = target.healthComponent.health;
+            Assert.True(abrams.skillLocator.utility.ExecuteIfReady());
+            Steps(0.5f);
+            Assert.True(abrams.transform.position.z > charge.Speed * 0.4f);
+            Assert.Equal(Mathf.Max(0f, hp - Hit(abrams, target, charge.DamagePct)), target.healthComponent.health, 2);
+            Remove(abrams, target);
+
+            (abrams, target) = Pair("abrams", "haze", 12f);
+            var haymaker = Survivors.RowFor(abrams.skillLocator.special);
+            hp = target.healthComponent.health;
+            Assert.True(abrams.skillLocator.special.ExecuteIfReady());
+            Steps(haymaker.Interval + 12f / haymaker.Speed + 0.1f);
+            Assert.True(abrams.transform.position.z > 6f);
+            Assert.True(target.healthComponent.health < hp);
+            Remove(abrams, target);
+
+            var infernus = Spawn("infernus", Vector3.zero, TeamIndex.Player);
+            var dash = Survivors.RowFor(infernus.skillLocator.utility);
+            Assert.True(infernus.skillLocator.utility.ExecuteIfReady());
+            Steps(0.5f);
+            Assert.True(infernus.transform.position.z >= infernus.moveSpeed * dash.MoveSpeedMult * 0.45f);
+            Remove(infernus);
+        }
+    }
+}
