@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DeadlockOfRain;
+using DeadlockOfRain.Enemies;
 using RoR2;
 using Console = System.Console;
 using RoR2.UI;
@@ -180,26 +181,32 @@ public class SystemsTests : IDisposable
     {
         bool server = NetworkServer.active;
         if (!server) NetworkServer.Listen(7777);
-        var hero = UnityEngine.Object.Instantiate(Survivors.Bodies["mokrill"]).GetComponent<CharacterBody>();
+        var made = new System.Collections.Generic.List<GameObject>();
+        CharacterBody Body(string hero)
+        {
+            var body = UnityEngine.Object.Instantiate(Survivors.Bodies[hero]).GetComponent<CharacterBody>();
+            made.Add(body.gameObject);
+            body.healthComponent.health = 100f;
+            return body;
+        }
+        CharacterBody Victim(bool boss) { var v = Body("haze"); v.isChampion = boss; return v; }
         try
         {
-            CharacterBody Victim(bool boss)
-            {
-                var v = UnityEngine.Object.Instantiate(Survivors.Bodies["haze"]).GetComponent<CharacterBody>();
-                v.isChampion = boss;
-                v.healthComponent.health = 100f;
-                return v;
-            }
+            var hero = Body("mokrill");
             Victim(false).healthComponent.Suicide(hero.gameObject);
             Assert.Equal(1, Buffs.Count(hero, "tag_team_health"));
             Victim(true).healthComponent.Suicide(hero.gameObject);
             Assert.Equal(11, Buffs.Count(hero, "tag_team_health"));
             // Another hero's kill gives it nothing.
-            var other = UnityEngine.Object.Instantiate(Survivors.Bodies["haze"]).GetComponent<CharacterBody>();
+            var other = Body("haze");
             Victim(false).healthComponent.Suicide(other.gameObject);
             Assert.Equal(0, Buffs.Count(other, "tag_team_health"));
         }
-        finally { if (!server) NetworkServer.Shutdown(); }
+        finally
+        {
+            foreach (var go in made) UnityEngine.Object.Destroy(go);
+            if (!server) NetworkServer.Shutdown();
+        }
     }
 
     [Fact]
@@ -225,6 +232,48 @@ public class SystemsTests : IDisposable
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             UnityEngine.Object.DestroyImmediate(GameObject.Find("DeadlockOfRainDpsBench"));
             Swap(typeof(DpsBench), "outFile", null);
+        }
+    }
+
+    [Fact]
+    public void EnemyTestScene_TheRunStartsOnItsFloor_WithTheDirectorsOff()
+    {
+        bool server = NetworkServer.active;
+        if (!server) NetworkServer.Listen(7777);
+        var row = DeadlockOfRain.Sheets.EnemyTestSceneRow.All[0];
+        // The game's own rule categories, the items' among them, are added as its rule catalog starts.
+        if (TrooperRule.TestDef == null)
+            RuleCatalog.AddCategory("RULE_HEADER_ITEMS", "", Color.white, "", "", null, RuleCatalog.RuleCategoryType.VoteResultGrid, default);
+        SceneCatalog.SetSceneDefs(new[] { "blackbeach", row.Scene }.Where(n => !SceneCatalog.FindSceneDef(n)).Select(n =>
+        {
+            var def = ScriptableObject.CreateInstance<SceneDef>();
+            def.cachedName = n;
+            return def;
+        }).ToArray());
+        var made = new[] { new GameObject("SceneInfo"), new GameObject("Director"), new GameObject("Run") };
+        made[0].AddComponent<SceneInfo>();
+        var director = made[1].AddComponent<CombatDirector>();
+        var run = made[2].AddComponent<Run>();
+        try
+        {
+            run.startingScenes.Add(SceneCatalog.FindSceneDef("blackbeach"));
+            run.ruleBook.ApplyChoice(TrooperRule.TestDef.choices.Single(c => c.extraData is true));
+            Loop.Step();
+            Loop.Step();
+            Assert.Equal(row.Scene, SceneManager.GetActiveScene().name);
+            Assert.Contains("Enemy test scene: the run starts on " + row.Scene, log.ToString());
+            Assert.Contains($"Enemy test scene: flat floor {row.FloorSize:0} m", log.ToString());
+            Assert.False(director.enabled);
+            Assert.Contains($"Enemy test scene: {row.Scene}: one of each of {string.Join(", ", row.Enemies)}", log.ToString());
+            Assert.Same(EnemyTestScene.Floor.Instance.transform, Stage.instance.GetPlayerSpawnTransform().parent);
+        }
+        finally
+        {
+            foreach (var go in made) UnityEngine.Object.Destroy(go);
+            if (Stage.instance) UnityEngine.Object.Destroy(Stage.instance.gameObject);
+            if (EnemyTestScene.Floor.Instance) UnityEngine.Object.Destroy(EnemyTestScene.Floor.Instance.gameObject);
+            UnityEngine.Object.Destroy(GameObject.Find("DeadlockEnemyTestScene"));
+            if (!server) NetworkServer.Shutdown();
         }
     }
 }
