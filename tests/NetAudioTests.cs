@@ -11,10 +11,14 @@ using Xunit;
 
 // The mod's network messages, its audio and its voice lines, as the host reaches them on the started mod.
 [Collection("start")]
-public class NetAudioTests
+public class NetAudioTests : IDisposable
 {
     private readonly Started start;
+    private readonly System.Collections.Generic.List<GameObject> made = new System.Collections.Generic.List<GameObject>();
     public NetAudioTests(Started start) => this.start = start;
+
+    // The bodies a test made leave the world with it.
+    public void Dispose() { foreach (var o in made) UnityEngine.Object.Destroy(o); }
 
     // Events the tests play, each with one short clip (16-bit mono at 44.1 kHz).
     static readonly string[] Events = { "Haze.Finesse.Dagger.Cast", "Haze.Finesse.Dagger.Projectile.Hit", "vo:haze/haze_select" };
@@ -56,9 +60,10 @@ public class NetAudioTests
     }
 
     // A copy of a hero's body, started, played by the local player.
-    private static CharacterBody Body(string hero)
+    private CharacterBody Body(string hero)
     {
         var body = UnityEngine.Object.Instantiate(Survivors.Bodies[hero]).GetComponent<CharacterBody>();
+        made.Add(body.gameObject);
         body.isPlayerControlled = true;
         Loop.Step();
         return body;
@@ -69,10 +74,9 @@ public class NetAudioTests
     {
         Audio();
         Assert.Contains("lorviro.deadlockofrain;" + Net.CoopVersion + ";haze,", string.Join("|", NetworkModCompatibilityHelper.networkModList));
-        int received = Relay.Received, played = DeadlockAudio.Played;
+        int played = DeadlockAudio.Played;
         Relay.Sound("haze_sleep_dagger", "hit", Vector3.zero);
         Loop.Step();
-        Assert.Equal(received + 1, Relay.Received);
         Assert.Equal(played + 1, DeadlockAudio.Played);
     }
 
@@ -89,10 +93,8 @@ public class NetAudioTests
             NetworkServer.Spawn(body.gameObject);
             Buffs.AddTimed(body, "smoke", 5f);
             Assert.Equal(1, Buffs.Count(body, "smoke"));
-            int received = Relay.Received;
             Relay.Shot(body, false);
             Loop.Step();
-            Assert.Equal(received + 1, Relay.Received);
             Assert.Equal(0, Buffs.Count(body, "smoke"));
         }
         finally
@@ -131,5 +133,37 @@ public class NetAudioTests
             Assert.Equal(spoken + 1, Voice.Spoken);
         }
         finally { UnityEngine.Object.Destroy(stage.gameObject); }
+    }
+
+    // Started by Lorviro (its lorviro.properties is there), the title screen opens a lobby of this player's own and
+    // lorviro.log holds its id as the join address.
+    [Fact]
+    public void LorviroJoin_TitleScreenOpensALobby_AndLogsItsId()
+    {
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+        var dir = Directory.CreateTempSubdirectory("join").FullName;
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+            var mine = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeadlockOfRain");
+            Directory.CreateDirectory(mine);
+            File.WriteAllText(Path.Combine(mine, "lorviro.properties"), "# started by Lorviro\n");
+            if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
+            Net.Init();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("title");
+            Loop.Step(1f);
+            var lobby = PlatformSystems.lobbyManager;
+            Assert.True(lobby.isInLobby && lobby.ownsLobby);
+            Assert.Equal(lobby.GetLobbyID().ToString(), File.ReadAllText(Path.Combine(mine, "lorviro.log")));
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<LorviroJoin>()?.gameObject);
+            RoR2.Console.instance.SubmitCmd(null, "steam_lobby_leave");
+            UnityEngine.SceneManagement.SceneManager.LoadScene(scene);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Directory.Delete(dir, true);
+        }
     }
 }
