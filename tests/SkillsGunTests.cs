@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using DeadlockOfRain;
 using RoR2;
 using UnityEngine;
@@ -5,32 +6,49 @@ using Xunit;
 
 // The heroes' gun, melee and dash skill states, entered on an instantiated hero body through its skill slot as the
 // input would (ExecuteIfReady puts the skill def's state on the body's state machine), against a hero of the other team.
+// Each test's bodies stand far from the others' (at Origin) and are taken away after it.
 [Collection("start")]
-public class SkillsGunTests
+public class SkillsGunTests : System.IDisposable
 {
+    static readonly Vector3 Origin = new Vector3(400f, 1000f, 0f);
+    readonly List<CharacterBody> spawned = new List<CharacterBody>();
+    Hosted hosted;
+
     public SkillsGunTests(Started start) { }
 
-    static CharacterBody Spawn(string hero, Vector3 at, TeamIndex team)
+    public void Dispose()
     {
-        var go = Object.Instantiate(Survivors.Bodies[hero], at, Quaternion.identity);
+        foreach (var b in spawned) if (b) Object.Destroy(b.gameObject);
+        hosted?.Dispose();
+    }
+
+    CharacterBody Spawn(string hero, Vector3 at, TeamIndex team = TeamIndex.Player)
+    {
+        var go = Object.Instantiate(Survivors.Bodies[hero], Origin + at, Quaternion.identity);
         go.SetActive(true);
         go.GetComponent<TeamComponent>().teamIndex = team;
         var body = go.GetComponent<CharacterBody>();
         body.baseCrit = 0f; // no crit rolls: each hit deals its row's damage
+        spawned.Add(body);
         Loop.Step();
         return body;
     }
 
-    // The shooter at the origin aiming at a target of the other team straight ahead.
-    static (CharacterBody shooter, CharacterBody target) Pair(string hero, string target, float distance)
+    // The shooter (at a side offset, to keep apart from a test's other pairs) aiming at a target of the other team
+    // straight ahead.
+    (CharacterBody shooter, CharacterBody target) Pair(string hero, string target, float distance, float side = 0f)
     {
-        var s = Spawn(hero, Vector3.zero, TeamIndex.Player);
-        var t = Spawn(target, new Vector3(0f, 0f, distance), TeamIndex.Monster);
+        var s = Spawn(hero, new Vector3(side, 0f, 0f));
+        var t = Spawn(target, new Vector3(side, 0f, distance), TeamIndex.Monster);
         s.inputBank.aimDirection = (t.mainHurtBox.center - s.inputBank.aimOrigin).normalized;
         return (s, t);
     }
 
+    static float Ahead(CharacterBody body) => (body.transform.position - Origin).z;
+
     static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
+
+    static EntityStates.EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
 
     // A hosted game for the server-side hits and buffs: the server listening and the game's event manager; only what
     // this made is taken down again.
@@ -48,7 +66,7 @@ public class SkillsGunTests
         }
     }
 
-    static void Remove(params CharacterBody[] bodies) { foreach (var b in bodies) Object.Destroy(b.gameObject); }
+    void Host() => hosted ??= new Hosted();
 
     // What a hit of the given percent of the shooter's damage leaves the target after its armor.
     static float Hit(CharacterBody shooter, CharacterBody target, float pct) => shooter.damage * pct / 100f * 100f / (100f + target.armor);
@@ -63,7 +81,7 @@ public class SkillsGunTests
         haze.inputBank.skill1.PushState(true);
         Assert.True(haze.skillLocator.primary.ExecuteIfReady());
         Loop.Step();
-        Assert.IsType<DeadlockOfRain.States.GunAuto>(EntityStateMachine.FindByCustomName(haze.gameObject, "Weapon").state);
+        Assert.IsType<DeadlockOfRain.States.GunAuto>(Weapon(haze));
         Assert.Equal(hp - Hit(haze, target, row.DamagePct), target.healthComponent.health, 3);
         Assert.Equal((int)row.ClipSize - 1, rt.Ammo);
         Steps(row.Interval * 10f);
@@ -72,10 +90,9 @@ public class SkillsGunTests
         Assert.True(rt.Reloading);
         haze.inputBank.skill1.PushState(false);
         Steps(row.ReloadTime + 0.1f);
-        Assert.IsType<EntityStates.Idle>(EntityStateMachine.FindByCustomName(haze.gameObject, "Weapon").state);
+        Assert.IsType<EntityStates.Idle>(Weapon(haze));
         Assert.False(rt.Reloading);
         Assert.Equal((int)row.ClipSize, rt.Ammo);
-        Remove(haze, target);
     }
 
     [Fact]
@@ -91,10 +108,9 @@ public class SkillsGunTests
         Assert.Equal((int)row.ClipSize - (int)row.Burst, seven.GetComponent<HeroRuntime>().Ammo);
         Assert.Equal(hp - row.Burst * Hit(seven, target, row.DamagePct), target.healthComponent.health, 2);
         Steps(row.Interval);
-        Assert.IsType<EntityStates.Idle>(EntityStateMachine.FindByCustomName(seven.gameObject, "Weapon").state);
-        Remove(seven, target);
+        Assert.IsType<EntityStates.Idle>(Weapon(seven));
 
-        var (abrams, wall) = Pair("abrams", "abrams", 2f);
+        var (abrams, wall) = Pair("abrams", "abrams", 2f, 20f);
         var gun = Survivors.RowFor(abrams.skillLocator.primary);
         hp = wall.healthComponent.health;
         abrams.inputBank.skill1.PushState(true);
@@ -102,14 +118,13 @@ public class SkillsGunTests
         Loop.Step();
         Assert.Equal((int)gun.ClipSize - 1, abrams.GetComponent<HeroRuntime>().Ammo);
         Assert.Equal(hp - gun.Pellets * Hit(abrams, wall, gun.DamagePct), wall.healthComponent.health, 2);
-        Remove(abrams, wall);
     }
 
     [Fact]
     public void FullAuto_RefillsTheEmptiedGunAndHoldsItsBuff()
     {
-        using var hosted = new Hosted();
-        var wraith = Spawn("wraith", Vector3.zero, TeamIndex.Player);
+        Host();
+        var wraith = Spawn("wraith", Vector3.zero);
         var rt = wraith.GetComponent<HeroRuntime>();
         rt.Ammo = 0;
         float speed = wraith.attackSpeed;
@@ -118,38 +133,32 @@ public class SkillsGunTests
         Assert.Equal((int)Survivors.RowFor(wraith.skillLocator.primary).ClipSize, rt.Ammo);
         Assert.True(DeadlockOfRain.States.GunState.FullAutoOn(wraith));
         Assert.True(wraith.attackSpeed > speed);
-        Remove(wraith);
     }
 
     [Fact]
     public void Movement_ChargeRunsIntoTheTarget_HaymakerRushesAndPunches_FlameDashSpeedsAlong()
     {
-        using (new Hosted())
-        {
-            var (abrams, target) = Pair("abrams", "haze", 8f);
-            var charge = Survivors.RowFor(abrams.skillLocator.utility);
-            float hp = target.healthComponent.health;
-            Assert.True(abrams.skillLocator.utility.ExecuteIfReady());
-            Steps(0.5f);
-            Assert.True(abrams.transform.position.z > charge.Speed * 0.4f);
-            Assert.Equal(Mathf.Max(0f, hp - Hit(abrams, target, charge.DamagePct)), target.healthComponent.health, 2);
-            Remove(abrams, target);
+        Host();
+        var (abrams, target) = Pair("abrams", "haze", 8f);
+        var charge = Survivors.RowFor(abrams.skillLocator.utility);
+        float hp = target.healthComponent.health;
+        Assert.True(abrams.skillLocator.utility.ExecuteIfReady());
+        Steps(0.5f);
+        Assert.True(Ahead(abrams) > charge.Speed * 0.4f);
+        Assert.Equal(Mathf.Max(0f, hp - Hit(abrams, target, charge.DamagePct)), target.healthComponent.health, 2);
 
-            (abrams, target) = Pair("abrams", "haze", 12f);
-            var haymaker = Survivors.RowFor(abrams.skillLocator.special);
-            hp = target.healthComponent.health;
-            Assert.True(abrams.skillLocator.special.ExecuteIfReady());
-            Steps(haymaker.Interval + 12f / haymaker.Speed + 0.1f);
-            Assert.True(abrams.transform.position.z > 6f);
-            Assert.True(target.healthComponent.health < hp);
-            Remove(abrams, target);
+        (abrams, target) = Pair("abrams", "haze", 12f, 20f);
+        var haymaker = Survivors.RowFor(abrams.skillLocator.special);
+        hp = target.healthComponent.health;
+        Assert.True(abrams.skillLocator.special.ExecuteIfReady());
+        Steps(haymaker.Interval + 12f / haymaker.Speed + 0.1f);
+        Assert.True(Ahead(abrams) > 6f);
+        Assert.True(target.healthComponent.health < hp);
 
-            var infernus = Spawn("infernus", Vector3.zero, TeamIndex.Player);
-            var dash = Survivors.RowFor(infernus.skillLocator.utility);
-            Assert.True(infernus.skillLocator.utility.ExecuteIfReady());
-            Steps(0.5f);
-            Assert.True(infernus.transform.position.z >= infernus.moveSpeed * dash.MoveSpeedMult * 0.45f);
-            Remove(infernus);
-        }
+        var infernus = Spawn("infernus", new Vector3(40f, 0f, 0f));
+        var dash = Survivors.RowFor(infernus.skillLocator.utility);
+        Assert.True(infernus.skillLocator.utility.ExecuteIfReady());
+        Steps(0.5f);
+        Assert.True(Ahead(infernus) >= infernus.moveSpeed * dash.MoveSpeedMult * 0.45f);
     }
 }
