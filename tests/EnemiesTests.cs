@@ -127,21 +127,27 @@ public class EnemiesTests : IDisposable
     }
 
     [Fact]
-    public void Death_KilledTrooperDropsItsSoulOrb() => Server(() =>
+    public void Death_KilledTrooperDropsItsSoulOrb_WhichPaysItsBreakerGold() => Server(() =>
     {
         var body = Summon("trooper_ranged", new Vector3(0, 0, 300));
+        var player = Summon("trooper_melee", new Vector3(0, 0, 303));
+        player.teamComponent.teamIndex = TeamIndex.Player;
         int before = SoulOrb.Spawned;
-        body.healthComponent.Suicide();
+        body.healthComponent.Suicide(player.gameObject);
         Assert.IsType<EnemyDeath>(BodyState(body));
         Assert.Equal(before + 1, SoulOrb.Spawned);
         var orb = SoulOrb.Live.Last();
         made.Add(orb.gameObject);
         Assert.Equal(body.corePosition, orb.transform.position);
+        Frames(60); // armed after the row's arm time
+        uint money = player.master.money;
+        orb.healthComponent.TakeDamage(new DamageInfo { attacker = player.gameObject, damage = 5f, position = orb.corePosition });
+        Assert.Equal(money + 5, player.master.money);
         return orb;
     });
 
     [Fact]
-    public void Medic_PulseHealsTheHurtAllyNearIt() => Server(() =>
+    public void Medic_PulseHealsTheHurtAllyNearIt_AndItsDeathLeavesAHealthPackForThePlayers() => Server(() =>
     {
         var ally = Summon("trooper_melee", new Vector3(300, 0, 0));
         ally.healthComponent.TakeDamage(new DamageInfo { damage = 50f, position = ally.corePosition });
@@ -149,7 +155,33 @@ public class EnemiesTests : IDisposable
         var medic = Summon("trooper_medic", new Vector3(303, 0, 0));
         Assert.True(medic.GetComponent<MedicPulse>().Pulses > 0);
         Assert.True(ally.healthComponent.health > hurt);
+
+        medic.healthComponent.Suicide();
+        var pack = UnityEngine.Object.FindObjectsOfType<HealthPickup>().Last();
+        made.Add(pack.baseObject);
+        Assert.Equal(medic.corePosition, pack.transform.position);
+        Assert.Equal(TeamIndex.Player, pack.teamFilter.teamIndex);
         return medic;
+    });
+
+    [Fact]
+    public void Shot_RangedTroopersSecondaryLobsItsProjectileAtItsEnemy() => Server(() =>
+    {
+        var trooper = Summon("trooper_ranged", new Vector3(-600, 0, 0));
+        var player = Summon("trooper_melee", new Vector3(-600, 0, 20));
+        player.teamComponent.teamIndex = TeamIndex.Player;
+        trooper.master.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy.gameObject = player.gameObject;
+        Frames(90); // the spawn-in ends
+        Assert.True(trooper.skillLocator.secondary.ExecuteIfReady());
+        Assert.IsType<TrooperShot>(EntityStateMachine.FindByCustomName(trooper.gameObject, "Weapon").state);
+        Frames(40); // the wind-up
+        var shot = UnityEngine.Object.FindObjectsOfType<RoR2.Projectile.ProjectileController>().Single(p => p.owner == trooper.gameObject);
+        made.Add(shot.gameObject);
+        Assert.Equal(Enemies.ShotFor("trooper_ranged_shot").name, shot.name);
+        float from = shot.transform.position.z;
+        Frames(5);
+        Assert.True(shot.transform.position.z > from);
+        return shot;
     });
 
     [Fact]

@@ -32,6 +32,9 @@ namespace RoR2.ContentManagement
                 ["RoR2/Base/Lemurian/LemurianBody.prefab"] = (typeof(GameObject), () => Monster("LemurianBody")),
                 ["RoR2/Base/Lemurian/LemurianMaster.prefab"] = (typeof(GameObject), () => Master("LemurianMaster", "LemurianBody")),
                 ["RoR2/Base/Lemurian/cscLemurian.asset"] = (typeof(CharacterSpawnCard), () => Card("cscLemurian", "LemurianMaster")),
+                ["RoR2/Base/Lemurian/Fireball.prefab"] = (typeof(GameObject), () => Fireball()),
+                ["RoR2/Base/Lemurian/FireballGhost.prefab"] = (typeof(GameObject), () => Prefab("FireballGhost", typeof(Projectile.ProjectileGhostController))),
+                ["RoR2/Base/Tooth/HealPack.prefab"] = (typeof(GameObject), () => HealPack()),
             };
         }
 
@@ -134,6 +137,30 @@ namespace RoR2.ContentManagement
             card.name = name;
             card.prefab = (GameObject)Load("RoR2/Base/" + masterKey.Replace("Master", "") + "/" + masterKey + ".prefab");
             return card;
+        }
+
+        GameObject Prefab(string name, params Type[] parts)
+        {
+            var go = new GameObject(name, parts);
+            go.transform.SetParent(Root(), false);
+            return go;
+        }
+
+        // A lobbed projectile: its controller, damage, straight flight and rigidbody.
+        GameObject Fireball() => Prefab("Fireball", typeof(UnityEngine.Networking.NetworkIdentity), typeof(Projectile.ProjectileController),
+            typeof(Projectile.ProjectileDamage), typeof(Projectile.ProjectileSimple), typeof(Rigidbody));
+
+        // A healing orb: its team, its timer, and a trigger child that heals and removes the whole orb.
+        GameObject HealPack()
+        {
+            var pack = Prefab("HealPack", typeof(UnityEngine.Networking.NetworkIdentity), typeof(TeamFilter), typeof(DestroyOnTimer));
+            var trigger = new GameObject("PickupTrigger");
+            trigger.transform.SetParent(pack.transform, false);
+            trigger.AddComponent<SphereCollider>().isTrigger = true;
+            var pickup = trigger.AddComponent<HealthPickup>();
+            pickup.baseObject = pack;
+            pickup.teamFilter = pack.GetComponent<TeamFilter>();
+            return pack;
         }
 
         object Load(string key)
