@@ -46,6 +46,7 @@ public class EnemiesTests : IDisposable
 
     public void Dispose()
     {
+        foreach (var orb in SoulOrb.Live.ToArray()) UnityEngine.Object.Destroy(orb.gameObject);
         foreach (var go in made)
         {
             var master = go ? go.GetComponent<CharacterMaster>() : null;
@@ -137,7 +138,6 @@ public class EnemiesTests : IDisposable
         Assert.IsType<EnemyDeath>(BodyState(body));
         Assert.Equal(before + 1, SoulOrb.Spawned);
         var orb = SoulOrb.Live.Last();
-        made.Add(orb.gameObject);
         Assert.Equal(body.corePosition, orb.transform.position);
         Frames(60); // armed after the row's arm time
         uint money = player.master.money;
