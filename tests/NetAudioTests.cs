@@ -21,7 +21,7 @@ public class NetAudioTests : IDisposable
     public void Dispose() { foreach (var o in made) UnityEngine.Object.Destroy(o); }
 
     // Events the tests play, each with one short clip (16-bit mono at 44.1 kHz).
-    static readonly string[] Events = { "Haze.Finesse.Dagger.Cast", "Haze.Finesse.Dagger.Projectile.Hit", "vo:haze/haze_select" };
+    static readonly string[] Events = { "Haze.Finesse.Dagger.Cast", "Haze.Finesse.Dagger.Projectile.Hit", "vo:haze/haze_select", "vo:haze/haze_killstreak_start" };
     static readonly object gate = new object();
     static bool audio;
 
@@ -133,6 +133,42 @@ public class NetAudioTests : IDisposable
             Assert.Equal(spoken + 1, Voice.Spoken);
         }
         finally { UnityEngine.Object.Destroy(stage.gameObject); }
+    }
+
+    // Kills less than 1.5 s apart make one streak, and the streak's fourth kill plays its line 0.4 s later; a slower
+    // kill starts the count over.
+    [Fact]
+    public void Voice_StreakLinePlaysOnTheFourthQuickKill()
+    {
+        Audio();
+        bool server = NetworkServer.active;
+        if (!server) NetworkServer.Listen(7777);
+        try
+        {
+            var hero = Body("haze");
+            void Kills(int n)
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    var victim = UnityEngine.Object.Instantiate(Survivors.Bodies["abrams"]).GetComponent<CharacterBody>();
+                    made.Add(victim.gameObject);
+                    victim.healthComponent.health = 100f;
+                    victim.healthComponent.Suicide(hero.gameObject);
+                }
+            }
+            Loop.Step(3f);
+            Thread.Sleep(200); // a line still playing holds the streak's line back: the last one has played out
+            int spoken = Voice.Spoken;
+            Kills(3);
+            Loop.Step(2f);
+            Kills(3);
+            Loop.Step(1f);
+            Assert.Equal(spoken, Voice.Spoken);
+            Kills(1);
+            Loop.Step(0.5f);
+            Assert.Equal(spoken + 1, Voice.Spoken);
+        }
+        finally { if (!server) NetworkServer.Shutdown(); }
     }
 
     // Started by Lorviro (its lorviro.properties is there), the title screen opens a lobby of this player's own and
