@@ -76,7 +76,7 @@ public class HudTests : System.IDisposable
     [Fact]
     public void AmmoCounter_ShowsTheClip_AndFollowsAShotAndTheReload()
     {
-        var (body, user, hud, icon) = Player();
+        var (body, _, hud, icon) = Player();
         var rt = body.GetComponent<HeroRuntime>();
         var clip = (int)Survivors.GunRow(body).ClipSize;
         // The secondary's icon gets a line only for a gun row; haze's secondary is not one.
@@ -95,8 +95,7 @@ public class HudTests : System.IDisposable
         Assert.Equal($"{clip - 1}/{clip}", text.text);
         Assert.Equal(Color.white, text.color);
 
-        rt.ManualReload();
-        Loop.Step();
+        PressF();
         Assert.True(rt.Reloading);
         Assert.Equal(new Color(0.6f, 0.6f, 0.6f), text.color);
         for (int i = 0; i < 600 && rt.Reloading; i++) Loop.Step();
