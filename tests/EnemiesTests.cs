@@ -147,7 +147,7 @@ public class EnemiesTests : IDisposable
     });
 
     [Fact]
-    public void Medic_PulseHealsTheHurtAllyNearIt_AndItsDeathLeavesAHealthPackForThePlayers() => Server(() =>
+    public void Medic_FollowsAndHealsTheHurtAllyNearIt_AndItsDeathLeavesAHealthPackForThePlayers() => Server(() =>
     {
         var ally = Summon("trooper_melee", new Vector3(300, 0, 0));
         ally.healthComponent.TakeDamage(new DamageInfo { damage = 50f, position = ally.corePosition });
@@ -155,6 +155,7 @@ public class EnemiesTests : IDisposable
         var medic = Summon("trooper_medic", new Vector3(303, 0, 0));
         Assert.True(medic.GetComponent<MedicPulse>().Pulses > 0);
         Assert.True(ally.healthComponent.health > hurt);
+        Assert.Same(ally.gameObject, medic.master.GetComponent<RoR2.CharacterAI.BaseAI>().customTarget.gameObject); // it keeps behind the ally
 
         medic.healthComponent.Suicide();
         var pack = UnityEngine.Object.FindObjectsOfType<HealthPickup>().Last();
@@ -195,6 +196,16 @@ public class EnemiesTests : IDisposable
         Assert.IsType<TrooperSwing>(EntityStateMachine.FindByCustomName(trooper.gameObject, "Weapon").state);
         Frames(60);
         Assert.True(player.healthComponent.health < player.healthComponent.fullHealth);
+        return trooper;
+    });
+
+    [Fact]
+    public void Hurt_AHeavyHitStaggersATrooperIntoItsHurtState() => Server(() =>
+    {
+        var trooper = Summon("trooper_melee", new Vector3(-900, 0, 0));
+        Frames(90); // the spawn-in ends
+        trooper.healthComponent.TakeDamage(new DamageInfo { damage = 50f, position = trooper.corePosition });
+        Assert.IsType<EnemyHurt>(BodyState(trooper));
         return trooper;
     });
 }
