@@ -69,11 +69,22 @@ public class NetAudioTests : IDisposable
         return body;
     }
 
+    // The content load's end puts the mod in the network mod list: its version and the heroes built (billy failed), once.
+    [Fact]
+    public void Net_ModListEntry_NamesTheBuiltHeroes_Once()
+    {
+        Net.RegisterModList();
+        var entry = Assert.Single(NetworkModCompatibilityHelper.networkModList, e => e.StartsWith("lorviro.deadlockofrain;"));
+        var heroes = entry.Split(';')[2].Split(',');
+        Assert.Equal(new[] { "lorviro.deadlockofrain", Net.CoopVersion }, entry.Split(';')[..2]);
+        Assert.Contains("haze", heroes);
+        Assert.DoesNotContain("billy", heroes);
+    }
+
     [Fact]
     public void Relay_SoundSent_IsReceivedAndPlaysTheRowsEvent()
     {
         Audio();
-        Assert.Contains("lorviro.deadlockofrain;" + Net.CoopVersion + ";haze,", string.Join("|", NetworkModCompatibilityHelper.networkModList));
         int played = DeadlockAudio.Played;
         Relay.Sound("haze_sleep_dagger", "hit", Vector3.zero);
         Loop.Step();
@@ -107,6 +118,7 @@ public class NetAudioTests : IDisposable
     [Fact]
     public void Skill_CastPlaysItsSoundRowsEvent()
     {
+        Assert.Contains("no Deadlock sounds in cache", start.Log.ToString()); // the start's cache had none
         Audio();
         var body = Body("haze");
         int played = DeadlockAudio.Played;
