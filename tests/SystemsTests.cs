@@ -106,9 +106,8 @@ public class SystemsTests : IDisposable
     }
 
     [Fact]
-    public void FirstRun_TitleSceneShowsTheProblem_AndTheOverlayLeavesOnceTheHeroesAreBuilt()
+    public void FirstRun_TitleSceneShowsTheProblem_AndTheOverlayShowsTheBuildUntilItLeaves()
     {
-        Assert.True(UnityEngine.Object.FindObjectOfType<FirstRunOverlay>());
         FirstRun.Problem = "The Deadlock heroes are missing.";
         SceneManager.LoadScene("title");
         for (int i = 0; i < 90; i++) Loop.Step();
@@ -120,8 +119,22 @@ public class SystemsTests : IDisposable
         box.buttons.Single().Press();
         Assert.DoesNotContain(box, SimpleDialogBox.instancesList);
 
-        // The content load ended the building (FirstRun.DoneAt); the overlay goes 8 s after that.
-        for (int i = 0; i < 20; i++) Loop.Step(1f);
+        // A build as the content load reports it, on the overlay (the start's, or a new one once that has gone).
+        FirstRunOverlay.Show();
+        FirstRun.BuildBegin(2);
+        FirstRun.BuildHero("Haze");
+        Loop.Step();
+        Assert.Contains("Deadlock of Rain: building Haze (1 of 2)", GUI.Shown);
+        FirstRun.BuildHeroDone("Haze", null);
+        FirstRun.BuildHero("Billy");
+        FirstRun.BuildHeroDone("Billy", "no model");
+        FirstRun.BuildEnd();
+        Loop.Step();
+        Assert.Contains(char.ToUpper(FirstRun.Status[0]) + FirstRun.Status.Substring(1), GUI.Shown);
+        Assert.Contains("A hero that couldn't be read keeps a red ! tile in character select; hover it for why.", GUI.Shown);
+        Assert.Contains("Billy: NOT AVAILABLE (no model)", GUI.Shown);
+        // It goes 8 s after the build is done.
+        for (int i = 0; i < 12; i++) Loop.Step(1f);
         Assert.False(UnityEngine.Object.FindObjectOfType<FirstRunOverlay>());
     }
 

@@ -465,6 +465,10 @@ namespace UnityEngine
             foreach (var m in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (var b in behaviours.ToArray())
                     if (b && b.isActiveAndEnabled && b.started) b.Call(m);
+            GUI.BeginPass();
+            foreach (var b in behaviours.ToArray())
+                if (b && b.isActiveAndEnabled && b.started) b.Call("OnGUI");
+            GUI.EndPass();
             foreach (var t in timers.Where(t => t.at <= Time.time).ToArray()) { timers.Remove(t); if (t.owner.Item1 == null || repeating.Contains(t.owner)) t.run(); }
             foreach (var c in coroutines.ToArray()) Advance(c);
             coroutines.RemoveAll(c => c.done);

@@ -1,6 +1,6 @@
 // Stand-in for the engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent): calls record what would be shown
-// in GUI.Shown (cleared by GUI.NextFrame); GUI.Button is true when a click queued with GUI.Click lies in its rect.
-// Nothing is drawn.
+// in GUI.Shown (cleared by GUI.NextFrame and by each Loop.Step, which calls the behaviours' OnGUI after LateUpdate);
+// GUI.Button is true when a click queued with GUI.Click lies in its rect. Nothing is drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -60,6 +60,10 @@ namespace UnityEngine
         static readonly Stack<Vector2> offsets = new Stack<Vector2>();
         public static void Click(Vector2 screenPoint) => clicks.Add(screenPoint);
         public static void NextFrame() { Shown.Clear(); clicks.Clear(); offsets.Clear(); Event.current = new Event(EventType.Repaint); }
+        // The frame's GUI pass as Loop.Step runs it: what was shown before is cleared, the OnGUI calls see the clicks and the
+        // event queued before the step, and then those are used up.
+        internal static void BeginPass() { Shown.Clear(); offsets.Clear(); }
+        internal static void EndPass() { clicks.Clear(); Event.current = new Event(EventType.Repaint); }
 
         static Vector2 Offset() { var o = Vector2.zero; foreach (var v in offsets) o += v; return o; }
         public static void Label(Rect r, string text, GUIStyle style) => Shown.Add(text);
