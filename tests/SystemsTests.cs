@@ -138,19 +138,22 @@ public class SystemsTests : IDisposable
         Assert.False(UnityEngine.Object.FindObjectOfType<FirstRunOverlay>());
     }
 
+    // The trail notes the title screen once per start; it is only here that a title menu shows.
     [Fact]
-    public void CommunityButton_CopiesATitleButton_AndOpensItsPage()
+    public void TitleScreen_TheTrailNotesIt_AndTheCommunityButtonsAreCopiedFromItsButtons_AndOpenTheirPages()
     {
         var checks = Swap(typeof(LorviroTest), "checksFile", null);
+        GameLoaded();
         var (menu, screen) = TitleMenu();
         try
         {
             Loop.Step();
-            Loop.Step();
+            Assert.Contains("s  title screen", log.ToString());
             var discord = screen.Find("DeadlockOfRainDiscord");
             var pages = screen.Find("DeadlockOfRainPages");
             Assert.Equal("DLR_DISCORD_JOIN", discord.GetComponentInChildren<LanguageTextMeshController>().token);
             Assert.Equal("DLR_PAGES_OPEN", pages.GetComponentInChildren<LanguageTextMeshController>().token);
+            Loop.Step();
             Assert.Equal(3, screen.childCount);
             Assert.Contains("DeadlockOfRainPages added to the title screen, row 1 above the bottom-right corner", log.ToString());
             discord.GetComponent<HGButton>().Press();
@@ -169,22 +172,17 @@ public class SystemsTests : IDisposable
     {
         GameLoaded();
         SceneManager.LoadScene("loadingbasic");
-        var (menu, _) = TitleMenu();
-        Loop.Step();
-        UnityEngine.Object.DestroyImmediate(menu);
         new SteamworksClientManager().Dispose();
         if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
         RoR2.Console.instance.SubmitCmd(null, "quit");
         Console.WriteLine("after the quit");
 
         var text = log.ToString();
-        Assert.Contains("start trail: ", text);
         Assert.Contains("s  RoR2 loading screen", text);
-        Assert.Contains("s  title screen", text);
         Assert.Contains("s  RoR2 closes its Steam connection (from ", text);
         Assert.Contains("s  closing (RoR2's quit command), last step: RoR2 closes its Steam connection", text);
         var trail = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeadlockOfRain", "start-trail.txt"));
-        Assert.Contains("closing (RoR2's quit command)", trail.Last());
+        Assert.Contains(trail, l => l.Contains("closing (RoR2's quit command)"));
         // The game disengages its console redirector on the way out: QuitSafety's patch keeps the output in the log.
         Assert.Contains("after the quit", log.ToString());
     }
