@@ -86,10 +86,9 @@ public class EnemiesTests : IDisposable
         Assert.Same(Enemies.Masters["trooper_melee"], Enemies.Cards["trooper_melee"].prefab);
     }
 
-    [Fact]
-    public void Director_WokenStageTakesTheTroopers_AndTheDirectorSpawnsOneInItsSpawnState()
+    // A stage's monster pool: the Lemurian (the ranged Trooper's counterpart) at weight 2, and an empty family category.
+    private static DccsPool Pool()
     {
-        // the stage's pool: the Lemurian (the ranged Trooper's counterpart) at weight 2, and an empty family category
         var lemurian = ScriptableObject.CreateInstance<CharacterSpawnCard>();
         lemurian.name = "cscLemurian";
         var dccs = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
@@ -100,12 +99,31 @@ public class EnemiesTests : IDisposable
             new DccsPool.Category { name = "Standard", alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = dccs, weight = 1f } } },
             new DccsPool.Category { name = "Family" },
         };
+        return pool;
+    }
+
+    // The stage wakes with its pool (its ClassicStageInfo's Awake); its pool's card selection.
+    private DirectorCardCategorySelection Wake(DccsPool pool)
+    {
         var stage = new GameObject("stage");
         stage.SetActive(false);
         stage.AddComponent<ClassicStageInfo>().monsterDccsPool = pool;
         made.Add(stage);
         stage.SetActive(true);
+        return pool.poolCategories[0].alwaysIncluded[0].dccs;
+    }
 
+    private static bool Spawns(CombatDirector director, DirectorCardCategorySelection dccs, string id, Transform at = null)
+    {
+        director.PrepareNewMonsterWave(dccs.categories[0].cards.Single(c => c.spawnCard == Enemies.Cards[id]));
+        return director.AttemptSpawnOnTarget(at);
+    }
+
+    [Fact]
+    public void Director_WokenStageTakesTheTroopers_AndTheDirectorSpawnsOneInItsSpawnState()
+    {
+        var pool = Pool();
+        var dccs = Wake(pool);
         var cards = dccs.categories[0].cards;
         Assert.Equal(2, cards.Single(c => c.spawnCard == Enemies.Cards["trooper_ranged"]).selectionWeight);
         Assert.Contains(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
@@ -117,14 +135,39 @@ public class EnemiesTests : IDisposable
         var far = new GameObject("far").transform;
         far.position = new Vector3(0, 0, 5000);
         made.Add(far.gameObject);
-        director.PrepareNewMonsterWave(cards.Single(c => c.spawnCard == Enemies.Cards["trooper_medic"]));
-        Assert.False(director.AttemptSpawnOnTarget(far));
-        director.PrepareNewMonsterWave(cards.Single(c => c.spawnCard == Enemies.Cards["trooper_melee"]));
-        Assert.True(director.AttemptSpawnOnTarget(null));
+        Assert.False(Spawns(director, dccs, "trooper_medic", far));
+        Assert.True(Spawns(director, dccs, "trooper_melee"));
         made.AddRange(director.spawnedObjects);
         var body = director.spawnedObjects[0].GetComponent<CharacterMaster>().GetBody();
         Assert.Equal("trooper_melee", EnemyTag.Of(body));
         Assert.IsType<EnemySpawn>(BodyState(body));
+    }
+
+    // Unticked in the lobby, the Troopers leave the next woken stage's pool and the director turns their cards down;
+    // ticked again, they come back.
+    [Fact]
+    public void Director_TroopersSwitchedOffInTheLobby_LeaveThePoolAndAreRefused()
+    {
+        // the lobby's Troopers box comes with the game's items category, as its rule catalog starts
+        if (TrooperRule.Def == null)
+            RuleCatalog.AddCategory("RULE_HEADER_ITEMS", "", Color.white, "", "", null, RuleCatalog.RuleCategoryType.VoteResultGrid, default);
+        var pool = Pool();
+        var dccs = Wake(pool);
+        var director = new GameObject("director").AddComponent<CombatDirector>();
+        made.Add(director.gameObject);
+        director.monsterCredit = 100;
+        var run = new GameObject("Run").AddComponent<Run>();
+        made.Add(run.gameObject);
+        run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is false));
+        Assert.False(Spawns(director, dccs, "trooper_melee"));
+        Wake(pool);
+        Assert.DoesNotContain(dccs.categories[0].cards, c => Enemies.Cards.ContainsValue((CharacterSpawnCard)c.spawnCard));
+        Assert.DoesNotContain(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
+
+        run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is true));
+        Wake(pool);
+        Assert.True(Spawns(director, dccs, "trooper_melee"));
+        made.AddRange(director.spawnedObjects);
     }
 
     [Fact]
