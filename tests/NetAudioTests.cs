@@ -40,6 +40,11 @@ public class NetAudioTests : IDisposable
                 File.WriteAllBytes(Path.Combine(dir, "clip_" + i + ".wav"), Wav(0.1f));
                 index.Append($"  \"{Events[i]}\": {{ \"volume\": 1, \"files\": [\"clip_{i}.wav\"] }},\n");
             }
+            // A bank whose clip is missing, one whose clip is 8-bit, and one whose clips name their takes.
+            File.WriteAllBytes(Path.Combine(dir, "eight.wav"), Wav(0.1f, 8));
+            foreach (var take in new[] { "vo_x_04.wav", "vo_x_07.wav", "vo_x_last.wav" }) File.WriteAllBytes(Path.Combine(dir, take), Wav(0.1f));
+            index.Append("  \"Bank.Missing\": { \"files\": [\"missing.wav\"] },\n  \"Bank.EightBit\": { \"files\": [\"eight.wav\"] },\n");
+            index.Append("  \"Bank.Takes\": { \"volume\": 0.5, \"files\": [\"vo_x_04.wav\", \"vo_x_07.wav\", \"vo_x_last.wav\"] }\n");
             File.WriteAllText(Path.Combine(dir, "sounds.json"), index.Append("}\n").ToString());
             DeadlockAudio.Init();
             for (int i = 0; i < 200 && !DeadlockAudio.Loaded; i++) Thread.Sleep(10);
@@ -47,13 +52,13 @@ public class NetAudioTests : IDisposable
         }
     }
 
-    static byte[] Wav(float seconds)
+    static byte[] Wav(float seconds, short bits = 16)
     {
         int frames = (int)(44100 * seconds);
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
         w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
-        w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(44100); w.Write(44100 * 2); w.Write((short)2); w.Write((short)16);
+        w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(44100); w.Write(44100 * 2); w.Write((short)2); w.Write(bits);
         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 2);
         for (int f = 0; f < frames; f++) w.Write((short)(8000 * Math.Sin(f * 2 * Math.PI * 440 / 44100)));
         return ms.ToArray();
@@ -113,6 +118,19 @@ public class NetAudioTests : IDisposable
             network.StopHost();
             UnityEngine.Object.Destroy(network.gameObject);
         }
+    }
+
+    // The cache's sound index: an event plays only with a readable 16-bit clip; its takes are the numbers closing the
+    // clips' file names (-1 for none), in the index's order.
+    [Fact]
+    public void Audio_IndexKeepsReadableClips_WithTheirTakes()
+    {
+        Audio();
+        Assert.True(DeadlockAudio.Has("Haze.Finesse.Dagger.Cast"));
+        Assert.False(DeadlockAudio.Has("Bank.Missing"));
+        Assert.False(DeadlockAudio.Has("Bank.EightBit"));
+        Assert.False(DeadlockAudio.Has("none"));
+        Assert.Equal(new[] { 4, 7, -1 }, DeadlockAudio.Takes("Bank.Takes"));
     }
 
     [Fact]
