@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DeadlockOfRain;
 using RoR2;
 using UnityEngine;
@@ -14,10 +15,20 @@ public class SkillsGunTests : System.IDisposable
     readonly List<CharacterBody> spawned = new List<CharacterBody>();
     Hosted hosted;
 
-    public SkillsGunTests(Started start) { }
+    // The damage each body took, hit by hit, as the game reports it.
+    readonly List<DamageReport> reports = new List<DamageReport>();
+
+    public SkillsGunTests(Started start) => GlobalEventManager.onServerDamageDealt += Tally;
+
+    void Tally(DamageReport r) => reports.Add(r);
+
+    List<float> Hits(CharacterBody body) => reports.FindAll(r => r.victimBody == body).ConvertAll(r => r.damageDealt);
+
+    float Taken(CharacterBody body) => Hits(body).Sum();
 
     public void Dispose()
     {
+        GlobalEventManager.onServerDamageDealt -= Tally;
         foreach (var b in spawned) if (b) Object.Destroy(b.gameObject);
         hosted?.Dispose();
     }
@@ -77,12 +88,11 @@ public class SkillsGunTests : System.IDisposable
         var (haze, target) = Pair("haze", "abrams", 10f);
         var row = Survivors.RowFor(haze.skillLocator.primary);
         var rt = haze.GetComponent<HeroRuntime>();
-        float hp = target.healthComponent.health;
         haze.inputBank.skill1.PushState(true);
         Assert.True(haze.skillLocator.primary.ExecuteIfReady());
         Loop.Step();
         Assert.IsType<DeadlockOfRain.States.GunAuto>(Weapon(haze));
-        Assert.Equal(hp - Hit(haze, target, row.DamagePct), target.healthComponent.health, 3);
+        Assert.Equal(Hit(haze, target, row.DamagePct), Taken(target), 1);
         Assert.Equal((int)row.ClipSize - 1, rt.Ammo);
         Steps(row.Interval * 10f);
         Assert.Equal((int)row.ClipSize - 11, rt.Ammo);
@@ -100,24 +110,22 @@ public class SkillsGunTests : System.IDisposable
     {
         var (seven, target) = Pair("seven", "haze", 5f);
         var row = Survivors.RowFor(seven.skillLocator.primary);
-        float hp = target.healthComponent.health;
         seven.inputBank.skill1.PushState(true);
         Assert.True(seven.skillLocator.primary.ExecuteIfReady());
         Steps(row.Interval * 0.9f);
         seven.inputBank.skill1.PushState(false);
         Assert.Equal((int)row.ClipSize - (int)row.Burst, seven.GetComponent<HeroRuntime>().Ammo);
-        Assert.Equal(hp - row.Burst * Hit(seven, target, row.DamagePct), target.healthComponent.health, 2);
+        Assert.Equal(row.Burst * Hit(seven, target, row.DamagePct), Taken(target), 1);
         Steps(row.Interval);
         Assert.IsType<EntityStates.Idle>(Weapon(seven));
 
         var (abrams, wall) = Pair("abrams", "abrams", 2f, 20f);
         var gun = Survivors.RowFor(abrams.skillLocator.primary);
-        hp = wall.healthComponent.health;
         abrams.inputBank.skill1.PushState(true);
         Assert.True(abrams.skillLocator.primary.ExecuteIfReady());
         Loop.Step();
         Assert.Equal((int)gun.ClipSize - 1, abrams.GetComponent<HeroRuntime>().Ammo);
-        Assert.Equal(hp - gun.Pellets * Hit(abrams, wall, gun.DamagePct), wall.healthComponent.health, 2);
+        Assert.Equal(gun.Pellets * Hit(abrams, wall, gun.DamagePct), Taken(wall), 1);
     }
 
     [Fact]
@@ -141,24 +149,80 @@ public class SkillsGunTests : System.IDisposable
         Host();
         var (abrams, target) = Pair("abrams", "haze", 8f);
         var charge = Survivors.RowFor(abrams.skillLocator.utility);
-        float hp = target.healthComponent.health;
-        Assert.True(abrams.skillLocator.utility.ExecuteIfReady());
+                Assert.True(abrams.skillLocator.utility.ExecuteIfReady());
         Steps(0.5f);
         Assert.True(Ahead(abrams) > charge.Speed * 0.4f);
-        Assert.Equal(Mathf.Max(0f, hp - Hit(abrams, target, charge.DamagePct)), target.healthComponent.health, 2);
+        Assert.Equal(Mathf.Min(target.healthComponent.fullHealth, Hit(abrams, target, charge.DamagePct)), Taken(target), 1);
 
         (abrams, target) = Pair("abrams", "haze", 12f, 20f);
         var haymaker = Survivors.RowFor(abrams.skillLocator.special);
-        hp = target.healthComponent.health;
         Assert.True(abrams.skillLocator.special.ExecuteIfReady());
         Steps(haymaker.Interval + 12f / haymaker.Speed + 0.1f);
         Assert.True(Ahead(abrams) > 6f);
-        Assert.True(target.healthComponent.health < hp);
+        Assert.True(Taken(target) > 0f);
 
         var infernus = Spawn("infernus", new Vector3(40f, 0f, 0f));
         var dash = Survivors.RowFor(infernus.skillLocator.utility);
         Assert.True(infernus.skillLocator.utility.ExecuteIfReady());
         Steps(0.5f);
         Assert.True(Ahead(infernus) >= infernus.moveSpeed * dash.MoveSpeedMult * 0.45f);
+    }
+
+    // The shooter holds the trigger for one shot of its primary.
+    static void Shoot(CharacterBody shooter)
+    {
+        shooter.inputBank.skill1.PushState(true);
+        Assert.True(shooter.skillLocator.primary.ExecuteIfReady());
+        Loop.Step();
+        shooter.inputBank.skill1.PushState(false);
+    }
+
+    [Fact]
+    public void PatternGuns_EachPelletHits_GooGunsBoltSplatsOnTheTarget()
+    {
+        Host();
+        float side = 0f;
+        foreach (var hero in new[] { "mokrill", "ratking" })
+        {
+            var (shooter, target) = Pair(hero, "abrams", 3f, side += 20f);
+            var gun = Survivors.RowFor(shooter.skillLocator.primary);
+            Shoot(shooter);
+            int pellets = gun.Pattern == "krill" ? 4 : (int)gun.Pellets;
+            Assert.Equal(pellets * Hit(shooter, target, gun.DamagePct), Taken(target), 1);
+        }
+
+        var (viscous, mark) = Pair("viscous", "abrams", 10f, side + 20f);
+        var goo = Survivors.RowFor(viscous.skillLocator.primary);
+        Shoot(viscous);
+        Assert.Equal(0f, Taken(mark));
+        Steps(10f / goo.Speed + 0.05f);
+        Assert.Equal(Hit(viscous, mark, goo.DamagePct), Taken(mark), 1);
+        Assert.True(Buffs.Count(mark, goo.Buff) > 0);
+    }
+
+    [Fact]
+    public void Melee_PlacedPunchLandsOnTheMark_PhantomStrikeCutsFromBehindTheTarget()
+    {
+        Host();
+        var (viscous, target) = Pair("viscous", "abrams", 8f);
+        var punch = Survivors.RowFor(viscous.skillLocator.special);
+        Assert.True(viscous.skillLocator.special.ExecuteIfReady());
+        Loop.Step();
+        viscous.inputBank.skill1.PushState(true);
+        Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.PunchStrike>(Weapon(viscous));
+        Steps(punch.Duration + 0.05f);
+        Assert.Equal(Hit(viscous, target, punch.DamagePct), Taken(target), 1);
+
+        var (haze, mark) = Pair("haze", "abrams", 10f, 20f);
+        var strike = Survivors.RowFor(haze.skillLocator.special);
+        Assert.True(haze.skillLocator.special.ExecuteIfReady());
+        Loop.Step();
+        Assert.True(Ahead(haze) > 10f);
+        Steps(strike.Duration);
+        // Each cut puts the row's BuffStacks on the target; the cut that brings them to the buff's TriggerStacks sets
+        // off its trigger hit as well.
+        Assert.Equal((int)strike.Burst + 1, Hits(mark).Count);
+        Assert.Equal(Hit(haze, mark, strike.DamagePct), Hits(mark)[0], 1);
     }
 }

@@ -19,7 +19,7 @@ namespace UnityEngine
         static int nextId = 1;
         readonly int id = nextId++;
         internal bool destroyed;
-        bool dying; // being destroyed: still itself in its own OnDisable/OnDestroy, as in the engine
+        internal bool dying; // being destroyed: still itself (though no longer active) in its own OnDisable/OnDestroy
         string objName;
         public virtual string name { get => objName; set => objName = value; }
         public HideFlags hideFlags { get; set; }
@@ -125,7 +125,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => active;
-        public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => active && !destroyed && !dying && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool isStatic { get; set; }
         public SceneManagement.Scene scene => default;
 
@@ -196,7 +196,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
-            g.AddComponent<MeshFilter>();
+            g.AddComponent<MeshFilter>().sharedMesh = Builtin(type);
             g.AddComponent<MeshRenderer>();
             switch (type)
             {
@@ -206,6 +206,24 @@ namespace UnityEngine
                 default: g.AddComponent<BoxCollider>(); break;
             }
             return g;
+        }
+
+        // The primitives' built-in meshes, shared by every primitive of the type and kept: here each is the box the shape
+        // fills (a unit sphere or cube, a capsule or cylinder two tall, a plane ten wide, a unit quad), two triangles a side.
+        static readonly Dictionary<PrimitiveType, Mesh> builtin = new Dictionary<PrimitiveType, Mesh>();
+
+        static Mesh Builtin(PrimitiveType type)
+        {
+            if (builtin.TryGetValue(type, out var mesh)) return mesh;
+            var e = type == PrimitiveType.Plane ? new Vector3(5f, 0f, 5f) : type == PrimitiveType.Quad ? new Vector3(0.5f, 0.5f, 0f)
+                : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(0.5f, 1f, 0.5f) : new Vector3(0.5f, 0.5f, 0.5f);
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z);
+            mesh = new Mesh { name = type.ToString(), vertices = corners,
+                triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
+            mesh.RecalculateBounds();
+            mesh.RecalculateNormals();
+            return builtin[type] = mesh;
         }
 
         internal override void OnDestroyed()
