@@ -92,6 +92,7 @@ namespace RoR2.ContentManagement
             body.AddComponent<TeamComponent>();
             body.AddComponent<CharacterMotor>();
             body.AddComponent<InputBankTest>();
+            body.AddComponent<EquipmentSlot>();
             Machine(body, "Body", typeof(EntityStates.GenericCharacterMain));
             Machine(body, "Weapon", typeof(EntityStates.Idle));
             body.AddComponent<CharacterBody>();

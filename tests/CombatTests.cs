@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using DeadlockOfRain;
+using DeadlockOfRain.States;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+// Buffs, equipment and hits on hero bodies instantiated from Survivors.Bodies (at Origin, apart from other tests'),
+// through the host's own joins: RecalculateStats (the mod's stat patch), the equipment slot's action, the damage
+// event of HealthComponent.TakeDamage and the out-of-bounds zone. The game is hosted (server listening, the game's
+// event manager) while a test runs; what a test made is taken away after it.
+[Collection("start")]
+public class CombatTests : System.IDisposable
+{
+    static readonly Vector3 Origin = new Vector3(-400f, 1000f, 0f);
+    readonly List<GameObject> made = new List<GameObject>();
+    readonly bool listen = !NetworkServer.active;
+    readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
+
+    public CombatTests(Started start) { if (listen) NetworkServer.Listen(0); }
+
+    public void Dispose()
+    {
+        foreach (var go in made) if (go) Object.Destroy(go);
+        if (events) Object.Destroy(events);
+        Loop.Step();
+        if (listen) NetworkServer.Shutdown();
+    }
+
+    CharacterBody Spawn(string hero, Vector3 at, TeamIndex team = TeamIndex.Monster)
+    {
+        var go = Object.Instantiate(Survivors.Bodies[hero], Origin + at, Quaternion.identity);
+        go.SetActive(true);
+        go.GetComponent<TeamComponent>().teamIndex = team;
+        made.Add(go);
+        Loop.Step();
+        return go.GetComponent<CharacterBody>();
+    }
+
+    // A player's hero as a run spawns it: its master (with inventory and player controller) makes the body.
+    CharacterBody Player(string hero, Vector3 at)
+    {
+        var go = new GameObject(hero + "Master", typeof(Inventory), typeof(PlayerCharacterMasterController));
+        var master = go.AddComponent<CharacterMaster>();
+        master.bodyPrefab = Survivors.Bodies[hero];
+        master.teamIndex = TeamIndex.Player;
+        var body = master.SpawnBody(Origin + at, Quaternion.identity);
+        made.Add(go);
+        made.Add(body.gameObject);
+        Loop.Step();
+        return body;
+    }
+
+    static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
+
+    static void Hit(CharacterBody attacker, CharacterBody victim, float damage, DamageSource source = DamageSource.Primary, bool crit = false)
+        => victim.healthComponent.TakeDamage(new DamageInfo
+        {
+            attacker = attacker.gameObject, inflictor = attacker.gameObject, damage = damage, crit = crit, procCoefficient = 1f,
+            position = victim.corePosition, damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, source)
+        });
+
+    [Fact]
+    public void Buff_AppliedChangesTheStatsItsRowNames_OnTheNextRecalculation()
+    {
+        var haze = Spawn("haze", Vector3.zero, TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        var boss = Spawn("abrams", new Vector3(10f, 0f, 10f));
+        boss.isChampion = true;
+        float speed = foe.moveSpeed, attack = foe.attackSpeed, health = haze.maxHealth;
+
+        Buffs.Apply(haze, foe, "napalm_slow");
+        Loop.Step();
+        Assert.Equal(speed / 1.389f, foe.moveSpeed, 3);
+
+        // Goo: linear -8% move and attack speed per stack; a champion takes half.
+        Buffs.Clear(foe, "napalm_slow");
+        Buffs.AddStacks(haze, foe, "gooed", 3);
+        Buffs.AddStacks(haze, boss, "gooed", 3);
+        Loop.Step();
+        Assert.Equal(speed * 0.76f, foe.moveSpeed, 3);
+        Assert.Equal(attack * 0.76f, foe.attackSpeed, 3);
+        Assert.Equal(speed * 0.88f, boss.moveSpeed, 3);
+
+        // A permanent stacking buff: +2 max health a stack.
+        for (int i = 0; i < 5; i++) Buffs.AddTimed(haze, "tag_team_health");
+        Loop.Step();
+        Assert.Equal(health + 10f, haze.maxHealth, 3);
+
+        // Timed stacks run out, and the stats come back with them.
+        Steps(3.1f);
+        Assert.Equal(0, Buffs.Count(foe, "gooed"));
+        Assert.Equal(speed, foe.moveSpeed, 3);
+        Assert.Equal(attack, foe.attackSpeed, 3);
+    }
+
+    [Fact]
+    public void GunHit_StacksTheGunRowsBuff_OwnersHitsGrowWithIt_AndTheTenthStackSetsOffItsTrigger()
+    {
+        var haze = Spawn("haze", Vector3.zero, TeamIndex.Player);
+        var ally = Spawn("abrams", new Vector3(5f, 0f, 0f), TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        var near = Spawn("seven", new Vector3(3f, 0f, 10f));
+        Assert.Equal("fixation", Survivors.GunRow(haze).Buff);
+        float Dealt(CharacterBody from, DamageSource source = DamageSource.Primary, bool crit = false)
+        {
+            float hp = foe.healthComponent.health;
+            Hit(from, foe, 10f, source, crit);
+            return hp - foe.healthComponent.health;
+        }
+
+        float first = Dealt(haze);
+        Assert.Equal(1, Buffs.Count(foe, "fixation"));
+        // Her hits take 2.5% more per stack, another's don't; only her primary hits stack it.
+        Assert.Equal(first * 1.025f, Dealt(haze, DamageSource.Secondary), 3);
+        Assert.Equal(first, Dealt(ally), 3);
+        Assert.Equal(1, Buffs.Count(foe, "fixation"));
+        Dealt(haze);
+        Assert.Equal(2, Buffs.Count(foe, "fixation"));
+        // A crit adds three stacks.
+        Dealt(haze, crit: true);
+        Assert.Equal(5, Buffs.Count(foe, "fixation"));
+        Assert.Equal(0, Buffs.Count(near, "fixation_slow"));
+
+        // The tenth stack: 300% of her damage to the victim and the enemies within 6 m, which are slowed.
+        float nearHp = near.healthComponent.health;
+        Dealt(haze, crit: true);
+        Dealt(haze);
+        Assert.Equal(9, Buffs.Count(foe, "fixation"));
+        Assert.Equal(0, Buffs.Count(foe, "fixation_slow"));
+        Assert.Equal(nearHp, near.healthComponent.health);
+        Dealt(haze);
+        Assert.Equal(10, Buffs.Count(foe, "fixation"));
+        Assert.Equal(1, Buffs.Count(foe, "fixation_slow"));
+        Assert.Equal(1, Buffs.Count(near, "fixation_slow"));
+        Assert.True(near.healthComponent.health < nearHp);
+        Assert.Equal(0, Buffs.Count(ally, "fixation_slow"));
+    }
+}
