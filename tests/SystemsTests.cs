@@ -8,14 +8,14 @@ using RoR2;
 using Console = System.Console;
 using RoR2.UI;
 using RoR2.UI.MainMenu;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using Xunit;
 
 // The other systems Plugin.Awake starts, each reached as the host reaches it: files next to the plug-in, the title
-// scene and its menu, the game's quit command, a kill, the bench's switch file.
+// scene and its menu, the frames' GUI pass, the game's quit command, a kill, the bench's switch file, a run whose rule
+// book ticks the enemy test scene.
 [Collection("start")]
 public class SystemsTests : IDisposable
 {
