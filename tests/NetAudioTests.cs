@@ -86,6 +86,7 @@ public class NetAudioTests : IDisposable
         Assert.DoesNotContain("billy", heroes);
     }
 
+    // Offline the relay comes back at once as its effect, and its handler plays the sound row's event.
     [Fact]
     public void Relay_SoundSent_IsReceivedAndPlaysTheRowsEvent()
     {
@@ -186,7 +187,7 @@ public class NetAudioTests : IDisposable
                     victim.healthComponent.Suicide(hero.gameObject);
                 }
             }
-            Loop.Step(3f);
+            Loop.Step(3f); // a select line a stage may ask for is said first
             Thread.Sleep(200); // a line still playing holds the streak's line back: the last one has played out
             int spoken = Voice.Spoken;
             Kills(3);
