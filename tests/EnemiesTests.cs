@@ -102,41 +102,47 @@ public class EnemiesTests : IDisposable
         return pool;
     }
 
-    // The stage wakes with its pool (its ClassicStageInfo's Awake); its pool's card selection.
-    private DirectorCardCategorySelection Wake(DccsPool pool)
+    // The stage wakes with its pool (its ClassicStageInfo's Awake): the stage's monster list.
+    private DirectorCard[] Wake(DccsPool pool)
     {
         var stage = new GameObject("stage");
         stage.SetActive(false);
-        stage.AddComponent<ClassicStageInfo>().monsterDccsPool = pool;
+        var info = stage.AddComponent<ClassicStageInfo>();
+        info.monsterDccsPool = pool;
         made.Add(stage);
         stage.SetActive(true);
-        return pool.poolCategories[0].alwaysIncluded[0].dccs;
+        return Enumerable.Range(0, info.monsterSelection.Count).Select(i => info.monsterSelection.GetChoice(i).value).ToArray();
     }
 
-    private static bool Spawns(CombatDirector director, DirectorCardCategorySelection dccs, string id, Transform at = null)
+    private static bool Spawns(CombatDirector director, DirectorCard[] monsters, string id, Transform at = null)
     {
-        director.PrepareNewMonsterWave(dccs.categories[0].cards.Single(c => c.spawnCard == Enemies.Cards[id]));
+        director.PrepareNewMonsterWave(monsters.Single(c => c.spawnCard == Enemies.Cards[id]));
         return director.AttemptSpawnOnTarget(at);
+    }
+
+    private CombatDirector Director()
+    {
+        var director = new GameObject("director").AddComponent<CombatDirector>();
+        made.Add(director.gameObject);
+        director.monsterCredit = 100;
+        return director;
     }
 
     [Fact]
     public void Director_WokenStageTakesTheTroopers_AndTheDirectorSpawnsOneInItsSpawnState()
     {
         var pool = Pool();
-        var dccs = Wake(pool);
-        var cards = dccs.categories[0].cards;
-        Assert.Equal(2, cards.Single(c => c.spawnCard == Enemies.Cards["trooper_ranged"]).selectionWeight);
+        var monsters = Wake(pool);
+        Assert.Equal(2, monsters.Single(c => c.spawnCard == Enemies.Cards["trooper_ranged"]).selectionWeight);
         Assert.Contains(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
 
-        var director = new GameObject("director").AddComponent<CombatDirector>();
-        made.Add(director.gameObject);
-        director.monsterCredit = 100;
         // a Medic with no other monster near is refused; a Melee Trooper spawns and starts in its spawn state
+        var director = Director();
         var far = new GameObject("far").transform;
         far.position = new Vector3(0, 0, 5000);
         made.Add(far.gameObject);
-        Assert.False(Spawns(director, dccs, "trooper_medic", far));
-        Assert.True(Spawns(director, dccs, "trooper_melee"));
+        Assert.False(Spawns(director, monsters, "trooper_medic", far));
+        Assert.True(Spawns(director, monsters, "trooper_melee"));
         made.AddRange(director.spawnedObjects);
         var body = director.spawnedObjects[0].GetComponent<CharacterMaster>().GetBody();
         Assert.Equal("trooper_melee", EnemyTag.Of(body));
@@ -152,21 +158,17 @@ public class EnemiesTests : IDisposable
         if (TrooperRule.Def == null)
             RuleCatalog.AddCategory("RULE_HEADER_ITEMS", "", Color.white, "", "", null, RuleCatalog.RuleCategoryType.VoteResultGrid, default);
         var pool = Pool();
-        var dccs = Wake(pool);
-        var director = new GameObject("director").AddComponent<CombatDirector>();
-        made.Add(director.gameObject);
-        director.monsterCredit = 100;
+        var monsters = Wake(pool);
+        var director = Director();
         var run = new GameObject("Run").AddComponent<Run>();
         made.Add(run.gameObject);
         run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is false));
-        Assert.False(Spawns(director, dccs, "trooper_melee"));
-        Wake(pool);
-        Assert.DoesNotContain(dccs.categories[0].cards, c => Enemies.Cards.ContainsValue((CharacterSpawnCard)c.spawnCard));
+        Assert.False(Spawns(director, monsters, "trooper_melee"));
+        Assert.DoesNotContain(Wake(pool), c => Enemies.Cards.ContainsValue((CharacterSpawnCard)c.spawnCard));
         Assert.DoesNotContain(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
 
         run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is true));
-        Wake(pool);
-        Assert.True(Spawns(director, dccs, "trooper_melee"));
+        Assert.True(Spawns(director, Wake(pool), "trooper_melee"));
         made.AddRange(director.spawnedObjects);
     }
 

@@ -196,7 +196,35 @@ namespace RoR2
         }
         void OnDestroy() { if (instance == this) instance = null; }
 
-        public void RebuildCards() => monsterSelection = monsterCategories ? monsterCategories.GenerateDirectorCardWeightedSelection() : new WeightedSelection<DirectorCard>();
+        // A stage with a monster pool draws its card selection from the pool; the selection's available cards are the
+        // stage's monster list.
+        public void RebuildCards()
+        {
+            var drawn = monsterDccsPool ? Draw(monsterDccsPool) : null;
+            if (drawn) monsterCategories = drawn;
+            monsterSelection = monsterCategories ? monsterCategories.GenerateDirectorCardWeightedSelection() : new WeightedSelection<DirectorCard>();
+        }
+
+        // A pool category by its weight, then one of its entries by weight: the always-included ones with those whose
+        // expansions the run has, or, where none has, the ones kept for that case. Entries whose selection is not
+        // available (a family event before its stage) are left out.
+        static DirectorCardCategorySelection Draw(DccsPool pool)
+        {
+            var categories = new WeightedSelection<WeightedSelection<DirectorCardCategorySelection>>();
+            foreach (var cat in pool.poolCategories)
+            {
+                var entries = new WeightedSelection<DirectorCardCategorySelection>();
+                bool Usable(DccsPool.PoolEntry e) => e != null && e.dccs && e.dccs.IsAvailable();
+                var met = Array.FindAll(cat.includedIfConditionsMet ?? Array.Empty<DccsPool.ConditionalPoolEntry>(),
+                    e => Usable(e) && Array.TrueForAll(e.requiredExpansions ?? Array.Empty<ExpansionDef>(), x => Run.instance && Run.instance.IsExpansionEnabled(x)));
+                var others = met.Length > 0 ? met : cat.includedIfNoConditionsMet ?? Array.Empty<DccsPool.PoolEntry>();
+                foreach (var e in cat.alwaysIncluded ?? Array.Empty<DccsPool.PoolEntry>()) if (Usable(e)) entries.AddChoice(e.dccs, e.weight);
+                foreach (var e in others) if (Usable(e)) entries.AddChoice(e.dccs, e.weight);
+                if (entries.Count > 0) categories.AddChoice(entries, cat.categoryWeight);
+            }
+            var picked = categories.Evaluate(UnityEngine.Random.value);
+            return picked?.Evaluate(UnityEngine.Random.value);
+        }
     }
 
     public class WeightedSelection<T>
