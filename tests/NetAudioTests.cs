@@ -188,7 +188,7 @@ public class NetAudioTests : IDisposable
                 }
             }
             Loop.Step(3f); // a select line a stage may ask for is said first
-            Thread.Sleep(200); // a line still playing holds the streak's line back: the last one has played out
+            Thread.Sleep(500); // a line still playing holds the streak's line back: the last one has played out
             int spoken = Voice.Spoken;
             Kills(3);
             Loop.Step(2f);
