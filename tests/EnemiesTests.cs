@@ -15,18 +15,13 @@ using Xunit;
 public class EnemiesTests : IDisposable
 {
     private readonly System.Collections.Generic.List<GameObject> made = new System.Collections.Generic.List<GameObject>();
-    private readonly Started start;
-
-    public EnemiesTests(Started start)
-    {
-        this.start = start;
-        Troopers.Value.ToString();
-    }
+    // The started mod (the collection's fixture) comes first; the Troopers are built on it.
+    public EnemiesTests(Started start) => _ = Troopers.Value;
 
     // The shared start's own hero files list no enemies: the trooper models go beside its heroes in the cache and into
     // LocalHero.Enemies (what ready.json's "enemies" gives at Plugin.Awake), then Enemies.Build runs as the content
     // provider runs it, a frame per yield. Once per test run.
-    private static readonly Lazy<string> Troopers = new Lazy<string>(() =>
+    private static readonly Lazy<int> Troopers = new Lazy<int>(() =>
     {
         var models = DeadlockOfRain.Sheets.EnemyRow.All.SelectMany(r => r.Models).ToArray();
         var dir = Directory.CreateTempSubdirectory("troopers").FullName;
@@ -41,7 +36,7 @@ public class EnemiesTests : IDisposable
         LocalHero.Enemies.UnionWith(models);
         var build = Enemies.Build(Survivors.Holder);
         while (build.MoveNext()) Loop.Step();
-        return dir;
+        return Enemies.Bodies.Count;
     });
 
     public void Dispose()
