@@ -12,7 +12,7 @@ using Xunit;
 public class SkillsGunTests : System.IDisposable
 {
     static readonly Vector3 Origin = new Vector3(400f, 1000f, 0f);
-    readonly List<CharacterBody> spawned = new List<CharacterBody>();
+    readonly List<GameObject> spawned = new List<GameObject>();
     Hosted hosted;
 
     // The damage each body took, hit by hit, as the game reports it.
@@ -29,7 +29,7 @@ public class SkillsGunTests : System.IDisposable
     public void Dispose()
     {
         GlobalEventManager.onServerDamageDealt -= Tally;
-        foreach (var b in spawned) if (b) Object.Destroy(b.gameObject);
+        foreach (var o in spawned) if (o) Object.Destroy(o);
         hosted?.Dispose();
     }
 
@@ -40,7 +40,7 @@ public class SkillsGunTests : System.IDisposable
         go.GetComponent<TeamComponent>().teamIndex = team;
         var body = go.GetComponent<CharacterBody>();
         body.baseCrit = 0f; // no crit rolls: each hit deals its row's damage
-        spawned.Add(body);
+        spawned.Add(go);
         Loop.Step();
         return body;
     }
@@ -53,6 +53,15 @@ public class SkillsGunTests : System.IDisposable
         var t = Spawn(target, new Vector3(side, 0f, distance), TeamIndex.Monster);
         s.inputBank.aimDirection = (t.mainHurtBox.center - s.inputBank.aimOrigin).normalized;
         return (s, t);
+    }
+
+    // World ground under the body's feet, wide enough for the test's moves.
+    void Floor(CharacterBody body)
+    {
+        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
+        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        floor.transform.position = body.footPosition - new Vector3(0f, 0.5f, 0f);
+        spawned.Add(floor);
     }
 
     static float Ahead(CharacterBody body) => (body.transform.position - Origin).z;
@@ -224,5 +233,40 @@ public class SkillsGunTests : System.IDisposable
         // off its trigger hit as well.
         Assert.Equal((int)strike.Burst + 1, Hits(mark).Count);
         Assert.Equal(Hit(haze, mark, strike.DamagePct), Hits(mark)[0], 1);
+    }
+
+    [Fact]
+    public void Ground_BannerLeapLandsOnTheAimedEnemyAndSlams_BurrowTravelsHiddenAndBurstsOut()
+    {
+        Host();
+        var (ratking, target) = Pair("ratking", "abrams", 15f);
+        Floor(ratking);
+        var leap = Survivors.RowFor(ratking.skillLocator.special);
+        Assert.True(ratking.skillLocator.special.ExecuteIfReady());
+        Steps(leap.MinDuration + 0.2f);
+        Assert.False(ratking.characterMotor.isGrounded);
+        Steps(leap.Duration);
+        Assert.True(ratking.characterMotor.isGrounded);
+        Assert.True(Ahead(ratking) > 15f / 2f);
+        Assert.Single(Hits(target));
+
+        var mokrill = Spawn("mokrill", new Vector3(20f, 0f, 0f));
+        var enemy = Spawn("abrams", new Vector3(20f, 0f, 12f), TeamIndex.Monster);
+        var burrow = Survivors.RowFor(mokrill.skillLocator.utility);
+        var model = mokrill.modelLocator.modelTransform.GetComponent<CharacterModel>();
+        Assert.True(mokrill.skillLocator.utility.ExecuteIfReady());
+        mokrill.inputBank.moveVector = Vector3.forward;
+        Steps(1f);
+        Assert.True(model.invisibilityCount > 0);
+        Assert.True(mokrill.characterMotor.isGrounded);
+        Assert.True(Ahead(mokrill) > mokrill.moveSpeed * 0.4f);
+        for (int i = 0; i < 300 && Ahead(mokrill) < 12f; i++) Loop.Step();
+        mokrill.inputBank.moveVector = Vector3.zero;
+        mokrill.inputBank.skill3.PushState(true);
+        Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.BurrowPop>(EntityStateMachine.FindByCustomName(mokrill.gameObject, "Body").state);
+        Assert.Equal(0, model.invisibilityCount);
+        Steps(0.15f + burrow.Interval * burrow.Burst);
+        Assert.Equal((int)burrow.Burst, Hits(enemy).Count);
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the host game's character movement parts: CharacterMotor (velocity, root motion, jumps, gravity
 // switches, walk-speed penalties, walking toward its move direction, its movement events), InputBankTest (what the character is told to do this frame),
 // CharacterDirection (where it faces) and ModelLocator (where its model is). No physics runs: the motor keeps values
-// and moves its transform by velocity and root motion in FixedUpdate; a collision is reported by whoever detects it.
+// and moves its transform by velocity and root motion in FixedUpdate, landing on world geometry under its feet; any
+// other collision is reported by whoever detects it.
 // CharacterMotor is a controller of the character controller library: it has (and adds if missing) a
 // KinematicCharacterMotor, whose forced ungrounding also takes the CharacterMotor off the ground.
 using System.Collections.Generic;
@@ -112,8 +113,24 @@ namespace RoR2
                 velocity = isFlying ? next : new Vector3(next.x, velocity.y, next.z);
             }
             if (!isGrounded && !isFlying) velocity += Physics.gravity * gravityMultiplier * dt;
-            transform.position += velocity * dt + rootMotion;
+            Vector3 from = transform.position, to = from + velocity * dt + rootMotion;
             rootMotion = Vector3.zero;
+            // Stands on world geometry: feet that come down on it (or, walking, find it within half a metre below)
+            // are put on it, landing when they weren't on the ground; with none under them they leave the ground.
+            float half = b ? from.y - b.footPosition.y : 0f;
+            bool mayLand = !isFlying && velocity.y <= 0f && Time.time >= ungroundUntil && !(Motor && Motor.MustUnground());
+            float top = Mathf.Max(from.y, to.y) - half + 0.5f;
+            float reach = top - (to.y - half) + (grounded ? 0.5f : 0f);
+            if (mayLand && Physics.Raycast(new Vector3(to.x, top, to.z), Vector3.down, out var floor, reach, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            {
+                to.y = floor.point.y + half;
+                transform.position = to;
+                if (!grounded) OnHitGround(velocity, to);
+                velocity.y = 0f;
+                return;
+            }
+            transform.position = to;
+            grounded = false;
         }
     }
 
