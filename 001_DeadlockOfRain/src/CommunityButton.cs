@@ -143,7 +143,6 @@ namespace DeadlockOfRain
             if (sprites.TryGetValue(file, out var cached) && cached) return cached;
             using (var stream = typeof(CommunityButton).Assembly.GetManifestResourceStream("DeadlockOfRain." + file))
             {
-                if (stream == null) return null;
                 var data = new byte[stream.Length];
                 stream.Read(data, 0, data.Length);
                 var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
