@@ -137,4 +137,27 @@ public class CombatTests : System.IDisposable
         Assert.True(near.healthComponent.health < nearHp);
         Assert.Equal(0, Buffs.Count(ally, "fixation_slow"));
     }
+
+    [Fact]
+    public void Equipment_GivenToThePlayersHeroOnARunsFirstStage_RunsTheHerosMoveWhenActivated()
+    {
+        var run = Run.instance ? null : new GameObject("Run", typeof(Run));
+        if (run) made.Add(run);
+        var haze = Player("haze", Vector3.zero);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 8f));
+        var def = DeadlockOfRain.Equipment.Defs["eq_haze_bullet_dance"];
+        Assert.NotEqual(EquipmentIndex.None, def.equipmentIndex);
+        Assert.Equal(def.equipmentIndex, haze.inventory.currentEquipmentIndex);
+
+        float hp = foe.healthComponent.health;
+        haze.inputBank.activateEquipment.PushState(true);
+        Loop.Step();
+        haze.inputBank.activateEquipment.PushState(false);
+        var weapon = EntityStateMachine.FindByCustomName(haze.gameObject, Survivors.MachineFor("ult_dance"));
+        Assert.IsType<UltDance>(weapon.state);
+        Assert.Equal(1, Buffs.Count(haze, "bullet_dance"));
+        Assert.Equal(0, haze.inventory.currentEquipmentState.charges);
+        Steps(1f);
+        Assert.True(foe.healthComponent.health < hp);
+    }
 }

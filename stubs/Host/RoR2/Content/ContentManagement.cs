@@ -98,6 +98,7 @@ namespace RoR2.ContentManagement
                 BodyCatalog.SetBodyPrefabs(new List<GameObject>(get.output.bodyPrefabs).ToArray());
                 MasterCatalog.SetEntries(new List<GameObject>(get.output.masterPrefabs).ToArray());
                 BuffCatalog.SetBuffDefs(new List<BuffDef>(get.output.buffDefs).ToArray());
+                EquipmentCatalog.SetEquipmentDefs(new List<EquipmentDef>(get.output.equipmentDefs).ToArray());
             }
         }
 
