@@ -269,4 +269,20 @@ public class SkillsGunTests : System.IDisposable
         Steps(0.15f + burrow.Interval * burrow.Burst);
         Assert.Equal((int)burrow.Burst, Hits(enemy).Count);
     }
+
+    [Fact]
+    public void TagTeam_SendsTheKrillAway_AndTheGunPunchesInItsPlace()
+    {
+        Host();
+        var (mokrill, target) = Pair("mokrill", "abrams", 4f);
+        var gun = Survivors.RowFor(mokrill.skillLocator.primary);
+        Assert.True(mokrill.skillLocator.special.ExecuteIfReady());
+        Steps(0.55f);
+        Assert.True(HeroRuntime.Melee(mokrill));
+        int before = Hits(target).Count;
+        Shoot(mokrill);
+        Assert.Equal(before + 1, Hits(target).Count);
+        Assert.Equal(Hit(mokrill, target, gun.MeleePct), Hits(target)[before], 1);
+        Assert.Equal((int)gun.ClipSize, mokrill.GetComponent<HeroRuntime>().Ammo); // a punch spends no round
+    }
 }
