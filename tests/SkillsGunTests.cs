@@ -285,4 +285,25 @@ public class SkillsGunTests : System.IDisposable
         Assert.Equal(Hit(mokrill, target, gun.MeleePct), Hits(target)[before], 1);
         Assert.Equal((int)gun.ClipSize, mokrill.GetComponent<HeroRuntime>().Ammo); // a punch spends no round
     }
+
+    [Fact]
+    public void MindPort_AimedAtTheGroundAhead_CommitsOnAKeyAndTravelsThere()
+    {
+        var wraith = Spawn("wraith", Vector3.zero);
+        Floor(wraith);
+        var spot = wraith.footPosition + new Vector3(0f, 0f, 12f);
+        wraith.inputBank.aimDirection = (spot - wraith.inputBank.aimOrigin).normalized;
+        var port = Survivors.RowFor(wraith.skillLocator.utility);
+        Assert.True(wraith.skillLocator.utility.ExecuteIfReady());
+        Steps(port.MinDuration + 0.05f);
+        Assert.True(Ahead(wraith) < 0.5f);
+        wraith.inputBank.skill1.PushState(true);
+        Loop.Step();
+        wraith.inputBank.skill1.PushState(false);
+        Assert.IsType<DeadlockOfRain.States.MindTravel>(EntityStateMachine.FindByCustomName(wraith.gameObject, "Weapon").state);
+        Steps(Mathf.Max(port.Interval, DeadlockOfRain.States.MindTravel.MinTime) + 0.2f);
+        // Where the aim's sphere first meets the ground, short of the spot at so low an angle.
+        Assert.InRange(Ahead(wraith), 3f, 12f);
+        Assert.Equal(spot.y, wraith.footPosition.y, 1);
+    }
 }
