@@ -160,4 +160,81 @@ public class CombatTests : System.IDisposable
         Steps(1f);
         Assert.True(foe.healthComponent.health < hp);
     }
+
+    // Victor is not among the released heroes the start builds: a hero copy stands for him (its hero id is what the
+    // passive reads).
+    [Fact]
+    public void Pain_EachEnemyHitVictorTakesAddsAStack_OfAttackSpeed_OneFadingEachDuration()
+    {
+        if (!RoR2Application.instance) new GameObject("Application").AddComponent<RoR2Application>();
+        var victor = Spawn("haze", Vector3.zero, TeamIndex.Player);
+        victor.GetComponent<DeadlockHero>().HeroId = "victor";
+        var ally = Spawn("abrams", new Vector3(5f, 0f, 0f), TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        float attack = victor.attackSpeed;
+
+        for (int i = 0; i < 3; i++) Hit(foe, victor, 1f, DamageSource.Secondary);
+        Hit(ally, victor, 1f);
+        VictorPain.HurtSelf(victor, 1f);
+        Loop.Step();
+        Assert.Equal(3, Buffs.Count(victor, "pain"));
+        Assert.Equal(attack * (1f + 3 * 0.12f), victor.attackSpeed, 3);
+
+        // Ten at most; one fades every 10 s.
+        for (int i = 0; i < 12; i++) Hit(foe, victor, 1f);
+        Assert.Equal(10, Buffs.Count(victor, "pain"));
+        Steps(10.1f);
+        Assert.Equal(9, Buffs.Count(victor, "pain"));
+    }
+
+    [Fact]
+    public void Telekinesis_LiftsEnemiesInReach_ThrowsThemAlongTheAim_SetsABossDown_AndAnOutOfBoundsDeathIsHerKill()
+    {
+        var run = Run.instance ? null : new GameObject("Run", typeof(Run));
+        if (run) made.Add(run);
+        var wraith = Player("wraith", Vector3.zero);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        var boss = Spawn("abrams", new Vector3(10f, 0f, 0f));
+        var far = Spawn("abrams", new Vector3(0f, 0f, 40f));
+        var lost = Spawn("abrams", new Vector3(-10f, 0f, 0f));
+        boss.isChampion = true;
+        wraith.inputBank.aimDirection = Vector3.forward;
+        Vector3 at = foe.transform.position, bossAt = boss.transform.position;
+        float bossHp = boss.healthComponent.health;
+
+        wraith.inputBank.activateEquipment.PushState(true);
+        Loop.Step();
+        Assert.NotNull(foe.GetComponent<WraithThrown>());
+        Assert.NotNull(boss.GetComponent<WraithThrown>());
+        Assert.Null(far.GetComponent<WraithThrown>());
+        Assert.Equal(wraith.gameObject, foe.healthComponent.lastHitAttacker);
+
+        // One held enemy leaves the map: its death is the Wraith's kill.
+        var zone = new GameObject("OutOfBounds").AddComponent<MapZone>();
+        made.Add(zone.gameObject);
+        DamageReport death = null;
+        System.Action<DamageReport> seen = r => { if (r.victimBody == lost) death = r; };
+        GlobalEventManager.onCharacterDeathGlobal += seen;
+        try { zone.TryZoneStart(lost.GetComponent<Collider>()); }
+        finally { GlobalEventManager.onCharacterDeathGlobal -= seen; }
+        Assert.Equal(wraith, death.attackerBody);
+        Assert.Equal(DamageType.OutOfBounds, death.damageInfo.damageType.damageType);
+
+        // Lifted for the windup (the boss a quarter as high), then the boss is set down, hit and stunned.
+        Steps(1.2f);
+        Assert.True(foe.transform.position.y > at.y + 5f);
+        Assert.True(boss.transform.position.y > bossAt.y + 1f && boss.transform.position.y < bossAt.y + 2f);
+        Steps(0.1f);
+        Assert.Null(boss.GetComponent<WraithThrown>());
+        Assert.True(boss.healthComponent.health < bossHp);
+        Assert.Equal(boss.transform.position.x, bossAt.x, 3);
+
+        // The others fly 50 m along the aim, then fall, and their landing hits them.
+        Steps(1.2f);
+        Assert.True(foe.transform.position.z > at.z + 45f);
+        Assert.Equal(at.x, foe.transform.position.x, 3);
+        Steps(4f);
+        Assert.Null(foe.GetComponent<WraithThrown>());
+        Assert.False(foe.healthComponent.alive);
+    }
 }

@@ -115,7 +115,8 @@ namespace RoR2
         }
     }
 
-    // A zone of the stage: an out-of-bounds zone kills a body whose collider enters it, after onOOBPreDeathServer.
+    // A zone of the stage: an out-of-bounds zone kills a body whose collider enters it, after onOOBPreDeathServer; the
+    // kill goes to the body's last attacker when it has one.
     public class MapZone : MonoBehaviour
     {
         public enum ZoneType { OutOfBounds, KickOutPlayers }
@@ -136,7 +137,7 @@ namespace RoR2
             if (!body || !body.healthComponent || !body.healthComponent.alive) return;
             onOOBPreDeathServer?.Invoke(body, this);
             if (body.healthComponent.alive)
-                body.healthComponent.Suicide(gameObject, gameObject, DamageType.OutOfBounds);
+                body.healthComponent.Suicide(body.healthComponent.lastHitAttacker ? body.healthComponent.lastHitAttacker : gameObject, gameObject, DamageType.OutOfBounds);
         }
     }
 }
