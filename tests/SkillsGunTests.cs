@@ -306,4 +306,24 @@ public class SkillsGunTests : System.IDisposable
         Assert.InRange(Ahead(wraith), 3f, 12f);
         Assert.Equal(spot.y, wraith.footPosition.y, 1);
     }
+
+    [Fact]
+    public void Throws_PiercingDaggerHitsEachEnemyInLineOnce_OrbTicksOnWhatItPasses()
+    {
+        Host();
+        var (haze, first) = Pair("haze", "abrams", 8f);
+        var second = Spawn("abrams", new Vector3(0f, 0f, 14f), TeamIndex.Monster);
+        var dagger = Survivors.RowFor(haze.skillLocator.secondary);
+        Assert.True(haze.skillLocator.secondary.ExecuteIfReady());
+        Steps(dagger.Duration + 14f / dagger.Speed + 0.1f);
+        Assert.Equal(Hit(haze, first, dagger.DamagePct), Assert.Single(Hits(first)), 1);
+        Assert.Equal(Hit(haze, second, dagger.DamagePct), Assert.Single(Hits(second)), 1);
+
+        var (seven, target) = Pair("seven", "abrams", 6f, 20f);
+        var orb = Survivors.RowFor(seven.skillLocator.secondary);
+        Assert.True(seven.skillLocator.secondary.ExecuteIfReady());
+        Steps(orb.Duration * 0.4f + 1f);
+        Assert.True(Hits(target).Count >= (int)(1f / orb.Interval));
+        Assert.Equal(Hit(seven, target, orb.DamagePct), Hits(target)[0], 1);
+    }
 }
