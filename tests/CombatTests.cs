@@ -138,6 +138,47 @@ public class CombatTests : System.IDisposable
         Assert.Equal(0, Buffs.Count(ally, "fixation_slow"));
     }
 
+    // Infernus' afterburn: the twelfth gun stack clears them all and sets the enemy burning.
+    [Fact]
+    public void GunHit_ATriggerThatClears_StartsOverAndSetsOffItsBurn()
+    {
+        var infernus = Spawn("infernus", Vector3.zero, TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        for (int i = 0; i < 11; i++) Hit(infernus, foe, 1f);
+        Assert.Equal(11, Buffs.Count(foe, "afterburn_buildup"));
+        Assert.False(foe.HasBuff(RoR2Content.Buffs.OnFire));
+
+        Hit(infernus, foe, 1f);
+        Assert.Equal(0, Buffs.Count(foe, "afterburn_buildup"));
+        Assert.True(foe.HasBuff(RoR2Content.Buffs.OnFire));
+        float hp = foe.healthComponent.health;
+        Steps(3.1f);
+        Assert.True(foe.healthComponent.health < hp);
+        Assert.False(foe.HasBuff(RoR2Content.Buffs.OnFire));
+    }
+
+    // Abrams' hero row: a tenth of the damage he takes heals back over 10 s, and debuffs on him run a fifth shorter.
+    [Fact]
+    public void HeroRow_HealsBackAShareOfTheDamageTaken_AndShortensDebuffs()
+    {
+        var haze = Spawn("haze", Vector3.zero, TeamIndex.Player);
+        var abrams = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        var seven = Spawn("seven", new Vector3(5f, 0f, 10f));
+        float full = abrams.healthComponent.health;
+        Hit(haze, abrams, 50f, DamageSource.Secondary);
+        float dealt = full - abrams.healthComponent.health;
+        Steps(5f);
+        Assert.Equal(full - dealt * 0.95f, abrams.healthComponent.health, tolerance: 0.2f);
+        Steps(6f);
+        Assert.Equal(full - dealt * 0.9f, abrams.healthComponent.health, tolerance: 0.2f);
+
+        Buffs.Apply(haze, abrams, "napalm_slow");
+        Buffs.Apply(haze, seven, "napalm_slow");
+        Steps(3.3f);
+        Assert.Equal(0, Buffs.Count(abrams, "napalm_slow"));
+        Assert.Equal(1, Buffs.Count(seven, "napalm_slow"));
+    }
+
     [Fact]
     public void Equipment_GivenToThePlayersHeroOnARunsFirstStage_RunsTheHerosMoveWhenActivated()
     {
