@@ -326,4 +326,21 @@ public class SkillsGunTests : System.IDisposable
         Assert.True(Hits(target).Count >= (int)(1f / orb.Interval));
         Assert.Equal(Hit(seven, target, orb.DamagePct), Hits(target)[0], 1);
     }
+
+    [Fact]
+    public void Lob_HeldArcThrowsOnThePrimaryKey_AndBurstsOnTheEnemy()
+    {
+        Host();
+        var (infernus, target) = Pair("infernus", "abrams", 6f);
+        var lob = Survivors.RowFor(infernus.skillLocator.secondary);
+        Assert.True(infernus.skillLocator.secondary.ExecuteIfReady());
+        Steps(0.2f);
+        Assert.Empty(Hits(target));
+        infernus.inputBank.skill1.PushState(true);
+        Loop.Step();
+        infernus.inputBank.skill1.PushState(false);
+        Assert.IsType<DeadlockOfRain.States.LobThrow>(Weapon(infernus));
+        Steps(lob.Duration + 6f / lob.Speed + 0.2f);
+        Assert.Equal(Hit(infernus, target, lob.DamagePct), Hits(target)[0], 1);
+    }
 }
