@@ -157,6 +157,55 @@ public class CombatTests : System.IDisposable
         Assert.False(foe.HasBuff(RoR2Content.Buffs.OnFire));
     }
 
+    // Mo & Krill's melee form (krill_away): his primary hits knock the enemy away from him, a champion a quarter as hard.
+    [Fact]
+    public void GunHit_InMeleeForm_KnocksTheEnemyAway_AChampionAQuarterAsHard()
+    {
+        var mokrill = Spawn("mokrill", Vector3.zero, TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 3f));
+        var boss = Spawn("abrams", new Vector3(3f, 0f, 0f));
+        boss.isChampion = true;
+        Vector3 Push(CharacterBody victim)
+        {
+            var before = victim.characterMotor.velocity;
+            Hit(mokrill, victim, 1f);
+            return victim.characterMotor.velocity - before;
+        }
+        Assert.Equal(Vector3.zero, Push(foe));
+
+        Buffs.AddTimed(mokrill, "krill_away", 5f);
+        var push = Push(foe);
+        Assert.Equal(10f, push.z, 3);
+        Assert.Equal(4.5f, push.y, 3);
+        Assert.Equal(2.5f, Push(boss).x, 3);
+    }
+
+    // What a buff on the one hit does: bullet dance dodges about 30% of enemy hits; Wraith's mark makes the next hit a
+    // crit and is spent by it.
+    [Fact]
+    public void Buff_OnTheOneHit_DodgesOrMarksTheHits()
+    {
+        var haze = Spawn("haze", Vector3.zero, TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, 10f));
+        Buffs.AddTimed(haze, "bullet_dance", 5f);
+        int dodged = 0;
+        for (int i = 0; i < 300; i++)
+        {
+            var info = new DamageInfo { attacker = foe.gameObject, inflictor = foe.gameObject, damage = 0.01f, position = haze.corePosition };
+            haze.healthComponent.TakeDamage(info);
+            if (info.rejected) dodged++;
+        }
+        Assert.InRange(dodged, 45, 135);
+
+        float hp = foe.healthComponent.health;
+        Hit(haze, foe, 5f, DamageSource.Secondary);
+        float plain = hp - foe.healthComponent.health;
+        Buffs.Apply(haze, foe, "wraithmark");
+        Hit(haze, foe, 5f, DamageSource.Secondary);
+        Assert.Equal(hp - plain * 3f, foe.healthComponent.health, 3);
+        Assert.Equal(0, Buffs.Count(foe, "wraithmark"));
+    }
+
     // Abrams' hero row: a tenth of the damage he takes heals back over 10 s, and debuffs on him run a fifth shorter.
     [Fact]
     public void HeroRow_HealsBackAShareOfTheDamageTaken_AndShortensDebuffs()
