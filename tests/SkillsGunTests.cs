@@ -343,4 +343,28 @@ public class SkillsGunTests : System.IDisposable
         Steps(lob.Duration + 6f / lob.Speed + 0.2f);
         Assert.Equal(Hit(infernus, target, lob.DamagePct), Hits(target)[0], 1);
     }
+
+    [Fact]
+    public void Splatter_LobsItsRoundsIntoAPuddle_ThatTheGunDrawsFromFirst()
+    {
+        Host();
+        var (viscous, target) = Pair("viscous", "abrams", 5f);
+        Floor(viscous);
+        var splatter = Survivors.RowFor(viscous.skillLocator.secondary);
+        var rt = viscous.GetComponent<HeroRuntime>();
+        viscous.inputBank.aimDirection = (target.footPosition - viscous.inputBank.aimOrigin).normalized; // at the enemy's feet
+        Assert.True(viscous.skillLocator.secondary.ExecuteIfReady());
+        Loop.Step();
+        viscous.inputBank.skill1.PushState(true);
+        Loop.Step();
+        viscous.inputBank.skill1.PushState(false);
+        Steps(splatter.Duration + 0.5f);
+        Assert.Equal(Hit(viscous, target, splatter.DamagePct), Hits(target)[0], 1);
+        Assert.Equal((int)splatter.PuddleAmmo, rt.Extra);
+        int clip = rt.Ammo;
+        Assert.Equal((int)Survivors.RowFor(viscous.skillLocator.primary).ClipSize - (int)splatter.AmmoCost, clip);
+        Shoot(viscous);
+        Assert.Equal(clip, rt.Ammo);
+        Assert.Equal((int)splatter.PuddleAmmo - 1, rt.Extra);
+    }
 }
