@@ -103,12 +103,14 @@ public class SkillsGunTests : System.IDisposable
         Assert.IsType<DeadlockOfRain.States.GunAuto>(Weapon(haze));
         Assert.Equal(Hit(haze, target, row.DamagePct), Taken(target), 1);
         Assert.Equal((int)row.ClipSize - 1, rt.Ammo);
-        Steps(row.Interval * 10f);
-        Assert.Equal((int)row.ClipSize - 11, rt.Ammo);
-        Steps(row.Interval * (row.ClipSize - 9));
+        int frames = 0;
+        for (; rt.Ammo == (int)row.ClipSize - 1 && frames < 60; frames++) Loop.Step();
+        Assert.InRange(frames / 60f, row.Interval, row.Interval + 1f / 60f);
+        for (frames = 0; !rt.Reloading && frames < 600; frames++) Loop.Step();
+        Assert.Equal(0, rt.Ammo);
         Assert.True(rt.Reloading);
         haze.inputBank.skill1.PushState(false);
-        Steps(row.ReloadTime + 0.1f);
+        Steps(row.ReloadTime / haze.attackSpeed + 0.1f);
         Assert.IsType<EntityStates.Idle>(Weapon(haze));
         Assert.False(rt.Reloading);
         Assert.Equal((int)row.ClipSize, rt.Ammo);
@@ -171,6 +173,7 @@ public class SkillsGunTests : System.IDisposable
         Assert.True(Taken(target) > 0f);
 
         var infernus = Spawn("infernus", new Vector3(40f, 0f, 0f));
+        Floor(infernus);
         var dash = Survivors.RowFor(infernus.skillLocator.utility);
         Assert.True(infernus.skillLocator.utility.ExecuteIfReady());
         Steps(0.5f);
@@ -266,8 +269,9 @@ public class SkillsGunTests : System.IDisposable
         Loop.Step();
         Assert.IsType<DeadlockOfRain.States.BurrowPop>(EntityStateMachine.FindByCustomName(mokrill.gameObject, "Body").state);
         Assert.Equal(0, model.invisibilityCount);
-        Steps(0.15f + burrow.Interval * burrow.Burst);
-        Assert.Equal((int)burrow.Burst, Hits(enemy).Count);
+        Steps(0.2f);
+        Assert.Equal(Hit(mokrill, enemy, burrow.DamagePct), Assert.Single(Hits(enemy)), 1);
+        Assert.True(enemy.characterMotor.velocity.y > 0f); // the burst knocks it up
     }
 
     [Fact]
@@ -366,5 +370,25 @@ public class SkillsGunTests : System.IDisposable
         Shoot(viscous);
         Assert.Equal(clip, rt.Ammo);
         Assert.Equal((int)splatter.PuddleAmmo - 1, rt.Extra);
+    }
+
+    [Fact]
+    public void Blasts_StaticChargeSticksToTheEnemyAndBurstsAfterItsDelay_SandWaveRunsIntoTheEnemyAhead()
+    {
+        Host();
+        var (seven, target) = Pair("seven", "abrams", 10f);
+        var charge = Survivors.RowFor(seven.skillLocator.utility);
+        Assert.True(seven.skillLocator.utility.ExecuteIfReady());
+        Steps(charge.Duration - 0.1f);
+        Assert.Empty(Hits(target));
+        Steps(0.2f);
+        Assert.Equal(Hit(seven, target, charge.DamagePct), Assert.Single(Hits(target)), 1);
+
+        var (mokrill, enemy) = Pair("mokrill", "abrams", 8f, 20f);
+        Floor(mokrill);
+        var wave = Survivors.RowFor(mokrill.skillLocator.secondary);
+        Assert.True(mokrill.skillLocator.secondary.ExecuteIfReady());
+        Steps(wave.MinDuration + 8f / wave.Speed + 0.2f);
+        Assert.Equal(Hit(mokrill, enemy, wave.DamagePct), Assert.Single(Hits(enemy)), 1);
     }
 }

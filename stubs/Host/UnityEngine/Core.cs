@@ -471,6 +471,7 @@ namespace UnityEngine
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.deltaTime = deltaTime;
+            Time.fixedDeltaTime = deltaTime; // one fixed step a frame: FixedUpdate's step is the frame's
             Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime * Time.timeScale;
             Time.fixedTime = Time.time;
