@@ -95,6 +95,21 @@ public class CombatTests : System.IDisposable
         Assert.Equal(attack, foe.attackSpeed, 3);
     }
 
+    // Sand Blast's sanded: 30% slower and disarmed (the host's DisableAllSkills) for its 2 s.
+    [Fact]
+    public void Buff_ThatDisarms_StopsTheVictimsSkillsForItsDuration()
+    {
+        var mokrill = Spawn("mokrill", Vector3.zero, TeamIndex.Player);
+        var foe = Spawn("seven", new Vector3(0f, 0f, 10f));
+        float speed = foe.moveSpeed;
+        Buffs.Apply(mokrill, foe, "sanded");
+        Loop.Step();
+        Assert.Equal(speed / 1.4286f, foe.moveSpeed, 3);
+        Assert.False(foe.skillLocator.primary.ExecuteIfReady());
+        Steps(2.1f);
+        Assert.True(foe.skillLocator.primary.ExecuteIfReady());
+    }
+
     [Fact]
     public void GunHit_StacksTheGunRowsBuff_OwnersHitsGrowWithIt_AndTheTenthStackSetsOffItsTrigger()
     {

@@ -157,10 +157,12 @@ namespace RoR2
 
         public void Reset() { if (skillDef) stock = skillDef.baseMaxStock; rechargeStopwatch = 0f; }
 
-        // Ready: a def with an activation state, enough stock, and a state machine whose state yields to the def.
+        // Ready: a def with an activation state, enough stock, a body not disarmed (DisableAllSkills), and a state
+        // machine whose state yields to the def.
         public bool IsReady()
         {
             if (!skillDef || skillDef.activationState.stateType == null || stock < skillDef.requiredStock) return false;
+            if (characterBody && characterBody.HasBuff(DLC2Content.Buffs.DisableAllSkills)) return false;
             var machine = stateMachine;
             return machine && machine.CanInterruptState(skillDef.interruptPriority);
         }
