@@ -391,4 +391,36 @@ public class SkillsGunTests : System.IDisposable
         Steps(wave.MinDuration + 8f / wave.Speed + 0.2f);
         Assert.Equal(Hit(mokrill, enemy, wave.DamagePct), Assert.Single(Hits(enemy)), 1);
     }
+
+    [Fact]
+    public void SmokeBomb_CloaksTheBody_UntilItsGunFires()
+    {
+        Host();
+        var (haze, target) = Pair("haze", "abrams", 10f);
+        Assert.True(haze.skillLocator.utility.ExecuteIfReady());
+        Loop.Step();
+        Assert.True(Buffs.Count(haze, "smoke") > 0);
+        Assert.True(haze.hasCloakBuff);
+        Shoot(haze);
+        Assert.Equal(0, Buffs.Count(haze, "smoke"));
+        Assert.False(haze.hasCloakBuff);
+    }
+
+    [Fact]
+    public void ScrapGrenade_ThrownOnTheKey_BlastsThreeTimesOnTheEnemy()
+    {
+        Host();
+        var (ratking, target) = Pair("ratking", "abrams", 6f);
+        Floor(ratking);
+        ratking.inputBank.aimDirection = (target.footPosition - ratking.inputBank.aimOrigin).normalized;
+        var scrap = Survivors.RowFor(ratking.skillLocator.secondary);
+        Assert.True(ratking.skillLocator.secondary.ExecuteIfReady());
+        Steps(0.2f);
+        ratking.inputBank.skill1.PushState(true);
+        Loop.Step();
+        ratking.inputBank.skill1.PushState(false);
+        Steps(4f);
+        Assert.Equal(3, Hits(target).Count);
+        Assert.Equal(Hit(ratking, target, scrap.DamagePct), Hits(target)[0], 1);
+    }
 }
