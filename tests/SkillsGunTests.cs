@@ -140,18 +140,28 @@ public class SkillsGunTests : System.IDisposable
     }
 
     [Fact]
-    public void FullAuto_RefillsTheEmptiedGunAndHoldsItsBuff()
+    public void FullAuto_RefillsTheEmptiedGun_FiresFaster_AndReloadsOnTheLastRoundAtTheUnbuffedSpeed()
     {
         Host();
         var wraith = Spawn("wraith", Vector3.zero);
+        var gun = Survivors.RowFor(wraith.skillLocator.primary);
         var rt = wraith.GetComponent<HeroRuntime>();
         rt.Ammo = 0;
         float speed = wraith.attackSpeed;
         Assert.True(wraith.skillLocator.special.ExecuteIfReady());
-        Loop.Step();
-        Assert.Equal((int)Survivors.RowFor(wraith.skillLocator.primary).ClipSize, rt.Ammo);
+        Steps(Survivors.RowFor(wraith.skillLocator.special).Duration + 0.05f);
+        Assert.Equal((int)gun.ClipSize, rt.Ammo);
         Assert.True(DeadlockOfRain.States.GunState.FullAutoOn(wraith));
-        Assert.True(wraith.attackSpeed > speed);
+        float add = Sheet.Buff(DeadlockOfRain.States.GunState.FullAutoBuff).AttackSpeedAdd;
+        Assert.Equal(speed * (1f + add), wraith.attackSpeed, 3);
+
+        wraith.inputBank.skill1.PushState(true);
+        Assert.True(wraith.skillLocator.primary.ExecuteIfReady());
+        for (int i = 0; i < 600 && rt.Ammo > 0; i++) Loop.Step();
+        Assert.True(rt.Reloading); // at once on the last round, not on the next trigger
+        wraith.inputBank.skill1.PushState(false);
+        for (int i = 0; i < 600 && rt.Reloading; i++) Loop.Step();
+        Assert.Equal(gun.ReloadTime / speed, rt.LastReloadTook, 1);
     }
 
     [Fact]
