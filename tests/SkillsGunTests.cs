@@ -5,7 +5,7 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
-// The heroes' gun, melee and dash skill states, entered on an instantiated hero body through its skill slot as the
+// The heroes' gun, melee, movement and thrown skill states, entered on an instantiated hero body through its skill slot as the
 // input would (ExecuteIfReady puts the skill def's state on the body's state machine), against a hero of the other team.
 // Each test's bodies stand far from the others' (at Origin) and are taken away after it.
 [Collection("start")]
@@ -88,7 +88,7 @@ public class SkillsGunTests : System.IDisposable
 
     void Host() => hosted ??= new Hosted();
 
-    // What a hit of the given percent of the shooter's damage leaves the target after its armor.
+    // What a hit of the given percent of the shooter's damage takes from the target, after its armor.
     static float Hit(CharacterBody shooter, CharacterBody target, float pct) => shooter.damage * pct / 100f * 100f / (100f + target.armor);
 
     [Fact]
