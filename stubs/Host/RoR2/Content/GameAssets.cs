@@ -35,6 +35,7 @@ namespace RoR2.ContentManagement
                 ["RoR2/Base/Lemurian/Fireball.prefab"] = (typeof(GameObject), () => Fireball()),
                 ["RoR2/Base/Lemurian/FireballGhost.prefab"] = (typeof(GameObject), () => Prefab("FireballGhost", typeof(Projectile.ProjectileGhostController))),
                 ["RoR2/Base/Tooth/HealPack.prefab"] = (typeof(GameObject), () => HealPack()),
+                ["RoR2/Base/SiphonOnLowHealth/SiphonNearbyBodyAttachment.prefab"] = (typeof(GameObject), () => Prefab("SiphonNearbyBodyAttachment", typeof(UnityEngine.Networking.NetworkIdentity), typeof(NetworkedBodyAttachment), typeof(SiphonNearbyController))),
             };
         }
 

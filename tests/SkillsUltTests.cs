@@ -1,0 +1,294 @@
+using System;
+using DeadlockOfRain;
+using DeadlockOfRain.States;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+// The heroes' channel skills and ultimates, on an instantiated hero body with a hero of the other team in front of it:
+// a skill through its slot as the input would (ExecuteIfReady puts the skill def's state on the body's machine), an
+// ultimate as its equipment fires it (Equipment.Fire, what the equipment slot's patched action calls).
+[Collection("start")]
+public class SkillsUltTests
+{
+    public SkillsUltTests(Started start) { }
+
+    // A hero standing on the ground; no crit rolls and no regen, so each hit leaves its row's damage.
+    static CharacterBody Spawn(string hero, Vector3 at, TeamIndex team)
+    {
+        var go = UnityEngine.Object.Instantiate(Survivors.Bodies[hero], at, Quaternion.identity);
+        go.GetComponent<TeamComponent>().teamIndex = team;
+        go.GetComponent<CharacterMotor>().OnHitGround(Vector3.zero, at);
+        var body = go.GetComponent<CharacterBody>();
+        body.baseCrit = 0f;
+        body.baseRegen = body.levelRegen = 0f;
+        Loop.Step();
+        return body;
+    }
+
+    // The caster at the origin aiming at an abrams of the other team straight ahead.
+    static (CharacterBody caster, CharacterBody foe) Pair(string hero, float distance)
+    {
+        var caster = Spawn(hero, Vector3.zero, TeamIndex.Player);
+        var foe = Spawn("abrams", new Vector3(0f, 0f, distance), TeamIndex.Monster);
+        caster.inputBank.aimDirection = (foe.mainHurtBox.center - caster.inputBank.aimOrigin).normalized;
+        return (caster, foe);
+    }
+
+    static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
+
+    static EntityStateMachine Machine(CharacterBody body, string kind) => EntityStateMachine.FindByCustomName(body.gameObject, Survivors.MachineFor(kind));
+
+    // What a hit of the given percent of the caster's damage leaves the foe after its armor.
+    static float Hit(CharacterBody caster, CharacterBody foe, float pct) => caster.damage * pct / 100f * 100f / (100f + foe.armor);
+
+    static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
+
+    // A hosted game for the server-side hits: the server listening and the game's event manager; only what this made
+    // is taken down again, with the bodies given.
+    sealed class Hosted : IDisposable
+    {
+        readonly bool listen = !NetworkServer.active;
+        readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
+        public CharacterBody[] Bodies = new CharacterBody[0];
+        readonly System.Collections.Generic.Dictionary<HealthComponent, float> taken = new();
+
+        public Hosted()
+        {
+            if (listen) NetworkServer.Listen(0);
+            GlobalEventManager.onServerDamageDealt += Tally;
+        }
+
+        void Tally(DamageReport report) { taken.TryGetValue(report.victim, out var sum); taken[report.victim] = sum + report.damageDealt; }
+
+        // All the damage the body has taken since the game began (regen does not hide it).
+        public float Taken(CharacterBody body) => taken.TryGetValue(body.healthComponent, out var sum) ? sum : 0f;
+
+        public void Dispose()
+        {
+            GlobalEventManager.onServerDamageDealt -= Tally;
+            foreach (var b in Bodies) if (b) UnityEngine.Object.Destroy(b.gameObject);
+            Loop.Step();
+            if (listen) NetworkServer.Shutdown();
+            if (events) UnityEngine.Object.Destroy(events);
+        }
+    }
+
+    [Fact]
+    public void AuraPulse_HitsTheEnemiesInItsRadiusEachInterval_AfterItsCastStateEnds()
+    {
+        using var game = new Hosted();
+        var (infernus, foe) = Pair("infernus", 6f);
+        game.Bodies = new[] { infernus, foe };
+        var row = Survivors.RowFor(infernus.skillLocator.special);
+
+        Assert.True(infernus.skillLocator.special.ExecuteIfReady());
+        Loop.Step();
+        Assert.Equal(Hit(infernus, foe, row.DamagePct), game.Taken(foe), 2);
+        Steps(0.3f);
+        Assert.IsType<EntityStates.Idle>(Machine(infernus, row.Kind).state);
+        Steps(row.Interval * 2f);
+        Assert.Equal(3f * Hit(infernus, foe, row.DamagePct), game.Taken(foe), 2);
+    }
+
+    [Fact]
+    public void Siphon_DrainsTheEnemiesAroundTheCaster_AndHealsTheCasterWhatItTakes()
+    {
+        using var game = new Hosted();
+        var (abrams, foe) = Pair("abrams", 6f);
+        game.Bodies = new[] { abrams, foe };
+        var row = Survivors.RowFor(abrams.skillLocator.secondary);
+        abrams.healthComponent.health = abrams.healthComponent.fullHealth / 2f;
+        float own = abrams.healthComponent.health;
+
+        Assert.True(abrams.skillLocator.secondary.ExecuteIfReady());
+        Steps(1f);
+        float drained = game.Taken(foe);
+        Assert.True(drained > 0f);
+        Assert.Equal(own + drained, abrams.healthComponent.health, 2);
+        Steps(row.Duration);
+        float after = game.Taken(foe);
+        Steps(1f);
+        Assert.Equal(after, game.Taken(foe));
+    }
+
+    [Fact]
+    public void StormFlight_LiftsTheCaster_AndStrikesTheEnemiesBelowUntilItEnds()
+    {
+        using var game = new Hosted();
+        var (seven, foe) = Pair("seven", 6f);
+        game.Bodies = new[] { seven, foe };
+        var row = Survivors.RowFor(seven.skillLocator.special);
+
+        Assert.True(seven.skillLocator.special.ExecuteIfReady());
+        Steps(1f);
+        Assert.IsType<StormFlight>(Machine(seven, row.Kind).state);
+        Assert.True(seven.transform.position.y > 1f);
+        Assert.True(game.Taken(foe) > 0f);
+        Steps(row.Duration + 1f);
+        Assert.IsNotType<StormFlight>(Machine(seven, row.Kind).state);
+    }
+
+    [Fact]
+    public void RatRing_TheRingOfRatsBitesTheEnemiesAroundTheCaster()
+    {
+        using var game = new Hosted();
+        var (ratking, foe) = Pair("ratking", 6f);
+        game.Bodies = new[] { ratking, foe };
+
+        Assert.True(ratking.skillLocator.utility.ExecuteIfReady());
+        Steps(1f);
+        float bitten = game.Taken(foe);
+        Assert.True(bitten > 0f);
+        Steps(1f);
+        Assert.True(game.Taken(foe) > bitten);
+    }
+
+    [Fact]
+    public void CardTrick_TheCardHomesOnTheAimedEnemy_AndItsCritTrickDoublesTheHit()
+    {
+        using var game = new Hosted();
+        var (wraith, foe) = Pair("wraith", 10f);
+        game.Bodies = new[] { wraith, foe };
+        var row = Survivors.RowFor(wraith.skillLocator.secondary);
+        CardTrick.TestSuit = (int)CardSuit.Crit;
+        try
+        {
+            Assert.True(wraith.skillLocator.secondary.ExecuteIfReady());
+            Steps(1f);
+        }
+        finally { CardTrick.TestSuit = -1; }
+        Assert.Equal(2f * Hit(wraith, foe, row.DamagePct), game.Taken(foe), 2);
+    }
+
+    [Fact]
+    public void MindPort_MarksTheSpotBeforeTheAimedEnemy_AndAKeyTeleportsTheCasterThere()
+    {
+        using var game = new Hosted();
+        var (wraith, foe) = Pair("wraith", 20f);
+        game.Bodies = new[] { wraith, foe };
+        var row = Survivors.RowFor(wraith.skillLocator.utility);
+
+        Assert.True(wraith.skillLocator.utility.ExecuteIfReady());
+        Steps(row.MinDuration + 0.1f);
+        Assert.IsType<MindPort>(Machine(wraith, row.Kind).state);
+        Assert.Equal(Vector3.zero, wraith.transform.position);
+        Press(ref wraith.inputBank.jump);
+        Steps(0.5f);
+        float gap = foe.radius + wraith.radius + 0.5f;
+        Assert.Equal(foe.transform.position.z - gap, wraith.transform.position.z, 1);
+    }
+
+    [Fact]
+    public void GooCube_HoldsTheCaster_ThenItsBurstHitsAndKnocksBackTheEnemiesAround()
+    {
+        using var game = new Hosted();
+        var (viscous, foe) = Pair("viscous", 6f);
+        game.Bodies = new[] { viscous, foe };
+        var row = Survivors.RowFor(viscous.skillLocator.utility);
+
+        Assert.True(viscous.skillLocator.utility.ExecuteIfReady());
+        Steps(1f);
+        Assert.IsType<GooCube>(Machine(viscous, row.Kind).state);
+        Assert.Equal(Vector3.zero, viscous.transform.position);
+        Steps(row.Duration);
+        Assert.IsNotType<GooCube>(Machine(viscous, row.Kind).state);
+        Assert.True(game.Taken(foe) > 0f);
+        Assert.True(foe.transform.position.z > 6f);
+    }
+
+    [Fact]
+    public void PlacePunch_MarksTheAimedEnemy_AndThePrimaryKeyPunchesThere()
+    {
+        using var game = new Hosted();
+        var (viscous, foe) = Pair("viscous", 15f);
+        game.Bodies = new[] { viscous, foe };
+        var row = Survivors.RowFor(viscous.skillLocator.special);
+
+        Assert.True(viscous.skillLocator.special.ExecuteIfReady());
+        Steps(1f);
+        Assert.IsType<PlacePunch>(Machine(viscous, row.Kind).state);
+        Assert.Equal(0f, game.Taken(foe));
+        Press(ref viscous.inputBank.skill1);
+        Steps(0.5f);
+        Assert.Equal(Hit(viscous, foe, row.DamagePct), game.Taken(foe), 2);
+        Assert.IsNotType<PunchStrike>(Machine(viscous, row.Kind).state);
+    }
+
+    // The ultimates that strike around the caster where it stands: each hurts the enemy in front, then ends.
+    [Theory]
+    [InlineData("haze_bullet_dance")]
+    [InlineData("seven_thunderhead")]
+    [InlineData("infernus_combustion")]
+    [InlineData("ratking_swarm")]
+    [InlineData("mokrill_dust_devil")]
+    public void AreaUltimates_HurtTheEnemiesAroundTheCaster_ThenEnd(string id)
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill(id);
+        var (caster, foe) = Pair(row.Hero, 6f);
+        game.Bodies = new[] { caster, foe };
+
+        Assert.True(DeadlockOfRain.Equipment.Fire(caster, row));
+        Loop.Step();
+        Assert.Equal(Survivors.StateFor(row.Kind), Machine(caster, row.Kind).state.GetType());
+        Steps(row.Duration + 3f);
+        Assert.True(game.Taken(foe) > 0f);
+        Assert.NotEqual(Survivors.StateFor(row.Kind), Machine(caster, row.Kind).state.GetType());
+    }
+
+    [Fact]
+    public void UltLeap_LeapsAlongTheAim_AndSlamsTheEnemiesWhereItLands()
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill("abrams_seismic");
+        var (abrams, foe) = Pair("abrams", 6f);
+        game.Bodies = new[] { abrams, foe };
+
+        Assert.True(DeadlockOfRain.Equipment.Fire(abrams, row));
+        Steps(1f);
+        Assert.True(abrams.transform.position.y > 2f);
+        Assert.Equal(0f, game.Taken(foe));
+        Steps(row.Duration + 3f);
+        Assert.True(abrams.transform.position.z > 2f);
+        Assert.True(game.Taken(foe) > 0f);
+    }
+
+    [Fact]
+    public void Telekinesis_LiftsTheEnemiesInRange_ThenThrowsThemAlongTheAim()
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill("wraith_telekinesis");
+        var (wraith, foe) = Pair("wraith", 6f);
+        game.Bodies = new[] { wraith, foe };
+
+        Assert.True(DeadlockOfRain.Equipment.Fire(wraith, row));
+        Steps(row.Interval - 0.1f);
+        Assert.True(foe.transform.position.y > 2f);
+        Assert.Equal(6f, foe.transform.position.z, 1);
+        Assert.Equal(0f, game.Taken(foe));
+        Steps(2f);
+        Assert.True(foe.transform.position.z > 20f);
+        Assert.True(game.Taken(foe) > 0f);
+    }
+
+    [Fact]
+    public void GooBall_RollsWhereTheCasterSteers_AndHitsTheEnemiesItRollsInto()
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill("viscous_gooball");
+        var (viscous, foe) = Pair("viscous", 12f);
+        game.Bodies = new[] { viscous, foe };
+
+        Assert.True(DeadlockOfRain.Equipment.Fire(viscous, row));
+        viscous.inputBank.moveVector = Vector3.forward;
+        Steps(3f);
+        Assert.IsType<UltGooBall>(Machine(viscous, row.Kind).state);
+        Assert.True(viscous.transform.position.z > 3f);
+        Assert.True(game.Taken(foe) > 0f);
+        Press(ref viscous.inputBank.activateEquipment);
+        Loop.Step();
+        Assert.IsNotType<UltGooBall>(Machine(viscous, row.Kind).state);
+    }
+}
