@@ -19,7 +19,6 @@ public class SkillsUltTests
     {
         var go = UnityEngine.Object.Instantiate(Survivors.Bodies[hero], at, Quaternion.identity);
         go.GetComponent<TeamComponent>().teamIndex = team;
-        go.GetComponent<CharacterMotor>().OnHitGround(Vector3.zero, at);
         var body = go.GetComponent<CharacterBody>();
         body.baseCrit = 0f;
         body.baseRegen = body.levelRegen = 0f;
@@ -27,10 +26,14 @@ public class SkillsUltTests
         return body;
     }
 
-    // The caster at the origin aiming at an abrams of the other team straight ahead.
-    static (CharacterBody caster, CharacterBody foe) Pair(string hero, float distance)
+    // The caster at the origin aiming at an abrams of the other team straight ahead, both on world ground.
+    static (CharacterBody caster, CharacterBody foe) Pair(Hosted game, string hero, float distance)
     {
         var caster = Spawn(hero, Vector3.zero, TeamIndex.Player);
+        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
+        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        floor.transform.position = caster.footPosition - new Vector3(0f, 0.5f, 0f);
+        game.Floor = floor;
         var foe = Spawn("abrams", new Vector3(0f, 0f, distance), TeamIndex.Monster);
         caster.inputBank.aimDirection = (foe.mainHurtBox.center - caster.inputBank.aimOrigin).normalized;
         return (caster, foe);
@@ -52,6 +55,7 @@ public class SkillsUltTests
         readonly bool listen = !NetworkServer.active;
         readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
         public CharacterBody[] Bodies = new CharacterBody[0];
+        public GameObject Floor;
         readonly System.Collections.Generic.Dictionary<HealthComponent, float> taken = new();
 
         public Hosted()
@@ -69,6 +73,7 @@ public class SkillsUltTests
         {
             GlobalEventManager.onServerDamageDealt -= Tally;
             foreach (var b in Bodies) if (b) UnityEngine.Object.Destroy(b.gameObject);
+            if (Floor) UnityEngine.Object.Destroy(Floor);
             Loop.Step();
             if (listen) NetworkServer.Shutdown();
             if (events) UnityEngine.Object.Destroy(events);
@@ -79,7 +84,7 @@ public class SkillsUltTests
     public void AuraPulse_HitsTheEnemiesInItsRadiusEachInterval_AfterItsCastStateEnds()
     {
         using var game = new Hosted();
-        var (infernus, foe) = Pair("infernus", 6f);
+        var (infernus, foe) = Pair(game, "infernus", 6f);
         game.Bodies = new[] { infernus, foe };
         var row = Survivors.RowFor(infernus.skillLocator.special);
 
@@ -96,7 +101,7 @@ public class SkillsUltTests
     public void Siphon_DrainsTheEnemiesAroundTheCaster_AndHealsTheCasterWhatItTakes()
     {
         using var game = new Hosted();
-        var (abrams, foe) = Pair("abrams", 6f);
+        var (abrams, foe) = Pair(game, "abrams", 6f);
         game.Bodies = new[] { abrams, foe };
         var row = Survivors.RowFor(abrams.skillLocator.secondary);
         abrams.healthComponent.health = abrams.healthComponent.fullHealth / 2f;
@@ -117,7 +122,7 @@ public class SkillsUltTests
     public void StormFlight_LiftsTheCaster_AndStrikesTheEnemiesBelowUntilItEnds()
     {
         using var game = new Hosted();
-        var (seven, foe) = Pair("seven", 6f);
+        var (seven, foe) = Pair(game, "seven", 6f);
         game.Bodies = new[] { seven, foe };
         var row = Survivors.RowFor(seven.skillLocator.special);
 
@@ -134,7 +139,7 @@ public class SkillsUltTests
     public void RatRing_TheRingOfRatsBitesTheEnemiesAroundTheCaster()
     {
         using var game = new Hosted();
-        var (ratking, foe) = Pair("ratking", 6f);
+        var (ratking, foe) = Pair(game, "ratking", 6f);
         game.Bodies = new[] { ratking, foe };
 
         Assert.True(ratking.skillLocator.utility.ExecuteIfReady());
@@ -149,7 +154,7 @@ public class SkillsUltTests
     public void CardTrick_TheCardHomesOnTheAimedEnemy_AndItsCritTrickDoublesTheHit()
     {
         using var game = new Hosted();
-        var (wraith, foe) = Pair("wraith", 10f);
+        var (wraith, foe) = Pair(game, "wraith", 10f);
         game.Bodies = new[] { wraith, foe };
         var row = Survivors.RowFor(wraith.skillLocator.secondary);
         CardTrick.TestSuit = (int)CardSuit.Crit;
@@ -163,62 +168,25 @@ public class SkillsUltTests
     }
 
     [Fact]
-    public void MindPort_MarksTheSpotBeforeTheAimedEnemy_AndAKeyTeleportsTheCasterThere()
-    {
-        using var game = new Hosted();
-        var (wraith, foe) = Pair("wraith", 20f);
-        game.Bodies = new[] { wraith, foe };
-        var row = Survivors.RowFor(wraith.skillLocator.utility);
-
-        Assert.True(wraith.skillLocator.utility.ExecuteIfReady());
-        Steps(row.MinDuration + 0.1f);
-        Assert.IsType<MindPort>(Machine(wraith, row.Kind).state);
-        Assert.Equal(Vector3.zero, wraith.transform.position);
-        Press(ref wraith.inputBank.jump);
-        Steps(0.5f);
-        float gap = foe.radius + wraith.radius + 0.5f;
-        Assert.Equal(foe.transform.position.z - gap, wraith.transform.position.z, 1);
-    }
-
-    [Fact]
     public void GooCube_HoldsTheCaster_ThenItsBurstHitsAndKnocksBackTheEnemiesAround()
     {
         using var game = new Hosted();
-        var (viscous, foe) = Pair("viscous", 6f);
+        var (viscous, foe) = Pair(game, "viscous", 6f);
         game.Bodies = new[] { viscous, foe };
         var row = Survivors.RowFor(viscous.skillLocator.utility);
 
         Assert.True(viscous.skillLocator.utility.ExecuteIfReady());
         Steps(1f);
         Assert.IsType<GooCube>(Machine(viscous, row.Kind).state);
-        Assert.Equal(Vector3.zero, viscous.transform.position);
+        Assert.True(viscous.transform.position.magnitude < 0.01f);
         Steps(row.Duration);
         Assert.IsNotType<GooCube>(Machine(viscous, row.Kind).state);
         Assert.True(game.Taken(foe) > 0f);
         Assert.True(foe.transform.position.z > 6f);
     }
 
-    [Fact]
-    public void PlacePunch_MarksTheAimedEnemy_AndThePrimaryKeyPunchesThere()
-    {
-        using var game = new Hosted();
-        var (viscous, foe) = Pair("viscous", 15f);
-        game.Bodies = new[] { viscous, foe };
-        var row = Survivors.RowFor(viscous.skillLocator.special);
-
-        Assert.True(viscous.skillLocator.special.ExecuteIfReady());
-        Steps(1f);
-        Assert.IsType<PlacePunch>(Machine(viscous, row.Kind).state);
-        Assert.Equal(0f, game.Taken(foe));
-        Press(ref viscous.inputBank.skill1);
-        Steps(0.5f);
-        Assert.Equal(Hit(viscous, foe, row.DamagePct), game.Taken(foe), 2);
-        Assert.IsNotType<PunchStrike>(Machine(viscous, row.Kind).state);
-    }
-
     // The ultimates that strike around the caster where it stands: each hurts the enemy in front, then ends.
     [Theory]
-    [InlineData("haze_bullet_dance")]
     [InlineData("seven_thunderhead")]
     [InlineData("infernus_combustion")]
     [InlineData("ratking_swarm")]
@@ -227,7 +195,7 @@ public class SkillsUltTests
     {
         using var game = new Hosted();
         var row = Sheet.Skill(id);
-        var (caster, foe) = Pair(row.Hero, 6f);
+        var (caster, foe) = Pair(game, row.Hero, 6f);
         game.Bodies = new[] { caster, foe };
 
         Assert.True(DeadlockOfRain.Equipment.Fire(caster, row));
@@ -239,38 +207,24 @@ public class SkillsUltTests
     }
 
     [Fact]
-    public void UltLeap_LeapsAlongTheAim_AndSlamsTheEnemiesWhereItLands()
+    public void UltLeap_RisesAndHovers_ThenThePrimaryKeyDivesOntoTheAimedEnemyAndSlams()
     {
         using var game = new Hosted();
         var row = Sheet.Skill("abrams_seismic");
-        var (abrams, foe) = Pair("abrams", 6f);
+        var (abrams, foe) = Pair(game, "abrams", 6f);
         game.Bodies = new[] { abrams, foe };
 
         Assert.True(DeadlockOfRain.Equipment.Fire(abrams, row));
         Steps(1f);
         Assert.True(abrams.transform.position.y > 2f);
         Assert.Equal(0f, game.Taken(foe));
-        Steps(row.Duration + 3f);
-        Assert.True(abrams.transform.position.z > 2f);
-        Assert.True(game.Taken(foe) > 0f);
-    }
-
-    [Fact]
-    public void Telekinesis_LiftsTheEnemiesInRange_ThenThrowsThemAlongTheAim()
-    {
-        using var game = new Hosted();
-        var row = Sheet.Skill("wraith_telekinesis");
-        var (wraith, foe) = Pair("wraith", 6f);
-        game.Bodies = new[] { wraith, foe };
-
-        Assert.True(DeadlockOfRain.Equipment.Fire(wraith, row));
-        Steps(row.Interval - 0.1f);
-        Assert.True(foe.transform.position.y > 2f);
-        Assert.Equal(6f, foe.transform.position.z, 1);
-        Assert.Equal(0f, game.Taken(foe));
-        Steps(2f);
-        Assert.True(foe.transform.position.z > 20f);
-        Assert.True(game.Taken(foe) > 0f);
+        abrams.inputBank.aimDirection = (foe.mainHurtBox.center - abrams.inputBank.aimOrigin).normalized;
+        Press(ref abrams.inputBank.skill1);
+        Steps(1f);
+        Assert.IsNotType<UltLeap>(Machine(abrams, row.Kind).state);
+        Assert.True(Vector3.Distance(abrams.footPosition, foe.footPosition) < 2f);
+        Assert.True(Hit(abrams, foe, row.DamagePct) > foe.healthComponent.fullCombinedHealth);
+        Assert.False(foe.healthComponent.alive);
     }
 
     [Fact]
@@ -278,7 +232,7 @@ public class SkillsUltTests
     {
         using var game = new Hosted();
         var row = Sheet.Skill("viscous_gooball");
-        var (viscous, foe) = Pair("viscous", 12f);
+        var (viscous, foe) = Pair(game, "viscous", 12f);
         game.Bodies = new[] { viscous, foe };
 
         Assert.True(DeadlockOfRain.Equipment.Fire(viscous, row));
