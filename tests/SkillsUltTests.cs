@@ -206,6 +206,24 @@ public class SkillsUltTests
         Assert.NotEqual(Survivors.StateFor(row.Kind), Machine(caster, row.Kind).state.GetType());
     }
 
+    // An ultimate gives way only to death: the hero's skills on its machine are not ready while it runs.
+    [Fact]
+    public void Ultimate_WhileItRunsTheSkillsOnItsMachineCannotCutIt()
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill("infernus_combustion");
+        var (infernus, foe) = Pair(game, "infernus", 6f);
+        game.Bodies = new[] { infernus, foe };
+
+        Assert.True(DeadlockOfRain.Equipment.Fire(infernus, row));
+        Loop.Step();
+        Assert.False(infernus.skillLocator.secondary.ExecuteIfReady());
+        Assert.False(infernus.skillLocator.special.ExecuteIfReady());
+        Assert.IsType<UltSelfBomb>(Machine(infernus, row.Kind).state);
+        Steps(row.Duration + 1f);
+        Assert.True(infernus.skillLocator.special.ExecuteIfReady());
+    }
+
     [Fact]
     public void UltLeap_RisesAndHovers_ThenThePrimaryKeyDivesOntoTheAimedEnemyAndSlams()
     {
