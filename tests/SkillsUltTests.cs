@@ -224,6 +224,25 @@ public class SkillsUltTests
         Assert.True(infernus.skillLocator.special.ExecuteIfReady());
     }
 
+    // Only death cuts the burrow, yet the dust devil bursts out of it.
+    [Fact]
+    public void DustDevil_FiredWhileBurrowed_BurstsOutOfTheBurrow()
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill("mokrill_dust_devil");
+        var (mokrill, foe) = Pair(game, "mokrill", 6f);
+        game.Bodies = new[] { mokrill, foe };
+
+        Assert.True(mokrill.skillLocator.utility.ExecuteIfReady());
+        Steps(0.5f);
+        Assert.IsType<Burrow>(Machine(mokrill, row.Kind).state);
+        Assert.True(DeadlockOfRain.Equipment.Fire(mokrill, row));
+        var devil = Assert.IsType<UltDevil>(Machine(mokrill, row.Kind).state);
+        Assert.True(devil.FromBurrow);
+        Steps(1f);
+        Assert.True(game.Taken(foe) > 0f);
+    }
+
     [Fact]
     public void UltLeap_RisesAndHovers_ThenThePrimaryKeyDivesOntoTheAimedEnemyAndSlams()
     {
