@@ -5,6 +5,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Started;
 
 // Buffs, equipment and hits on hero bodies instantiated from Survivors.Bodies (at Origin, apart from other tests'),
 // through the host's own joins: RecalculateStats (the mod's stat patch), the equipment slot's action, the damage
@@ -51,8 +52,6 @@ public class CombatTests : System.IDisposable
         Loop.Step();
         return body;
     }
-
-    static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
 
     static void Hit(CharacterBody attacker, CharacterBody victim, float damage, DamageSource source = DamageSource.Primary, bool crit = false)
         => victim.healthComponent.TakeDamage(new DamageInfo

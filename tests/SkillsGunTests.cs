@@ -4,6 +4,7 @@ using DeadlockOfRain;
 using RoR2;
 using UnityEngine;
 using Xunit;
+using static Started;
 
 // The heroes' gun, melee, movement and thrown skill states, entered on an instantiated hero body through its skill slot as the
 // input would (ExecuteIfReady puts the skill def's state on the body's state machine), against a hero of the other team.
@@ -66,8 +67,6 @@ public class SkillsGunTests : System.IDisposable
 
     static float Ahead(CharacterBody body) => (body.transform.position - Origin).z;
 
-    static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
-
     static EntityStates.EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
 
     // A hosted game for the server-side hits and buffs: the server listening and the game's event manager; only what
@@ -87,9 +86,6 @@ public class SkillsGunTests : System.IDisposable
     }
 
     void Host() => hosted ??= new Hosted();
-
-    // What a hit of the given percent of the shooter's damage takes from the target, after its armor.
-    static float Hit(CharacterBody shooter, CharacterBody target, float pct) => shooter.damage * pct / 100f * 100f / (100f + target.armor);
 
     [Fact]
     public void AutoGun_HeldFiresRowDamageEachInterval_ReloadsWhenTheMagazineEmpties()

@@ -5,6 +5,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Started;
 
 // The heroes' channel skills and ultimates, on an instantiated hero body with a hero of the other team in front of it:
 // a skill through its slot as the input would (ExecuteIfReady puts the skill def's state on the body's machine), an
@@ -39,12 +40,7 @@ public class SkillsUltTests
         return (caster, foe);
     }
 
-    static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
-
     static EntityStateMachine Machine(CharacterBody body, string kind) => EntityStateMachine.FindByCustomName(body.gameObject, Survivors.MachineFor(kind));
-
-    // What a hit of the given percent of the caster's damage leaves the foe after its armor.
-    static float Hit(CharacterBody caster, CharacterBody foe, float pct) => caster.damage * pct / 100f * 100f / (100f + foe.armor);
 
     static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
 

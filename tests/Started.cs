@@ -27,6 +27,12 @@ public class Started : IDisposable
     }
 
     public void Dispose() => Directory.Delete(Dir, true);
+
+    // Frames for the given game time, as the host runs them.
+    public static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
+
+    // What a hit of the given percent of the attacker's damage leaves the target after its armor.
+    public static float Hit(RoR2.CharacterBody attacker, RoR2.CharacterBody target, float pct) => attacker.damage * pct / 100f * 100f / (100f + target.armor);
 }
 
 [CollectionDefinition("start")]
