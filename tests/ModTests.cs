@@ -52,9 +52,9 @@ public class ModTests : IDisposable
         Assert.Contains(primary, pack.skillFamilies);
         Assert.Contains(primary.variants[0].skillDef.activationState.stateType, pack.entityStateTypes);
 
-        Assert.False(Survivors.Bodies.ContainsKey("billy"));
-        Assert.Contains(MissingHeroes.Defs["billy"], pack.survivorDefs);
-        Assert.Contains("hero billy skipped: Deadlock could not be read for it (", start.Log.ToString());
+        Assert.False(Survivors.Bodies.ContainsKey("pocket"));
+        Assert.Contains(MissingHeroes.Defs["pocket"], pack.survivorDefs);
+        Assert.Contains("hero pocket skipped: Deadlock could not be read for it (", start.Log.ToString());
     }
 
     [Fact]

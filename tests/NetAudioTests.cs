@@ -74,7 +74,7 @@ public class NetAudioTests : IDisposable
         return body;
     }
 
-    // The content load's end puts the mod in the network mod list: its version and the heroes built (billy failed), once.
+    // The content load's end puts the mod in the network mod list: its version and the heroes built (pocket failed), once.
     [Fact]
     public void Net_ModListEntry_NamesTheBuiltHeroes_Once()
     {
@@ -83,7 +83,7 @@ public class NetAudioTests : IDisposable
         var heroes = entry.Split(';')[2].Split(',');
         Assert.Equal(new[] { "lorviro.deadlockofrain", Net.CoopVersion }, entry.Split(';')[..2]);
         Assert.Contains("haze", heroes);
-        Assert.DoesNotContain("billy", heroes);
+        Assert.DoesNotContain("pocket", heroes);
     }
 
     // Offline the relay comes back at once as its effect, and its handler plays the sound row's event.

@@ -6,19 +6,20 @@ using RoR2.ContentManagement;
 using UnityEngine;
 using Xunit;
 
-// The loader's part, once per run as in the game: the extractor's cache (every released hero but billy from
-// example/hero.gltf; billy's model missing), the Plugin on a GameObject, then the host's content pack collection.
+// The loader's part, once per run as in the game: the extractor's cache (every released hero but pocket from
+// example/hero.gltf; pocket's model missing, as the sheets give it no skills), the Plugin on a GameObject, then the
+// host's content pack collection.
 // Test classes that need the started mod join the "start" collection.
 public class Started : IDisposable
 {
     public readonly string Dir = Directory.CreateTempSubdirectory("start").FullName;
     public readonly StringWriter Log = new StringWriter();
-    public static readonly string[] Heroes = { "haze", "abrams", "seven", "infernus", "mokrill", "viscous", "ratking", "wraith", "mina", "pocket" };
+    public static readonly string[] Heroes = { "haze", "abrams", "seven", "infernus", "mokrill", "viscous", "ratking", "wraith", "mina", "billy" };
 
     public Started()
     {
         Console.SetOut(TextWriter.Synchronized(Log));
-        var args = new List<string> { "--out", Dir, "--build", "6000", "--hero", "billy=" + Path.Combine(Dir, "billy.glb") };
+        var args = new List<string> { "--out", Dir, "--build", "6000", "--hero", "pocket=" + Path.Combine(Dir, "pocket.glb") };
         foreach (var hero in Heroes) args.AddRange(new[] { "--hero", hero + "=" + ModTests.Example(), "--clips", "idle" });
         Assert.Equal(0, DeadlockExtract.Program.Main(args.ToArray()));
         Environment.SetEnvironmentVariable("DEADLOCKOFRAIN_CACHE", Dir);
