@@ -58,29 +58,6 @@ public class ModTests : IDisposable
     }
 
     [Fact]
-    public void SelfTest_CoopHostRun_WritesItsContentCheck()
-    {
-        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        var report = Path.Combine(Dir, "checks.txt");
-        Directory.CreateDirectory(Path.Combine(Dir, "Lorviro", "test"));
-        File.WriteAllText(Path.Combine(Dir, "Lorviro", "test", "deadlock-of-rain.json"), "{ \"checks\": \"" + report + "\", \"coop\": true }");
-        try
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
-            LorviroTest.Init();
-            new GameObject("Application").AddComponent<RoR2.RoR2Application>();
-            for (int i = 0; i < 10; i++) Loop.Step();
-        }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
-        Assert.Contains("Lorviro test mode: reporting to " + report + " (co-op test, hosting)", log.ToString());
-        // What the check sees depends on what the process has loaded before: its line says so either way.
-        var line = DeadlockCache.Ready && Survivors.Bodies.Count == Survivors.Released.Length ? "pass deadlock-content"
-            : $"fail deadlock-content: cache ready={DeadlockCache.Ready}, heroes built={Survivors.Bodies.Count}/{Survivors.Released.Length}";
-        Assert.Contains("Lorviro check: " + line, log.ToString());
-        Assert.Equal(line + Environment.NewLine, File.ReadAllText(report));
-    }
-
-    [Fact]
     public void HeroCache_ReadsExtractorOutput_AndReportsWhatIsMissing()
     {
         var dir = Cache();

@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// The mod's self-test as a user starts it: the extractor writes a cache with every hero (billy too) from
+// example/hero.gltf, then the example program runs in its own process with XDG_DATA_HOME holding the co-op request
+// and DEADLOCKOFRAIN_CACHE naming the cache; its log and the checks file are read after it exits.
+public class SelfTestRunTests : IDisposable
+{
+    private readonly string Dir = Directory.CreateTempSubdirectory("selftest").FullName;
+
+    public void Dispose() => Directory.Delete(Dir, true);
+
+    private static string Run(string dll, IEnumerable<string> args, params (string, string)[] env)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        foreach (var (name, value) in env) start.Environment[name] = value;
+        using var child = Process.Start(start);
+        var err = child.StandardError.ReadToEndAsync();
+        var log = child.StandardOutput.ReadToEnd();
+        if (!child.WaitForExit(120_000)) { child.Kill(true); Assert.Fail(dll + " did not exit:\n" + log); }
+        Assert.True(child.ExitCode == 0, $"{dll} exited with {child.ExitCode}:\n{log}\n{err.Result}");
+        return log;
+    }
+
+    [Fact]
+    public void SelfTest_CoopHostRun_WritesItsChecks()
+    {
+        var cache = Path.Combine(Dir, "cache");
+        var args = new List<string> { "--out", cache, "--build", "6000" };
+        foreach (var hero in Started.Heroes) args.AddRange(new[] { "--hero", hero + "=" + ModTests.Example(), "--clips", "idle" });
+        args.AddRange(new[] { "--hero", "billy=" + ModTests.Example(), "--clips", "idle" });
+        Run("DeadlockExtract.dll", args);
+
+        var checks = Path.Combine(Dir, "checks.txt");
+        Directory.CreateDirectory(Path.Combine(Dir, "data", "Lorviro", "test"));
+        File.WriteAllText(Path.Combine(Dir, "data", "Lorviro", "test", "deadlock-of-rain.json"), "{ \"checks\": \"" + checks + "\", \"coop\": true }");
+        var log = Run("example.dll", new[] { "600" }, ("XDG_DATA_HOME", Path.Combine(Dir, "data")), ("DEADLOCKOFRAIN_CACHE", cache));
+
+        Assert.Contains("Lorviro test mode: reporting to " + checks + " (co-op test, hosting)", log);
+        Assert.Contains("Lorviro check: pass deadlock-content", log);
+        Assert.Equal("pass deadlock-content" + Environment.NewLine, File.ReadAllText(checks));
+    }
+}
