@@ -56,6 +56,8 @@ namespace RoR2
         public void SetStun(float duration)
         {
             if (!canBeStunned || duration <= 0f) return;
+            // A body already stunned stays so for the longer of the two stuns.
+            if (targetStateMachine && targetStateMachine.state is StunState stun) { stun.duration = Mathf.Max(stun.duration, stun.fixedAge + duration); return; }
             Interrupt(new StunState { duration = duration }, InterruptPriority.Stun);
         }
 
