@@ -163,13 +163,17 @@ public class SkillsBillyTests : System.IDisposable
         var flyer = Spawn("billy", new Vector3(40f, 4f, 0f));
         var under = Spawn("abrams", new Vector3(40f, 0f, 1f), TeamIndex.Monster);
         var aside = Spawn("abrams", new Vector3(46f, 0f, 0f), TeamIndex.Monster);
+        var high = Spawn("abrams", new Vector3(34f, 4f, 0f), TeamIndex.Monster);
         flyer.inputBank.aimDirection = (under.corePosition - flyer.corePosition).normalized;
         Press(flyer.skillLocator.utility, ref flyer.inputBank.skill3);
         Assert.Equal(Mathf.Min(under.healthComponent.fullHealth, Hit(flyer, under, bash.DamagePct * bash.AirMult)), Assert.Single(Hits(under)), 1);
         Assert.Equal(Hit(flyer, aside, bash.DamagePct), Assert.Single(Hits(aside)), 1);
         Assert.True(Stunned(aside));
+        // The one in the air is chained, hurt the chain's share more, and dragged down with him.
+        Assert.Equal(new[] { bash.DamagePct * bash.ChainPct / 100f, bash.DamagePct }.Select(p => Hit(flyer, high, p)), Hits(high), new Tolerance());
+        Assert.True(DlrLift.Dragged(high, flyer));
         Steps(0.5f);
-        Assert.True(flyer.characterMotor.isGrounded);
+        Assert.True(flyer.characterMotor.isGrounded && high.characterMotor.isGrounded);
         Assert.IsNotType<Bashdown>(State(flyer, "Body"));
     }
 
@@ -194,28 +198,39 @@ public class SkillsBillyTests : System.IDisposable
         Assert.True(billy.transform.position.y - Origin.y > ram.LaunchHeight * 0.8f);
         Assert.True(side.transform.position.y - Origin.y > ram.LaunchHeight * 0.8f);
         Assert.True(DlrLift.Floating(foe) && Stunned(foe));
+
+        var jumper = Spawn("billy", new Vector3(-30f, 5f, 0f));
+        Press(jumper.skillLocator.special, ref jumper.inputBank.skill4); // ground only: refused in the air, stock given back
+        Loop.Step();
+        Assert.IsType<EntityStates.GenericCharacterMain>(State(jumper, "Body"));
+        Assert.Equal(jumper.skillLocator.special.maxStock, jumper.skillLocator.special.stock);
     }
 
-    // The chains haul every enemy in the radius into the air, then slam them into the floor, hit and stunned.
+    // The chains haul every enemy in the radius into the air, then slam them into the floor, hit and stunned; a boss
+    // takes the chains left over, up to BossMult, where it stands.
     [Fact]
     public void ChainGang_HaulsTheEnemiesAroundUp_ThenSlamsAndStunsThem()
     {
         Floor();
         var (billy, foe) = Pair(8f);
-        var other = Spawn("abrams", new Vector3(-10f, 0f, 0f), TeamIndex.Monster);
         var row = Sheet.Skill("billy_chains");
+        var boss = Spawn("abrams", new Vector3(-10f, 0f, 0f), TeamIndex.Monster);
+        boss.isChampion = true;
+        boss.baseMaxHealth = 100f * Hit(billy, boss, row.DamagePct);
+        boss.RecalculateStats();
+        boss.healthComponent.health = boss.healthComponent.fullHealth;
         Steps(0.1f);
         Assert.True(DeadlockOfRain.Equipment.Fire(billy, row));
         Loop.Step();
         Assert.IsType<UltChains>(State(billy, Survivors.MachineFor(row.Kind)));
         Steps(row.MinDuration);
         Assert.True(foe.transform.position.y - Origin.y > row.LaunchHeight * 0.8f);
-        Assert.True(other.transform.position.y - Origin.y > row.LaunchHeight * 0.8f);
+        Assert.Equal(Origin.y, boss.footPosition.y, 1); // a boss is slammed where it stands
         Assert.Empty(Hits(foe));
         Steps(row.Duration - row.MinDuration + 0.1f);
         Assert.Equal(Hit(billy, foe, row.DamagePct), Assert.Single(Hits(foe)), 1);
-        Assert.Equal(Hit(billy, other, row.DamagePct), Assert.Single(Hits(other)), 1);
-        Assert.True(Stunned(foe) && Stunned(other));
+        Assert.Equal(Enumerable.Repeat(Hit(billy, boss, row.DamagePct), (int)row.BossMult), Hits(boss), new Tolerance());
+        Assert.True(Stunned(foe) && Stunned(boss));
         Steps(1f);
         Assert.True(foe.characterMotor.isGrounded);
         Assert.IsNotType<UltChains>(State(billy, Survivors.MachineFor(row.Kind)));
