@@ -89,6 +89,22 @@ public class SkillsBillyTests : System.IDisposable
         key.PushState(false);
     }
 
+    // Biquette's first bullet goes dead centre onto the enemy far down the aim, at the least share past the falloff's
+    // end; held, the next walk the eight points around the crosshair, so at that range they go past it.
+    [Fact]
+    public void Gun_TheFirstBulletGoesDeadCentre_AtTheLeastShareBeyondTheFalloff()
+    {
+        var (billy, foe) = Pair(60f);
+        var gun = Survivors.RowFor(billy.skillLocator.primary);
+        billy.inputBank.skill1.PushState(true);
+        Assert.True(billy.skillLocator.primary.ExecuteIfReady());
+        Steps(gun.Interval * 8f);
+        billy.inputBank.skill1.PushState(false);
+        Assert.IsType<GunAuto>(State(billy, "Weapon"));
+        Assert.True(gun.ClipSize - billy.GetComponent<HeroRuntime>().Ammo >= 8);
+        Assert.Equal(Hit(billy, foe, gun.DamagePct * gun.FalloffMinPct / 100f), Assert.Single(Hits(foe)), 1);
+    }
+
     [Fact]
     public void Bat_GroundSwingsHitTheArcInFront_TheThirdIsTheHeavy_AndEachHitReloadsTheGun()
     {
