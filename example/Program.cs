@@ -19,6 +19,7 @@ static class Program
             Console.WriteLine($"content pack {pack.identifier}: {pack.survivorDefs.Length} survivors, {pack.skillDefs.Length} skills, " +
                               $"{pack.entityStateTypes.Length} entity states, {pack.buffDefs.Length} buffs, {pack.equipmentDefs.Length} equipment");
         new GameObject("Application").AddComponent<RoR2.RoR2Application>(); // the game's load ends on its first frame
+        RoR2.LocalUserManager.AddUser(new RoR2.UserProfile { name = "player" }); // the title screen signs the profile's user in
         for (int i = 0; i < frames; i++) Loop.Step();
         return 0;
     }

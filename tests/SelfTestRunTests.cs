@@ -6,7 +6,8 @@ using Xunit;
 
 // The mod's self-test as a user starts it: the extractor writes a cache with every hero (billy too) from
 // example/hero.gltf, then the example program runs in its own process with XDG_DATA_HOME holding the co-op request
-// and DEADLOCKOFRAIN_CACHE naming the cache; its log and the checks file are read after it exits.
+// and DEADLOCKOFRAIN_CACHE naming the cache; its log and the checks file are read after it exits. The host's run
+// hosts a listening lobby through the console's transition_command, then waits 600 s (36000 frames) for a joiner.
 public class SelfTestRunTests : IDisposable
 {
     private readonly string Dir = Directory.CreateTempSubdirectory("selftest").FullName;
@@ -29,21 +30,23 @@ public class SelfTestRunTests : IDisposable
     }
 
     [Fact]
-    public void SelfTest_CoopHostRun_WritesItsChecks()
+    public void SelfTest_CoopHostRun_HostsItsLobby_AndWaitsForAJoiner()
     {
         var cache = Path.Combine(Dir, "cache");
         var args = new List<string> { "--out", cache, "--build", "6000" };
-        foreach (var hero in Started.Heroes) args.AddRange(new[] { "--hero", hero + "=" + ModTests.Example(), "--clips", "idle" });
-        args.AddRange(new[] { "--hero", "billy=" + ModTests.Example(), "--clips", "idle" });
+        foreach (var hero in new[] { "haze", "abrams", "seven", "infernus", "mokrill", "viscous", "ratking", "wraith", "mina", "pocket", "billy" })
+            args.AddRange(new[] { "--hero", hero + "=" + ModTests.Example(), "--clips", "idle" });
         Run("DeadlockExtract.dll", args);
 
         var checks = Path.Combine(Dir, "checks.txt");
         Directory.CreateDirectory(Path.Combine(Dir, "data", "Lorviro", "test"));
         File.WriteAllText(Path.Combine(Dir, "data", "Lorviro", "test", "deadlock-of-rain.json"), "{ \"checks\": \"" + checks + "\", \"coop\": true }");
-        var log = Run("example.dll", new[] { "600" }, ("XDG_DATA_HOME", Path.Combine(Dir, "data")), ("DEADLOCKOFRAIN_CACHE", cache));
+        var log = Run("example.dll", new[] { "37000" }, ("XDG_DATA_HOME", Path.Combine(Dir, "data")), ("DEADLOCKOFRAIN_CACHE", cache));
 
         Assert.Contains("Lorviro test mode: reporting to " + checks + " (co-op test, hosting)", log);
         Assert.Contains("Lorviro check: pass deadlock-content", log);
-        Assert.Equal("pass deadlock-content" + Environment.NewLine, File.ReadAllText(checks));
+        Assert.Contains("Lorviro test finished: co-op 0/14 heroes (nobody joined)", log);
+        Assert.Equal("pass deadlock-content\npass coop-hosts\nfail coop-joined: 1 player(s) in the lobby after 600 s\n".Replace("\n", Environment.NewLine),
+            File.ReadAllText(checks));
     }
 }

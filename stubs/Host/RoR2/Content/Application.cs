@@ -18,7 +18,15 @@ namespace RoR2
         public static event Action onFixedUpdate;
         public static event Action onLateUpdate;
 
-        void Awake() { if (instance) return; instance = this; UnitySystemConsoleRedirector.Redirect(); }
+        void Awake()
+        {
+            if (instance) return;
+            instance = this;
+            UnitySystemConsoleRedirector.Redirect();
+            // The game's console and network manager come up with it.
+            if (!Console.instance) gameObject.AddComponent<Console>();
+            if (!Networking.NetworkManagerSystem.singleton) gameObject.AddComponent<Networking.NetworkManagerSystem>();
+        }
         void OnDestroy() { if (instance == this) instance = null; }
 
         /// <summary>The game's loading ends: onLoad runs, then the load counts as finished and onLoadFinished runs.</summary>

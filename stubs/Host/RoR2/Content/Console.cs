@@ -50,8 +50,9 @@ namespace RoR2
             if (!instance) instance = this;
             foreach (var type in typeof(Console).Assembly.GetTypes())
                 foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (m.GetCustomAttribute<ConCommandAttribute>() is ConCommandAttribute a && m.GetParameters().Length == 0)
-                        commands[a.commandName] = m;
+                    if (m.GetCustomAttribute<ConCommandAttribute>() is ConCommandAttribute a && (m.GetParameters().Length == 0
+                        || m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(IReadOnlyList<string>)))
+                        commands[a.commandName] = m; // a command takes no arguments, or the words after its name
         }
 
         void OnDestroy() { if (instance == this) instance = null; }
@@ -72,10 +73,14 @@ namespace RoR2
                     if (words.Count > 1) v.SetString(words[1]);
                     else Debug.Log(name + " = \"" + v.GetString() + "\"");
                 }
-                else if (commands.TryGetValue(name, out var m)) m.Invoke(null, null);
+                else if (commands.TryGetValue(name, out var m)) m.Invoke(null, m.GetParameters().Length == 0 ? null : new object[] { words.GetRange(1, words.Count - 1) });
                 else Debug.Log("\"" + name + "\" is not a recognized ConCommand or ConVar.");
             }
         }
+
+        /// <summary>Runs its one argument as a command line of its own.</summary>
+        [ConCommand("transition_command")]
+        static void CCTransitionCommand(IReadOnlyList<string> args) { if (instance && args.Count > 0) instance.SubmitCmd(null, args[0]); }
 
         // The commands of a line, each as its words; quotes hold spaces and ';'.
         static List<List<string>> Split(string line)
