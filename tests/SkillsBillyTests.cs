@@ -129,7 +129,7 @@ public class SkillsBillyTests : System.IDisposable
     }
 
     // In the air the swing closes on the enemy, deals double and keeps it up; a jump after both jumps are spent dodges
-    // the hero along the held direction.
+    // the hero along the aim, hurting the enemy it passes through.
     [Fact]
     public void Bat_InTheAirSnapsOntoTheEnemyDoublesAndKeepsItUp_AJumpPastBothJumpsDodges()
     {
@@ -146,8 +146,10 @@ public class SkillsBillyTests : System.IDisposable
         var jumper = Spawn("billy", new Vector3(30f, 0f, 0f));
         Steps(0.5f);
         var hero = Sheet.Hero("billy");
+        CharacterBody passed = null;
         for (int jump = 0; jump <= jumper.maxJumpCount; jump++)
         {
+            if (jump == jumper.maxJumpCount) passed = Spawn("abrams", jumper.transform.position - Origin + new Vector3(0f, 0f, 4f), TeamIndex.Monster);
             jumper.inputBank.jump.PushState(true);
             Loop.Step();
             jumper.inputBank.jump.PushState(false);
@@ -156,6 +158,7 @@ public class SkillsBillyTests : System.IDisposable
         Assert.IsType<BillyDodge>(State(jumper, "Body"));
         Steps(hero.DodgeTime);
         Assert.True(jumper.transform.position.z - Origin.z > hero.DodgeDistance * 0.8f);
+        Assert.Equal(Hit(jumper, passed, hero.DodgePct), Assert.Single(Hits(passed)), 1); // the enemy it passes through
     }
 
     // On the ground the locked enemy takes the blow, is stunned and knocked back, and the shockwave hits those around;
