@@ -7,7 +7,7 @@ using Xunit;
 // The mod's self-test as a user starts it: the extractor writes a cache with every hero (billy too) from
 // example/hero.gltf, then the example program runs in its own process with XDG_DATA_HOME holding the co-op request
 // and DEADLOCKOFRAIN_CACHE naming the cache; its log and the checks file are read after it exits. The host's run
-// hosts a listening lobby through the console's transition_command, then waits 600 s (36000 frames) for a joiner.
+// hosts a listening lobby through the console's transition_command, announces its address for a joiner and waits 600 s (36000 frames) for one.
 public class SelfTestRunTests : IDisposable
 {
     private readonly string Dir = Directory.CreateTempSubdirectory("selftest").FullName;
@@ -45,6 +45,7 @@ public class SelfTestRunTests : IDisposable
 
         Assert.Contains("Lorviro test mode: reporting to " + checks + " (co-op test, hosting)", log);
         Assert.Contains("Lorviro check: pass deadlock-content", log);
+        Assert.Equal("127.0.0.1:7777", File.ReadAllText(Path.Combine(Dir, "data", "DeadlockOfRain", "lorviro.log"))); // the address a joiner reads
         Assert.Contains("Lorviro test finished: co-op 0/14 heroes (nobody joined)", log);
         Assert.Equal("pass deadlock-content\npass coop-hosts\nfail coop-joined: 1 player(s) in the lobby after 600 s\n".Replace("\n", Environment.NewLine),
             File.ReadAllText(checks));
