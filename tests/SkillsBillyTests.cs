@@ -106,7 +106,7 @@ public class SkillsBillyTests : System.IDisposable
     }
 
     [Fact]
-    public void Bat_GroundSwingsHitTheArcInFront_TheThirdIsTheHeavy_AndEachHitReloadsTheGun()
+    public void Bat_GroundSwingsHitTheArcInFront_TheThirdIsTheHeavy_APauseStartsOver_EachHitReloadsTheGun()
     {
         Floor();
         var (billy, foe) = Pair(3f);
@@ -122,10 +122,14 @@ public class SkillsBillyTests : System.IDisposable
         Assert.Equal(Hit(billy, foe, bat.DamagePct), Taken(foe), 1);
         Assert.Equal(Mathf.RoundToInt(gun.ClipSize * bat.RefillPct / 100f), rt.Ammo);
         Press(billy.skillLocator.secondary, ref billy.inputBank.skill2);
-        Steps(bat.Duration);
-        Press(billy.skillLocator.secondary, ref billy.inputBank.skill2);
-        Steps(bat.Duration);
-        Assert.Equal(new[] { bat.DamagePct, bat.DamagePct, bat.SplashPct }.Select(p => Hit(billy, foe, p)), Hits(foe), new Tolerance());
+        Steps(bat.Duration + bat.Interval); // a pause longer than the row's Interval starts the combo over
+        for (int swing = 0; swing < 3; swing++)
+        {
+            Press(billy.skillLocator.secondary, ref billy.inputBank.skill2);
+            Steps(bat.Duration);
+        }
+        var pcts = new[] { bat.DamagePct, bat.DamagePct, bat.DamagePct, bat.DamagePct, bat.SplashPct };
+        Assert.Equal(pcts.Select(p => Hit(billy, foe, p)), Hits(foe), new Tolerance());
     }
 
     // In the air the swing closes on the enemy, deals double and keeps it up; a jump after both jumps are spent dodges
