@@ -8,8 +8,8 @@ using UnityEngine.Networking;
 using Xunit;
 using static Started;
 
-// Billy's skill states, entered on an instantiated billy as the host enters them: the bat, the bashdown and the rising
-// ram through their slots (the input bank's button, the slot's ExecuteIfReady), the chain gang as his equipment fires it
+// Billy's skill states, entered on an instantiated billy as the host enters them: the gun, the bat, the bashdown and the
+// rising ram through their slots (the input bank's button, the slot's ExecuteIfReady), the chain gang as his equipment fires it
 // (Equipment.Fire), the air dodge on a jump after both jumps are spent. The foes are heroes of the other team; each
 // test's bodies stand at their own Origin, far from the other tests', and are taken away after it, in a hosted game.
 [Collection("start")]
