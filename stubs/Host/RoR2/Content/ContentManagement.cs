@@ -83,6 +83,7 @@ namespace RoR2.ContentManagement
         /// <summary>Asks every subscriber for providers, then runs each provider's three steps to the end and keeps its pack.</summary>
         public static void LoadAll()
         {
+            LoadGameContent();
             var providers = new List<IContentPackProvider>();
             collectContentPackProviders?.Invoke(providers.Add);
             foreach (var p in providers)
@@ -100,6 +101,23 @@ namespace RoR2.ContentManagement
                 BuffCatalog.SetBuffDefs(new List<BuffDef>(get.output.buffDefs).ToArray());
                 EquipmentCatalog.SetEquipmentDefs(new List<EquipmentDef>(get.output.equipmentDefs).ToArray());
             }
+        }
+
+        // The game's own content before the mods': its survivor body (a blank placeholder asset) with its survivor def, and
+        // a blank first stage.
+        static void LoadGameContent()
+        {
+            if (BodyCatalog.FindBodyPrefab("CommandoBody")) return;
+            var commando = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+            BodyCatalog.SetBodyPrefabs(new[] { commando });
+            var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+            survivor.cachedName = "Commando";
+            survivor.bodyPrefab = commando;
+            SurvivorCatalog.Register(survivor);
+            var stage = ScriptableObject.CreateInstance<SceneDef>();
+            stage.cachedName = "golemplains";
+            stage.stageOrder = 1;
+            SceneCatalog.SetSceneDefs(new[] { stage });
         }
 
         static void Drain(IEnumerator e)

@@ -95,11 +95,28 @@ namespace RoR2
         {
             if (NetworkServer.active)
             {
+                foreach (var user in NetworkUser.readOnlyInstancesList) if (!user.master) user.master = PlayerMaster(user);
                 BuildDropTable();
                 PickNextStageScene(startingScenes.ToArray());
             }
             onRunStartGlobal?.Invoke(this);
             if (NetworkServer.active && nextStageScene) AdvanceStage(nextStageScene);
+        }
+
+        // A player's master on the player team, with the body of the survivor the player's profile prefers.
+        static CharacterMaster PlayerMaster(NetworkUser user)
+        {
+            var go = new GameObject("PlayerMaster");
+            go.SetActive(false);
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<Inventory>();
+            var master = go.AddComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Player;
+            master.bodyPrefab = user.localUser?.userProfile?.survivorPreference?.bodyPrefab;
+            go.AddComponent<PlayerCharacterMasterController>().displayName = user.userName;
+            go.SetActive(true);
+            NetworkServer.Spawn(go);
+            return master;
         }
 
         public void EnableExpansion(ExpansionDef expansionDef, bool enabled = true)
@@ -168,6 +185,14 @@ namespace RoR2
             if (!sceneDef) sceneDef = SceneCatalog.mostRecentSceneDef;
             if (NetworkServer.active) onServerStageBegin?.Invoke(this);
             onStageStartGlobal?.Invoke(this);
+            // The server brings each player in at a spawn point.
+            if (NetworkServer.active)
+                foreach (var player in new List<PlayerCharacterMasterController>(PlayerCharacterMasterController.instances))
+                    if (player.master && !player.master.GetBody())
+                    {
+                        var at = GetPlayerSpawnTransform();
+                        player.master.SpawnBody(at.position, at.rotation);
+                    }
         }
 
         /// <summary>The stage's player spawn points in turn, else the stage itself.</summary>

@@ -179,6 +179,7 @@ namespace RoR2
             RecountVotes();
             var run = new GameObject("Run").AddComponent<Run>();
             run.ruleBook.CopyFrom(ruleBook);
+            foreach (var scene in SceneCatalog.allSceneDefs) if (scene.stageOrder == 1) run.startingScenes.Add(scene); // the game mode's first stages
             Destroy(gameObject);
         }
 
