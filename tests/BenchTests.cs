@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The DPS bench as a user starts it: bench.json under XDG_DATA_HOME turns it on, and the example runs in its own
-// process (the bench starts a run and spawns bodies, so it can't share the test process). With no seconds per pass the
-// bench starts a single-player run on the first stage with the local user's survivor and writes that it finished.
+// process (the bench starts a run and spawns bodies, so it can't share the test process). The bench starts a
+// single-player run on the first stage with the local user's survivor, lays out its arena and pack on the stage's ground,
+// runs its 1 s passes for the survivor and writes a line for each.
 public class BenchTests : IDisposable
 {
     private readonly string Dir = Directory.CreateTempSubdirectory("bench").FullName;
@@ -17,11 +19,11 @@ public class BenchTests : IDisposable
     {
         var results = Path.Combine(Dir, "results.txt");
         Directory.CreateDirectory(Path.Combine(Dir, "DeadlockOfRain"));
-        File.WriteAllText(Path.Combine(Dir, "DeadlockOfRain", "bench.json"), "{ \"out\": \"" + results + "\", \"seconds\": 0 }");
+        File.WriteAllText(Path.Combine(Dir, "DeadlockOfRain", "bench.json"), "{ \"out\": \"" + results + "\", \"seconds\": 1 }");
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
-        start.ArgumentList.Add("1200");
+        start.ArgumentList.Add("4000");
         start.Environment["XDG_DATA_HOME"] = Dir;
         start.Environment["DEADLOCKOFRAIN_CACHE"] = Path.Combine(Dir, "cache");
         using var child = Process.Start(start);
@@ -29,7 +31,12 @@ public class BenchTests : IDisposable
         var log = child.StandardOutput.ReadToEnd();
         Assert.True(child.WaitForExit(120_000) && child.ExitCode == 0, log + err.Result);
 
+        var lines = File.ReadAllLines(results);
+        Assert.Equal("arena: spot 1 of 16 tried, all 12 pack spots flat and in clear view", lines[0]);
+        Assert.Equal("setup: difficulty Hard, pack 12 (8 Lemurians, 4 Beetles) at 10-18 m, 1s per pass", lines[1]);
+        Assert.Equal(new[] { "all", "primary", "secondary", "utility", "special", "equipment" },
+            lines.Where(l => l.StartsWith("Commando ")).Select(l => l.Split(':')[0].Split(' ')[1]));
+        Assert.Equal("DPS bench finished", lines[^1]);
         Assert.Contains("DPS bench: DPS bench finished", log);
-        Assert.Equal("DPS bench finished" + Environment.NewLine, File.ReadAllText(results)); // not "FAILED: the run did not start"
     }
 }

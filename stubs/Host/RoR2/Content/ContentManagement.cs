@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2.ContentManagement
@@ -118,6 +119,18 @@ namespace RoR2.ContentManagement
             stage.cachedName = "golemplains";
             stage.stageOrder = 1;
             SceneCatalog.SetSceneDefs(new[] { stage });
+            var masters = new[] { "Lemurian", "Beetle" }.Select(n => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>($"RoR2/Base/{n}/{n}Master.prefab").WaitForCompletion()).ToArray();
+            MasterCatalog.SetEntries(masters);
+            // The blank stage's scene holds its ground: a flat plane on the world layer.
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+            {
+                if (scene.name != stage.cachedName) return;
+                var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
+                ground.transform.position = new Vector3(0f, -0.5f, 0f);
+                ground.AddComponent<BoxCollider>().size = new Vector3(500f, 1f, 500f);
+                UnityEngine.SceneManagement.SceneManager.sceneUnloaded += Unload;
+                void Unload(UnityEngine.SceneManagement.Scene gone) { UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= Unload; UnityEngine.Object.Destroy(ground); }
+            };
         }
 
         static void Drain(IEnumerator e)
