@@ -229,18 +229,11 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             // An active object's enabled behaviours, its children's too, get OnDisable before they are destroyed.
-            if (transform.parent == null || transform.parent.gameObject.activeInHierarchy) Disable(this);
+            if (active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy)) Propagate(this, false);
             foreach (var c in components.ToArray()) if (!c.destroyed) Destroy(c);
             foreach (var child in transform.children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);
             all.RemoveAll(g => ReferenceEquals(g, this));
-        }
-
-        static void Disable(GameObject g)
-        {
-            if (!g.active) return;
-            foreach (var b in g.components.OfType<Behaviour>().ToArray()) if (b.enabled) b.Call("OnDisable");
-            foreach (var child in g.transform.children.ToArray()) Disable(child.gameObject);
         }
 
         // As in the engine, a copy's references to objects inside the copied hierarchy (fields, arrays, lists) point at
