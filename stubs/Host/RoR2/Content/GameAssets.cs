@@ -47,8 +47,7 @@ namespace RoR2.ContentManagement
             locations = null;
             if (!(key is string k) || !makers.TryGetValue(k, out var m)) return false;
             if (type != null && !type.IsAssignableFrom(m.type)) return false;
-            if (!made.TryGetValue(k, out var asset)) made[k] = asset = m.make();
-            locations = new List<IResourceLocation> { new ResourceLocationBase(k, k, m.type, asset) };
+            locations = new List<IResourceLocation> { new ResourceLocationBase(k, k, m.type, Load(k)) };
             return true;
         }
 
