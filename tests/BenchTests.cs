@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -20,16 +19,7 @@ public class BenchTests : IDisposable
         var results = Path.Combine(Dir, "results.txt");
         Directory.CreateDirectory(Path.Combine(Dir, "DeadlockOfRain"));
         File.WriteAllText(Path.Combine(Dir, "DeadlockOfRain", "bench.json"), "{ \"out\": \"" + results + "\", \"seconds\": 1 }");
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
-        start.ArgumentList.Add("4000");
-        start.Environment["XDG_DATA_HOME"] = Dir;
-        start.Environment["DEADLOCKOFRAIN_CACHE"] = Path.Combine(Dir, "cache");
-        using var child = Process.Start(start);
-        var err = child.StandardError.ReadToEndAsync();
-        var log = child.StandardOutput.ReadToEnd();
-        Assert.True(child.WaitForExit(120_000) && child.ExitCode == 0, log + err.Result);
+        var log = SelfTestRunTests.Run("example.dll", new[] { "4000" }, ("XDG_DATA_HOME", Dir), ("DEADLOCKOFRAIN_CACHE", Path.Combine(Dir, "cache")));
 
         var lines = File.ReadAllLines(results);
         Assert.Equal("arena: spot 1 of 16 tried, all 12 pack spots flat and in clear view", lines[0]);

@@ -14,7 +14,7 @@ public class SelfTestRunTests : IDisposable
 
     public void Dispose() => Directory.Delete(Dir, true);
 
-    private static string Run(string dll, IEnumerable<string> args, params (string, string)[] env)
+    internal static string Run(string dll, IEnumerable<string> args, params (string, string)[] env)
     {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory };
