@@ -1,6 +1,6 @@
 // Stand-in for the host game's character states: GenericCharacterMain (moves and jumps the body from its input
-// bank), StunState and HurtState (hold the body for their duration, then go back to the main state) and
-// GenericCharacterDeath (keeps the model, lets its ragdoll go limp, plays the death sound and animation).
+// bank and uses the skill of each held button), StunState and HurtState (hold the body for their duration, then go
+// back to the main state) and GenericCharacterDeath (keeps the model, lets its ragdoll go limp, plays the death sound and animation).
 using RoR2;
 using UnityEngine;
 
@@ -25,6 +25,20 @@ namespace EntityStates
                 ApplyJumpVelocity(motor, body, 1f, 1f, false);
                 motor.jumpCount++;
             }
+            // Each held skill button uses its slot's skill when it is ready; a skill that wants a key press takes one
+            // press at most once.
+            var skills = skillLocator;
+            if (!skills) return;
+            HandleSkill(skills.primary, ref bank.skill1);
+            HandleSkill(skills.secondary, ref bank.skill2);
+            HandleSkill(skills.utility, ref bank.skill3);
+            HandleSkill(skills.special, ref bank.skill4);
+        }
+
+        static void HandleSkill(GenericSkill slot, ref InputBankTest.ButtonState button)
+        {
+            if (!button.down || !slot || slot.skillDef && slot.skillDef.mustKeyPress && button.pressUsed) return;
+            if (slot.ExecuteIfReady()) button.pressUsed = true;
         }
 
         // Up at the body's jump power (times the vertical bonus); along the wished move direction at its move speed

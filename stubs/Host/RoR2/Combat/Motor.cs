@@ -142,7 +142,9 @@ namespace RoR2
             public bool wasDown;
             public bool justPressed => down && !wasDown;
             public bool justReleased => !down && wasDown;
-            public void PushState(bool newState) { wasDown = down; down = newState; }
+            // Whether this press already used a skill; a new press clears it.
+            public bool pressUsed;
+            public void PushState(bool newState) { if (newState && !down) pressUsed = false; wasDown = down; down = newState; }
         }
 
         public Vector3 aimDirection = Vector3.forward;
