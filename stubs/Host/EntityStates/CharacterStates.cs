@@ -1,6 +1,7 @@
 // Stand-in for the host game's character states: GenericCharacterMain (moves and jumps the body from its input
 // bank and uses the skill of each held button), StunState and HurtState (hold the body for their duration, then go
-// back to the main state) and GenericCharacterDeath (keeps the model, lets its ragdoll go limp, plays the death sound and animation).
+// back to the main state) and GenericCharacterDeath (lets the model's ragdoll go limp, plays the death sound and
+// animation, and removes the body a moment later).
 using RoR2;
 using UnityEngine;
 
@@ -118,6 +119,13 @@ namespace EntityStates
             if (ragdoll) ragdoll.BeginRagdoll(motor ? motor.velocity : Vector3.zero);
             PlayDeathSound();
             PlayDeathAnimation();
+        }
+
+        // The body itself goes a moment after the death; a model the death state took off it stays.
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= 2f && gameObject) Destroy(gameObject);
         }
 
         protected virtual void PlayDeathSound() { }

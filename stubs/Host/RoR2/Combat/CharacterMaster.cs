@@ -68,13 +68,21 @@ namespace RoR2
             SpawnBody(at, rot);
         }
 
-        // Kills the body for good.
+        // Kills the body for good: its death reaches this master as any death does.
         public void TrueKill()
         {
-            if (body && body.healthComponent) body.healthComponent.Suicide();
-            onBodyDeath?.Invoke();
-            if (body) Destroy(body.gameObject);
+            var dead = body;
+            if (dead && dead.healthComponent && dead.healthComponent.alive) dead.healthComponent.Suicide();
+            else OnBodyDeath(dead);
+            if (dead) Destroy(dead.gameObject);
             body = null;
+        }
+
+        // The body died: the listeners hear it, and a master that goes with its body (a monster's) is removed.
+        internal void OnBodyDeath(CharacterBody dead)
+        {
+            onBodyDeath?.Invoke();
+            if (destroyOnBodyDeath) Destroy(gameObject);
         }
     }
 

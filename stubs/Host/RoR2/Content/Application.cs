@@ -23,9 +23,10 @@ namespace RoR2
             if (instance) return;
             instance = this;
             UnitySystemConsoleRedirector.Redirect();
-            // The game's console and network manager come up with it.
+            // The game's console, network manager and event manager come up with it.
             if (!Console.instance) gameObject.AddComponent<Console>();
             if (!Networking.NetworkManagerSystem.singleton) gameObject.AddComponent<Networking.NetworkManagerSystem>();
+            if (!GlobalEventManager.instance) gameObject.AddComponent<GlobalEventManager>();
         }
         void OnDestroy() { if (instance == this) instance = null; }
 

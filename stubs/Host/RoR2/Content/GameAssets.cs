@@ -105,12 +105,33 @@ namespace RoR2.ContentManagement
             return body;
         }
 
-        // A monster body: the survivor body's parts, with its death, hurt, sound and reward parts.
+        // A monster body: the survivor body's parts, with its death, hurt, sound and reward parts, plain health and
+        // speed so that it lives until hurt and walks, and one hurt box on its model for hits to land on.
         GameObject Monster(string name)
         {
             var body = Body(name);
+            var stats = body.GetComponent<CharacterBody>();
+            stats.baseMaxHealth = 100f;
+            stats.baseMoveSpeed = 7f;
+            stats.baseAcceleration = 40f;
+            var model = body.GetComponent<ModelLocator>().modelTransform;
+            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+            box.transform.SetParent(model, false);
+            var shape = box.AddComponent<CapsuleCollider>();
+            shape.radius = 0.5f; shape.height = 2f; shape.center = new Vector3(0f, 1f, 0f);
+            var hurt = box.AddComponent<HurtBox>();
+            hurt.healthComponent = body.GetComponent<HealthComponent>();
+            hurt.isBullseye = true;
+            var group = model.gameObject.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = new[] { hurt };
+            group.mainHurtBox = hurt;
+            group.bullseyeCount = 1;
+            hurt.hurtBoxGroup = group;
+            hurt.indexInGroup = 0;
             var main = EntityStateMachine.FindByCustomName(body, "Body");
-            body.AddComponent<CharacterDeathBehavior>().deathStateMachine = main;
+            var death = body.AddComponent<CharacterDeathBehavior>();
+            death.deathStateMachine = main;
+            death.deathState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.GenericCharacterDeath));
             body.AddComponent<SetStateOnHurt>().targetStateMachine = main;
             body.AddComponent<SfxLocator>();
             body.AddComponent<DeathRewards>();

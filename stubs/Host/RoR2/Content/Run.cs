@@ -112,6 +112,7 @@ namespace RoR2
             go.AddComponent<Inventory>();
             var master = go.AddComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Player;
+            master.destroyOnBodyDeath = false; // a player's master stays for the run
             master.bodyPrefab = user.localUser?.userProfile?.survivorPreference?.bodyPrefab;
             go.AddComponent<PlayerCharacterMasterController>().displayName = user.userName;
             go.SetActive(true);
