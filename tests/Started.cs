@@ -7,8 +7,8 @@ using UnityEngine;
 using Xunit;
 
 // The loader's part, once per run as in the game: the extractor's cache (every released hero but pocket from
-// example/hero.gltf; pocket's model missing, as the sheets give it no skills), the Plugin on a GameObject, then the
-// host's content pack collection.
+// example/hero.gltf; pocket's model missing, as the sheets give it no skills), the Plugin on a GameObject, the
+// host's content pack collection, then the game's application, whose first frame ends the load.
 // Test classes that need the started mod join the "start" collection.
 public class Started : IDisposable
 {
@@ -25,6 +25,8 @@ public class Started : IDisposable
         Environment.SetEnvironmentVariable("DEADLOCKOFRAIN_CACHE", Dir);
         new GameObject("loader").AddComponent<Plugin>();
         ContentManager.LoadAll();
+        new GameObject("Application").AddComponent<RoR2.RoR2Application>(); // the game's load ends on its first frame
+        Loop.Step();
     }
 
     public void Dispose() => Directory.Delete(Dir, true);

@@ -30,12 +30,14 @@ namespace RoR2
         }
         void OnDestroy() { if (instance == this) instance = null; }
 
-        /// <summary>The game's loading ends: onLoad runs, then the load counts as finished and onLoadFinished runs.</summary>
+        /// <summary>The game's loading ends: the rule catalog starts, onLoad runs, then the load counts as finished and
+        /// onLoadFinished runs.</summary>
         void Start()
         {
             if (instance != this) return;
             onStart?.Invoke();
             if (loadFinished) return;
+            RuleCatalog.Init();
             onLoad?.Invoke();
             loadFinished = true;
             onLoadFinished?.Invoke();

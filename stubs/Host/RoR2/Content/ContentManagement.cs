@@ -121,15 +121,28 @@ namespace RoR2.ContentManagement
             SceneCatalog.SetSceneDefs(new[] { stage });
             var masters = new[] { "Lemurian", "Beetle" }.Select(n => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>($"RoR2/Base/{n}/{n}Master.prefab").WaitForCompletion()).ToArray();
             MasterCatalog.SetEntries(masters);
-            // The blank stage's scene holds its ground: a flat plane on the world layer.
+            // The blank stage's scene holds its ground (a flat plane on the world layer), its stage info with the stage's
+            // monster pool (woken as the scene loads) and its combat director.
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
             {
                 if (scene.name != stage.cachedName) return;
                 var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
                 ground.transform.position = new Vector3(0f, -0.5f, 0f);
                 ground.AddComponent<BoxCollider>().size = new Vector3(500f, 1f, 500f);
+                var director = new GameObject("Director");
+                director.SetActive(false);
+                director.AddComponent<DirectorCore>();
+                director.AddComponent<CombatDirector>();
+                director.AddComponent<ClassicStageInfo>().monsterDccsPool = UnityEngine.AddressableAssets.Addressables
+                    .LoadAssetAsync<DccsPool>("RoR2/Base/golemplains/dpGolemplainsMonsters.asset").WaitForCompletion();
+                director.SetActive(true);
                 UnityEngine.SceneManagement.SceneManager.sceneUnloaded += Unload;
-                void Unload(UnityEngine.SceneManagement.Scene gone) { UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= Unload; UnityEngine.Object.Destroy(ground); }
+                void Unload(UnityEngine.SceneManagement.Scene gone)
+                {
+                    UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= Unload;
+                    UnityEngine.Object.Destroy(ground);
+                    UnityEngine.Object.Destroy(director);
+                }
             };
         }
 

@@ -153,25 +153,49 @@ namespace RoR2
         public Category[] poolCategories = Array.Empty<Category>();
     }
 
+    // In a run on the server, the director's credit grows with time; it draws a card from the stage's monster
+    // selection and, once the credit covers it, spawns it near a living player.
     public class CombatDirector : MonoBehaviour
     {
         public float monsterCredit;
+        public float creditPerSecond = 1f;
         public int spawnCountInCurrentWave;
         private DirectorCard currentMonsterCard;
         public readonly List<GameObject> spawnedObjects = new List<GameObject>();
+
+        void FixedUpdate()
+        {
+            if (!UnityEngine.Networking.NetworkServer.active || !Run.instance) return;
+            monsterCredit += creditPerSecond * Time.fixedDeltaTime;
+            var selection = ClassicStageInfo.instance ? ClassicStageInfo.instance.monsterSelection : null;
+            if (currentMonsterCard == null && selection != null && selection.Count > 0)
+                PrepareNewMonsterWave(selection.Evaluate(UnityEngine.Random.value));
+            if (currentMonsterCard == null || monsterCredit < currentMonsterCard.cost) return;
+            CharacterBody player = null;
+            foreach (var p in PlayerCharacterMasterController.instances)
+            {
+                var b = p && p.master ? p.master.GetBody() : null;
+                if (b && b.healthComponent && b.healthComponent.alive) { player = b; break; }
+            }
+            if (!player) return;
+            AttemptSpawnOnTarget(player.transform);
+            currentMonsterCard = null; // the next spawn draws its card anew
+        }
 
         public void SetNextSpawnAsBoss() { }
 
         /// <summary>The card the director will spawn next.</summary>
         public void PrepareNewMonsterWave(DirectorCard monsterCard) { currentMonsterCard = monsterCard; spawnCountInCurrentWave = 0; }
 
-        /// <summary>Spends the current card's cost and spawns it at the target (or the director) when the credit covers it.</summary>
+        /// <summary>Spends the current card's cost and spawns it near the target, at the card's spawn distance in any
+        /// direction (or at the director), when the credit covers it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AttemptSpawnOnTarget(Transform spawnTarget)
         {
             var card = currentMonsterCard;
             if (card == null || !card.spawnCard || monsterCredit < card.cost) return false;
-            var at = spawnTarget ? spawnTarget.position : transform.position;
+            float distance = card.spawnDistance == DirectorCore.MonsterSpawnDistance.Close ? 10f : card.spawnDistance == DirectorCore.MonsterSpawnDistance.Far ? 40f : 20f;
+            var at = spawnTarget ? spawnTarget.position + Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward * distance : transform.position;
             var spawned = card.spawnCard.DoSpawn(at, Quaternion.identity);
             if (!spawned) return false;
             monsterCredit -= card.cost;

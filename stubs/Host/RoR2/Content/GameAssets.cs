@@ -35,6 +35,7 @@ namespace RoR2.ContentManagement
                 ["RoR2/Base/Lemurian/Fireball.prefab"] = (typeof(GameObject), () => Fireball()),
                 ["RoR2/Base/Lemurian/FireballGhost.prefab"] = (typeof(GameObject), () => Prefab("FireballGhost", typeof(Projectile.ProjectileGhostController))),
                 ["RoR2/Base/Tooth/HealPack.prefab"] = (typeof(GameObject), () => HealPack()),
+                ["RoR2/Base/golemplains/dpGolemplainsMonsters.asset"] = (typeof(DccsPool), () => Pool()),
                 ["RoR2/Base/SiphonOnLowHealth/SiphonNearbyBodyAttachment.prefab"] = (typeof(GameObject), () => Prefab("SiphonNearbyBodyAttachment", typeof(UnityEngine.Networking.NetworkIdentity), typeof(NetworkedBodyAttachment), typeof(SiphonNearbyController))),
             };
         }
@@ -152,13 +153,33 @@ namespace RoR2.ContentManagement
             return master;
         }
 
-        // A monster's spawn card: its master, no cost set.
+        // A monster's spawn card: its master, at a plain cost.
         CharacterSpawnCard Card(string name, string masterKey)
         {
             var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
             card.name = name;
             card.prefab = (GameObject)Load("RoR2/Base/" + masterKey.Replace("Master", "") + "/" + masterKey + ".prefab");
+            card.directorCreditCost = 10;
             return card;
+        }
+
+        // The blank first stage's monster pool: its basic monsters (the Lemurian and the Beetle) always in, and an
+        // empty family category.
+        DccsPool Pool()
+        {
+            var monsters = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+            monsters.name = "dccsGolemplainsMonsters";
+            int basic = monsters.AddCategory("Basic Monsters", 1f);
+            foreach (var key in new[] { "RoR2/Base/Lemurian/cscLemurian.asset", "RoR2/Base/Beetle/cscBeetle.asset" })
+                monsters.AddCard(basic, new DirectorCard { spawnCard = (SpawnCard)Load(key), selectionWeight = 1 });
+            var pool = ScriptableObject.CreateInstance<DccsPool>();
+            pool.name = "dpGolemplainsMonsters";
+            pool.poolCategories = new[]
+            {
+                new DccsPool.Category { name = "Standard", alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = monsters, weight = 1f } } },
+                new DccsPool.Category { name = R2API.DirectorAPI.Helpers.MonsterPoolCategories.Family },
+            };
+            return pool;
         }
 
         GameObject Prefab(string name, params Type[] parts)

@@ -72,6 +72,16 @@ namespace RoR2
         static readonly List<RuleChoiceDef> allChoiceDefs = new List<RuleChoiceDef>();
 
         public static int ruleCount => allRuleDefs.Count;
+        static bool started;
+
+        // As the game loads, the catalog adds the game's categories (those the mod reads), in order: Karma, then Items.
+        internal static void Init()
+        {
+            if (started) return;
+            started = true;
+            foreach (var header in new[] { "RULE_HEADER_KARMA", "RULE_HEADER_ITEMS" })
+                AddCategory(header, header + "_SUBTITLE", Color.white, "", header + "_EDIT", null, RuleCategoryType.VoteResultGrid, null);
+        }
         public static RuleDef GetRuleDef(int ruleIndex) => ruleIndex >= 0 && ruleIndex < allRuleDefs.Count ? allRuleDefs[ruleIndex] : null;
 
         // A new category; the rules added after it belong to it.
