@@ -74,7 +74,7 @@ namespace RoR2.ContentManagement
             body.AddComponent<UnityEngine.Networking.NetworkIdentity>();
             body.AddComponent<CapsuleCollider>();
             body.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
-            body.AddComponent<CharacterDirection>();
+            var direction = body.AddComponent<CharacterDirection>();
             body.AddComponent<CameraTargetParams>();
             body.AddComponent<Interactor>();
 
@@ -89,6 +89,7 @@ namespace RoR2.ContentManagement
             var locator = body.AddComponent<ModelLocator>();
             locator.modelBaseTransform = modelBase.transform;
             locator.modelTransform = model.transform;
+            direction.targetTransform = modelBase.transform; // the model turns with the body's direction
 
             body.AddComponent<TeamComponent>();
             body.AddComponent<CharacterMotor>();
