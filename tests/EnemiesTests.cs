@@ -81,91 +81,104 @@ public class EnemiesTests : IDisposable
         Assert.Same(Enemies.Masters["trooper_melee"], Enemies.Cards["trooper_melee"].prefab);
     }
 
-    // A stage's monster pool: the Lemurian (the ranged Trooper's counterpart) at weight 2, and an empty family category.
-    private static DccsPool Pool()
+    // A run's first stage, as the run advances to it: the stand-in's blank stage wakes its stage info with the stage's
+    // monster pool and brings its combat director. Taken down with the scene after the test.
+    private (Run run, CombatDirector director, DirectorCard[] monsters) Stage(bool troopers = true)
     {
-        var lemurian = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-        lemurian.name = "cscLemurian";
-        var dccs = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
-        dccs.AddCard(dccs.AddCategory("Basic Monsters", 1f), new DirectorCard { spawnCard = lemurian, selectionWeight = 2 });
-        var pool = ScriptableObject.CreateInstance<DccsPool>();
-        pool.poolCategories = new[]
-        {
-            new DccsPool.Category { name = "Standard", alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = dccs, weight = 1f } } },
-            new DccsPool.Category { name = "Family" },
-        };
-        return pool;
+        var run = new GameObject("Run").AddComponent<Run>();
+        run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is bool on && on == troopers));
+        run.AdvanceStage(SceneCatalog.FindSceneDef("golemplains"));
+        var selection = ClassicStageInfo.instance.monsterSelection;
+        return (run, UnityEngine.Object.FindObjectOfType<CombatDirector>(), Enumerable.Range(0, selection.Count).Select(i => selection.GetChoice(i).value).ToArray());
     }
 
-    // The stage wakes with its pool (its ClassicStageInfo's Awake): the stage's monster list.
-    private DirectorCard[] Wake(DccsPool pool)
+    // The run ends: its stage and the stage's scene go.
+    private static void Leave(Run run)
     {
-        var stage = new GameObject("stage");
-        stage.SetActive(false);
-        var info = stage.AddComponent<ClassicStageInfo>();
-        info.monsterDccsPool = pool;
-        made.Add(stage);
-        stage.SetActive(true);
-        return Enumerable.Range(0, info.monsterSelection.Count).Select(i => info.monsterSelection.GetChoice(i).value).ToArray();
+        UnityEngine.Object.Destroy(RoR2.Stage.instance.gameObject);
+        UnityEngine.Object.Destroy(run.gameObject);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("title");
     }
 
     private static bool Spawns(CombatDirector director, DirectorCard[] monsters, string id, Transform at = null)
     {
-        director.PrepareNewMonsterWave(monsters.Single(c => c.spawnCard == Enemies.Cards[id]));
+        director.PrepareNewMonsterWave(monsters.First(c => c.spawnCard == Enemies.Cards[id]));
         return director.AttemptSpawnOnTarget(at);
     }
 
-    private CombatDirector Director()
+    // A player's hero: a master of the player's, with its body at the place given.
+    private CharacterBody Player(Vector3 at)
     {
-        var director = new GameObject("director").AddComponent<CombatDirector>();
-        made.Add(director.gameObject);
-        director.monsterCredit = 100;
-        return director;
+        var master = new GameObject("PlayerMaster");
+        master.SetActive(false);
+        var m = master.AddComponent<CharacterMaster>();
+        m.teamIndex = TeamIndex.Player;
+        m.bodyPrefab = Survivors.Bodies["haze"];
+        master.AddComponent<PlayerCharacterMasterController>();
+        master.SetActive(true);
+        made.Add(master);
+        var body = m.SpawnBody(at, Quaternion.identity);
+        made.Add(body.gameObject);
+        return body;
     }
 
+    // The lobby's Troopers box comes with the game's rule catalog as it starts: right after its Karma category.
+    // A run's stage takes the Troopers into its monster pool through the director plug-in, and its director spawns
+    // them near the player on its own, each in its spawn state; a Medic with no other monster near is refused.
     [Fact]
-    public void Director_WokenStageTakesTheTroopers_AndTheDirectorSpawnsOneInItsSpawnState()
+    public void Director_ARunsStageTakesTheTroopers_AndItsDirectorSpawnsThemNearThePlayer() => Server(() =>
     {
-        var pool = Pool();
-        var monsters = Wake(pool);
-        Assert.Equal(2, monsters.Single(c => c.spawnCard == Enemies.Cards["trooper_ranged"]).selectionWeight);
-        Assert.Contains(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
+        Assert.Equal("DLR_RULE_HEADER_TROOPERS", TrooperRule.Def.category.displayToken);
+        Assert.Equal(RuleCatalog.allCategoryDefs.FindIndex(c => c.displayToken == "RULE_HEADER_KARMA") + 1, RuleCatalog.allCategoryDefs.IndexOf(TrooperRule.Def.category));
+        var (run, director, monsters) = Stage();
+        try
+        {
+            foreach (var card in Enemies.Cards.Values) Assert.Contains(monsters, c => c.spawnCard == card);
+            Assert.Contains(ClassicStageInfo.instance.monsterDccsPool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
+            var far = new GameObject("far").transform;
+            far.position = new Vector3(0, 0, 5000);
+            made.Add(far.gameObject);
+            director.monsterCredit = 100;
+            Assert.False(Spawns(director, monsters, "trooper_medic", far));
 
-        // a Medic with no other monster near is refused; a Melee Trooper spawns and starts in its spawn state
-        var director = Director();
-        var far = new GameObject("far").transform;
-        far.position = new Vector3(0, 0, 5000);
-        made.Add(far.gameObject);
-        Assert.False(Spawns(director, monsters, "trooper_medic", far));
-        Assert.True(Spawns(director, monsters, "trooper_melee"));
-        made.AddRange(director.spawnedObjects);
-        var body = director.spawnedObjects[0].GetComponent<CharacterMaster>().GetBody();
-        Assert.Equal("trooper_melee", EnemyTag.Of(body));
-        Assert.IsType<EnemySpawn>(BodyState(body));
-    }
+            var player = Player(new Vector3(0f, 1f, 0f));
+            director.monsterCredit = 300;
+            Frames(60);
+            made.AddRange(director.spawnedObjects);
+            var trooper = director.spawnedObjects.Select(o => o.GetComponent<CharacterMaster>().GetBody())
+                .First(b => b && EnemyTag.Of(b) != null && !Enemies.IsMedic(b));
+            Assert.IsType<EnemySpawn>(BodyState(trooper));
+            Assert.InRange(Vector3.Distance(trooper.footPosition, player.footPosition), 5f, 45f);
+            return trooper;
+        }
+        finally { Leave(run); }
+    });
 
-    // Unticked in the lobby, the Troopers leave the next woken stage's pool and the director turns their cards down;
-    // ticked again, they come back.
+    // Unticked in the lobby, the Troopers leave the stage's pool and the director turns their cards down; ticked
+    // again, they come back.
     [Fact]
-    public void Director_TroopersSwitchedOffInTheLobby_LeaveThePoolAndAreRefused()
+    public void Director_TroopersSwitchedOffInTheLobby_LeaveThePoolAndAreRefused() => Server(() =>
     {
-        // the lobby's Troopers box comes with the game's items category, as its rule catalog starts
-        if (TrooperRule.Def == null)
-            RuleCatalog.AddCategory("RULE_HEADER_ITEMS", "", Color.white, "", "", null, RuleCatalog.RuleCategoryType.VoteResultGrid, default);
-        var pool = Pool();
-        var monsters = Wake(pool);
-        var director = Director();
-        var run = new GameObject("Run").AddComponent<Run>();
-        made.Add(run.gameObject);
-        run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is false));
-        Assert.False(Spawns(director, monsters, "trooper_melee"));
-        Assert.DoesNotContain(Wake(pool), c => Enemies.Cards.ContainsValue((CharacterSpawnCard)c.spawnCard));
-        Assert.DoesNotContain(pool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
+        var (run, director, monsters) = Stage(troopers: false);
+        try
+        {
+            Assert.DoesNotContain(monsters, c => Enemies.Cards.ContainsValue((CharacterSpawnCard)c.spawnCard));
+            Assert.DoesNotContain(ClassicStageInfo.instance.monsterDccsPool.poolCategories[1].includedIfConditionsMet, e => e.dccs == TrooperDirector.Family("troopers"));
+            director.monsterCredit = 100;
+            Assert.False(Spawns(director, new[] { new DirectorCard { spawnCard = Enemies.Cards["trooper_melee"] } }, "trooper_melee"));
+        }
+        finally { Leave(run); }
 
-        run.ruleBook.ApplyChoice(TrooperRule.Def.choices.Single(c => c.extraData is true));
-        Assert.True(Spawns(director, Wake(pool), "trooper_melee"));
-        made.AddRange(director.spawnedObjects);
-    }
+        (run, director, monsters) = Stage();
+        try
+        {
+            director.monsterCredit = 100;
+            Assert.True(Spawns(director, monsters, "trooper_melee"));
+            made.AddRange(director.spawnedObjects);
+            return director;
+        }
+        finally { Leave(run); }
+    });
 
     [Fact]
     public void Death_KilledTrooperDropsItsSoulOrb_WhichPaysItsBreakerGold() => Server(() =>
@@ -205,16 +218,27 @@ public class EnemiesTests : IDisposable
         return medic;
     });
 
-    [Fact]
-    public void Shot_RangedTroopersSecondaryLobsItsProjectileAtItsEnemy() => Server(() =>
+    // World ground under the place given, for walking on.
+    private void Floor(Vector3 at)
     {
+        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
+        floor.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+        floor.transform.position = at - new Vector3(0f, 0.5f, 0f);
+        made.Add(floor);
+    }
+
+    private static EntityStates.EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
+
+    // Its AI finds the player 20 m off and, in its band, the ranged Trooper lobs its shot at them.
+    [Fact]
+    public void Shot_RangedTrooperShootsAtAPlayerInItsBandOnItsOwn() => Server(() =>
+    {
+        Floor(new Vector3(-600, 0, 10));
+        var player = Player(new Vector3(-600, 0, 20));
         var trooper = Summon("trooper_ranged", new Vector3(-600, 0, 0));
-        var player = Summon("trooper_melee", new Vector3(-600, 0, 20));
-        player.teamComponent.teamIndex = TeamIndex.Player;
-        trooper.master.GetComponent<RoR2.CharacterAI.BaseAI>().currentEnemy.gameObject = player.gameObject;
         Frames(90); // the spawn-in ends
-        Assert.True(trooper.skillLocator.secondary.ExecuteIfReady());
-        Assert.IsType<TrooperShot>(EntityStateMachine.FindByCustomName(trooper.gameObject, "Weapon").state);
+        for (int i = 0; i < 120 && !(Weapon(trooper) is TrooperShot); i++) Loop.Step();
+        Assert.IsType<TrooperShot>(Weapon(trooper));
         Frames(40); // the wind-up
         var shot = UnityEngine.Object.FindObjectsOfType<RoR2.Projectile.ProjectileController>().Single(p => p.owner == trooper.gameObject);
         made.Add(shot.gameObject);
@@ -225,16 +249,20 @@ public class EnemiesTests : IDisposable
         return shot;
     });
 
+    // Its AI finds the player 8 m off: the melee Trooper walks up to them and swings, hitting them.
     [Fact]
-    public void Swing_MeleeTroopersPrimaryHitsThePlayerInFront() => Server(() =>
+    public void Chase_MeleeTrooperClosesOnAPlayerAndSwingsOnItsOwn() => Server(() =>
     {
+        Floor(new Vector3(-300, 0, 4));
+        var player = Player(new Vector3(-300, 0, 8));
         var trooper = Summon("trooper_melee", new Vector3(-300, 0, 0));
-        var player = Summon("trooper_ranged", new Vector3(-300, 0, 1.5f));
-        player.teamComponent.teamIndex = TeamIndex.Player;
         Frames(90); // the spawn-in ends
-        Assert.True(trooper.skillLocator.primary.ExecuteIfReady());
-        Assert.IsType<TrooperSwing>(EntityStateMachine.FindByCustomName(trooper.gameObject, "Weapon").state);
-        Frames(60);
+        float from = Vector3.Distance(trooper.footPosition, player.footPosition);
+        bool swung = false;
+        for (int i = 0; i < 300 && player.healthComponent.health >= player.healthComponent.fullHealth; i++, Loop.Step())
+            swung |= Weapon(trooper) is TrooperSwing;
+        Assert.True(swung);
+        Assert.True(Vector3.Distance(trooper.footPosition, player.footPosition) < from - 4f);
         Assert.True(player.healthComponent.health < player.healthComponent.fullHealth);
         return trooper;
     });
