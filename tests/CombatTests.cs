@@ -104,9 +104,15 @@ public class CombatTests : System.IDisposable
         Buffs.Apply(mokrill, foe, "sanded");
         Loop.Step();
         Assert.Equal(speed / 1.4286f, foe.moveSpeed, 3);
-        Assert.False(foe.skillLocator.primary.ExecuteIfReady());
+        foe.inputBank.skill1.PushState(true);
+        Loop.Step();
+        Assert.IsType<EntityStates.Idle>(EntityStateMachine.FindByCustomName(foe.gameObject, "Weapon").state);
+        foe.inputBank.skill1.PushState(false);
         Steps(2.1f);
-        Assert.True(foe.skillLocator.primary.ExecuteIfReady());
+        foe.inputBank.skill1.PushState(true);
+        Loop.Step();
+        Assert.IsType<GunBurst>(EntityStateMachine.FindByCustomName(foe.gameObject, "Weapon").state);
+        foe.inputBank.skill1.PushState(false);
     }
 
     [Fact]

@@ -55,12 +55,13 @@ public class HudTests : System.IDisposable
     // The input data starting, as the game's does, with the Special Skill action Reload is cloned from.
     private static void StartInput() => new UserData(new[] { new InputAction(10, "SpecialSkill", "Special Skill") }).gLOOAxUFAvrvUufkVjaYyZoeLbLE();
 
-    // One shot: M1 held for a frame, as the player's input bank has it, then the gun's state runs out.
+    // One shot: M1 held for a frame, as the player's input bank has it (the body's main state fires the primary), then
+    // the gun's state runs out.
     private static void Shoot(CharacterBody body)
     {
         body.inputBank.skill1.PushState(true);
-        Assert.True(body.skillLocator.primary.ExecuteIfReady());
         Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.GunAuto>(EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state);
         body.inputBank.skill1.PushState(false);
         for (int i = 0; i < 30; i++) Loop.Step();
     }

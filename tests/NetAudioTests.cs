@@ -141,7 +141,10 @@ public class NetAudioTests : IDisposable
         Audio();
         var body = Body("haze");
         int played = DeadlockAudio.Played;
-        Assert.True(body.skillLocator.secondary.ExecuteIfReady());
+        body.inputBank.skill2.PushState(true);
+        Loop.Step();
+        body.inputBank.skill2.PushState(false);
+        Assert.Equal(0, body.skillLocator.secondary.stock);
         Assert.Equal(played + 1, DeadlockAudio.Played);
     }
 

@@ -9,9 +9,10 @@ using Xunit;
 using static Started;
 
 // Billy's skill states, entered on an instantiated billy as the host enters them: the gun, the bat, the bashdown and the
-// rising ram through their slots (the input bank's button, the slot's ExecuteIfReady), the chain gang as his equipment fires it
-// (Equipment.Fire), the air dodge on a jump after both jumps are spent. The foes are heroes of the other team; each
-// test's bodies stand at their own Origin, far from the other tests', and are taken away after it, in a hosted game.
+// rising ram by their buttons (pressed on the input bank; the body's main state uses the slot's skill), the chain gang
+// as his equipment fires it (Equipment.Fire), the air dodge on a jump after both jumps are spent. The foes are heroes of
+// the other team; each test's bodies stand at their own Origin, far from the other tests', and are taken away after it,
+// in a hosted game.
 [Collection("start")]
 public class SkillsBillyTests : System.IDisposable
 {
@@ -80,13 +81,17 @@ public class SkillsBillyTests : System.IDisposable
 
     static bool Stunned(CharacterBody body) => State(body, "Body") is EntityStates.StunState;
 
-    // The slot's button held for one frame, as the input enters the skill.
+    // The slot's button held for one frame: the body's main state uses the slot's skill, as the body reports.
     static void Press(GenericSkill slot, ref InputBankTest.ButtonState key)
     {
+        GenericSkill used = null;
+        System.Action<GenericSkill> seen = s => used = s;
+        slot.characterBody.onSkillActivatedServer += seen;
         key.PushState(true);
-        Assert.True(slot.ExecuteIfReady());
         Loop.Step();
         key.PushState(false);
+        slot.characterBody.onSkillActivatedServer -= seen;
+        Assert.Same(slot, used);
     }
 
     // Biquette's first bullet goes dead centre onto the enemy far down the aim, at the least share past the falloff's
@@ -97,7 +102,8 @@ public class SkillsBillyTests : System.IDisposable
         var (billy, foe) = Pair(60f);
         var gun = Survivors.RowFor(billy.skillLocator.primary);
         billy.inputBank.skill1.PushState(true);
-        Assert.True(billy.skillLocator.primary.ExecuteIfReady());
+        Loop.Step();
+        Assert.IsType<GunAuto>(State(billy, "Weapon"));
         Steps(gun.Interval * 8f);
         billy.inputBank.skill1.PushState(false);
         Assert.IsType<GunAuto>(State(billy, "Weapon"));
@@ -189,6 +195,7 @@ public class SkillsBillyTests : System.IDisposable
         var high = Spawn("abrams", new Vector3(34f, 4f, 0f), TeamIndex.Monster);
         flyer.inputBank.aimDirection = (under.corePosition - flyer.corePosition).normalized;
         Press(flyer.skillLocator.utility, ref flyer.inputBank.skill3);
+        Loop.Step(); // the bashdown goes on the main state's own machine as that frame ends, so it drives down on the next
         Assert.Equal(Mathf.Min(under.healthComponent.fullHealth, Hit(flyer, under, bash.DamagePct * bash.AirMult)), Assert.Single(Hits(under)), 1);
         Assert.Equal(Hit(flyer, aside, bash.DamagePct), Assert.Single(Hits(aside)), 1);
         Assert.True(Stunned(aside));

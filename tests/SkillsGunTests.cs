@@ -6,8 +6,9 @@ using UnityEngine;
 using Xunit;
 using static Started;
 
-// The heroes' gun, melee, movement and thrown skill states, entered on an instantiated hero body through its skill slot as the
-// input would (ExecuteIfReady puts the skill def's state on the body's state machine), against a hero of the other team.
+// The heroes' gun, melee, movement and thrown skill states, entered on an instantiated hero body as the player enters them:
+// the skill's button pressed on the body's input bank, and the body's main state using the slot's skill (putting the
+// skill def's state on the body's state machine), against a hero of the other team.
 // Each test's bodies stand far from the others' (at Origin) and are taken away after it.
 [Collection("start")]
 public class SkillsGunTests : System.IDisposable
@@ -69,6 +70,9 @@ public class SkillsGunTests : System.IDisposable
 
     static EntityStates.EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
 
+    // The button held for one frame: the body's main state uses the skill of its slot.
+    static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
+
     // A hosted game for the server-side hits and buffs: the server listening and the game's event manager; only what
     // this made is taken down again.
     sealed class Hosted : System.IDisposable
@@ -94,7 +98,6 @@ public class SkillsGunTests : System.IDisposable
         var row = Survivors.RowFor(haze.skillLocator.primary);
         var rt = haze.GetComponent<HeroRuntime>();
         haze.inputBank.skill1.PushState(true);
-        Assert.True(haze.skillLocator.primary.ExecuteIfReady());
         Loop.Step();
         Assert.IsType<DeadlockOfRain.States.GunAuto>(Weapon(haze));
         Assert.Equal(Hit(haze, target, row.DamagePct), Taken(target), 1);
@@ -118,7 +121,8 @@ public class SkillsGunTests : System.IDisposable
         var (seven, target) = Pair("seven", "haze", 5f);
         var row = Survivors.RowFor(seven.skillLocator.primary);
         seven.inputBank.skill1.PushState(true);
-        Assert.True(seven.skillLocator.primary.ExecuteIfReady());
+        Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.GunBurst>(Weapon(seven));
         Steps(row.Interval * 0.9f);
         seven.inputBank.skill1.PushState(false);
         Assert.Equal((int)row.ClipSize - (int)row.Burst, seven.GetComponent<HeroRuntime>().Ammo);
@@ -129,8 +133,8 @@ public class SkillsGunTests : System.IDisposable
         var (abrams, wall) = Pair("abrams", "abrams", 2f, 20f);
         var gun = Survivors.RowFor(abrams.skillLocator.primary);
         abrams.inputBank.skill1.PushState(true);
-        Assert.True(abrams.skillLocator.primary.ExecuteIfReady());
         Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.GunShotgun>(Weapon(abrams));
         Assert.Equal((int)gun.ClipSize - 1, abrams.GetComponent<HeroRuntime>().Ammo);
         Assert.Equal(gun.Pellets * Hit(abrams, wall, gun.DamagePct), Taken(wall), 1);
     }
@@ -144,7 +148,8 @@ public class SkillsGunTests : System.IDisposable
         var rt = wraith.GetComponent<HeroRuntime>();
         rt.Ammo = 0;
         float speed = wraith.attackSpeed;
-        Assert.True(wraith.skillLocator.special.ExecuteIfReady());
+        Press(ref wraith.inputBank.skill4);
+        Assert.Equal(0, wraith.skillLocator.special.stock);
         Steps(Survivors.RowFor(wraith.skillLocator.special).Duration + 0.05f);
         Assert.Equal((int)gun.ClipSize, rt.Ammo);
         Assert.True(DeadlockOfRain.States.GunState.FullAutoOn(wraith));
@@ -152,7 +157,8 @@ public class SkillsGunTests : System.IDisposable
         Assert.Equal(speed * (1f + add), wraith.attackSpeed, 3);
 
         wraith.inputBank.skill1.PushState(true);
-        Assert.True(wraith.skillLocator.primary.ExecuteIfReady());
+        Loop.Step();
+        Assert.IsType<DeadlockOfRain.States.GunAuto>(Weapon(wraith));
         for (int i = 0; i < 600 && rt.Ammo > 0; i++) Loop.Step();
         Assert.True(rt.Reloading); // at once on the last round, not on the next trigger
         wraith.inputBank.skill1.PushState(false);
@@ -166,14 +172,16 @@ public class SkillsGunTests : System.IDisposable
         Host();
         var (abrams, target) = Pair("abrams", "haze", 8f);
         var charge = Survivors.RowFor(abrams.skillLocator.utility);
-                Assert.True(abrams.skillLocator.utility.ExecuteIfReady());
+        Press(ref abrams.inputBank.skill3);
+        Assert.Equal(0, abrams.skillLocator.utility.stock);
         Steps(0.5f);
         Assert.True(Ahead(abrams) > charge.Speed * 0.4f);
         Assert.Equal(Mathf.Min(target.healthComponent.fullHealth, Hit(abrams, target, charge.DamagePct)), Taken(target), 1);
 
         (abrams, target) = Pair("abrams", "haze", 12f, 20f);
         var haymaker = Survivors.RowFor(abrams.skillLocator.special);
-        Assert.True(abrams.skillLocator.special.ExecuteIfReady());
+        Press(ref abrams.inputBank.skill4);
+        Assert.Equal(0, abrams.skillLocator.special.stock);
         Steps(haymaker.Interval + 12f / haymaker.Speed + 0.1f);
         Assert.True(Ahead(abrams) > 6f);
         Assert.True(Taken(target) > 0f);
@@ -181,19 +189,14 @@ public class SkillsGunTests : System.IDisposable
         var infernus = Spawn("infernus", new Vector3(40f, 0f, 0f));
         Floor(infernus);
         var dash = Survivors.RowFor(infernus.skillLocator.utility);
-        Assert.True(infernus.skillLocator.utility.ExecuteIfReady());
+        Press(ref infernus.inputBank.skill3);
+        Assert.Equal(0, infernus.skillLocator.utility.stock);
         Steps(0.5f);
         Assert.True(Ahead(infernus) >= infernus.moveSpeed * dash.MoveSpeedMult * 0.45f);
     }
 
-    // The shooter holds the trigger for one shot of its primary.
-    static void Shoot(CharacterBody shooter)
-    {
-        shooter.inputBank.skill1.PushState(true);
-        Assert.True(shooter.skillLocator.primary.ExecuteIfReady());
-        Loop.Step();
-        shooter.inputBank.skill1.PushState(false);
-    }
+    // The shooter holds the trigger for one frame: its main state fires one shot of its primary.
+    static void Shoot(CharacterBody shooter) => Press(ref shooter.inputBank.skill1);
 
     [Fact]
     public void PatternGuns_EachPelletHits_GooGunsBoltSplatsOnTheTarget()
@@ -224,18 +227,19 @@ public class SkillsGunTests : System.IDisposable
         Host();
         var (viscous, target) = Pair("viscous", "abrams", 8f);
         var punch = Survivors.RowFor(viscous.skillLocator.special);
-        Assert.True(viscous.skillLocator.special.ExecuteIfReady());
-        Loop.Step();
+        Press(ref viscous.inputBank.skill4);
+        Assert.IsType<DeadlockOfRain.States.PlacePunch>(Weapon(viscous));
         viscous.inputBank.skill1.PushState(true);
         Loop.Step();
         Assert.IsType<DeadlockOfRain.States.PunchStrike>(Weapon(viscous));
+        viscous.inputBank.skill1.PushState(false); // held on, the gun would fire once the punch is done
         Steps(punch.Duration + 0.05f);
         Assert.Equal(Hit(viscous, target, punch.DamagePct), Taken(target), 1);
 
         var (haze, mark) = Pair("haze", "abrams", 10f, 20f);
         var strike = Survivors.RowFor(haze.skillLocator.special);
-        Assert.True(haze.skillLocator.special.ExecuteIfReady());
-        Loop.Step();
+        Press(ref haze.inputBank.skill4);
+        Assert.IsType<DeadlockOfRain.States.PhantomStrike>(EntityStateMachine.FindByCustomName(haze.gameObject, "Body").state);
         Assert.True(Ahead(haze) > 10f);
         Steps(strike.Duration);
         // Each cut puts the row's BuffStacks on the target; the cut that brings them to the buff's TriggerStacks sets
@@ -251,7 +255,8 @@ public class SkillsGunTests : System.IDisposable
         var (ratking, target) = Pair("ratking", "abrams", 15f);
         Floor(ratking);
         var leap = Survivors.RowFor(ratking.skillLocator.special);
-        Assert.True(ratking.skillLocator.special.ExecuteIfReady());
+        Press(ref ratking.inputBank.skill4);
+        Assert.Equal(0, ratking.skillLocator.special.stock);
         Steps(leap.MinDuration + 0.2f);
         Assert.False(ratking.characterMotor.isGrounded);
         Steps(leap.Duration);
@@ -263,7 +268,8 @@ public class SkillsGunTests : System.IDisposable
         var enemy = Spawn("abrams", new Vector3(20f, 0f, 12f), TeamIndex.Monster);
         var burrow = Survivors.RowFor(mokrill.skillLocator.utility);
         var model = mokrill.modelLocator.modelTransform.GetComponent<CharacterModel>();
-        Assert.True(mokrill.skillLocator.utility.ExecuteIfReady());
+        Press(ref mokrill.inputBank.skill3);
+        Assert.Equal(0, mokrill.skillLocator.utility.stock);
         mokrill.inputBank.moveVector = Vector3.forward;
         Steps(1f);
         Assert.True(model.invisibilityCount > 0);
@@ -286,7 +292,8 @@ public class SkillsGunTests : System.IDisposable
         Host();
         var (mokrill, target) = Pair("mokrill", "abrams", 4f);
         var gun = Survivors.RowFor(mokrill.skillLocator.primary);
-        Assert.True(mokrill.skillLocator.special.ExecuteIfReady());
+        Press(ref mokrill.inputBank.skill4);
+        Assert.Equal(0, mokrill.skillLocator.special.stock);
         Steps(0.55f);
         Assert.True(HeroRuntime.Melee(mokrill));
         int before = Hits(target).Count;
@@ -304,7 +311,8 @@ public class SkillsGunTests : System.IDisposable
         var spot = wraith.footPosition + new Vector3(0f, 0f, 12f);
         wraith.inputBank.aimDirection = (spot - wraith.inputBank.aimOrigin).normalized;
         var port = Survivors.RowFor(wraith.skillLocator.utility);
-        Assert.True(wraith.skillLocator.utility.ExecuteIfReady());
+        Press(ref wraith.inputBank.skill3);
+        Assert.IsType<DeadlockOfRain.States.MindPort>(Weapon(wraith));
         Steps(port.MinDuration + 0.05f);
         Assert.True(Ahead(wraith) < 0.5f);
         wraith.inputBank.skill1.PushState(true);
@@ -324,14 +332,16 @@ public class SkillsGunTests : System.IDisposable
         var (haze, first) = Pair("haze", "abrams", 8f);
         var second = Spawn("abrams", new Vector3(0f, 0f, 14f), TeamIndex.Monster);
         var dagger = Survivors.RowFor(haze.skillLocator.secondary);
-        Assert.True(haze.skillLocator.secondary.ExecuteIfReady());
+        Press(ref haze.inputBank.skill2);
+        Assert.Equal(0, haze.skillLocator.secondary.stock);
         Steps(dagger.Duration + 14f / dagger.Speed + 0.1f);
         Assert.Equal(Hit(haze, first, dagger.DamagePct), Assert.Single(Hits(first)), 1);
         Assert.Equal(Hit(haze, second, dagger.DamagePct), Assert.Single(Hits(second)), 1);
 
         var (seven, target) = Pair("seven", "abrams", 6f, 20f);
         var orb = Survivors.RowFor(seven.skillLocator.secondary);
-        Assert.True(seven.skillLocator.secondary.ExecuteIfReady());
+        Press(ref seven.inputBank.skill2);
+        Assert.Equal(0, seven.skillLocator.secondary.stock);
         Steps(orb.Duration * 0.4f + 1f);
         Assert.True(Hits(target).Count >= (int)(1f / orb.Interval));
         Assert.Equal(Hit(seven, target, orb.DamagePct), Hits(target)[0], 1);
@@ -343,7 +353,8 @@ public class SkillsGunTests : System.IDisposable
         Host();
         var (infernus, target) = Pair("infernus", "abrams", 6f);
         var lob = Survivors.RowFor(infernus.skillLocator.secondary);
-        Assert.True(infernus.skillLocator.secondary.ExecuteIfReady());
+        Press(ref infernus.inputBank.skill2);
+        Assert.IsType<DeadlockOfRain.States.ThrowLob>(Weapon(infernus));
         Steps(0.2f);
         Assert.Empty(Hits(target));
         infernus.inputBank.skill1.PushState(true);
@@ -363,8 +374,8 @@ public class SkillsGunTests : System.IDisposable
         var splatter = Survivors.RowFor(viscous.skillLocator.secondary);
         var rt = viscous.GetComponent<HeroRuntime>();
         viscous.inputBank.aimDirection = (target.footPosition - viscous.inputBank.aimOrigin).normalized; // at the enemy's feet
-        Assert.True(viscous.skillLocator.secondary.ExecuteIfReady());
-        Loop.Step();
+        Press(ref viscous.inputBank.skill2);
+        Assert.IsType<DeadlockOfRain.States.ThrowSplatter>(Weapon(viscous));
         viscous.inputBank.skill1.PushState(true);
         Loop.Step();
         viscous.inputBank.skill1.PushState(false);
@@ -384,7 +395,8 @@ public class SkillsGunTests : System.IDisposable
         Host();
         var (seven, target) = Pair("seven", "abrams", 10f);
         var charge = Survivors.RowFor(seven.skillLocator.utility);
-        Assert.True(seven.skillLocator.utility.ExecuteIfReady());
+        Press(ref seven.inputBank.skill3);
+        Assert.Equal(0, seven.skillLocator.utility.stock);
         Steps(charge.Duration - 0.1f);
         Assert.Empty(Hits(target));
         Steps(0.2f);
@@ -393,7 +405,8 @@ public class SkillsGunTests : System.IDisposable
         var (mokrill, enemy) = Pair("mokrill", "abrams", 8f, 20f);
         Floor(mokrill);
         var wave = Survivors.RowFor(mokrill.skillLocator.secondary);
-        Assert.True(mokrill.skillLocator.secondary.ExecuteIfReady());
+        Press(ref mokrill.inputBank.skill2);
+        Assert.Equal(0, mokrill.skillLocator.secondary.stock);
         Steps(wave.MinDuration + 8f / wave.Speed + 0.2f);
         Assert.Equal(Hit(mokrill, enemy, wave.DamagePct), Assert.Single(Hits(enemy)), 1);
     }
@@ -403,8 +416,8 @@ public class SkillsGunTests : System.IDisposable
     {
         Host();
         var (haze, target) = Pair("haze", "abrams", 10f);
-        Assert.True(haze.skillLocator.utility.ExecuteIfReady());
-        Loop.Step();
+        Press(ref haze.inputBank.skill3);
+        Assert.Equal(0, haze.skillLocator.utility.stock);
         Assert.True(Buffs.Count(haze, "smoke") > 0);
         Assert.True(haze.hasCloakBuff);
         Shoot(haze);
@@ -420,7 +433,8 @@ public class SkillsGunTests : System.IDisposable
         Floor(ratking);
         ratking.inputBank.aimDirection = (target.footPosition - ratking.inputBank.aimOrigin).normalized;
         var scrap = Survivors.RowFor(ratking.skillLocator.secondary);
-        Assert.True(ratking.skillLocator.secondary.ExecuteIfReady());
+        Press(ref ratking.inputBank.skill2);
+        Assert.IsType<DeadlockOfRain.States.ThrowScrap>(Weapon(ratking));
         Steps(0.2f);
         ratking.inputBank.skill1.PushState(true);
         Loop.Step();

@@ -8,8 +8,9 @@ using Xunit;
 using static Started;
 
 // The heroes' channel skills and ultimates, on an instantiated hero body with a hero of the other team in front of it:
-// a skill through its slot as the input would (ExecuteIfReady puts the skill def's state on the body's machine), an
-// ultimate as its equipment fires it (Equipment.Fire, what the equipment slot's patched action calls).
+// a skill as the player uses it (its button pressed on the body's input bank; the body's main state uses the slot's
+// skill, putting the skill def's state on the body's machine), an ultimate as its equipment fires it (Equipment.Fire,
+// what the equipment slot's patched action calls).
 [Collection("start")]
 public class SkillsUltTests
 {
@@ -84,8 +85,9 @@ public class SkillsUltTests
         game.Bodies = new[] { infernus, foe };
         var row = Survivors.RowFor(infernus.skillLocator.special);
 
-        Assert.True(infernus.skillLocator.special.ExecuteIfReady());
-        Loop.Step();
+        Press(ref infernus.inputBank.skill4);
+        Assert.Equal(0, infernus.skillLocator.special.stock);
+        Loop.Step(); // the aura the state put on the body during that frame pulses from the next one
         Assert.Equal(Hit(infernus, foe, row.DamagePct), game.Taken(foe), 2);
         Steps(0.3f);
         Assert.IsType<EntityStates.Idle>(Machine(infernus, row.Kind).state);
@@ -103,7 +105,8 @@ public class SkillsUltTests
         abrams.healthComponent.health = abrams.healthComponent.fullHealth / 2f;
         float own = abrams.healthComponent.health;
 
-        Assert.True(abrams.skillLocator.secondary.ExecuteIfReady());
+        Press(ref abrams.inputBank.skill2);
+        Assert.Equal(0, abrams.skillLocator.secondary.stock);
         Steps(1f);
         float drained = game.Taken(foe);
         Assert.True(drained > 0f);
@@ -122,7 +125,8 @@ public class SkillsUltTests
         game.Bodies = new[] { seven, foe };
         var row = Survivors.RowFor(seven.skillLocator.special);
 
-        Assert.True(seven.skillLocator.special.ExecuteIfReady());
+        Press(ref seven.inputBank.skill4);
+        Assert.Equal(0, seven.skillLocator.special.stock);
         Steps(1f);
         Assert.IsType<StormFlight>(Machine(seven, row.Kind).state);
         Assert.True(seven.transform.position.y > 1f);
@@ -138,7 +142,8 @@ public class SkillsUltTests
         var (ratking, foe) = Pair(game, "ratking", 6f);
         game.Bodies = new[] { ratking, foe };
 
-        Assert.True(ratking.skillLocator.utility.ExecuteIfReady());
+        Press(ref ratking.inputBank.skill3);
+        Assert.Equal(0, ratking.skillLocator.utility.stock);
         Steps(1f);
         float bitten = game.Taken(foe);
         Assert.True(bitten > 0f);
@@ -156,7 +161,8 @@ public class SkillsUltTests
         CardTrick.TestSuit = (int)CardSuit.Crit;
         try
         {
-            Assert.True(wraith.skillLocator.secondary.ExecuteIfReady());
+            Press(ref wraith.inputBank.skill2);
+            Assert.Equal(0, wraith.skillLocator.secondary.stock);
             Steps(1f);
         }
         finally { CardTrick.TestSuit = -1; }
@@ -171,7 +177,8 @@ public class SkillsUltTests
         game.Bodies = new[] { viscous, foe };
         var row = Survivors.RowFor(viscous.skillLocator.utility);
 
-        Assert.True(viscous.skillLocator.utility.ExecuteIfReady());
+        Press(ref viscous.inputBank.skill3);
+        Assert.Equal(0, viscous.skillLocator.utility.stock);
         Steps(1f);
         Assert.IsType<GooCube>(Machine(viscous, row.Kind).state);
         Assert.True(viscous.transform.position.magnitude < 0.01f);
@@ -213,11 +220,14 @@ public class SkillsUltTests
 
         Assert.True(DeadlockOfRain.Equipment.Fire(infernus, row));
         Loop.Step();
-        Assert.False(infernus.skillLocator.secondary.ExecuteIfReady());
-        Assert.False(infernus.skillLocator.special.ExecuteIfReady());
+        Press(ref infernus.inputBank.skill2);
+        Press(ref infernus.inputBank.skill4);
+        Assert.Equal(infernus.skillLocator.secondary.maxStock, infernus.skillLocator.secondary.stock);
+        Assert.Equal(infernus.skillLocator.special.maxStock, infernus.skillLocator.special.stock);
         Assert.IsType<UltSelfBomb>(Machine(infernus, row.Kind).state);
         Steps(row.Duration + 1f);
-        Assert.True(infernus.skillLocator.special.ExecuteIfReady());
+        Press(ref infernus.inputBank.skill4);
+        Assert.Equal(0, infernus.skillLocator.special.stock);
     }
 
     // Only death cuts the burrow, yet the dust devil bursts out of it.
@@ -229,7 +239,8 @@ public class SkillsUltTests
         var (mokrill, foe) = Pair(game, "mokrill", 6f);
         game.Bodies = new[] { mokrill, foe };
 
-        Assert.True(mokrill.skillLocator.utility.ExecuteIfReady());
+        Press(ref mokrill.inputBank.skill3);
+        Assert.Equal(0, mokrill.skillLocator.utility.stock);
         Steps(0.5f);
         Assert.IsType<Burrow>(Machine(mokrill, row.Kind).state);
         Assert.True(DeadlockOfRain.Equipment.Fire(mokrill, row));
