@@ -9,22 +9,20 @@ using static Started;
 
 // Buffs, equipment and hits on hero bodies instantiated from Survivors.Bodies (at Origin, apart from other tests'),
 // through the host's own joins: RecalculateStats (the mod's stat patch), the equipment slot's action, the damage
-// event of HealthComponent.TakeDamage and the out-of-bounds zone. The game is hosted (server listening, the game's
-// event manager) while a test runs; what a test made is taken away after it.
+// event of HealthComponent.TakeDamage and the out-of-bounds zone. The game is hosted (server listening; the start's game
+// application brings the event manager) while a test runs; what a test made is taken away after it.
 [Collection("start")]
 public class CombatTests : System.IDisposable
 {
     static readonly Vector3 Origin = new Vector3(-400f, 1000f, 0f);
     readonly List<GameObject> made = new List<GameObject>();
     readonly bool listen = !NetworkServer.active;
-    readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
 
     public CombatTests(Started start) { if (listen) NetworkServer.Listen(0); }
 
     public void Dispose()
     {
         foreach (var go in made) if (go) Object.Destroy(go);
-        if (events) Object.Destroy(events);
         Loop.Step();
         if (listen) NetworkServer.Shutdown();
     }
@@ -276,7 +274,6 @@ public class CombatTests : System.IDisposable
     [Fact]
     public void Pain_EachEnemyHitVictorTakesAddsAStack_OfAttackSpeed_OneFadingEachDuration()
     {
-        if (!RoR2Application.instance) new GameObject("Application").AddComponent<RoR2Application>();
         var victor = Spawn("haze", Vector3.zero, TeamIndex.Player);
         victor.GetComponent<DeadlockHero>().HeroId = "victor";
         var ally = Spawn("abrams", new Vector3(5f, 0f, 0f), TeamIndex.Player);

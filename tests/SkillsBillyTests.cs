@@ -20,7 +20,6 @@ public class SkillsBillyTests : System.IDisposable
     readonly List<GameObject> spawned = new List<GameObject>();
     readonly List<DamageReport> reports = new List<DamageReport>();
     readonly bool listen = !NetworkServer.active;
-    readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
 
     public SkillsBillyTests(Started start)
     {
@@ -40,7 +39,6 @@ public class SkillsBillyTests : System.IDisposable
         foreach (var o in spawned) if (o) Object.Destroy(o);
         Loop.Step();
         if (listen) NetworkServer.Shutdown();
-        if (events) Object.Destroy(events);
     }
 
     // A body at Origin + at; no crit rolls and no regen, so each hit leaves its row's damage. One of the monster team

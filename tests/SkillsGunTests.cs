@@ -73,19 +73,16 @@ public class SkillsGunTests : System.IDisposable
     // The button held for one frame: the body's main state uses the skill of its slot.
     static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
 
-    // A hosted game for the server-side hits and buffs: the server listening and the game's event manager; only what
-    // this made is taken down again.
+    // A hosted game for the server-side hits and buffs: the server listening; only what this made is taken down again.
     sealed class Hosted : System.IDisposable
     {
         readonly bool listen = !UnityEngine.Networking.NetworkServer.active;
-        readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
 
         public Hosted() { if (listen) UnityEngine.Networking.NetworkServer.Listen(0); }
 
         public void Dispose()
         {
             if (listen) UnityEngine.Networking.NetworkServer.Shutdown();
-            if (events) Object.Destroy(events);
         }
     }
 

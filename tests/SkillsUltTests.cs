@@ -45,12 +45,11 @@ public class SkillsUltTests
 
     static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
 
-    // A hosted game for the server-side hits: the server listening and the game's event manager; only what this made
-    // is taken down again, with the bodies given.
+    // A hosted game for the server-side hits: the server listening; only what this made is taken down again, with the
+    // bodies given.
     sealed class Hosted : IDisposable
     {
         readonly bool listen = !NetworkServer.active;
-        readonly GameObject events = GlobalEventManager.instance ? null : new GameObject("GlobalEventManager", typeof(GlobalEventManager));
         public CharacterBody[] Bodies = new CharacterBody[0];
         public GameObject Floor;
         readonly System.Collections.Generic.Dictionary<HealthComponent, float> taken = new();
@@ -73,7 +72,6 @@ public class SkillsUltTests
             if (Floor) UnityEngine.Object.Destroy(Floor);
             Loop.Step();
             if (listen) NetworkServer.Shutdown();
-            if (events) UnityEngine.Object.Destroy(events);
         }
     }
 
