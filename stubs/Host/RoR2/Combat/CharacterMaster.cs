@@ -72,14 +72,14 @@ namespace RoR2
         public void TrueKill()
         {
             var dead = body;
-            if (dead && dead.healthComponent && dead.healthComponent.alive) dead.healthComponent.Suicide();
-            else OnBodyDeath(dead);
+            if (!dead || !dead.healthComponent) OnBodyDeath();
+            else if (dead.healthComponent.alive) dead.healthComponent.Suicide(); // a body that died already told it
             if (dead) Destroy(dead.gameObject);
             body = null;
         }
 
         // The body died: the listeners hear it, and a master that goes with its body (a monster's) is removed.
-        internal void OnBodyDeath(CharacterBody dead)
+        internal void OnBodyDeath()
         {
             onBodyDeath?.Invoke();
             if (destroyOnBodyDeath) Destroy(gameObject);

@@ -71,7 +71,7 @@ namespace RoR2
             GlobalEventManager.ServerCharacterDeath(report);
             var death = GetComponent<CharacterDeathBehavior>();
             if (death) death.OnDeath();
-            if (body && body.master) body.master.OnBodyDeath(body);
+            if (body && body.master) body.master.OnBodyDeath();
         }
 
         // Pushes the body: its motor takes the force as a velocity change over its mass, else its rigidbody.
