@@ -7,6 +7,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Started;
 
 // The Troopers from the mod's start: built by Enemies.Build as the content load runs it, put into a stage's monster
 // pool through the director plug-in when the stage wakes, spawned by the combat director, killed (a soul orb drops)
@@ -218,22 +219,11 @@ public class EnemiesTests : IDisposable
         return medic;
     });
 
-    // World ground under the place given, for walking on.
-    private void Floor(Vector3 at)
-    {
-        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
-        floor.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
-        floor.transform.position = at - new Vector3(0f, 0.5f, 0f);
-        made.Add(floor);
-    }
-
-    private static EntityStates.EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
-
     // Its AI finds the player 20 m off and, in its band, the ranged Trooper lobs its shot at them.
     [Fact]
     public void Shot_RangedTrooperShootsAtAPlayerInItsBandOnItsOwn() => Server(() =>
     {
-        Floor(new Vector3(-600, 0, 10));
+        made.Add(Ground(new Vector3(-600, 0, 10)));
         var player = Player(new Vector3(-600, 0, 20));
         var trooper = Summon("trooper_ranged", new Vector3(-600, 0, 0));
         Frames(90); // the spawn-in ends
@@ -253,7 +243,7 @@ public class EnemiesTests : IDisposable
     [Fact]
     public void Chase_MeleeTrooperClosesOnAPlayerAndSwingsOnItsOwn() => Server(() =>
     {
-        Floor(new Vector3(-300, 0, 4));
+        made.Add(Ground(new Vector3(-300, 0, 4)));
         var player = Player(new Vector3(-300, 0, 8));
         var trooper = Summon("trooper_melee", new Vector3(-300, 0, 0));
         Frames(90); // the spawn-in ends

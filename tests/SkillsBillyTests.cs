@@ -58,13 +58,7 @@ public class SkillsBillyTests : System.IDisposable
     }
 
     // World ground at the height of Origin, wide enough for the test's moves; the bodies land on it.
-    void Floor()
-    {
-        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
-        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-        floor.transform.position = Origin - new Vector3(0f, 0.5f, 0f);
-        spawned.Add(floor);
-    }
+    void Floor() => spawned.Add(Ground(Origin));
 
     // Billy at Origin aiming at an abrams of the other team straight ahead.
     (CharacterBody billy, CharacterBody foe) Pair(float distance)
@@ -85,9 +79,7 @@ public class SkillsBillyTests : System.IDisposable
         GenericSkill used = null;
         System.Action<GenericSkill> seen = s => used = s;
         slot.characterBody.onSkillActivatedServer += seen;
-        key.PushState(true);
-        Loop.Step();
-        key.PushState(false);
+        Started.Press(ref key);
         slot.characterBody.onSkillActivatedServer -= seen;
         Assert.Same(slot, used);
     }

@@ -58,20 +58,9 @@ public class SkillsGunTests : System.IDisposable
     }
 
     // World ground under the body's feet, wide enough for the test's moves.
-    void Floor(CharacterBody body)
-    {
-        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
-        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-        floor.transform.position = body.footPosition - new Vector3(0f, 0.5f, 0f);
-        spawned.Add(floor);
-    }
+    void Floor(CharacterBody body) => spawned.Add(Ground(body.footPosition));
 
     static float Ahead(CharacterBody body) => (body.transform.position - Origin).z;
-
-    static EntityStates.EntityState Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
-
-    // The button held for one frame: the body's main state uses the skill of its slot.
-    static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
 
     // A hosted game for the server-side hits and buffs: the server listening; only what this made is taken down again.
     sealed class Hosted : System.IDisposable

@@ -32,18 +32,13 @@ public class SkillsUltTests
     static (CharacterBody caster, CharacterBody foe) Pair(Hosted game, string hero, float distance)
     {
         var caster = Spawn(hero, Vector3.zero, TeamIndex.Player);
-        var floor = new GameObject("floor") { layer = LayerIndex.world.intVal };
-        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-        floor.transform.position = caster.footPosition - new Vector3(0f, 0.5f, 0f);
-        game.Floor = floor;
+        game.Floor = Ground(caster.footPosition);
         var foe = Spawn("abrams", new Vector3(0f, 0f, distance), TeamIndex.Monster);
         caster.inputBank.aimDirection = (foe.mainHurtBox.center - caster.inputBank.aimOrigin).normalized;
         return (caster, foe);
     }
 
     static EntityStateMachine Machine(CharacterBody body, string kind) => EntityStateMachine.FindByCustomName(body.gameObject, Survivors.MachineFor(kind));
-
-    static void Press(ref InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
 
     // A hosted game for the server-side hits: the server listening; only what this made is taken down again, with the
     // bodies given.

@@ -34,6 +34,21 @@ public class Started : IDisposable
     // Frames for the given game time, as the host runs them.
     public static void Steps(float seconds) { for (float t = 0f; t < seconds; t += 1f / 60f) Loop.Step(); }
 
+    // A button held for one frame: the body's main state uses the skill of its slot.
+    public static void Press(ref RoR2.InputBankTest.ButtonState key) { key.PushState(true); Loop.Step(); key.PushState(false); }
+
+    // The state on the body's Weapon machine.
+    public static EntityStates.EntityState Weapon(RoR2.CharacterBody body) => RoR2.EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state;
+
+    // World ground whose top is at the place given, wide enough for a test's moves.
+    public static GameObject Ground(Vector3 top)
+    {
+        var floor = new GameObject("floor") { layer = RoR2.LayerIndex.world.intVal };
+        floor.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        floor.transform.position = top - new Vector3(0f, 0.5f, 0f);
+        return floor;
+    }
+
     // What a hit of the given percent of the attacker's damage leaves the target after its armor.
     public static float Hit(RoR2.CharacterBody attacker, RoR2.CharacterBody target, float pct) => attacker.damage * pct / 100f * 100f / (100f + target.armor);
 }

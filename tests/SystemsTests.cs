@@ -40,11 +40,8 @@ public class SystemsTests : IDisposable
         return was;
     }
 
-    private static void GameLoaded()
-    {
-        if (!RoR2Application.instance) new GameObject("Application").AddComponent<RoR2Application>();
-        Loop.Step();
-    }
+    // A frame of the loaded game (the start's application ended the load).
+    private static void GameLoaded() => Loop.Step();
 
     // The title menu as the game builds it: a controller with its title screen, holding one translated button.
     private static (GameObject menu, Transform screen) TitleMenu()
