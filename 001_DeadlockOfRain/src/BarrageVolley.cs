@@ -48,7 +48,7 @@ namespace DeadlockOfRain {
                 // The owner buff is given only when something was hit and the buff row exists.
                 var amp=Sheet.Buff(row.Buff);if(hits.Count>0&&amp!=null){Buffs.AddTimed(owner,row.Buff,amp.Duration,(int)amp.MaxStacks);LorviroTest.Report("barrage-amp",true,owner.baseNameToken);}
             }
-            Destroy(gameObject);
+            enabled=false;Destroy(gameObject);
         }
         void OnDestroy(){DeadlockAudio.Stop(loop);Vfx.Stop(vfx,.3f);}
     }
