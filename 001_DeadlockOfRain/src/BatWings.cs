@@ -221,10 +221,13 @@ namespace DeadlockOfRain
                     dn * new Vector3(-0.5f, 0f, 0.05f), dn * new Vector3(-0.45f, 0f, -0.25f),
                 };
                 var m = new Mesh { name = "bat_standin_" + k };
-                m.vertices = v;
+                var both = new Vector3[v.Length * 2];
+                v.CopyTo(both, 0);
+                v.CopyTo(both, v.Length);
+                m.vertices = both;
                 // Each triangle is listed in both windings, so it shows from either side whatever
-                // the material culls.
-                m.triangles = new[] { 0, 1, 2, 0, 2, 1, 3, 4, 5, 3, 5, 4, 6, 7, 8, 6, 8, 7 };
+                // the material culls; the reversed copy uses its own vertices so normals stay whole.
+                m.triangles = new[] { 0, 1, 2, 9, 11, 10, 3, 4, 5, 12, 14, 13, 6, 7, 8, 15, 17, 16 };
                 m.RecalculateNormals();
                 m.RecalculateBounds();
                 frames[k] = m;
