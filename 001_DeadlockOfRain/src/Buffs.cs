@@ -118,7 +118,7 @@ namespace DeadlockOfRain {
     public static bool Stack(CharacterBody owner, CharacterBody victim, string id, bool crit = false) {
       var row = Sheet.Buff(id);
       if (row == null || !owner || !victim || !NetworkServer.active) return false;
-      var max   = row.CanStack ? (int)row.MaxStacks : 1;
+      var max   = row.CanStack ? Mathf.Max(1, (int)row.MaxStacks) : 1;
       var count = Count(victim, id);
       // When CritStacks is set, a crit adds that many stacks instead of one.
       var inc   = crit && row.CritStacks > 0 ? (int)row.CritStacks : 1;
