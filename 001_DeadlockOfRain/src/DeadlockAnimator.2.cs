@@ -265,6 +265,7 @@ namespace DeadlockOfRain
                     }
 
                     int n = t.Rot.Length;
+                    if (n == 0) continue;   // position-only track: no rotation curves
                     var kx = new Keyframe[n]; var ky = new Keyframe[n]; var kz = new Keyframe[n]; var kw = new Keyframe[n];
                     var prev = t.Rot[0];
                     for (int i = 0; i < n; i++)
