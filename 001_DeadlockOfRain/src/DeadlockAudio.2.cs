@@ -152,9 +152,9 @@ namespace DeadlockOfRain {
                     while (r.BaseStream.Position < r.BaseStream.Length - 8) {
                         string id = new string(r.ReadChars(4));
                         int size = r.ReadInt32();
-                        if (id == "fmt ") { r.ReadInt16(); channels = r.ReadInt16(); srate = r.ReadInt32(); r.ReadInt32(); r.ReadInt16(); bits = r.ReadInt16(); r.ReadBytes(size - 16); }
+                        if (id == "fmt ") { r.ReadInt16(); channels = r.ReadInt16(); srate = r.ReadInt32(); r.ReadInt32(); r.ReadInt16(); bits = r.ReadInt16(); r.ReadBytes(size - 16 + (size & 1)); }
                         else if (id == "data") { data = r.ReadBytes(size); break; }
-                        else r.ReadBytes(size);
+                        else r.ReadBytes(size + (size & 1));
                     }
                     if (data == null || bits != 16) return null;
                     int frames = data.Length / 2 / channels;
