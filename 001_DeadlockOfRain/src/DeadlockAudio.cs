@@ -328,7 +328,7 @@ public static class DeadlockAudio
         var fmt = new WaveFormatEx { wFormatTag = 1, nChannels = 2, nSamplesPerSec = Rate, wBitsPerSample = 16, nBlockAlign = 4, nAvgBytesPerSec = Rate * 4 };
         // Device -1 is the wave mapper. Flags 0 mean no callback, so finished buffers are found by
         // polling WHDR_DONE.
-        if (waveOutOpen(out device, -1, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) { Log.Warn("waveOutOpen failed; Deadlock sounds off"); return; }
+        if (waveOutOpen(out device, -1, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) { running = false; Log.Warn("waveOutOpen failed; Deadlock sounds off"); return; }
         int hdrSize = Marshal.SizeOf(typeof(WaveHdr)), bytes = BufferFrames * 4;
         var hdrs = new IntPtr[Buffers]; var bufs = new IntPtr[Buffers];
         // Scratch arrays are reused for every buffer, so the loop does not allocate.
