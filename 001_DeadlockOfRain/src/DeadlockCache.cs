@@ -165,9 +165,12 @@ public static class DeadlockCache
         {
             // LoadImage replaces the 2x2 size with the file's size. Mipmaps are on.
             t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-            t.LoadImage(File.ReadAllBytes(file));
-            t.wrapMode = TextureWrapMode.Clamp;
-            t.name = Path.GetFileNameWithoutExtension(file);
+            if (!t.LoadImage(File.ReadAllBytes(file))) { Log.Warn("unreadable image " + file); Object.Destroy(t); t = null; }
+            else
+            {
+                t.wrapMode = TextureWrapMode.Clamp;
+                t.name = Path.GetFileNameWithoutExtension(file);
+            }
         }
         else Log.Warn("missing image " + file);
         // Null is cached as well, so a missing image is warned about once.
