@@ -29,6 +29,7 @@ namespace DeadlockOfRain
             Buffs.Clear(owner, row.Buff);
             // A touch over the hopper's own life.
             Buffs.AddTimed(owner, row.Buff, row.Duration + 2f, 0);
+            current[(owner, row)] = hopper;
             // The hurtbox it was thrown at, or else the nearest enemy a little way out along the aim.
             hopper.target = !first ? hopper.Nearest(from + (aim.normalized * 6f), row.Reach * 0.5f) : first;
             if (hopper.target)
@@ -43,6 +44,8 @@ namespace DeadlockOfRain
         Vector3 pos;
         float age, landAt = -1f, returnAt = -1f, nextHop, idle;
         readonly HashSet<HealthComponent> landed = new();
+        // The latest hopper thrown per owner and skill; only that one clears the owner's buff.
+        static readonly Dictionary<(CharacterBody, SkillRow), DlrHopper> current = new();
 
         HurtBox Nearest(Vector3 from, float within)
         {
@@ -187,9 +190,13 @@ namespace DeadlockOfRain
 
         void OnDestroy()
         {
-            if (owner && row != null)
+            if (row != null && current.TryGetValue((owner, row), out var latest) && ReferenceEquals(latest, this))
             {
-                Buffs.Clear(owner, row.Buff);
+                current.Remove((owner, row));
+                if (owner)
+                {
+                    Buffs.Clear(owner, row.Buff);
+                }
             }
         }
     }
