@@ -53,6 +53,13 @@ namespace DeadlockOfRain
             {
                 var next = Mathf.Min(tip, dist + 0.5f);
                 var ahead = origin + (dir * next);
+                // Anything standing above the climbable height between here and the next step stops the bank.
+                var here = origin + (dir * dist);
+                if (Physics.Raycast(new Vector3(here.x, groundY + Climb + 0.3f, here.z), dir, next - dist, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                {
+                    blocked = true;
+                    break;
+                }
                 // Down from just above the climbable height at the next step.
                 if (Physics.Raycast(new Vector3(ahead.x, groundY + Climb + 0.3f, ahead.z), Vector3.down, out var climb, Climb + 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
