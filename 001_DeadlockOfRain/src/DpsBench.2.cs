@@ -48,7 +48,7 @@ public sealed class DpsBench : MonoBehaviour
             {
                 repeat = rep;
             }
-            ults = (Value(json, "ults") ?? "0") != "0";
+            ults = (Value(json, "ults") ?? "0") != "0" && !System.Text.RegularExpressions.Regex.IsMatch(json, "\"ults\"\\s*:\\s*false");
             if (float.TryParse(Value(json, "seconds"), NumberStyles.Float, CultureInfo.InvariantCulture, out var length) && length >= 0)
             {
                 seconds = length;
@@ -589,6 +589,8 @@ public sealed class DpsBench : MonoBehaviour
         camera.targetTexture = rt;
         camera.aspect = (float)width / height;
         Texture2D tex = new Texture2D(width, height, TextureFormat.RGB24, false);
+        try
+        {
         foreach (var (backdrop, tag) in new[] { (Color.black, "black"), (Color.white, "white") })
         {
             camera.backgroundColor = backdrop;
@@ -599,6 +601,9 @@ public sealed class DpsBench : MonoBehaviour
             RenderTexture.active = null;
             File.WriteAllBytes(Path.Combine(portraits, $"{name}_{tag}.png"), tex.EncodeToPNG());
         }
+        }
+        finally
+        {
         camera.targetTexture = null;
         Destroy(rt);
         Destroy(camera.gameObject);
@@ -606,6 +611,7 @@ public sealed class DpsBench : MonoBehaviour
         foreach (var l in lights)
         {
             Destroy(l);
+        }
         }
 
         void Light(Vector3 at, Color c, float intensity, float range, LightType type = LightType.Point)
