@@ -111,7 +111,7 @@ public sealed class EnemyLook : MonoBehaviour
 
     void Update()
     {
-        if (!look || look.HealthStages == 0) return;
+        if (!look) return;
         HealthComponent hc = body ? body.healthComponent : null;
         float f     = hc ? hc.combinedHealthFraction : 1f;
         bool  dead  = hc && !hc.alive;
@@ -120,7 +120,7 @@ public sealed class EnemyLook : MonoBehaviour
         // With 3 stages, full health gives 0, half health gives floor(1.5) = 1, and 0 health gives
         // 3, clamped to 2.
         int want   = Mathf.Clamp(Mathf.FloorToInt((1f - f) * stages), 0, stages - 1);
-        if (want != HealthStage)
+        if (stages > 0 && want != HealthStage)
         {
             HealthStage = want;
             for (int i = 0; i < look.HealthParts.Length; i++)
