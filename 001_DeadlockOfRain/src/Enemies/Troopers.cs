@@ -182,6 +182,8 @@ namespace DeadlockOfRain.Enemies
             R2API.DirectorAPI.Helpers.ForEachPoolEntryInDccsPool(pool, e =>
             {
                 if (e == null || !e.dccs) return;
+                // The cached family events keep their cards; they are unhooked below instead.
+                if (families.ContainsValue(e.dccs as FamilyDirectorCardCategorySelection)) return;
                 for (int c = 0; c < e.dccs.categories.Length; c++)
                 {
                     var all = e.dccs.categories[c].cards;
