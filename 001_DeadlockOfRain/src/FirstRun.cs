@@ -253,6 +253,7 @@ namespace DeadlockOfRain
 
         public static float HeroSeconds => Time.realtimeSinceStartup - heroStarted;
         internal static float BuildStarted = -1f;
+        internal static float BuildEndedAt = -1f;
 
         public static void BuildBegin(int total)
         {
@@ -293,6 +294,7 @@ namespace DeadlockOfRain
             Status = got == 0 ? "no Deadlock heroes this time"
                 : got == all ? $"all {all} Deadlock heroes ready"
                 : $"{got} of {all} Deadlock heroes ready";
+            BuildEndedAt = Time.realtimeSinceStartup;
             DoneAt = Time.realtimeSinceStartup + (Missing ? 4f : -4f);
         }
 
@@ -440,14 +442,16 @@ namespace DeadlockOfRain
         {
             try
             {
-                var p = Process.Start(new ProcessStartInfo("reg.exe", @"query HKCU\Software\Valve\Steam /v SteamPath")
+                using (var p = Process.Start(new ProcessStartInfo("reg.exe", @"query HKCU\Software\Valve\Steam /v SteamPath")
                 {
                     UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true
-                });
-                var outs = p.StandardOutput.ReadToEnd();
-                p.WaitForExit(3000);
-                var m = Regex.Match(outs, @"SteamPath\s+REG_SZ\s+(.+)");
-                return m.Success ? m.Groups[1].Value.Trim().Replace('/', '\\') : null;
+                }))
+                {
+                    var outs = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit(3000);
+                    var m = Regex.Match(outs, @"SteamPath\s+REG_SZ\s+(.+)");
+                    return m.Success ? m.Groups[1].Value.Trim().Replace('/', '\\') : null;
+                }
             }
             catch { return null; }
         }
@@ -541,7 +545,7 @@ namespace DeadlockOfRain
             bool complete = FirstRun.DoneAt >= 0f;
             float fade = complete ? Mathf.Clamp01(1f - (Time.realtimeSinceStartup - FirstRun.DoneAt - 6f) / 2f) : 1f;
             GUI.color = new Color(1f, 1f, 1f, fade);
-            float elapsed = (complete ? FirstRun.DoneAt : Time.realtimeSinceStartup) - shownAt;
+            float elapsed = (complete ? FirstRun.BuildEndedAt : Time.realtimeSinceStartup) - shownAt;
             var ticking = $"{Mathf.FloorToInt(elapsed / 60f)}:{Mathf.FloorToInt(elapsed % 60f):00}";
             string hero, sub;
             if (complete)
