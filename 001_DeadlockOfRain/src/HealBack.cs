@@ -35,8 +35,8 @@ namespace DeadlockOfRain
             float amount = 0f;
             for (int i = parts.Count - 1; i >= 0; i--)
             {
+                if (Time.fixedTime >= parts[i].Until) { parts.RemoveAt(i); continue; }
                 amount += parts[i].Rate * 0.25f;
-                if (Time.fixedTime >= parts[i].Until) parts.RemoveAt(i);
             }
             if (amount > 0f) hc.Heal(amount, default, true);
         }
