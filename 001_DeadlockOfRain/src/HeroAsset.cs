@@ -187,6 +187,7 @@ namespace DeadlockOfRain
         }
 
         readonly Dictionary<int, Texture2D> atlases = new Dictionary<int, Texture2D>();
+        readonly Dictionary<int, Color32[]> atlasPixels = new Dictionary<int, Color32[]>();
 
         // Every triangle of the surface gets its own 4x4 block of texels, filled by interpolating
         // its three vertex colours; its vertices are mapped to three corners of that block.
@@ -195,12 +196,20 @@ namespace DeadlockOfRain
             int[] source = Submeshes[s].Value;
             int matIndex = Submeshes[s].Key;
             int tris = source.Length / 3;
+            int total = 0, first = 0;
+            for (int o = 0; o < Submeshes.Count; o++)
+                if (Submeshes[o].Key == matIndex)
+                {
+                    if (o < s) first += Submeshes[o].Value.Length / 3;
+                    total += Submeshes[o].Value.Length / 3;
+                }
             // Each triangle takes one 4x4 block of texels. For example, 100 triangles need 10
             // blocks per side, which is 40 texels, rounded up to 64. That gives 16 blocks per row.
-            int size = Mathf.NextPowerOfTwo(Mathf.CeilToInt(Mathf.Sqrt(tris)) * 4);
+            int size = Mathf.NextPowerOfTwo(Mathf.CeilToInt(Mathf.Sqrt(total)) * 4);
             if (tris == 0 || size > 4096) return null;
             int perRow = size / 4;
-            Color32[] px = new Color32[size * size];
+            Color32[] px;
+            if (!atlasPixels.TryGetValue(matIndex, out px)) atlasPixels[matIndex] = px = new Color32[size * size];
             // Vertices are not shared, because each triangle needs its own UVs in its own block.
             Vector3[] pos = new Vector3[tris * 3], nrm = new Vector3[tris * 3];
             Vector2[] uv = new Vector2[tris * 3];
@@ -209,7 +218,7 @@ namespace DeadlockOfRain
             Color32[] cols = new Color32[tris * 3];
             for (int t = 0; t < tris; t++)
             {
-                int px0 = (t % perRow) * 4, py = (t / perRow) * 4;
+                int px0 = ((first + t) % perRow) * 4, py = ((first + t) / perRow) * 4;
                 Color[] c = new Color[3];
                 for (int k = 0; k < 3; k++)
                 {
@@ -239,12 +248,18 @@ namespace DeadlockOfRain
                         px[(py + x) * size + px0 + y] = ((Color)col).gamma;
                     }
             }
-            Texture2D atlas = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = Materials[matIndex].Name + "_vertexcolours" };
-            atlas.wrapMode = TextureWrapMode.Clamp; atlas.filterMode = FilterMode.Bilinear;
-            atlas.SetPixels32(px); atlas.Apply(false, true);
-            // Keyed by material index, so a second surface with the same material replaces the
-            // first atlas.
-            atlases[matIndex] = atlas;
+            // Keyed by material index; surfaces sharing a material fill their own blocks of one
+            // shared atlas.
+            if (!atlases.TryGetValue(matIndex, out Texture2D atlas))
+            {
+                atlas = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = Materials[matIndex].Name + "_vertexcolours" };
+                atlas.wrapMode = TextureWrapMode.Clamp; atlas.filterMode = FilterMode.Bilinear;
+                atlases[matIndex] = atlas;
+            }
+            // The material's last surface makes the atlas unreadable and drops its pixels.
+            bool last = first + tris == total;
+            atlas.SetPixels32(px); atlas.Apply(false, last);
+            if (last) atlasPixels.Remove(matIndex);
             // The index format is always 32-bit, since three vertices per triangle can exceed the
             // 16-bit range.
             Mesh m = new Mesh { name = Path.GetFileName(Dir) + "_part" + s + "_vc", indexFormat = Rendering.IndexFormat.UInt32 };
