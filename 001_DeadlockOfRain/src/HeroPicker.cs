@@ -37,7 +37,7 @@ namespace DeadlockOfRain
       return total > 0f ? total + 60f : 0f; // plus a minute of overhead
     }
 
-    static string Clock(float s) { return $"{Mathf.FloorToInt(s / 60f)}:{Mathf.CeilToInt(s % 60f):00}"; }
+    static string Clock(float s) { int t = Mathf.CeilToInt(s); return $"{t / 60}:{t % 60:00}"; }
 
     void Update()
     {
