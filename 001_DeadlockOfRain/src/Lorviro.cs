@@ -127,6 +127,8 @@ public sealed class DlrSandWave : MonoBehaviour
             // one.
             float d = Mathf.Min(to, dist + 0.5f);
             var at = origin + dir * d;
+            if (Physics.Raycast(new Vector3(at.x, groundY + Climb + .3f, at.z) - dir * .5f, dir, .5f, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            { blocked = true; break; }                                                  // a wall taller than the ray's start
             // The ray starts 1.5 m above the current ground and reaches 31.2 m, so drops of up to
             // about 29.7 m are followed down.
             if (Physics.Raycast(new Vector3(at.x, groundY + Climb + .3f, at.z), Vector3.down,
@@ -201,6 +203,7 @@ public sealed class DlrHopper : MonoBehaviour
     float returnAt = -1f;                                                              // when he's back at my hand
     float idle;
     readonly HashSet<HealthComponent> landed = new();
+    static readonly Dictionary<(CharacterBody, string), DlrHopper> latest = new();         // the newest hopper holding each owner's buff
 
     public static void Throw(CharacterBody owner, SkillRow row, Vector3 from, HurtBox first, Vector3 aim)
     {
@@ -214,6 +217,7 @@ public sealed class DlrHopper : MonoBehaviour
         // Duration until OnDestroy clears it.
         Buffs.Clear(owner, row.Buff);
         Buffs.AddTimed(owner, row.Buff, row.Duration + 2f);
+        latest[(owner, row.Buff)] = me;
         // Without a given target, this searches around a point 6 m along the aim, within half of
         // Reach.
         me.target = first ? first : me.Nearest(from + aim.normalized * 6f, row.Reach * 0.5f);
@@ -320,8 +324,10 @@ public sealed class DlrHopper : MonoBehaviour
 
     void OnDestroy()
     {
-        // This clears the buff Throw added, however the hopper ends.
-        if (owner && row != null) Buffs.Clear(owner, row.Buff);
+        // This clears the buff Throw added, however the hopper ends, unless a later throw holds it.
+        if (row == null || !latest.TryGetValue((owner, row.Buff), out var last) || !ReferenceEquals(last, this)) return;
+        latest.Remove((owner, row.Buff));
+        if (owner) Buffs.Clear(owner, row.Buff);
     }
 }
 #endif
