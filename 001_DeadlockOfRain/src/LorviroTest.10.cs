@@ -106,10 +106,10 @@ namespace DeadlockOfRain {
             yield return new WaitForSeconds(0.8f);
             var orb3 = SoulOrb.Live.LastOrDefault(o => o);
             var money3 = master ? master.money : 0u;
-            // The wait is capped at Lifetime + 2 s, so an orb that never fades fails the check
+            // The wait is capped at ArmTime + Lifetime + 2 s, so an orb that never fades fails the check
             // instead of hanging the coroutine.
             var tLive = Time.time;
-            while (orb3 && Time.time - tLive < row.Lifetime + 2f) yield return null;
+            while (orb3 && Time.time - tLive < row.ArmTime + row.Lifetime + 2f) yield return null;
             // The orb was looked up 0.8 s after the kill, so that time is added back. The expected
             // total is ArmTime + Lifetime + 0.6 s fade, within 1 s. For example, ArmTime 1 and
             // Lifetime 5 expect 6.6 s.
