@@ -263,6 +263,7 @@ namespace DeadlockOfRain {
 			UnityEngine.Object.Destroy(go);
 			foreach (var model in models) UnityEngine.Object.Destroy(model);
 			UnityEngine.Object.Destroy(floor);
+			UnityEngine.Object.Destroy(tex);
 		}
 
 		private static void DevCommando(CharacterBody hero) {
