@@ -313,6 +313,7 @@ namespace DeadlockOfRain
             c.targetTexture = null;
             UnityEngine.Object.Destroy(shot);
             UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(tex);
             foreach (GameObject model in models)
                 UnityEngine.Object.Destroy(model);
             UnityEngine.Object.Destroy(floor);
