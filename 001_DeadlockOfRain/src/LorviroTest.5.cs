@@ -494,6 +494,7 @@ namespace DeadlockOfRain
                 why[0] += "barrage amp: no target; ";
                 yield break;
             }
+            targets.Add(t);
             if (t.master && t.master.inventory)
             {
                 t.master.inventory.GiveItem(RoR2Content.Items.BoostHp, 200);
