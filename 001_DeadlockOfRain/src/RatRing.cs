@@ -107,7 +107,7 @@ namespace DeadlockOfRain
                     }
                     else
                     {
-                        rat.Pose(rat.Pos + Vector3.down * (e - 0.55f) * 1.5f,
+                        rat.Pose(rat.Pos + Vector3.down * 1.5f * dt,
                                  rat.Go.transform.rotation, 0, 2f);
                     }
                     continue;
