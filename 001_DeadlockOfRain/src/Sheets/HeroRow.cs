@@ -487,7 +487,7 @@ namespace DeadlockOfRain.Sheets
                 PassiveIcon="panorama/images/hud/abilities/frank/frank_pain_battery_psd.vtex",DamageHealBack=0f,DamageHealBackTime=0f,DebuffResist=0f,
                 Lore="A stitched-together brute run on a faulty heart and stored pain. Every blow he takes winds him up: heavier punches, a faster-spinning Memento Mori, a wider Aura of Suffering, and charge for the Pain Battery in his barbed-wire arm.",
                 AirDodges=0f,DodgeDistance=7f,DodgeTime=0.25f,DodgePct=0f,ReadSeconds=17f,
-                VertexColorMaterials=new string[]{"pocket_hair"},TintMaterials=new string[]{"pocket_hair"},TintColor="#2A2522",TintGloss=0.55f,
+                VertexColorMaterials=new string[]{"none"},TintMaterials=new string[]{"none"},TintColor="#FFFFFF",TintGloss=0f,
                 FloatFallSpeed=0f,FloatHold=0f,FloatAirControl=0f,FloatMoveSpeedMult=0f,LocalOnly=true,
                 PassiveBuff="pain",HitsPerStack=1f,PassiveBelowPct=0f
             },
