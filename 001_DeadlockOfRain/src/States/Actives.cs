@@ -295,6 +295,7 @@ namespace DeadlockOfRain.States
         public override void OnEnter()
         {
             base.OnEnter();
+            if (row == null) return;
             Sound("cast");
             // Plays the special clip at the speed that spans Duration; a 1.2 s clip in a 0.6 s
             // state runs at 2.
