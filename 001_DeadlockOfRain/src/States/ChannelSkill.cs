@@ -228,6 +228,7 @@ namespace DeadlockOfRain.States
         private float until, total;
         private bool cancel;
         private GUIStyle box, keys;
+        private Texture2D bg;
 
         /// <summary>Shows only for a local user whose body this is.</summary>
         public static GameObject Show(CharacterBody body, float duration, bool cancel = false)
@@ -270,12 +271,17 @@ namespace DeadlockOfRain.States
             if (Time.time >= until + 0.2f) Destroy(gameObject);
         }
 
+        private void OnDestroy()
+        {
+            if (bg) Destroy(bg);
+        }
+
         private void OnGUI()
         {
             // The styles are built lazily here because GUI.skin can only be read inside OnGUI.
             if (box == null)
             {
-                Texture2D bg = new Texture2D(1, 1);
+                bg = new Texture2D(1, 1);
                 bg.SetPixel(0, 0, new Color(0.05f, 0.05f, 0.03f, 0.75f));
                 bg.Apply();
                 box = new GUIStyle(GUI.skin.box) { normal = { background = bg } };
