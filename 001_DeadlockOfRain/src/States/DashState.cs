@@ -423,6 +423,7 @@ namespace DeadlockOfRain.States
                 {
                     // The animation outlasts the dash so the connecting frame lands on contact.
                     hitAt = Mathf.Max(hitAt, snapTime + swingTime * 0.15f);
+                    swingTime = Mathf.Max(swingTime, hitAt);
                     if (anim) anim.Override("dash_air", snapTime + 0.05f, false);
                     // The snap borrows the dodge's own sound and effect.
                     var dodge = Sheet.SkillOf(hero != null ? hero.Id : row.Hero, "primary");
