@@ -178,6 +178,7 @@ namespace DeadlockOfRain.States
                 characterMotor.onMovementHit += OnWall;
                 Hop(true);
             }
+            lastY = characterBody.footPosition.y;
 
             Vfx.Play(row.Vfx, "cast", caseAt + Vector3.up * Size * 0.5f, Size);
         }
