@@ -173,7 +173,9 @@ namespace DeadlockOfRain.States
             var g = Survivors.GunRow(body);
             if (g == null) return;
             var anim = DeadlockAnimator.Of(body);
-            if (anim) anim.Gesture("reload", ReloadClipSpeed(anim, body, g, body.attackSpeed));
+            float spd = body.attackSpeed;
+            if (FullAutoOn(body)) spd /= 1f + (Sheet.Buff(FullAutoBuff)?.AttackSpeedAdd ?? 0f);
+            if (anim) anim.Gesture("reload", ReloadClipSpeed(anim, body, g, spd));
             Fx.Sound(g.Id, "reload", body.transform.position);
         }
         /// <summary>Speeds the reload clip up to fit the reload time when the hero's animation row asks for it.</summary>
