@@ -231,22 +231,24 @@ namespace DeadlockOfRain.States
                 foreach (HurtBox hb in Fx.Enemies(characterBody, at, row.Reach)) Smash(hb);
             }
 
+            // Then the shockwave: everything in the front arc caught by its stretched radius.
+            if (shockwave)
+            {
+                // SpreadDeg is the half-angle either side of dir. At 60 the cosine is 0.5.
+                float cos = Mathf.Cos(row.SpreadDeg * Mathf.Deg2Rad);
+                foreach (HurtBox hb in Fx.Enemies(characterBody, at, stretch))
+                {
+                    CharacterBody b = hb.healthComponent.body;
+                    if (!b) continue;
+                    Vector3 toward = b.corePosition - at;
+                    // Bodies within 0.5 of the blow pass regardless of angle.
+                    if (toward.sqrMagnitude > 0.25f && Vector3.Dot(toward.normalized, dir) < cos) continue;
+                    Smash(hb);
+                }
+            }
+
             // Barrier for every body struck.
             if (row.BarrierFlat > 0f && punchedBodies.Count > 0 && healthComponent) healthComponent.AddBarrier(row.BarrierFlat * punchedBodies.Count);
-
-            // Then the shockwave: everything in the front arc caught by its stretched radius.
-            if (!shockwave) return;
-            // SpreadDeg is the half-angle either side of dir. At 60 the cosine is 0.5.
-            float cos = Mathf.Cos(row.SpreadDeg * Mathf.Deg2Rad);
-            foreach (HurtBox hb in Fx.Enemies(characterBody, at, stretch))
-            {
-                CharacterBody b = hb.healthComponent.body;
-                if (!b) continue;
-                Vector3 toward = b.corePosition - at;
-                // Bodies within 0.5 of the blow pass regardless of angle.
-                if (toward.sqrMagnitude > 0.25f && Vector3.Dot(toward.normalized, dir) < cos) continue;
-                Smash(hb);
-            }
         }
 
         // ---- Lifecycle -------------------------------------------------------------------------
