@@ -438,7 +438,7 @@ namespace DeadlockOfRain.States
             var hit = new HashSet<HealthComponent>();
             foreach (var p in patches)
                 foreach (HurtBox hb in Fx.Enemies(owner, p.Key, row.Radius))
-                    if (hit.Add(hb.healthComponent))
+                    if (!(hb.healthComponent.body && hb.healthComponent.body.footPosition.y - p.Key.y > 3f) && hit.Add(hb.healthComponent))
                     {
                         CharacterBody b = hb.healthComponent.body;
                         // Only bodies whose feet are more than 3 units above this patch are
