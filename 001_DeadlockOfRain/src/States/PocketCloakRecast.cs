@@ -203,6 +203,7 @@ namespace DeadlockOfRain.States
             if (Server)
             {
                 characterBody.ClearTimedBuffs(RoR2Content.Buffs.HiddenInvincibility);
+                characterBody.ClearTimedBuffs(RoR2Content.Buffs.Cloak);
                 Fx.Blast(characterBody, spot, row.Radius, Coef, row.ProcCoefficient, DamageTypeCombo.GenericSpecial);
             }
         }
