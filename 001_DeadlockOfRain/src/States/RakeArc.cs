@@ -84,7 +84,7 @@ namespace DeadlockOfRain.States
                 Sound("hit");
                 // The heal grows with the number caught. Three hits heal three times HealFraction,
                 // and no hits heal nothing.
-                if (Server && healthComponent) healthComponent.Heal(row.HealFraction * hits.Count, default, true);
+                if (Server && healthComponent) healthComponent.Heal(row.HealFraction * hits.Count * healthComponent.fullHealth, default, true);
                 LorviroTest.Report("rake-hits", true, characterBody.baseNameToken);
             }
             if (executed) Relay.Sound(row.Id, "end", o);
