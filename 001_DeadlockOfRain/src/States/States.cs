@@ -250,11 +250,11 @@ namespace DeadlockOfRain.States
         public static Brew Roll(CharacterBody body)
         {
             last.TryGetValue(body, out int previous);
-            int pick = UnityEngine.Random.Range(0, Count - 1);
-            // Range's int overload excludes its max, so pick is 0..9, and stepping over the
+            int pick = UnityEngine.Random.Range(0, last.ContainsKey(body) ? Count - 1 : Count);
+            // Range's int overload excludes its max, so with a previous brew pick is 0..9, and stepping over the
             // previous brew maps it onto the other ten of 0..10. For example, with previous 4, a
             // pick of 4 becomes 5 and a pick of 9 becomes 10. With no previous entry for the body
-            // nothing is stepped over.
+            // pick is drawn from all of 0..10 and nothing is stepped over.
             if (last.ContainsKey(body) && pick >= previous) pick++;
             last[body] = pick;
             return (Brew)pick;
