@@ -205,6 +205,8 @@ namespace DeadlockOfRain.States {
 
         void Update() { if (Time.time >= until + 0.2f) Destroy(gameObject); }
 
+        void OnDestroy() { if (box != null && box.normal.background) Destroy(box.normal.background); }
+
         void OnGUI() {
             if (box == null) {
                 var t = new Texture2D(1, 1); t.SetPixel(0, 0, new Color(0.05f, 0.05f, 0.03f, 0.75f)); t.Apply();
