@@ -78,7 +78,7 @@ namespace DeadlockOfRain.States
             var horiz = new Vector3(v.x, 0, v.z);
             if (spin && horiz.sqrMagnitude > 0.01f)
                 spin.Rotate(Vector3.Cross(Vector3.up, horiz.normalized),
-                    horiz.magnitude / Mathf.Max(0.5f, radius) * Mathf.Rad2Deg * Time.deltaTime);
+                    horiz.magnitude / Mathf.Max(0.5f, radius) * Mathf.Rad2Deg * Time.deltaTime, Space.World);
         }
 
         public override void FixedUpdate()
