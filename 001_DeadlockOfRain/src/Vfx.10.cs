@@ -127,6 +127,7 @@ namespace DeadlockOfRain {
                     foreach (var edge in new[] { "edgeL", "edgeR" }) {
                         var ghost = new GameObject(edge);
                         ghost.transform.SetParent(root.transform, false);
+                        ghost.transform.localPosition = Vector3.right * (edge == "edgeL" ? -0.5f : 0.5f) * radius;
                         Ribbon(ghost, Glow("fx_beam", Hex("DCAA72", 1f)), Hex("FFE1C5", 1f), Hex("5C5145", 1f), 0.7f, 0.6f);
                     }
                     Light(root, moLight, 10f, 1.5f, Vector3.up);
