@@ -59,11 +59,13 @@ public static partial class Vfx
                 QuadAt(floor, Glow("fx_ring_burst", ratAmber), 0.6f, d * 0.35f, 0.3f, Face.Ground, spin: Random.Range(0f, 360f), yOffset: 0.03f);
                 QuadAt(at + Vector3.up * 1.5f, Glow("fx_glow", new Color(ratCream.r, ratCream.g, ratCream.b, 0.75f)), explosion * 0.4f, explosion * 1.3f, 0.3f, Face.Camera, fadeIn: 0.2f);
                 // Lights radiating from the cast.
-                for (int i = 0; i < (Rich ? 6 : 3); i++)
+                int rays = Rich ? 6 : 3;
+                for (int i = 0; i < rays; i++)
                 {
-                    // The rays are spaced 60 degrees apart with 15 degrees of jitter each way, and
-                    // they start 0.8 to 2.2 units out from the centre.
-                    Vector3 dir = Quaternion.Euler(0f, i * 60f + Random.Range(-15f, 15f), 0f) * Vector3.forward * Random.Range(0.8f, 2.2f);
+                    // The rays are spaced evenly around the circle (60 degrees apart, or 120 with
+                    // three rays) with 15 degrees of jitter each way, and they start 0.8 to 2.2
+                    // units out from the centre.
+                    Vector3 dir = Quaternion.Euler(0f, i * 360f / rays + Random.Range(-15f, 15f), 0f) * Vector3.forward * Random.Range(0.8f, 2.2f);
                     Color ray = Hex("FFC98A", 0.8f);
                     // The end point is 1.6 times further out and 5 to 8 units up, so each beam
                     // leans away from the centre.
