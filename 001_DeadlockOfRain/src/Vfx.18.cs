@@ -10,6 +10,7 @@ namespace DeadlockOfRain
         {
             private readonly List<LineRenderer> hatch = new List<LineRenderer>();
             private readonly List<float> centreY = new List<float>();
+            private Mesh runtimeFillMesh;
 
             private LineRenderer World(Color c, float width, int points, bool solid)
             {
@@ -99,6 +100,7 @@ namespace DeadlockOfRain
                     }
                 }
                 Mesh mesh = new Mesh { vertices = verts, triangles = tris.ToArray() };
+                runtimeFillMesh = mesh;
                 mesh.RecalculateBounds();
                 GameObject go = new GameObject("fill");
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -122,6 +124,10 @@ namespace DeadlockOfRain
                 if (fillMat)
                 {
                     Destroy(fillMat);
+                }
+                if (runtimeFillMesh)
+                {
+                    Destroy(runtimeFillMesh);
                 }
             }
 
