@@ -405,6 +405,7 @@ namespace DeadlockOfRain
                 age += UnityEngine.Time.deltaTime;
                 if (m) { UnityEngine.Color col = c; col.a = c.a * UnityEngine.Mathf.Clamp01(1f - age / Life); m.color = col; }
             }
+            private void OnDestroy() { if (m) Destroy(m); }
         }
 
         /// <summary>
