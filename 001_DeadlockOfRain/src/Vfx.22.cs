@@ -296,7 +296,7 @@ namespace DeadlockOfRain {
             // and three arcs of impacts across the cone, each one a little later and further out
             for (int p = 1; p <= 3; p++) {
               float f = length * p / 3f;
-              GameObject pf = Root(gunfire + away * f, burstTime, null);
+              GameObject pf = Root(gunfire + away * f, burstTime * (p - 1) / 3f + burstTime, null);
               pf.transform.rotation = Quaternion.LookRotation(away);
               ParticleSystem pp = Vfx.Particles(pf, "mat_glow", abramsRed, 0, 14, burstTime * .8f, 0, .9f, 0, false, false, false, false, 0, 0, false);
               ParticleSystem.ShapeModule bs = pp.shape;
