@@ -110,7 +110,8 @@ namespace DeadlockOfRain {
                 piece.transform.position = at + Vector3.up * 0.4f + Random.insideUnitSphere * 0.3f;
                 piece.transform.rotation = Random.rotation;
                 piece.transform.localScale = i % 3 == 1 ? new Vector3 (0.35f, 0.03f, 0.25f) : i % 3 == 0 ? new Vector3 (0.18f, 0.03f, 0.18f) : new Vector3 (0.07f, 0.07f, 0.2f);
-                piece.GetComponent<MeshRenderer> ().sharedMaterial = new Material (ModelBuilder.Template) { color = tints[i % tints.Length] };
+                Material pieceMat = new Material (ModelBuilder.Template) { color = tints[i % tints.Length] };
+                piece.GetComponent<MeshRenderer> ().sharedMaterial = pieceMat;
                 Rigidbody body = piece.AddComponent<Rigidbody> ();
                 body.mass = 0.2f;
                 Vector3 dir = Random.onUnitSphere;
@@ -118,6 +119,7 @@ namespace DeadlockOfRain {
                 body.velocity = dir.normalized * Random.Range (0.6f, 1.2f) * radius * 1.4f;
                 body.angularVelocity = Random.insideUnitSphere * 20f;
                 Object.Destroy (piece, Random.Range (2f, 3f));
+                Object.Destroy (pieceMat, 3f);
             }
         }
         static GameObject RatKingRing (string moment, Vector3 at, float radius) {
@@ -343,7 +345,7 @@ namespace DeadlockOfRain {
                 // Clamped to a third of a radius, because past the wrist "outwards" is back over the back.
                 float h = Mathf.Max (0.33f, Mathf.Sqrt (at.sqrMagnitude + radius * radius) / radius);
                 normal = (at + new Vector3 (0f, radius / h, 0f)).normalized;
-                return (centre + at) / h;
+                return at / h;
             }
             List<Vector3> v = new List<Vector3> ();
             List<Vector3> n = new List<Vector3> ();
