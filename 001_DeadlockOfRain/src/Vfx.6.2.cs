@@ -242,6 +242,7 @@ namespace DeadlockOfRain
             readonly List<float> centreY = new();
             LineRenderer outline, sweep;
             Material fillMat;
+            Mesh fillMesh;
             const float FillAlpha = 0.38f, Step = 0.5f, Width = 0.28f, HatchWidth = 0.1f;
             float age;
 
@@ -327,7 +328,7 @@ namespace DeadlockOfRain
                         var i = r * (Cols + 1) + c;
                         tris.AddRange(new[] { i, i + Cols + 1, i + 1, i + 1, i + Cols + 1, i + Cols + 2 });
                     }
-                var mesh = new Mesh { vertices = v, triangles = tris.ToArray() };
+                var mesh = fillMesh = new Mesh { vertices = v, triangles = tris.ToArray() };
                 mesh.RecalculateBounds();
                 var go = new GameObject("fill");
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -340,7 +341,7 @@ namespace DeadlockOfRain
                 go.transform.rotation = Quaternion.identity;
             }
 
-            void OnDestroy() { if (fillMat) Destroy(fillMat); }
+            void OnDestroy() { if (fillMat) Destroy(fillMat); if (fillMesh) Destroy(fillMesh); }
 
             void Update()
             {
