@@ -326,6 +326,11 @@ public static partial class Vfx
             faded.a = color.a * Mathf.Clamp01(1f - age / Life);
             mat.color = faded;
         }
+
+        void OnDestroy()
+        {
+            if (mat) Destroy(mat);
+        }
     }
 
     // Goo drips on a body, one stream per stack of the viscous buff.
