@@ -166,7 +166,7 @@ public sealed class Voice : MonoBehaviour
         }
         if (chain != null) { StopCoroutine(chain); chain = null; }
         // A chain sets lastLine and counts its own takes, so it returns here.
-        if (v.Chain > 0f) { chain = StartCoroutine(Chain(v, ev)); return; }
+        if (v.Chain > 0f) { Coroutine c = StartCoroutine(Chain(v, ev)); if (playing != 0) chain = c; return; }
         playing = Speak(v, ev, NextTake(v, ev));
         // Zero means nothing started. lastLine stays unchanged, so the failed line does not hold
         // back the next one.
