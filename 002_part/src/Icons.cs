@@ -49,7 +49,7 @@ static class Icons
         if (res.ResourceType != ResourceType.PanoramaVectorGraphic || res.DataBlock is not Panorama pano)
             throw new InvalidDataException("Expected compiled SVG: " + name);
         var path = Path.GetFullPath(Path.Join(root, name[..^7] + ".svg"));
-        if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unsafe VPK path: " + name);
+        if (!path.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unsafe VPK path: " + name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, pano.Data);
         count++;
