@@ -72,7 +72,7 @@ static class EntityDump
                 if (string.IsNullOrEmpty(modelRef) || cls == "worldspawn") continue;
                 if (loader.LoadFileCompiled(modelRef)?.DataBlock is not Model model) continue;
                 PhysAggregateData? phys = null;
-                try { phys = EntityCollider.LoadPhysics(model, loader); } catch { }
+                try { phys = EntityCollider.LoadPhysics(model, loader); } catch (Exception ex) { Console.Error.WriteLine("warning: physics load failed for " + modelRef + ": " + ex.Message); }
                 var xf = EntityTransformHelper.ToTransformationMatrix(e) * t.ParentTransform;
                 // "solid" may be stored as a string or as an integer
                 string solid;
