@@ -282,7 +282,8 @@ public static class DlmWriter
         var pos = new Vector3[n];
         var rot = new Quaternion[n];
         var move = false;
-        Matrix4x4.Decompose(bone.LocalMatrix, out _, out var baseRot, out var basePos);
+        Matrix4x4.Decompose(bone.LocalMatrix, out var baseScale, out var baseRot, out var basePos);
+        Matrix4x4? top = bone.VisualParent is { } vp && !bIndex.ContainsKey(vp) ? World(vp) : null;
         var tSampler = translations.GetValueOrDefault(bone)?.GetTranslationSampler()?.CreateCurveSampler(true);
         var rSampler = rotations.GetValueOrDefault(bone)?.GetRotationSampler()?.CreateCurveSampler(true);
         if (tSampler == null && rSampler == null) continue;
@@ -293,6 +294,9 @@ public static class DlmWriter
           rot[f] = System.Numerics.Quaternion.Normalize(rSampler?.GetPoint(tt) ?? baseRot);
           if (Vector3.DistanceSquared(pos[f], basePos) > 1e-8f || MathF.Abs(System.Numerics.Quaternion.Dot(rot[f], baseRot)) < 0.999999f)
             move = true;
+          // Top bones carry their rest pose in world space; match it.
+          if (top != null)
+            Matrix4x4.Decompose(Matrix4x4.CreateScale(baseScale) * Matrix4x4.CreateFromQuaternion(rot[f]) * Matrix4x4.CreateTranslation(pos[f]) * top.Value, out _, out rot[f], out pos[f]);
         }
         if (move) tracks.Add((i, pos, rot));
       }
