@@ -263,11 +263,11 @@ namespace DeadlockOfRain {
       if (!NetworkServer.active || !hc || !hc.alive || parts.Count == 0 || Time.fixedTime < next) return;
       next = Time.fixedTime + 0.25f;
       var sum = 0f;
-      // Walking backwards lets RemoveAt run without skipping entries. A part still pays the tick
-      // in which it expires.
+      // Walking backwards lets RemoveAt run without skipping entries. An expired part is dropped
+      // without paying.
       for (var i = parts.Count - 1; i >= 0; i--) {
+        if (Time.fixedTime >= parts[i].Until) { parts.RemoveAt(i); continue; }
         sum += parts[i].Rate * 0.25f;
-        if (Time.fixedTime >= parts[i].Until) parts.RemoveAt(i);
       }
       if (sum > 0f) hc.Heal(sum, new ProcChainMask(), true);
     }
