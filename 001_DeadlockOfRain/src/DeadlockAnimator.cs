@@ -520,6 +520,7 @@ namespace DeadlockOfRain
                         clip.SetCurve(path, typeof(Transform), "localPosition.z", Linear(pz));
                     }
                     var n = tr.Rot.Length;
+                    if (n == 0) continue;   // position-only track: no rotation curves
                     var x = new Keyframe[n]; var y = new Keyframe[n]; var z = new Keyframe[n]; var o = new Keyframe[n];
                     var prev = tr.Rot[0];
                     for (var f = 0; f < n; f++)
