@@ -202,9 +202,9 @@ public static class DeadlockAudio
                 int size = br.ReadInt32();
                 // The fields are format tag, channels, rate, byte rate, block align and bits.
                 // Anything past 16 bytes is skipped.
-                if (id == "fmt ") { br.ReadInt16(); ch = br.ReadInt16(); rate = br.ReadInt32(); br.ReadInt32(); br.ReadInt16(); bits = br.ReadInt16(); br.ReadBytes(size - 16); }
+                if (id == "fmt ") { br.ReadInt16(); ch = br.ReadInt16(); rate = br.ReadInt32(); br.ReadInt32(); br.ReadInt16(); bits = br.ReadInt16(); br.ReadBytes(size - 16 + (size & 1)); }
                 else if (id == "data") { data = br.ReadBytes(size); break; }
-                else br.ReadBytes(size);
+                else br.ReadBytes(size + (size & 1));
             }
             if (data == null || bits != 16) return null;   // other sample formats are skipped silently
             int frames = data.Length / 2 / ch;
