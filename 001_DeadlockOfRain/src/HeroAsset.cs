@@ -286,12 +286,15 @@ namespace DeadlockOfRain
             {
                 // The 2x2 size is only a placeholder; LoadImage resizes the texture to the image.
                 t = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear);
-                t.LoadImage(File.ReadAllBytes(path));
-                t.name = Path.GetFileName(Dir) + "_" + file;
-                // Block compression needs both sides to be multiples of 4. Other sizes stay
-                // uncompressed.
-                if (t.width % 4 == 0 && t.height % 4 == 0) t.Compress(true);
-                t.Apply(true, true);
+                if (!t.LoadImage(File.ReadAllBytes(path))) { Log.Warn("unreadable image " + path); Object.Destroy(t); t = null; }
+                else
+                {
+                    t.name = Path.GetFileName(Dir) + "_" + file;
+                    // Block compression needs both sides to be multiples of 4. Other sizes stay
+                    // uncompressed.
+                    if (t.width % 4 == 0 && t.height % 4 == 0) t.Compress(true);
+                    t.Apply(true, true);
+                }
             }
             textures[file] = t;
             return t;
