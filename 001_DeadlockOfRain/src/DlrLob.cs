@@ -129,6 +129,7 @@ public sealed class DlrLob : MonoBehaviour
         // A puddle is left only by lob_ammo rounds with a positive Reach, scaled like the radius.
         if (row.Kind == "lob_ammo" && row.Reach > 0)                                    // it stayed where it landed
             DlrPuddle.Plant(owner, row, at, row.Reach * scale, damage);
+        enabled = false;
         Destroy(gameObject);
     }
 
