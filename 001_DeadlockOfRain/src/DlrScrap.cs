@@ -195,6 +195,7 @@ public sealed class DlrScrap : MonoBehaviour {
 		Vector3 at = transform.position;
 		Blast(at, row.Reach, row.SplashPct, row.Debuff, "end");
 		LorviroTest.Report("scrap-blasts", true, owner ? owner.baseNameToken : "");
+		enabled = false;
 		Destroy(gameObject);
 	}
 
