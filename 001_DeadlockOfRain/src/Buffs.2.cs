@@ -99,7 +99,7 @@ namespace DeadlockOfRain
         {
             var row = Sheet.Buff(id);
             if (row == null || !owner || !victim || !NetworkServer.active) return false;
-            int cap = row.CanStack ? (int)row.MaxStacks : 1;
+            int cap = row.CanStack ? Mathf.Max(1, (int)row.MaxStacks) : 1;
             int old = Count(victim, id);
             int inc = crit && row.CritStacks > 0f ? (int)row.CritStacks : 1;
             for (int i = 0; i < inc; i++) AddTimed(victim, id, row.Duration, cap);
