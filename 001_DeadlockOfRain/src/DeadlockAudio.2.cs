@@ -219,7 +219,7 @@ namespace DeadlockOfRain {
         static void Run() {
             var fmt = new WaveFormatEx { wFormatTag = 1, nChannels = 2, nSamplesPerSec = Rate, wBitsPerSample = 16,
                                          nBlockAlign = 4, nAvgBytesPerSec = Rate * 4 };
-            if (waveOutOpen(out device, -1, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) { Log.Warn("waveOutOpen failed; Deadlock sounds off"); return; }
+            if (waveOutOpen(out device, -1, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) { running = false; Log.Warn("waveOutOpen failed; Deadlock sounds off"); return; }
 
             int hdrSize = Marshal.SizeOf(typeof(WaveHdr));
             int bytes = BufferFrames * 4;
