@@ -138,9 +138,8 @@ namespace DeadlockOfRain {
             string file = ImageFile(vtex);
             if (File.Exists(file)) {
                 t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                t.LoadImage(File.ReadAllBytes(file));
-                t.wrapMode = TextureWrapMode.Clamp;
-                t.name = Path.GetFileNameWithoutExtension(file);
+                if (!t.LoadImage(File.ReadAllBytes(file))) { Log.Warn("unreadable image " + file); UnityEngine.Object.Destroy(t); t = null; }
+                else { t.wrapMode = TextureWrapMode.Clamp; t.name = Path.GetFileNameWithoutExtension(file); }
             } else Log.Warn("missing image " + file);
             images[vtex] = t;
             return t;
