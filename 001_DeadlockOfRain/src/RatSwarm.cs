@@ -387,7 +387,7 @@ namespace DeadlockOfRain
                     r.Run(at[i] + dir[i] * (1.2f + (age - 0.35f) * 8f), dir[i], 8f, center.y + 0.5f);
                 }
                 else
-                    r.Pose(r.Pos + Vector3.down * (age - 1.3f) * 1.2f, r.Go.transform.rotation, 0, 2f);
+                    r.Pose(r.Pos + Vector3.down * 1.2f * Time.deltaTime, r.Go.transform.rotation, 0, 2f);
             }
             if (age > 1.8f) Destroy(gameObject);
         }
