@@ -107,6 +107,7 @@ namespace DeadlockOfRain.States
                     // The hit waits until the snap is over plus 15% of the swing. For example,
                     // with snapTime 0.2 and swingTime 0.4, hitAt goes from 0.16 to 0.26.
                     hitAt = Mathf.Max(hitAt, snapTime + swingTime * 0.15f);
+                    swingTime = Mathf.Max(swingTime, hitAt);
                     if (anim)
                     {
                         anim.Override("dash_air", snapTime + 0.05f, false);
