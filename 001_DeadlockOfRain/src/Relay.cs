@@ -117,7 +117,6 @@ public static class Relay
                 if (body)
                 {
                     if (kind == Kind.Shot) GunState.BreakSmoke(body);
-                    if (kind == Kind.Reload && NetworkServer.active) Buffs.Clear(body, GunState.FullAutoBuff);
                     // The shooter's own client already played these effects; every other
                     // client plays them here.
                     if (!body.hasEffectiveAuthority)
@@ -128,6 +127,7 @@ public static class Relay
                         LorviroTest.Report("coop-remote-" + (kind == Kind.Shot ? "shot" : "reload"),
                             true, body.baseNameToken);
                     }
+                    if (kind == Kind.Reload && NetworkServer.active) Buffs.Clear(body, GunState.FullAutoBuff);
                 }
                 break;
             }
