@@ -17,6 +17,7 @@ namespace DeadlockOfRain.States
         public override void OnEnter()
         {
             base.OnEnter();
+            if (row == null) return;
             Sound("cast");
             if (anim) anim.Gesture("reload", 1.6f);
             Vfx.Play(row.Vfx, "cast", characterBody.corePosition, characterBody.radius, transform); // body-anchored
