@@ -401,6 +401,7 @@ namespace DeadlockOfRain {
             foreach (string edge in new[] { "edgeL", "edgeR" }) {
               GameObject child = new GameObject(edge);
               child.transform.SetParent(root.transform, false);
+              child.transform.localPosition = Vector3.right * (edge == "edgeL" ? -0.5f : 0.5f) * radius;
               Trail(child, sandEdge, .7f, .6f);
               Particles(child, "mat_smoke", sandTan, 40, 0, .5f, 2, 1.8f, 0, true, false, true, false, 0, 0, false);
             }
