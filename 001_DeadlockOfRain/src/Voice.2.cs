@@ -136,7 +136,7 @@ namespace DeadlockOfRain
             }
             if (chain != null) { StopCoroutine(chain); chain = null; }
 
-            if (v.Chain > 0) { chain = StartCoroutine(Chain(v, ev)); return; }
+            if (v.Chain > 0) { Coroutine c = StartCoroutine(Chain(v, ev)); if (playing != 0) chain = c; return; }
 
             playing = Speak(v, ev, NextTake(v, ev));
             if (playing == 0) return;
