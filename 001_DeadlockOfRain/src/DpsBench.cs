@@ -52,10 +52,10 @@ namespace DeadlockOfRain
                 portraits = Value(cfg, "portraits") ?? "";
                 survivorsMode = Value(cfg, "survivors") ?? "";
                 if (int.TryParse(Value(cfg, "repeat"), out int rp) && rp > 0) repeat = rp;
-                // Any value except "0", including an empty one, turns these passes on. An absent
-                // key leaves them off.
-                ults = (Value(cfg, "ults") ?? "0") != "0";
-                fps = (Value(cfg, "fps") ?? "0") != "0";
+                // Any value except "0" or false, including an empty one, turns these passes on. An
+                // absent key leaves them off.
+                ults = (Value(cfg, "ults") ?? "0") != "0" && !System.Text.RegularExpressions.Regex.IsMatch(cfg, "\"ults\"\\s*:\\s*false");
+                fps = (Value(cfg, "fps") ?? "0") != "0" && !System.Text.RegularExpressions.Regex.IsMatch(cfg, "\"fps\"\\s*:\\s*false");
                 string stage = Value(cfg, "stage");
                 if (!string.IsNullOrEmpty(stage)) fpsStage = stage;
                 shotsDir = Value(cfg, "shots") ?? "";
@@ -89,7 +89,7 @@ namespace DeadlockOfRain
             }
             // Unquoted values are read as digits and dots only. "-1" yields "" and "true" yields
             // "", so a failed TryParse keeps the default, and a switch such as "fps": true reads
-            // as "" and is therefore on.
+            // as "" and is therefore on; its caller looks for false itself.
             int b = i;
             while (i < json.Length && (char.IsDigit(json[i]) || json[i] == '.')) i++;
             return json.Substring(b, i - b);
@@ -748,6 +748,8 @@ namespace DeadlockOfRain
             // RGB24 has no alpha channel, which is why each portrait is rendered on both
             // backgrounds.
             var tex = new Texture2D(w, h, TextureFormat.RGB24, false);
+            try
+            {
             // Rendered on black and on white, so transparency can be recovered from the pair.
             foreach (var (bgColor, tag) in new[] { (Color.black, "black"), (Color.white, "white") })
             {
@@ -757,8 +759,12 @@ namespace DeadlockOfRain
                 tex.ReadPixels(new Rect(0, 0, w, h), 0, 0); tex.Apply(); RenderTexture.active = null;
                 System.IO.File.WriteAllBytes(Path.Combine(portraits, name + "_" + tag + ".png"), tex.EncodeToPNG());
             }
+            }
+            finally
+            {
             cam.targetTexture = null; UnityEngine.Object.Destroy(rt); UnityEngine.Object.Destroy(camGo); UnityEngine.Object.Destroy(tex);
             foreach (var l in lights) UnityEngine.Object.Destroy(l);
+            }
         }
 
         IEnumerator Pass(RoR2.CharacterMaster master, PlayerCharacterMasterController pcmc,
