@@ -461,12 +461,15 @@ namespace UnityEngine
             timers.Add((Time.time + seconds, run, owner));
         }
 
+        static double clock;
+
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.deltaTime = deltaTime;
             Time.fixedDeltaTime = deltaTime; // one fixed step a frame: FixedUpdate's step is the frame's
             Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime * Time.timeScale;
+            clock += deltaTime * Time.timeScale; // the engine keeps its clock in double and hands out floats
+            Time.time = (float)clock;
             Time.fixedTime = Time.time;
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
