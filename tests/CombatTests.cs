@@ -237,7 +237,8 @@ public class CombatTests : System.IDisposable
         Steps(5f);
         Assert.Equal(full - dealt * 0.95f, abrams.healthComponent.health, tolerance: 0.2f);
         Steps(6f);
-        Assert.Equal(full - dealt * 0.9f, abrams.healthComponent.health, tolerance: 0.2f);
+        // Exactly the 10% share: the tolerance is under half a tick (dealt * 0.0025), so an expired part's tick shows.
+        Assert.Equal(full - dealt * 0.9f, abrams.healthComponent.health, tolerance: 0.05f);
 
         Buffs.Apply(haze, abrams, "napalm_slow");
         Buffs.Apply(haze, seven, "napalm_slow");

@@ -162,6 +162,17 @@ public class MaptoolTests : IDisposable
         Assert.Equal(svg, File.ReadAllText(Path.Combine(outDir, "panorama/images/hud/a.svg")));
     }
 
+    // An output directory given with a trailing separator still takes the icons.
+    [Fact]
+    public void Icons_OutputDirWithTrailingSeparator_WritesTheIcons()
+    {
+        var vpk = Vpk("icons.vpk", ("panorama/images/hud/a.vsvg_c", Res(("DATA", "<svg/>"))));
+        var outDir = Path.Combine(Dir, "out");
+
+        Assert.Equal(0, Run("-i", vpk, "-o", outDir + Path.DirectorySeparatorChar));
+        Assert.Equal("<svg/>", File.ReadAllText(Path.Combine(outDir, "panorama/images/hud/a.svg")));
+    }
+
     [Fact]
     public void Icons_RefusesPathLeavingOutputDir()
     {

@@ -40,10 +40,12 @@ public class NetAudioTests : IDisposable
                 File.WriteAllBytes(Path.Combine(dir, "clip_" + i + ".wav"), Wav(0.1f));
                 index.Append($"  \"{Events[i]}\": {{ \"volume\": 1, \"files\": [\"clip_{i}.wav\"] }},\n");
             }
-            // A bank whose clip is missing, one whose clip is 8-bit, and one whose clips name their takes.
+            // A bank whose clip is missing, one whose clip is 8-bit, one whose clip has an odd-sized chunk, and one whose clips name their takes.
             File.WriteAllBytes(Path.Combine(dir, "eight.wav"), Wav(0.1f, 8));
+            File.WriteAllBytes(Path.Combine(dir, "odd.wav"), Wav(0.1f, odd: true));
             foreach (var take in new[] { "vo_x_04.wav", "vo_x_07.wav", "vo_x_last.wav" }) File.WriteAllBytes(Path.Combine(dir, take), Wav(0.1f));
             index.Append("  \"Bank.Missing\": { \"files\": [\"missing.wav\"] },\n  \"Bank.EightBit\": { \"files\": [\"eight.wav\"] },\n");
+            index.Append("  \"Bank.Odd\": { \"files\": [\"odd.wav\"] },\n");
             index.Append("  \"Bank.Takes\": { \"volume\": 0.5, \"files\": [\"vo_x_04.wav\", \"vo_x_07.wav\", \"vo_x_last.wav\"] }\n");
             File.WriteAllText(Path.Combine(dir, "sounds.json"), index.Append("}\n").ToString());
             DeadlockAudio.Init();
@@ -52,13 +54,15 @@ public class NetAudioTests : IDisposable
         }
     }
 
-    static byte[] Wav(float seconds, short bits = 16)
+    // odd puts a 3-byte LIST chunk, with its pad byte, between the fmt and data chunks.
+    static byte[] Wav(float seconds, short bits = 16, bool odd = false)
     {
         int frames = (int)(44100 * seconds);
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
-        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 2 + (odd ? 12 : 0)); w.Write(Encoding.ASCII.GetBytes("WAVE"));
         w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(44100); w.Write(44100 * 2); w.Write((short)2); w.Write(bits);
+        if (odd) { w.Write(Encoding.ASCII.GetBytes("LIST")); w.Write(3); w.Write(Encoding.ASCII.GetBytes("abc\0")); }
         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 2);
         for (int f = 0; f < frames; f++) w.Write((short)(8000 * Math.Sin(f * 2 * Math.PI * 440 / 44100)));
         return ms.ToArray();
@@ -132,6 +136,14 @@ public class NetAudioTests : IDisposable
         Assert.False(DeadlockAudio.Has("Bank.EightBit"));
         Assert.False(DeadlockAudio.Has("none"));
         Assert.Equal(new[] { 4, 7, -1 }, DeadlockAudio.Takes("Bank.Takes"));
+    }
+
+    // A clip with an odd-sized chunk before its data skips the chunk's pad byte and still loads.
+    [Fact]
+    public void Audio_ClipWithAnOddSizedChunk_Loads()
+    {
+        Audio();
+        Assert.True(DeadlockAudio.Has("Bank.Odd"));
     }
 
     [Fact]
