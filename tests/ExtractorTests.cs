@@ -23,11 +23,14 @@ public class ExtractorTests : IDisposable
     }
 
     // One triangle skinned to two bones (b1 a child of b0), a 2x2 base-colour PNG, and clip "anims/idle" turning b1.
-    private string Model()
+    // With a holder, b0 hangs under a non-joint node of that transform and the clip turns b0 too.
+    private string Model(Matrix4x4? holder = null)
     {
         var m = ModelRoot.CreateModel();
         var scene = m.UseScene("s");
-        var b0 = scene.CreateNode("b0");
+        var top = holder != null ? scene.CreateNode("holder") : null;
+        if (top != null) top.LocalMatrix = holder.Value;
+        var b0 = top != null ? top.CreateNode("b0") : scene.CreateNode("b0");
         var b1 = b0.CreateNode("b1");
         b1.LocalMatrix = Matrix4x4.CreateTranslation(0, 1, 0);
         var prim = m.CreateMesh("hero.body").CreatePrimitive();
@@ -47,7 +50,10 @@ public class ExtractorTests : IDisposable
         body.Mesh = prim.LogicalParent;
         body.Skin = m.CreateSkin("skin");
         body.Skin.BindJoints(Matrix4x4.Identity, b0, b1);
-        m.CreateAnimation("anims/idle").CreateRotationChannel(b1, new Dictionary<float, Quaternion> { [0] = Quaternion.Identity, [1] = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, 1) });
+        var idle = m.CreateAnimation("anims/idle");
+        var turn = new Dictionary<float, Quaternion> { [0] = Quaternion.Identity, [1] = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, 1) };
+        idle.CreateRotationChannel(b1, turn);
+        if (top != null) idle.CreateRotationChannel(b0, turn);
         var file = Path.Combine(Dir, "hero.glb");
         m.SaveGLB(file);
         return file;
@@ -74,6 +80,20 @@ public class ExtractorTests : IDisposable
         Assert.Equal("ghost", failed.GetProperty("id").GetString());
         Assert.Contains("ghost.glb", failed.GetProperty("error").GetString());
         Assert.False(File.Exists(Path.Combine(outDir, "heroes", "ghost", "ghost.dlm")));
+    }
+
+    // A top bone under a moved, turned non-joint node starts its clip at its written rest pose, not at its local one.
+    [Fact]
+    public void TopBoneUnderAMovedNode_ItsTrackStartsAtItsRestPose()
+    {
+        var outDir = Path.Combine(Dir, "out");
+        var hero = Model(Matrix4x4.CreateRotationX(0.7f) * Matrix4x4.CreateTranslation(0, 2, 1));
+        Assert.Equal(0, DeadlockExtract.Program.Main(new[] { "--out", outDir, "--build", "6000", "--hero", "haze=" + hero, "--clips", "idle" }));
+
+        var haze = DeadlockOfRain.HeroAsset.Read(Path.Combine(outDir, "heroes", "haze", "haze.dlm"), outDir);
+        var track = haze.Clips["idle"].Tracks.Single(t => t.Bone == 0);
+        Assert.Equal(0f, UnityEngine.Quaternion.Angle(haze.Bones[0].Rot, track.Rot[0]), 2);
+        Assert.Equal(0f, UnityEngine.Vector3.Distance(haze.Bones[0].Pos, track.Pos[0]), 3);
     }
 
     [Fact]

@@ -161,6 +161,21 @@ public class SkillsBillyTests : System.IDisposable
         Assert.Equal(Hit(jumper, passed, hero.DodgePct), Assert.Single(Hits(passed)), 1); // the enemy it passes through
     }
 
+    // At high attack speed the airborne swing outlasts its long snap to a far enemy and still lands its blow.
+    [Fact]
+    public void Bat_InTheAirAtHighAttackSpeed_TheSwingLastsUntilItsSnappedHit()
+    {
+        var (billy, foe) = Pair(12.5f);
+        var bat = Survivors.RowFor(billy.skillLocator.secondary);
+        billy.baseAttackSpeed = 2.5f;
+        billy.MarkAllStatsDirty();
+        Loop.Step();
+        Press(billy.skillLocator.secondary, ref billy.inputBank.skill2);
+        Assert.IsType<BatCombo>(State(billy, "Weapon"));
+        Steps(bat.Duration);
+        Assert.Equal(Hit(billy, foe, bat.DamagePct * bat.AirMult), Assert.Single(Hits(foe)), 1);
+    }
+
     // On the ground the locked enemy takes the blow, is stunned and knocked back, and the shockwave hits those around;
     // from the air he drives straight down and everyone in the radius is slammed.
     [Fact]
