@@ -181,6 +181,25 @@ public class EnemiesTests : IDisposable
         finally { Leave(run); }
     });
 
+    // A stage the lobby leaves out, between two that take the Troopers, leaves the cached family event its cards.
+    [Fact]
+    public void Director_AnExcludedStageBetweenAllowedOnes_LeavesTheFamilyEventItsCards() => Server(() =>
+    {
+        var (run, _, _) = Stage();
+        Leave(run);
+        (run, _, _) = Stage(troopers: false);
+        Leave(run);
+        (run, _, _) = Stage();
+        try
+        {
+            var family = TrooperDirector.Family("troopers");
+            Assert.Equal(Enemies.Cards.Values, family.categories[0].cards.Select(c => (CharacterSpawnCard)c.spawnCard));
+            Assert.Contains(ClassicStageInfo.instance.monsterDccsPool.poolCategories[1].includedIfConditionsMet, e => e.dccs == family);
+            return family;
+        }
+        finally { Leave(run); }
+    });
+
     [Fact]
     public void Death_KilledTrooperDropsItsSoulOrb_WhichPaysItsBreakerGold() => Server(() =>
     {

@@ -243,6 +243,25 @@ public class SkillsUltTests
         Assert.True(game.Taken(foe) > 0f);
     }
 
+    // A second Krill thrown while the first still hops keeps Mo's buff when the first one goes.
+    [Fact]
+    public void TagTeam_TheFirstKrillGoing_LeavesTheSecondOnesBuff()
+    {
+        using var game = new Hosted();
+        var row = Sheet.Skill("mokrill_tag_team");
+        var mokrill = Spawn("mokrill", Vector3.zero, TeamIndex.Player);
+        game.Floor = Ground(mokrill.footPosition);
+        game.Bodies = new[] { mokrill };
+
+        // No enemy near: each Krill idles out after its row's MinDuration and hops back.
+        DlrHopper.Throw(mokrill, row, mokrill.corePosition, null, Vector3.forward);
+        Steps(0.5f);
+        DlrHopper.Throw(mokrill, row, mokrill.corePosition, null, Vector3.forward);
+        Steps(1f);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<DlrHopper>());
+        Assert.True(Buffs.Count(mokrill, row.Buff) > 0);
+    }
+
     [Fact]
     public void UltLeap_RisesAndHovers_ThenThePrimaryKeyDivesOntoTheAimedEnemyAndSlams()
     {
