@@ -79,7 +79,7 @@ public sealed class DlrZone : MonoBehaviour
 }
 
 // DlrSandWave and DlrHopper below are lesser copies of those in DlrSandWave.cs and DlrHopper.cs, which are
-// built (issue 8; README, "Left out of the build"). DlrZone above is only here, so the file stays built.
+// built (README, "Left out of the build"). DlrZone above is only here, so the file stays built.
 #if DLR_LEGACY_COPY
 // --- Wall ---------------------------------------------------------------------
 

@@ -6,7 +6,7 @@ namespace DeadlockOfRain
 {
     public sealed partial class LorviroTest : MonoBehaviour
     {
-        // The object Init makes starts here on its first frame (no copy had this start): the request's mode picks
+        // The object Init makes starts here on its first frame: the request's mode picks
         // the run. Vanilla and co-op start at once; play and the enemy checks wait for the local player's body.
         private void Start()
         {

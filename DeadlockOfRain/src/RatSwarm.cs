@@ -399,7 +399,7 @@ namespace DeadlockOfRain
     }
 
 #if DLR_LEGACY_COPY
-    // A lesser copy of RatBanner; the fuller one in RatBanner.cs is built (issue 8; README, "Left out of the build").
+    // A lesser copy of RatBanner; the fuller one in RatBanner.cs is built (README, "Left out of the build").
     // A planted banner: it rises from the ground (Deploy), idles (Idle), and on the timer it
     // sinks back in (Undeploy).
     public sealed class RatBanner : MonoBehaviour

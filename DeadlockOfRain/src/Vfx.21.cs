@@ -285,7 +285,7 @@ public sealed class PocketFrogs : MonoBehaviour
         string[] clips = plan?.Clips ?? new string[0];
         string hop = clips.Length > 1 ? clips[1] : null;
         // Armatures built before this prop's limbs carried animation have no clip at
-        // all, so a hard index threw and killed the whole scatter on every corpse.
+        // all; such a prop gets no hop.
 
         for (int i = 0; i < count; i++)
         {
