@@ -132,7 +132,7 @@ public static class DlmWriter
         if (pos == null) continue;
         var nrm = prim.GetVertexAccessor("NORMAL")?.AsVector3Array();
         var uv = prim.GetVertexAccessor("TEXCOORD_0")?.AsVector2Array();
-        var bi = prim.GetVertexAccessor("JOINTS_0")?.AsVector4Array();
+        var joints = prim.GetVertexAccessor("JOINTS_0")?.AsVector4Array();
         var wt = prim.GetVertexAccessor("WEIGHTS_0")?.AsVector4Array();
         var col = prim.GetVertexAccessor("COLOR_0")?.AsColorArray(1);
 
@@ -148,10 +148,10 @@ public static class DlmWriter
             var t = uv != null ? uv[i] : Vector2.Zero;
             uvs.Add(new Vector2(t.X, 1 - t.Y)); // DirectX → GL V
             colors.Add(col != null ? col[i] : Vector4.One);
-            if (bi != null && wt != null && jointMap.Length > 0)
+            if (joints != null && wt != null && jointMap.Length > 0)
             {
-              var i4 = bi[i];
-              boneIdx.Add((jointMap[(int)i4.X], jointMap[(int)i4.Y], jointMap[(int)i4.Z], jointMap[(int)i4.W]));
+              var joint = joints[i];
+              boneIdx.Add((jointMap[(int)joint.X], jointMap[(int)joint.Y], jointMap[(int)joint.Z], jointMap[(int)joint.W]));
               weights.Add(wt[i]);
             }
             else
@@ -214,14 +214,14 @@ public static class DlmWriter
     if (matKeys.Count == 0) matKeys.Add((null, null));
 
     w.Write(matKeys.Count);
-    var texCache = new Dictionary<SharpGLTF.Schema2.Material, (string A, string N)>();
+    var texCache = new Dictionary<SharpGLTF.Schema2.Material, (string Albedo, string Normal)>();
     var infos = new List<VmatInfo?>();
     for (var m = 0; m < matKeys.Count; m++)
     {
       var (mat, texName) = matKeys[m];
       w.Write((mat?.Name ?? "default") + (texName != null ? $"@{texName}" : ""));
       string albedo, normal;
-      if (mat != null && texCache.TryGetValue(mat, out var cached)) { albedo = cached.A; normal = cached.N; }
+      if (mat != null && texCache.TryGetValue(mat, out var cached)) { albedo = cached.Albedo; normal = cached.Normal; }
       else
       {
         albedo = SaveChannel(mat, "BaseColor", dir, $"m{m}_albedo.png", 2048, log);

@@ -70,13 +70,13 @@ namespace DeadlockOfRain
             (copy.GetComponent<LayoutElement>() ?? copy.AddComponent<LayoutElement>()).ignoreLayout = true;
             foreach (var layout in copy.GetComponentsInChildren<LayoutGroup>(true)) layout.enabled = false;
             foreach (var fit in copy.GetComponentsInChildren<ContentSizeFitter>(true)) fit.enabled = false;
-            var tag0 = (RectTransform)copy.transform;
-            tag0.pivot = tag0.anchorMin = tag0.anchorMax = new Vector2(1f, 0f);
+            var copyRect = (RectTransform)copy.transform;
+            copyRect.pivot = copyRect.anchorMin = copyRect.anchorMax = new Vector2(1f, 0f);
             float width = tr.rect.width, height = tr.rect.height * HeightScale;
-            tag0.sizeDelta = new Vector2(width, height);
-            tag0.anchoredPosition = new Vector2(-Margin, Margin + row * (height + Gap));
+            copyRect.sizeDelta = new Vector2(width, height);
+            copyRect.anchoredPosition = new Vector2(-Margin, Margin + row * (height + Gap));
             // the same on-screen scale as the template
-            tag0.localScale = tr.lossyScale.x > 0f && screen.lossyScale.x > 0f ? tr.lossyScale / screen.lossyScale.x : Vector3.one;
+            copyRect.localScale = tr.lossyScale.x > 0f && screen.lossyScale.x > 0f ? tr.lossyScale / screen.lossyScale.x : Vector3.one;
             var button = copy.GetComponent<HGButton>();
             button.onClick = new Button.ButtonClickedEvent();
             button.onClick.AddListener(() => Application.OpenURL(url));
@@ -122,7 +122,7 @@ namespace DeadlockOfRain
             }
             var iconObj = new GameObject(name + "Image", typeof(RectTransform), typeof(UnityEngine.UI.Image));
             var rtIcon = (RectTransform)iconObj.transform;
-            rtIcon.SetParent(tag0, false);
+            rtIcon.SetParent(copyRect, false);
             rtIcon.pivot = rtIcon.anchorMin = rtIcon.anchorMax = new Vector2(0f, 0.5f);
             rtIcon.sizeDelta = new Vector2(iconW, iconH);
             rtIcon.anchoredPosition = new Vector2(pad0, 0f);

@@ -427,12 +427,12 @@ namespace DeadlockOfRain
 
         private void SampleRunArm()
         {
-            var ac0 = Clip("jump_air");
+            var jumpAirName = Clip("jump_air");
             Transform root = null;
             foreach (var t in GetComponentsInChildren<Transform>(true))
                 if (t.name == rows.RunArm) { root = t; break; }
-            if (ac0 == null || !root || anim[ac0] == null) return;
-            var ac = anim[ac0].clip;
+            if (jumpAirName == null || !root || anim[jumpAirName] == null) return;
+            var ac = anim[jumpAirName].clip;
             var all = GetComponentsInChildren<UnityEngine.Transform>(true);
             var rot = all.Select(t => t.localRotation).ToArray();
             var pos = all.Select(t => t.localPosition).ToArray();

@@ -148,7 +148,7 @@ public static class DeadlockAudio
             int b1 = text.IndexOf('{', q2), b2 = text.IndexOf('}', b1);
             if (b1 < 0 || b2 < 0) break;
             string body = text.Substring(b1, b2 - b1);
-            var sev = new Event { volume = 1f };
+            var evt = new Event { volume = 1f };
             int vi = body.IndexOf("\"volume\"", StringComparison.Ordinal);
             if (vi >= 0)
             {
@@ -156,7 +156,7 @@ public static class DeadlockAudio
                 int vend = body.IndexOfAny(new[] { ',', '\n', '}' }, col + 1);
                 if (vend < 0) vend = body.Length;
                 // A value that fails to parse leaves volume at 0, which Play later raises to 0.2.
-                float.TryParse(body.Substring(col + 1, vend - col - 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out sev.volume);
+                float.TryParse(body.Substring(col + 1, vend - col - 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out evt.volume);
             }
             // The clip list is the first [...] inside the block.
             int r1 = body.IndexOf('['), r2 = body.IndexOf(']', r1);
@@ -171,11 +171,11 @@ public static class DeadlockAudio
                     // The take is the text after the last '_'. If that is not a number, Take stays
                     // -1.
                     if (int.TryParse(fn.Substring(fn.LastIndexOf('_') + 1), out int tk)) c.Take = tk;
-                    sev.clips.Add(c);
+                    evt.clips.Add(c);
                 }
             }
             // Events with no readable clip are left out, so Has is false for them.
-            if (sev.clips.Count > 0) built[name] = sev;
+            if (evt.clips.Count > 0) built[name] = evt;
             i = b2 + 1;
             // When stopped mid-scan, events is never replaced.
             if (!running) return;
@@ -278,8 +278,8 @@ public static class DeadlockAudio
             // Voices are appended, so index 0 is the oldest. There are never more than 25 voices.
             if (voices.Count > 24) voices.RemoveAt(0);
             // A requested take that is missing falls back to a random clip.
-            var take_ = take >= 0 ? s.clips.Find(c => c.Take == take) : null;
-            var voice = new Voice { clip = take_ ?? s.clips[rng.Next(s.clips.Count)], vol = v, pan = pan, loop = loop, id = nextId++ };
+            var chosen = take >= 0 ? s.clips.Find(c => c.Take == take) : null;
+            var voice = new Voice { clip = chosen ?? s.clips[rng.Next(s.clips.Count)], vol = v, pan = pan, loop = loop, id = nextId++ };
             voices.Add(voice);
             Played++;
             return voice.id;

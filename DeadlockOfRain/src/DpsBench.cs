@@ -792,7 +792,7 @@ namespace DeadlockOfRain
 
             // The equipment key is pressed in equipment passes and, in frame passes, also during
             // the all and x4 passes.
-            bool strife = mode == "equipment" || (fps && (mode == "all" || mode == "x4"));
+            bool pressEquipment = mode == "equipment" || (fps && (mode == "all" || mode == "x4"));
             bool copiesOn = mode == "all" || mode == "x4";
             // Frame passes with copies run 1.5 times longer. Screenshot passes are cut to 4 s, or
             // 8 s for equipment.
@@ -828,7 +828,7 @@ namespace DeadlockOfRain
             int tick = 0;
             int shot = 0; float nextShot = 0.05f;
             var inv = body.inventory;
-            bool line = strife && inv;
+            bool line = pressEquipment && inv;
             if (inv)
             {
                 // Heroes get their own equipment, and non-heroes get BFG. Passes without the
@@ -893,7 +893,7 @@ namespace DeadlockOfRain
                     bool p4 = (mode == "all" || mode == "x4" || mode == "utility") && fire;
                     // skill3 is the utility and skill4 the special.
                     input.skill3.PushState(p4); input.skill4.PushState(p3);  // utility, special
-                    input.activateEquipment.PushState(strife && fire);
+                    input.activateEquipment.PushState(pressEquipment && fire);
                     foreach (var m in copies)
                     {
                         var b = m ? m.GetBody() : null;
@@ -903,7 +903,7 @@ namespace DeadlockOfRain
                         ib.moveVector = Vector3.zero;
                         ib.skill1.PushState(p1); ib.skill2.PushState(p2);
                         ib.skill3.PushState(p4); ib.skill4.PushState(p3);
-                        ib.activateEquipment.PushState(strife && fire);
+                        ib.activateEquipment.PushState(pressEquipment && fire);
                     }
                 }
                 if (shooting && Time.time - start >= nextShot) // sixteen screenshots per pass

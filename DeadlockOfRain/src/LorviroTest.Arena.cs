@@ -219,9 +219,9 @@ namespace DeadlockOfRain
             float swingWant = bat.Duration / body.attackSpeed;
             try
             {
-                SkillDef bat2 = gs.skillDef;
-                if (!bat2.mustKeyPress) why[0] += "billy bat: holding the key repeats it (mustKeyPress off); ";
-                if (Mathf.Abs(bat2.baseRechargeInterval - bat.Duration) > 0.01f) why[0] += string.Format("billy bat: cooldown {0:F2} s, swing {1:F2} s; ", bat2.baseRechargeInterval, bat.Duration);
+                SkillDef batDef = gs.skillDef;
+                if (!batDef.mustKeyPress) why[0] += "billy bat: holding the key repeats it (mustKeyPress off); ";
+                if (Mathf.Abs(batDef.baseRechargeInterval - bat.Duration) > 0.01f) why[0] += string.Format("billy bat: cooldown {0:F2} s, swing {1:F2} s; ", batDef.baseRechargeInterval, bat.Duration);
                 gs.Reset();
                 ib.skill2.PushState(false);
                 yield return new WaitForFixedUpdate();   // an edge before the press

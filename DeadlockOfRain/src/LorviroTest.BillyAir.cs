@@ -9,7 +9,7 @@ namespace DeadlockOfRain
     {
         // Billy in the air, as one coroutine: his dodges up to his limit, the air bat on a floating target (and one floating beside it),
         // the air bat looking away from an enemy behind him, the air Bashdown on two floating enemies, and M2 right after a jump
-        private static System.Collections.IEnumerator LorviroOnce(string[] why, CharacterMaster master, HeroRow hero)
+        private static System.Collections.IEnumerator TestBillyAir(string[] why, CharacterMaster master, HeroRow hero)
         {
             // Iterators cannot take out or ref parameters, so the one-element array carries the
             // failure reasons back to the caller. Reasons are appended, never replaced.

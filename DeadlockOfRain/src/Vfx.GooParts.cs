@@ -458,9 +458,9 @@ namespace DeadlockOfRain
                     // The underside is clear, the outer 7% is a near-solid rim and the inside is
                     // see-through. At r = 0.5, alpha is 0.32 and the colour is 30% of the way
                     // toward the rim.
-                    colors[i] = normals[i].y < 0f ? A(gooRim, 0f)
-                        : r > 0.93f ? A(gooRim, 0.95f)
-                        : A(Color.Lerp(gooBase, gooRim, r * 0.6f), 0.22f + 0.2f * r);
+                    colors[i] = normals[i].y < 0f ? WithAlpha(gooRim, 0f)
+                        : r > 0.93f ? WithAlpha(gooRim, 0.95f)
+                        : WithAlpha(Color.Lerp(gooBase, gooRim, r * 0.6f), 0.22f + 0.2f * r);
                 }
                 mesh.colors32 = colors;
                 mf.sharedMesh = mesh;

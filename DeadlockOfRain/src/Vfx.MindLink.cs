@@ -281,8 +281,8 @@ public sealed class PocketFrogs : MonoBehaviour
 
     public static void Scatter(string propId, Vector3 at, float radius, int count)
     {
-        var plan = Sheet.Effect(propId);
-        string[] clips = plan?.Clips ?? new string[0];
+        var effectRow = Sheet.Effect(propId);
+        string[] clips = effectRow?.Clips ?? new string[0];
         string hop = clips.Length > 1 ? clips[1] : null;
         // Armatures built before this prop's limbs carried animation have no clip at
         // all; such a prop gets no hop.

@@ -347,7 +347,7 @@ public static partial class Vfx
             {
                 // Here life is read as the reach in world units, and 20 is the fallback when none
                 // is given.
-                float ael = life > 0f ? life : 20f;
+                float laneLength = life > 0f ? life : 20f;
                 var dir = to.HasValue ? to.Value - at : Vector3.forward; dir.y = 0;
                 // The marker stays where it is put and has no lifetime, so the caller removes it.
                 var rig = Root(at, follow: null);
@@ -370,15 +370,15 @@ public static partial class Vfx
                 // The lane quad is centred halfway out and stretched to the full reach, so it
                 // spans from the caster to the ring. With the default life of 20: centre at 10,
                 // length 20, ring at 20.
-                lane.transform.localPosition = new Vector3(0, MuzzleGap, ael * 0.5f);
+                lane.transform.localPosition = new Vector3(0, MuzzleGap, laneLength * 0.5f);
                 var laneQ = PaigeQuad(lane, "paige_streak_tex", new Color(paigePale.r, paigePale.g, paigePale.b, 0.45f),
                     1f, false);
                 // After the quad is laid flat, its local Y runs along the lane, so Y carries the
                 // length and X the width.
-                if (laneQ) laneQ.transform.localScale = new Vector3(radius * 1.2f, ael, 1f);
+                if (laneQ) laneQ.transform.localScale = new Vector3(radius * 1.2f, laneLength, 1f);
                 var endLane = new GameObject("end");
                 endLane.transform.SetParent(rig.transform, false);
-                endLane.transform.localPosition = new Vector3(0, 0.09f, ael);
+                endLane.transform.localPosition = new Vector3(0, 0.09f, laneLength);
                 endLane.AddComponent<Spin>().DegPerSec = -40f;
                 PaigeQuad(endLane, "paige_ring_tex", new Color(paigePale.r, paigePale.g, paigePale.b, 0.7f),
                     radius * 0.9f, false);

@@ -87,7 +87,7 @@ public static partial class Vfx
     /// <summary>
     /// Returns a copy of the colour with only its alpha replaced.
     /// </summary>
-    private static Color A(Color c, float a)
+    private static Color WithAlpha(Color c, float a)
     {
         return new Color(c.r, c.g, c.b, a);
     }

@@ -341,15 +341,15 @@ public static partial class Vfx
     /// Hearts (3) each add their own touch to the hit, the splash and the mark.</summary>
     private static GameObject WraithCard(string moment, Vector3 at, float radius, Transform follow, float suit)
     {
-        var suitc = CardColor(suit);
+        var suitColor = CardColor(suit);
         var frame = CardSuitFrame(suit);
         switch (moment)
         {
             case "cast":
                 Burst(at, "mat_smoke", wraithSmoke, 6, 0.5f, 0.6f, 0.45f, 0.15f, false, true);
-                Burst(at, "mat_glow", suitc, 2, 0.15f, 0f, 0.6f, 0.2f);
+                Burst(at, "mat_glow", suitColor, 2, 0.15f, 0f, 0.6f, 0.2f);
                 Burst(at, "mat_spark", wraithLilac, 8, 0.25f, 2.5f, 0.04f, 0.1f);
-                SymbolBurst(at, "wraith_suits_tex", frame, suitc, 3, 0.45f, 1.2f, 0.3f, 0.1f, true);
+                SymbolBurst(at, "wraith_suits_tex", frame, suitColor, 3, 0.45f, 1.2f, 0.3f, 0.1f, true);
                 return null;
             case "loop":
             {
@@ -379,34 +379,34 @@ public static partial class Vfx
                     shapeRadius: 0.1f, world: true, ring: false);
                 Particles(fx, "mat_glow", wraithViolet, N(22f), life: 0.35f, speed: 0.2f, size: 0.65f,
                     shapeRadius: 0.1f, world: true, ring: false);
-                Quad(fx, Glow("fx_glow", suitc), 0.7f, 0.7f, 1f, Face.Camera, 0f, 0.08f, 0.3f);
+                Quad(fx, Glow("fx_glow", suitColor), 0.7f, 0.7f, 1f, Face.Camera, 0f, 0.08f, 0.3f);
                 // the sparks of the core
                 Particles(fx, "mat_spark", wraithLilac, 30f, life: 0.25f, speed: 1f, size: 0.04f,
                     shapeRadius: 0f, world: true, ring: false);
                 // its own suit marks tumble in the core
-                Symbols(fx, "wraith_suits_tex", frame, suitc, rate: 22f, life: 0.5f, speed: 0.6f, size: 0.32f,
+                Symbols(fx, "wraith_suits_tex", frame, suitColor, rate: 22f, life: 0.5f, speed: 0.6f, size: 0.32f,
                     shapeRadius: 0.1f, world: true);
                 Trail(fx, wraithViolet, 0.22f, 0.3f);
                 Trail(spin, wraithLilac, 0.08f, 0.18f); // the model's own edge glow
-                Light(fx, suitc, 3f, 1.2f);
+                Light(fx, suitColor, 3f, 1.2f);
                 return fx;
             }
             case "hit":
                 PurpleSmoke(at, 1.1f, 12, 0.9f, 2.2f, 0.3f);
-                Burst(at, "mat_glow", suitc, 3, 0.2f, 0f, 2.2f, 0.2f);
-                Burst(at, "mat_spark", suitc, 22, 0.45f, 7f, 0.07f, 0.2f, false, false, 0.5f);
+                Burst(at, "mat_glow", suitColor, 3, 0.2f, 0f, 2.2f, 0.2f);
+                Burst(at, "mat_spark", suitColor, 22, 0.45f, 7f, 0.07f, 0.2f, false, false, 0.5f);
                 // + its suit's symbols at the hit
-                SymbolBurst(at, "wraith_suits_tex", frame, suitc, 8, 0.7f, 5f, 0.45f, 0.2f, false);
-                SymbolPulse(at, "wraith_suits_tex", suitc, 0.4f, 2.4f, 0.35f, true);
-                Ring(at, suitc, 0.3f, 2.5f, 0.3f, 0.25f, true);
-                Flash(at, suitc, 6f, 0.25f, 5f);
+                SymbolBurst(at, "wraith_suits_tex", frame, suitColor, 8, 0.7f, 5f, 0.45f, 0.2f, false);
+                SymbolPulse(at, "wraith_suits_tex", suitColor, 0.4f, 2.4f, 0.35f, true);
+                Ring(at, suitColor, 0.3f, 2.5f, 0.3f, 0.25f, true);
+                Flash(at, suitColor, 6f, 0.25f, 5f);
                 // This switch rounds but does not clamp. A suit outside 0..3 still gets the
                 // clamped tint and frame above, but no suit-specific touch. The switches for
                 // splash and mark work the same way.
                 switch (Mathf.RoundToInt(suit))
                 {
                     case 3: // Hearts: the fire: licks at the hit
-                        Burst(at, "mat_fire_puff", suitc, 10, 0.6f, 2.5f, 0.9f, 0.3f,
+                        Burst(at, "mat_fire_puff", suitColor, 10, 0.6f, 2.5f, 0.9f, 0.3f,
                             false, true);
                         break;
                     case 0: // Spades: more cuts stabbing the spot
@@ -423,31 +423,31 @@ public static partial class Vfx
                         {
                             // Bolt ends fall anywhere on a 1.8-unit sphere around the hit,
                             // including below the ground.
-                            Bolt(at, at + Random.onUnitSphere * 1.8f, suitc, 0.12f, 0.25f, 6, 0.3f);
+                            Bolt(at, at + Random.onUnitSphere * 1.8f, suitColor, 0.12f, 0.25f, 6, 0.3f);
                         }
                         break;
                 }
                 return null;
             case "end":
                 PurpleSmoke(at, 0.7f, 6, 0.6f, 1.2f, 0.2f);
-                Burst(at, "mat_spark", suitc, 8, 0.3f, 4f, 0.05f, 0.2f);
-                SymbolBurst(at, "wraith_suits_tex", frame, suitc, 3, 0.5f, 1.5f, 0.3f, 0.2f);
+                Burst(at, "mat_spark", suitColor, 8, 0.3f, 4f, 0.05f, 0.2f);
+                SymbolBurst(at, "wraith_suits_tex", frame, suitColor, 3, 0.5f, 1.5f, 0.3f, 0.2f);
                 return null;
             case "splash":
                 // Decree ground: bigger: the radius as loudness
                 PurpleSmoke(at, 1.5f, 14, 1f, radius * 0.5f, 0.4f);
-                Ring(at, suitc, 0.5f, radius, 0.45f, 0.35f);
+                Ring(at, suitColor, 0.5f, radius, 0.45f, 0.35f);
                 Ring(at, wraithViolet, 0.5f, radius * 0.7f, 0.35f, 0.2f, true);
                 // a ring rune grows over the blast
                 SymbolPulse(at + Vector3.up * 0.1f, "wraith_ring_tex",
-                    new Color(suitc.r, suitc.g, suitc.b, 0.8f), radius * 0.4f, radius * 2.1f, 0.5f);
-                SymbolBurst(at, "wraith_suits_tex", frame, suitc, 18, 0.9f, radius * 0.9f, 0.55f, 0.3f, false);
-                Flash(at, suitc, radius * 2f, 0.35f, 7f);
+                    new Color(suitColor.r, suitColor.g, suitColor.b, 0.8f), radius * 0.4f, radius * 2.1f, 0.5f);
+                SymbolBurst(at, "wraith_suits_tex", frame, suitColor, 18, 0.9f, radius * 0.9f, 0.55f, 0.3f, false);
+                Flash(at, suitColor, radius * 2f, 0.35f, 7f);
                 Shake(at, radius * 2f, 1.2f, 0.2f);
                 switch (Mathf.RoundToInt(suit))
                 {
                     case 3: // Hearts: fire: flames rolling across the blast
-                        Burst(at, "mat_fire_puff", suitc, 28, 0.8f, radius * 0.5f, 1.1f, radius * 0.4f,
+                        Burst(at, "mat_fire_puff", suitColor, 28, 0.8f, radius * 0.5f, 1.1f, radius * 0.4f,
                             true, false);
                         Burst(at, "mat_spark", new Color(1f, 0.7f, 0.3f), 30, 0.8f, 5f, 0.06f,
                             radius * 0.6f, false, true);
@@ -475,7 +475,7 @@ public static partial class Vfx
                             var dir = Quaternion.Euler(0f, i * 45f + Random.Range(-15f, 15f), 0f)
                                       * Vector3.forward;
                             Bolt(at + Vector3.up * 0.5f, at + Vector3.up * 0.5f + dir * radius *
-                                                         Random.Range(0.7f, 1f), suitc,
+                                                         Random.Range(0.7f, 1f), suitColor,
                                 0.14f, 0.35f, 8, 0.4f);
                         }
 
@@ -487,19 +487,19 @@ public static partial class Vfx
             case "mark":
             {
                 var fx = Root(at, 1.4f, follow);
-                Symbols(fx, "wraith_suits_tex", frame, suitc, rate: 0f, count: 4, life: 0.8f, speed: 1.5f,
+                Symbols(fx, "wraith_suits_tex", frame, suitColor, rate: 0f, count: 4, life: 0.8f, speed: 1.5f,
                     size: 0.45f, shapeRadius: 0.3f, world: true, upward: true);
-                Quad(fx, Glow("fx_glow", suitc), 0.77f, 1.75f, 0.3f, Face.Camera, 0f, 0.1f, 0.3f,
+                Quad(fx, Glow("fx_glow", suitColor), 0.77f, 1.75f, 0.3f, Face.Camera, 0f, 0.1f, 0.3f,
                     Vector3.zero, 0f, 0f, false);
-                Particles(fx, "mat_spark", suitc, count: 12, life: 0.4f, speed: 4f, size: 0.05f,
+                Particles(fx, "mat_spark", suitColor, count: 12, life: 0.4f, speed: 4f, size: 0.05f,
                     shapeRadius: 0.2f, world: true);
                 // SymbolPulse builds its own root at a fixed point, so this rune stays where the
                 // mark began and does not follow the target like fx does.
-                SymbolPulse(at + Vector3.up * 1.2f, "wraith_suits_tex", suitc, 0.3f, 1.6f, 0.4f, true);
+                SymbolPulse(at + Vector3.up * 1.2f, "wraith_suits_tex", suitColor, 0.3f, 1.6f, 0.4f, true);
                 switch (Mathf.RoundToInt(suit))
                 {
                     case 3: // Hearts: fire
-                        Burst(at, "mat_fire_puff", suitc, 5, 0.5f, 1.5f, 0.6f, 0.3f, false, true);
+                        Burst(at, "mat_fire_puff", suitColor, 5, 0.5f, 1.5f, 0.6f, 0.3f, false, true);
                         break;
                     case 0: // Spades: a red burst
                         Burst(at, "mat_glow", new Color(0.6f, 0.02f, 0.05f), 8, 0.6f, 2.5f, 0.15f, 0.2f,
@@ -512,7 +512,7 @@ public static partial class Vfx
                     case 2: // Spindle: a pair of bolts
                         for (var i = 0; i < 2; i++)
                         {
-                            Bolt(at, at + Random.onUnitSphere * 1.2f, suitc, 0.08f, 0.25f, 5, 0.2f);
+                            Bolt(at, at + Random.onUnitSphere * 1.2f, suitColor, 0.08f, 0.25f, 5, 0.2f);
                         }
 
                         break;

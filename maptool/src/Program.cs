@@ -78,25 +78,25 @@ static class EntityDump
                 string solid;
                 try { solid = e.GetStringProperty("solid", ""); }
                 catch { try { solid = e.GetIntegerProperty("solid", -1).ToString(); } catch { solid = ""; } }
-                var talias = e.GetStringProperty("targetname") ?? "";
+                var targetName = e.GetStringProperty("targetname") ?? "";
                 if (phys != null)
                 {
                     var rub = new Rubikon(phys);
-                    var meta = $"ent={cls};solid={solid};name={talias};model={modelRef}";
+                    var meta = $"ent={cls};solid={solid};name={targetName};model={modelRef}";
                     foreach (var m in rub.Meshes)
                     {
-                        var l = new List<System.Numerics.Vector3>();
+                        var points = new List<System.Numerics.Vector3>();
                         foreach (var tri in m.Triangles)
                         {
-                            l.Add(System.Numerics.Vector3.Transform(m.VertexPositions[tri.X], xf));
-                            l.Add(System.Numerics.Vector3.Transform(m.VertexPositions[tri.Y], xf));
-                            l.Add(System.Numerics.Vector3.Transform(m.VertexPositions[tri.Z], xf));
+                            points.Add(System.Numerics.Vector3.Transform(m.VertexPositions[tri.X], xf));
+                            points.Add(System.Numerics.Vector3.Transform(m.VertexPositions[tri.Y], xf));
+                            points.Add(System.Numerics.Vector3.Transform(m.VertexPositions[tri.Z], xf));
                         }
-                        shapes.Add((0, string.Join(',', new[] { meta }.Concat(m.InteractAs)), l));
+                        shapes.Add((0, string.Join(',', new[] { meta }.Concat(m.InteractAs)), points));
                     }
                     foreach (var h in rub.Hulls)
                     {
-                        var l = new List<System.Numerics.Vector3>();
+                        var points = new List<System.Numerics.Vector3>();
                         foreach (var eg in h.FaceEdgeIndices)
                         {
                             var poly = new List<System.Numerics.Vector3>();
@@ -104,10 +104,10 @@ static class EntityDump
                             for (int g = 0; g < 256; g++) { poly.Add(h.VertexPositions[h.HalfEdges[e0].Origin]); e0 = h.HalfEdges[e0].Next; if (e0 == eg) break; }
                             for (int i = 1; i + 1 < poly.Count; i++)
                             {
-                                l.Add(System.Numerics.Vector3.Transform(poly[0], xf)); l.Add(System.Numerics.Vector3.Transform(poly[i], xf)); l.Add(System.Numerics.Vector3.Transform(poly[i + 1], xf));
+                                points.Add(System.Numerics.Vector3.Transform(poly[0], xf)); points.Add(System.Numerics.Vector3.Transform(poly[i], xf)); points.Add(System.Numerics.Vector3.Transform(poly[i + 1], xf));
                             }
                         }
-                        shapes.Add((1, string.Join(',', new[] { meta }.Concat(h.InteractAs)), l));
+                        shapes.Add((1, string.Join(',', new[] { meta }.Concat(h.InteractAs)), points));
                     }
                 }
             }

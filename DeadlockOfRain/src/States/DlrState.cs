@@ -40,10 +40,10 @@ namespace DeadlockOfRain.States
         SkillRow FallbackRow()
         {
             var hero = Survivors.HeroOf(characterBody);
-            var srk = (KindAttribute)System.Attribute.GetCustomAttribute(GetType(), typeof(KindAttribute));
-            if (hero == null || srk == null) return null;
+            var kindAttribute = (KindAttribute)System.Attribute.GetCustomAttribute(GetType(), typeof(KindAttribute));
+            if (hero == null || kindAttribute == null) return null;
             foreach (var r in Sheet.SkillsOf(hero))
-                if (r.Kind == srk.Kind) return r;
+                if (r.Kind == kindAttribute.Kind) return r;
             return null;
         }
 

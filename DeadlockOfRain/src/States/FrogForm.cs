@@ -18,15 +18,15 @@ namespace DeadlockOfRain.States
         private bool hadNoFall;
         private bool hopping;
         private bool leapQueued;
-        private bool sAir;
+        private bool slamAirborne;
         private float nextHop;
         private float nextLeap;
         private float hopUntil;
         private float hopCap;
-        private float sTake;
-        private float sTop;
-        private float sAirSince;
-        private float sQuietUntil;
+        private float takeoffY;
+        private float apexY;
+        private float airborneSince;
+        private float slamQuietUntil;
         private float airControl;
         private Vector3 hopVel;
         private Vector3 caseAt;
@@ -422,33 +422,33 @@ namespace DeadlockOfRain.States
             bool grounded = PocketParts.Grounded(characterBody);
             // Standing on an enemy counts as a landing only after 0.15 s airborne and 0.3 below
             // the apex.
-            bool onEnemy = !grounded && sAir && y < sTop - EnemyDrop && fixedAge - sAirSince >= 0.15f
+            bool onEnemy = !grounded && slamAirborne && y < apexY - EnemyDrop && fixedAge - airborneSince >= 0.15f
                            && PocketParts.OnEnemy(characterBody);
             if (onEnemy) grounded = true;
 
             if (!grounded)
             {
-                if (!sAir)
+                if (!slamAirborne)
                 {
-                    sAir = true;
-                    sAirSince = fixedAge;
-                    sTake = y;
-                    sTop = y;
+                    slamAirborne = true;
+                    airborneSince = fixedAge;
+                    takeoffY = y;
+                    apexY = y;
                 }
-                sTop = Mathf.Max(sTop, y);
+                apexY = Mathf.Max(apexY, y);
                 return;
             }
 
-            if (!sAir) return;
-            sAir = false;
-            if (fixedAge - sAirSince < 0.15f) return;
+            if (!slamAirborne) return;
+            slamAirborne = false;
+            if (fixedAge - airborneSince < 0.15f) return;
             // For 0.6 s after an enemy landing, small ground landings (a rise under 0.6) do not
             // slam again.
-            if (!onEnemy && fixedAge < sQuietUntil && sTop - sTake < 0.6f) return;
-            if (onEnemy) sQuietUntil = fixedAge + EnemyQuiet;
+            if (!onEnemy && fixedAge < slamQuietUntil && apexY - takeoffY < 0.6f) return;
+            if (onEnemy) slamQuietUntil = fixedAge + EnemyQuiet;
 
             // High slam: the apex rose more than half of (Speed + LaunchHeight) above takeoff.
-            bool high = sTop - sTake > (row.Speed + row.LaunchHeight) * 0.5f;
+            bool high = apexY - takeoffY > (row.Speed + row.LaunchHeight) * 0.5f;
             Slam(characterBody.footPosition, high);
         }
 

@@ -182,8 +182,8 @@ namespace DeadlockOfRain.States
         private static float ReloadClipSpeed(DeadlockAnimator anim, CharacterBody body, Sheets.SkillRow gun, float attackSpeed)
         {
             string heroId = Survivors.HeroOf(body);
-            var ag = heroId != null ? System.Array.Find(Sheets.AnimRow.All, a => a.Hero == heroId) : null;
-            if (ag == null || !ag.ReloadFit) return 1f;
+            var animRow = heroId != null ? System.Array.Find(Sheets.AnimRow.All, a => a.Hero == heroId) : null;
+            if (animRow == null || !animRow.ReloadFit) return 1f;
             // Example: a 2 s clip against a 1.2 s reload plays at about 1.67×. The clip is never
             // slowed below 1×, and attack speed is floored at 0.1.
             float dur = gun.ReloadTime / Mathf.Max(0.1f, attackSpeed);
