@@ -291,8 +291,8 @@ public static class DlmWriter
         {
           var tt = Math.Min(f / Fps, duration);
           pos[f] = tSampler?.GetPoint(tt) ?? basePos;
-          rot[f] = System.Numerics.Quaternion.Normalize(rSampler?.GetPoint(tt) ?? baseRot);
-          if (Vector3.DistanceSquared(pos[f], basePos) > 1e-8f || MathF.Abs(System.Numerics.Quaternion.Dot(rot[f], baseRot)) < 0.999999f)
+          rot[f] = Quaternion.Normalize(rSampler?.GetPoint(tt) ?? baseRot);
+          if (Vector3.DistanceSquared(pos[f], basePos) > 1e-8f || MathF.Abs(Quaternion.Dot(rot[f], baseRot)) < 0.999999f)
             move = true;
           // Top bones carry their rest pose in world space; match it.
           if (top != null)
@@ -310,7 +310,7 @@ public static class DlmWriter
         var constP = pos.All(p => Vector3.DistanceSquared(p, pos[0]) < 1e-8f);
         w.Write(constP ? 1 : n);
         for (var f = 0; f < (constP ? 1 : n); f++) WriteV3(w, P(pos[f]));
-        var constR = rot.All(q => MathF.Abs(System.Numerics.Quaternion.Dot(q, rot[0])) > 0.999999f);
+        var constR = rot.All(q => MathF.Abs(Quaternion.Dot(q, rot[0])) > 0.999999f);
         w.Write(constR ? 1 : n);
         for (var f = 0; f < (constR ? 1 : n); f++) WriteQ(w, Q(rot[f]));
       }

@@ -13,7 +13,7 @@ namespace DeadlockOfRain {
             bool f=false;Bounds b=new Bounds();
             // The first enabled renderer seeds the box, because a default Bounds would pull the
             // origin into it.
-            foreach(var r in rends)if((bool)r&&r.enabled){if(!f){b=r.bounds;f=true;}else b.Encapsulate(r.bounds);}
+            foreach(var r in rends)if(r&&r.enabled){if(!f){b=r.bounds;f=true;}else b.Encapsulate(r.bounds);}
             if(!f)return;
             var xz=new Vector2[]{new Vector2(b.center.x,b.center.z),new Vector2(b.min.x,b.min.z),new Vector2(b.min.x,b.max.z),new Vector2(b.max.x,b.min.z),new Vector2(b.max.x,b.max.z)};
             float g=float.MinValue,s=b.max.y+0.5f,l=b.size.y+0.5f+Probe;

@@ -62,7 +62,7 @@ namespace DeadlockOfRain
             Color colour, int row, Sprite icon)
         {
             var tr = (RectTransform)template.transform;
-            var copy = Object.Instantiate(((Component)template).gameObject, screen, false);
+            var copy = Object.Instantiate(template.gameObject, screen, false);
             copy.name = name;
             foreach (var tag in copy.GetComponentsInChildren<RoR2.UI.ViewableTag>(true)) Object.DestroyImmediate(tag);
             copy.SetActive(true);

@@ -353,7 +353,7 @@ namespace DeadlockOfRain
                 if (openRot != null)
                 {
                     for (var i = 0; i < restBones.Length; i++)
-                        if ((bool)restBones[i]) restBones[i].localRotation = openRot[i];
+                        if (restBones[i]) restBones[i].localRotation = openRot[i];
                     return;
                 }
             }
@@ -361,7 +361,7 @@ namespace DeadlockOfRain
             // clip keeps them.
             if (MovePlaying()) return;
             for (var i = 0; i < restBones.Length; i++)
-                if ((bool)restBones[i]) { restBones[i].localRotation = restRot[i]; restBones[i].localPosition = restPos[i]; }
+                if (restBones[i]) { restBones[i].localRotation = restRot[i]; restBones[i].localPosition = restPos[i]; }
         }
 
         private void RunArm()

@@ -465,7 +465,7 @@ namespace DeadlockOfRain
         {
             SceneManager.activeSceneChanged += (_, next) =>
             {
-                if (Problem != null && next.name == "title") ((MonoBehaviour) Plugin.Instance).StartCoroutine(ShowProblem());
+                if (Problem != null && next.name == "title") Plugin.Instance.StartCoroutine(ShowProblem());
             };
         }
 

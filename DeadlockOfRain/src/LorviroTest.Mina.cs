@@ -19,10 +19,10 @@ namespace DeadlockOfRain {
             // one-slot array.
             why[0] = "";
             CharacterBody body = master.GetBody();
-            MinaRuntime mina = (bool)body ? body.GetComponent<MinaRuntime>() : null;
-            HeroRuntime runtime = (bool)body ? body.GetComponent<HeroRuntime>() : null;
-            SkillRow gun = (bool)body ? Survivors.GunRow(body) : null;
-            if (!(bool)mina || !(bool)runtime || gun == null) {
+            MinaRuntime mina = body ? body.GetComponent<MinaRuntime>() : null;
+            HeroRuntime runtime = body ? body.GetComponent<HeroRuntime>() : null;
+            SkillRow gun = body ? Survivors.GunRow(body) : null;
+            if (!mina || !runtime || gun == null) {
                 why[0] = "mina: no runtime or gun; ";
                 yield break;
             }
@@ -33,16 +33,16 @@ namespace DeadlockOfRain {
             // Both machines go back to main, so no skill state from an earlier test carries over.
             foreach (string machineName in new string[] { "Weapon", "Body" }) {
                 EntityStateMachine machine = EntityStateMachine.FindByCustomName(body.gameObject, machineName);
-                if ((bool)machine) machine.SetNextStateToMain();
+                if (machine) machine.SetNextStateToMain();
             }
             TeleportHelper.TeleportBody(body, home + Vector3.up * 0.5f, false);
-            if ((bool)body.characterMotor) body.characterMotor.velocity = Vector3.zero;
+            if (body.characterMotor) body.characterMotor.velocity = Vector3.zero;
             CharacterBody target = Summon(body, home + forward * 8f + Vector3.up * 0.5f);
-            if (!(bool)target) {
+            if (!target) {
                 why[0] += "love bites: no target; ";
                 yield break;
             }
-            if ((bool)target.master && (bool)target.master.inventory)
+            if (target.master && target.master.inventory)
                 target.master.inventory.GiveItem(RoR2Content.Items.BoostHp, 400);
             targets.Add(target);
             yield return new WaitForSeconds(0.8f);
@@ -71,7 +71,7 @@ namespace DeadlockOfRain {
             while (Time.time - started < 14f) {
                 // The loop stops early if the target dies. A destroyed target then reports 0
                 // stacks.
-                if (!(bool)target || !(bool)target.healthComponent || !target.healthComponent.alive) break;
+                if (!target || !target.healthComponent || !target.healthComponent.alive) break;
                 body.inputBank.aimDirection = (target.corePosition - body.inputBank.aimOrigin).normalized;
                 bites = mina.BitesOn(target.healthComponent);
                 if (bites >= 20) break;
@@ -81,7 +81,7 @@ namespace DeadlockOfRain {
             float took = Time.time - started;
             yield return new WaitForSeconds(0.3f);
             // The 0.3 s wait gives the debuffs time to land before they are counted.
-            int stacks = (bool)target ? Buffs.Count(target, gun.Buff) : 0;
+            int stacks = target ? Buffs.Count(target, gun.Buff) : 0;
             // Nox passes if it has a charge or its cooldown ran down by the elapsed time plus the
             // refund, with 0.6 s slack. Example: from 20 s after 5 s with a 10 s refund it must
             // show at most 5.6 s. A missing row assumes a 10 s refund.
@@ -99,7 +99,7 @@ namespace DeadlockOfRain {
 
             // Bites in the air give a jump back.
             CharacterMotor motor = body.characterMotor;
-            if ((bool)motor && (bool)target && (bool)target.healthComponent && target.healthComponent.alive) {
+            if (motor && target && target.healthComponent && target.healthComponent.alive) {
                 TeleportHelper.TeleportBody(body, home + Vector3.up * 12f, false);
                 motor.velocity = Vector3.zero;
                 // Two physics steps let the teleport and the stopped motor take effect before
@@ -125,7 +125,7 @@ namespace DeadlockOfRain {
             // The umbrella: held open she falls at the sheet's speed, let go she drops.
             KillTargets();
             TeleportHelper.TeleportBody(body, home + Vector3.up * 30f, false);
-            if ((bool)motor) {
+            if (motor) {
                 motor.velocity = Vector3.zero;
                 motor.jumpCount = body.maxJumpCount;
             }
@@ -140,10 +140,10 @@ namespace DeadlockOfRain {
             DeadlockAnimator animator = DeadlockAnimator.Of(body);
             bool noFallDamage = (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0;
             bool floats = mina.Floating && mina.Shown && Mathf.Abs(fell - hero.FloatFallSpeed) < 0.8f
-                && (bool)animator && animator.Holding == "float" && noFallDamage;
+                && animator && animator.Holding == "float" && noFallDamage;
             if (DevShots) Shot(hero.Id + "_umbrella");
             bool open = mina.Floating;
-            string clip = !(bool)animator ? "-" : animator.Holding ?? "-";
+            string clip = !animator ? "-" : animator.Holding ?? "-";
             mina.TestHold = false;
             yield return new WaitForSeconds(0.6f);
             float letGoY = body.transform.position.y;
@@ -159,7 +159,7 @@ namespace DeadlockOfRain {
             if (!floats) why[0] += string.Format("umbrella: fell {0:F2} m/s, open {1}, clip {2}, no fall damage {3}; ", fell, open, clip, noFallDamage);
             if (!dropped) why[0] += string.Format("umbrella: let go but falls {0:F1} m/s, open {1}; ", falling, mina.Floating);
             TeleportHelper.TeleportBody(body, home + Vector3.up * 0.5f, false);
-            if ((bool)motor) motor.velocity = Vector3.zero;
+            if (motor) motor.velocity = Vector3.zero;
             yield return new WaitForSeconds(0.5f);
 
             // Nox Nostra aimed at a point twenty metres out, for the shots.
@@ -171,18 +171,18 @@ namespace DeadlockOfRain {
                 if (Physics.Raycast(far + Vector3.up * 5f, Vector3.down, out RaycastHit hit, 20f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     far = hit.point;
                 CharacterBody farTarget = Summon(body, far + Vector3.up * 0.5f);
-                if ((bool)farTarget) targets.Add(farTarget);
+                if (farTarget) targets.Add(farTarget);
                 NoxStream.TestTarget = far;
                 GenericSkill special = body.skillLocator.special;
                 special.Reset();
-                if ((bool)body.inputBank) body.inputBank.aimDirection = (far - body.corePosition).normalized;
+                if (body.inputBank) body.inputBank.aimDirection = (far - body.corePosition).normalized;
                 bool fired = special.ExecuteIfReady();
                 Log.Info(string.Format("Lorviro test: {0} nox far: fired {1}, target {2} ({3:F1} m from her), stock {4}",
                     hero.Id, fired, far, Vector3.Distance(body.footPosition, far), special.stock));
                 float shotAt = Time.time;
                 bool firstShot = false, secondShot = false;
                 while (Time.time - shotAt < 4f) {
-                    if ((bool)body.inputBank) body.inputBank.aimDirection = (far - body.corePosition).normalized;
+                    if (body.inputBank) body.inputBank.aimDirection = (far - body.corePosition).normalized;
                     // Each screenshot is taken once, at 1.6 s and 3.6 s into the 4 s window. Aim
                     // is set again every frame.
                     if (!firstShot && Time.time - shotAt > 1.6f) {
@@ -202,7 +202,7 @@ namespace DeadlockOfRain {
                 yield return new WaitForSeconds(2.5f);
                 KillTargets();
                 TeleportHelper.TeleportBody(body, home + Vector3.up * 0.5f, false);
-                if ((bool)motor) motor.velocity = Vector3.zero;
+                if (motor) motor.velocity = Vector3.zero;
                 yield return new WaitForSeconds(0.5f);
             }
 
@@ -216,9 +216,9 @@ namespace DeadlockOfRain {
         // The timed reload: a plain reload, one pressed in the zone, one pressed outside it,
         // and once per session the reload key and its rebinding.
         static IEnumerator ReloadTest(CharacterBody body, string[] why, HeroRow hero) {
-            HeroRuntime rt = (bool)body ? body.GetComponent<HeroRuntime>() : null;
+            HeroRuntime rt = body ? body.GetComponent<HeroRuntime>() : null;
             SkillRow gun = Survivors.GunRow(body);
-            if (!(bool)rt || gun == null || gun.ClipSize <= 0f) yield break;
+            if (!rt || gun == null || gun.ClipSize <= 0f) yield break;
             why[0] = "";
             ReloadRow reload = Sheet.Reload;
             int clip = (int)gun.ClipSize;

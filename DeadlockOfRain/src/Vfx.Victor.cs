@@ -294,7 +294,7 @@ public static partial class Vfx {
         var core = new GameObject("core"); core.transform.SetParent(root.transform, false); core.transform.localPosition = Vector3.up * 1.2f;
         // AuraStrikes receives the unclamped aura radius.
         core.AddComponent<AuraStrikes>().BaseRadius = radius;
-        ((Component)Light(root, victorBolt, radius*1.4f, 2.2f, Vector3.up * 1.5f)).gameObject.AddComponent<Flicker>();
+        Light(root, victorBolt, radius*1.4f, 2.2f, Vector3.up * 1.5f).gameObject.AddComponent<Flicker>();
         return root;
       }
       case "zap": {

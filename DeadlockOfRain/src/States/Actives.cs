@@ -147,7 +147,7 @@ namespace DeadlockOfRain.States
                 float dist = Vector3.Distance(from, point);
                 // With Range 30 and Interval 1, a 15 m hop takes 0.5 s and a 6 m hop is raised to
                 // 0.4 s; Max(1, Range) keeps the division finite.
-                float time = row.Interval > 0f ? Mathf.Clamp(dist / Mathf.Max(1f, row.Range) * row.Interval, 0.4f, row.Interval) : 0.4f;
+                float time = row.Interval > 0f ? Mathf.Clamp(dist / Mathf.Max(1f, row.Range) * row.Interval, MindTravel.MinTime, row.Interval) : MindTravel.MinTime;
                 LorviroTest.Report("project-mind", true, characterBody.baseNameToken);
                 outer.SetNextState(new MindTravel { RowOverride = row, From = from, To = point, Time = time });
             }

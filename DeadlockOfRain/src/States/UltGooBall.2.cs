@@ -185,7 +185,7 @@ namespace DeadlockOfRain.States
                 if (!body) continue;
                 if (row.Debuff != "none") Buffs.AddStacks(characterBody, body, row.Debuff, Mathf.Max(1, (int)row.BuffStacks));
                 if (!body.isChampion) Fx.KnockBack(characterBody, h.healthComponent,
-                    (Vector3)body.corePosition - at, row.Knockback * 0.5f);
+                    body.corePosition - at, row.Knockback * 0.5f);
             }
             LorviroTest.Report("gooball-slam", true, characterBody.baseNameToken);
         }
