@@ -99,7 +99,7 @@ namespace DeadlockOfRain
                     // The inner ring's last argument starts it 0.05 s after the outer one.
                     QuadAt(Ground(at, 0.08f), Glow("fx_ring", abSky),
                            0.8f, 4.5f, 0.3f, Vfx.Face.Ground, 0f, 0.05f, 0.3f, 0f, 0.05f);
-                    DustPuffs(at + Vector3.up * 0.2f, 8, SwordScale, 6, 1.2f, abDust, abDustDark, true, 0.6f);
+                    DustPuffs(at + Vector3.up * 0.2f, 8, 1.8f, 6, 1.2f, abDust, abDustDark, true, 0.6f);
                     Glint(at + Vector3.up * 1.2f, Hex("28A6EA"), 8, 0.3f, 5);
                     return null;
                 case "hit":

@@ -33,7 +33,7 @@ public static partial class Vfx
                 Emit(tip, new P{ Mat = Mat("mat_smoke", Hex("B79AD6", 0.4f)), Rate = 7, LifeMin = 0.5f, LifeMax = 0.9f, SpeedMin = 0.5f, SpeedMax = 1.5f,
                     SizeMin = 0.6f, SizeMax = 1f, A = Hex("B79AD6", 0.35f), B = Hex("3A0A6B", 0f), Radius = 0.5f, Size0 = 0.5f, Size1 = 1.3f, Max = 8 }, "smoke");
                 Emit(tip, new P{ Mat = Glow("fx_glow", babaLilac), Rate = 40, LifeMin = 0.25f, LifeMax = 0.55f, SpeedMin = 1f, SpeedMax = 4f, SizeMin = 0.08f, SizeMax = 0.18f,
-                    A = babaLilac, B = Hex("29054C", 1f), Radius = 0.4f, Max = MaxStains }, "motes");
+                    A = babaLilac, B = Hex("29054C", 1f), Radius = 0.4f, Max = 30 }, "motes");
                 // Rate 0 together with rateOverTime forced to 0 below means this emitter produces
                 // nothing on its own. It is handed to the rig as Sweep, so the rig decides when it
                 // emits. The shape radius has a floor of 0.5: radius 0.4 gives 0.32, which is

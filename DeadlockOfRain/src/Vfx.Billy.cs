@@ -73,7 +73,7 @@ public static partial class Vfx
                     SizeMin = 0.12f, SizeMax = 0.22f, A = Hex("E8D7EF"), B = Hex("7712FC", 0.6f),
                     Shape = Shape.Ring, Radius = radius * 0.8f, Orbit = 3f,
                     Gravity = 0.25f, Noise = 1f, TilesX = 8, TilesY = 8,
-                    SpinMin = -6, SpinMax = 6, Max = MaxStains,
+                    SpinMin = -6, SpinMax = 6, Max = 30,
                 }, "feathers");
                 Light(air, babaMagenta, radius, 1.4f);
                 return go;
@@ -158,14 +158,14 @@ public static partial class Vfx
                 QuadAt(at, Glow("fx_muzzle", Hex("FFC072")), 0.5f, 1.4f, 0.09f, Face.Camera,
                     slowAt: 0.25f, yaw: UnityEngine.Random.Range(0f, 360f));
                 QuadAt(at, Glow("fx_glow", Hex("FF9823", 0.8f)), 0.4f, 0.9f, 0.1f, Face.Camera);
-                Burst(at, "mat_spark", billyPink, 4, 0.12f, 6f, HitGap, 0.2f, additive: false);
+                Burst(at, "mat_spark", billyPink, 4, 0.12f, 6f, 0.05f, 0.2f, additive: false);
 
                 // A puff of smoke after the flash.
                 Burst(at, "mat_smoke", new(0.6f, 0.58f, 0.56f, 0.35f), 1, 0.4f, 0.6f, 0.4f, 0.2f);
                 return null;
 
             case "hit":
-                Burst(at, "mat_spark", billyGrit, 4, 0.3f, 4f, HitGap, 0.2f, false, false, 1.5f);
+                Burst(at, "mat_spark", billyGrit, 4, 0.3f, 4f, 0.05f, 0.2f, false, false, 1.5f);
                 Burst(at, "mat_smoke", billyDust, 1, 0.5f, 0.4f, 0.35f, 0.2f, false);
                 return null;
         }
@@ -289,7 +289,7 @@ public static partial class Vfx
                 rider.transform.SetParent(at0.transform, false);
                 rider.transform.localPosition = Vector3.up;
                 Trail(rider, billyPink, 0.35f, 0.25f);
-                Particles(at0, "mat_spark", billyGrit, 60, 0, 0.4f, 2f, MuzzleGap, 0.5f,
+                Particles(at0, "mat_spark", billyGrit, 60, 0, 0.4f, 2f, 0.07f, 0.5f,
                     stretch: true, gravity: 1f);
                 return at0;
             }
@@ -326,7 +326,7 @@ public static partial class Vfx
             Face.Ground, growth: 0.04f, slowAt: 0.3f, yaw: UnityEngine.Random.Range(0f, 360f));
         if (big)
             QuadAt(Ground(at, 0.08f), Glow("fx_ring_spiral", new Color(billyViolet.r, billyViolet.g, billyViolet.b, 0.7f)),
-                radius * 0.9f, radius * 1.2f, 1.2f, Face.Ground, spin: 40f, growth: HitGap, slowAt: 0.3f);
+                radius * 0.9f, radius * 1.2f, 1.2f, Face.Ground, spin: 40f, growth: 0.05f, slowAt: 0.3f);
 
         // The spikes, high enough that they read.
         LightSpikes(at, radius, big ? (Rich ? 8 : 4) : (Rich ? 5 : 3));
@@ -335,7 +335,7 @@ public static partial class Vfx
         Burst(at, "mat_smoke", billyDust, (int)(22 * k), 1.4f, radius * 1.1f, 2f * k, 1f, true);
         Burst(at, "mat_smoke", billyDust, (int)(8 * k), 1.2f, 3f, 1.6f * k, 0.8f, false, true);
         Burst(at, "mat_spark", billyGrit, (int)(26 * k), 0.9f, 14f, 0.1f, 0.5f, false, true, 2.5f);
-        Burst(at, "mat_spark", billyPink, (int)(14 * k), 0.4f, 10f, MuzzleGap, 0.4f, false, true);
+        Burst(at, "mat_spark", billyPink, (int)(14 * k), 0.4f, 10f, 0.07f, 0.4f, false, true);
         Scorch(at, 1.4f * k, 4f);
         Cracks(at, radius * 0.55f, big ? 10 : 7);
         Spikes(at, 1.6f * k, big ? 9 : 6, 1.1f * k);
@@ -408,7 +408,7 @@ public static partial class Vfx
                     A = Hex("D1D6DD", 0.6f), B = Hex("89919D", 0.2f),
                     Radius = 0.5f, Size0 = 0.5f, Size1 = 1.4f, Max = 12,
                 }, "dust");
-                Particles(go, "mat_spark", billyGrit, 36, 0, 0.45f, 4f, MuzzleGap, 0.5f, true, false, true, false, 2f);
+                Particles(go, "mat_spark", billyGrit, 36, 0, 0.45f, 4f, 0.07f, 0.5f, true, false, true, false, 2f);
                 return go;
             }
 
@@ -425,8 +425,8 @@ public static partial class Vfx
                     Face.Ground, growth: 0.04f, slowAt: 0.3f, yaw: UnityEngine.Random.Range(0f, 360f));
 
                 Burst(at, "mat_smoke", billyDust, 26, 1.5f, radius * 1.1f, 2.2f, 1.2f, true);
-                Burst(at, "mat_spark", billyGrit, MaxStains, 1f, 15f, 0.1f, 0.6f, false, true, 2.5f);
-                Burst(at + Vector3.up, "mat_spark", billyPink, 16, 0.4f, 12f, MuzzleGap, 0.3f);
+                Burst(at, "mat_spark", billyGrit, 30, 1f, 15f, 0.1f, 0.6f, false, true, 2.5f);
+                Burst(at + Vector3.up, "mat_spark", billyPink, 16, 0.4f, 12f, 0.07f, 0.3f);
                 Cracks(at, radius, 10);
                 Rocks(at, 12, radius * 0.7f, 0.26f);
                 Shake(at, radius * 3f, 2f, 0.4f);
@@ -455,7 +455,7 @@ public static partial class Vfx
         // The root outlives the stop by 0.3 seconds. For seconds = 2 the stop comes at 2 and the
         // root lasts 2.3. For 0 or less the stop comes at 0.3 and the root lasts 0.8.
         var at0 = Root(at, Mathf.Max(0.5f, seconds) + 0.3f, follow);
-        Particles(at0, "mat_spark", billyGrit, 30, 0, 0.8f, 0.5f, MuzzleGap, 0.6f, stretch: true, gravity: 2f);
+        Particles(at0, "mat_spark", billyGrit, 30, 0, 0.8f, 0.5f, 0.07f, 0.6f, stretch: true, gravity: 2f);
         Particles(at0, "mat_smoke", billyDust, 5, 0, 0.9f, 0.3f, 0.6f, 0.5f, stretch: true, gravity: 0.3f);
         Quad(at0, Glow("fx_glow", billyMagenta), 1.6f, 1.6f, 1f, Face.Camera, followAlpha: true);
 
@@ -485,7 +485,7 @@ public static partial class Vfx
             }
 
             case "hit":
-                Burst(at, "mat_spark", billyGrit, 12, 0.45f, 8f, MuzzleGap, 0.2f, gravity: 2f);
+                Burst(at, "mat_spark", billyGrit, 12, 0.45f, 8f, 0.07f, 0.2f, gravity: 2f);
                 Burst(at, "mat_glow", billyPink, 2, 0.15f, 0f, 1.2f, 0.2f);
                 Rocks(at, 3, 0.5f, 0.1f);
                 return null;
@@ -526,8 +526,8 @@ public static partial class Vfx
         // The explicit transform wins, then the character's muzzle, then its core.
         fx.From = from ? from : muzzle ? muzzle : owner.coreTransform;
         fx.Owner = owner;
-        // The throw never takes less than HitGap, even when zero or a negative value is passed.
-        fx.Throw = Mathf.Max(HitGap, throwTime);
+        // The throw never takes less than 0.05, even when zero or a negative value is passed.
+        fx.Throw = Mathf.Max(0.05f, throwTime);
         // The list is copied, so later changes to the caller's list do not reach the chains.
         fx.Victims = new(victims);
         fx.Template = ChainTemplate(out fx.LinkLength, out fx.LinkAxis);
@@ -543,7 +543,7 @@ public static partial class Vfx
             }
         // The origin may already be gone, so its flash is skipped then.
         if (fx.From)
-            Burst(fx.From.position, "mat_glow", billyPink, 2, 0.25f, 0f, SwordScale, 0.2f);
+            Burst(fx.From.position, "mat_glow", billyPink, 2, 0.25f, 0f, 1.8f, 0.2f);
 
         return root;
     }

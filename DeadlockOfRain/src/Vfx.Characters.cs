@@ -124,7 +124,7 @@ namespace DeadlockOfRain
                     // 2.6 size is replaced by a tall 0.65 x 2.6 blade shape.
                     if (swordHalo != null) swordHalo.transform.localScale = new Vector3(0.65f, 2.6f, 1f);
                     swordHolder.AddComponent<PaigeDrift>().Velocity = Vector3.up * 1.2f;
-                    var swordGlow = Light(ghost, paigeGhost, radius * SwordScale, 0.5f, Vector3.up)
+                    var swordGlow = Light(ghost, paigeGhost, radius * 1.8f, 0.5f, Vector3.up)
                         .gameObject.AddComponent<GrowLight>();
                     // The glow ramps over the same life the sword uses to rise and slam, so it
                     // peaks as the sword lands.
@@ -420,7 +420,7 @@ namespace DeadlockOfRain
                     if (!Every("pocket_hit", 0.06f)) return null;
                     QuadAt(at, Glow("fx_star", Hex("FFFDE5")), 0.25f, 0.8f, 0.1f, Face.Camera,
                         0f, 0f, 0.3f, UnityEngine.Random.Range(0f, 360f));
-                    Burst(at, "mat_spark", Hex("FFB23E"), count: 5, life: 0.25f, speed: 4f, size: HitGap, spread: 0.2f);
+                    Burst(at, "mat_spark", Hex("FFB23E"), count: 5, life: 0.25f, speed: 4f, size: 0.05f, spread: 0.2f);
                     return null;
             }
             return null;

@@ -51,7 +51,7 @@ namespace DeadlockOfRain
                     // the gap is covered in links of a set size
                     UnityEngine.Vector3 d = end - a;
                     float L = d.magnitude;
-                    if (L < HitGap) continue;
+                    if (L < 0.05f) continue;
                     float size = BigLink, s = size / LinkLength;
                     // One link per BigLink of length, rounded up and capped at MaxLinks. 3 m with
                     // 0.5 m links gives 6.
@@ -125,9 +125,9 @@ namespace DeadlockOfRain
             {
                 age += UnityEngine.Time.deltaTime;
                 float f = UnityEngine.Mathf.Clamp01(age / Over);
-                // Full size for the first 60% of Over, then a linear shrink to HitGap times its
+                // Full size for the first 60% of Over, then a linear shrink to 0.05 times its
                 // size. With Over 2 it shrinks from 1.2 s to 2 s.
-                transform.localScale = size * (f < 0.6f ? 1f : UnityEngine.Mathf.Lerp(1f, HitGap, (f - 0.6f) / 0.4f));
+                transform.localScale = size * (f < 0.6f ? 1f : UnityEngine.Mathf.Lerp(1f, 0.05f, (f - 0.6f) / 0.4f));
             }
         }
 
@@ -178,10 +178,10 @@ namespace DeadlockOfRain
             {
                 if (!Loop && Life > 0f && age - Delay > Life) return; // already over
                 // Freezes the current size and restarts at Delay with no fade-in or hold. Alpha
-                // then falls linearly from 1 to 0 over `over` seconds, at least HitGap.
+                // then falls linearly from 1 to 0 over `over` seconds, at least 0.05.
                 Size0 = Size1 = transform.localScale.x;
                 Loop = false;
-                Life = UnityEngine.Mathf.Max(HitGap, over);
+                Life = UnityEngine.Mathf.Max(0.05f, over);
                 age = Delay;
                 FadeIn = Hold = 0f;
             }
@@ -374,12 +374,12 @@ namespace DeadlockOfRain
             private void Update()
             {
                 // Rattle overwrites rotation and position every frame, up to 12° per axis and
-                // within HitGap of the origin. DegPerSec is ignored then.
+                // within 0.05 of the origin. DegPerSec is ignored then.
                 if (Rattle)
                 {
                     transform.localRotation = UnityEngine.Quaternion.Euler(
                         UnityEngine.Random.Range(-12f, 12f), UnityEngine.Random.Range(-12f, 12f), UnityEngine.Random.Range(-12f, 12f));
-                    transform.localPosition = UnityEngine.Random.insideUnitSphere * HitGap;
+                    transform.localPosition = UnityEngine.Random.insideUnitSphere * 0.05f;
                     return;
                 }
                 transform.Rotate(axis, DegPerSec * UnityEngine.Time.deltaTime, UnityEngine.Space.Self);

@@ -93,7 +93,7 @@ namespace DeadlockOfRain
                             Vector3 fork = Vector3.Lerp(from, end, UnityEngine.Random.Range(0.4f, 0.7f));
                             // Sideways in the ground plane, up to 0.3 × radius either way.
                             Vector3 side = Vector3.Cross(Vector3.up, end - from).normalized * radius * UnityEngine.Random.Range(-0.3f, 0.3f);
-                            Bolt(fork, fork + side + (end - from) * 0.25f, victorBolt, MuzzleGap, 0.2f, 12, 0.25f, true, true);
+                            Bolt(fork, fork + side + (end - from) * 0.25f, victorBolt, 0.07f, 0.2f, 12, 0.25f, true, true);
                         }
                     }
                     Ring(ground, victorBolt, 0.8f, radius, 0.35f, strong ? 0.45f : 0.25f, false);
@@ -129,7 +129,7 @@ namespace DeadlockOfRain
                 // of the height. They line up with the strong and weak beats of AuraStrikes. At
                 // 0.055 s off a peak a bump is down to about 0.37 of its height.
                 float beat = Mathf.Exp(-Mathf.Pow((phase - 0.1f) * 18f, 2f)) + 0.6f * Mathf.Exp(-Mathf.Pow((phase - 0.32f) * 18f, 2f));
-                transform.localScale = size * (1f + HitGap * beat);
+                transform.localScale = size * (1f + 0.05f * beat);
             }
         }
 
@@ -575,7 +575,7 @@ namespace DeadlockOfRain
                 if (age < 0.12f) height = Mathf.Lerp(-Size * 1.6f, Size * 0.18f, age / 0.12f);
                 else if (age < 0.25f) height = Mathf.Lerp(Size * 0.18f, 0f, (age - 0.12f) / 0.13f);
                 else if (age < 0.7f) height = 0f;
-                else height = Mathf.Lerp(0f, -Size * SwordScale, (age - 0.7f) / 0.75f);
+                else height = Mathf.Lerp(0f, -Size * 1.8f, (age - 0.7f) / 0.75f);
                 transform.localPosition = Vector3.up * height;
                 // Stretched tall as it leaves the ground, a little squashed as it settles, then its own shape.
                 float squash = age < 0.12f ? 1.2f : age < 0.25f ? 1f - 0.1f * Mathf.Sin((age - 0.12f) / 0.13f * Mathf.PI) : 1f;
@@ -638,7 +638,7 @@ namespace DeadlockOfRain
                 if (!Target || age < After) return;
                 // The floor on the duration keeps a zero Over from dividing by zero. Height is
                 // left alone; only x and z shrink.
-                float k = Mathf.Clamp01(1f - ((age - After) / Mathf.Max(HitGap, Over)));
+                float k = Mathf.Clamp01(1f - ((age - After) / Mathf.Max(0.05f, Over)));
                 // Sideways into it, like a drain does, it isn't going straight down.
                 Target.localScale = new Vector3(scale.x * k, scale.y, scale.z * k);
                 // Once at zero it stays there, and the Bubblers on this same object are switched
@@ -773,7 +773,7 @@ namespace DeadlockOfRain
                 transform.position += velocity * dt;
                 // Shrinks to nothing over the 0.6 s after release, then is destroyed.
                 float k = Mathf.Clamp01(1f - ((age - hang) / 0.6f));
-                transform.localScale = new Vector3(k, k * SwordScale, k);
+                transform.localScale = new Vector3(k, k * 1.8f, k);
                 if (k <= 0f) Destroy(gameObject);
             }
         }
@@ -797,8 +797,8 @@ namespace DeadlockOfRain
                 next = Time.time + (UnityEngine.Random.Range(0.5f, 1.5f) / Mathf.Max(0.1f, Rate));
                 Vector2 off = UnityEngine.Random.insideUnitCircle * Radius;
                 // Unparented, so bubbles stay put in the world.
-                var bubble = new GameObject("bubble") { transform = { position = transform.position + new Vector3(off.x, HitGap, off.y) } };
-                GooBall(bubble.transform, UnityEngine.Random.Range(0.3f, 0.7f), false, HitGap);
+                var bubble = new GameObject("bubble") { transform = { position = transform.position + new Vector3(off.x, 0.05f, off.y) } };
+                GooBall(bubble.transform, UnityEngine.Random.Range(0.3f, 0.7f), false, 0.05f);
                 bubble.AddComponent<Bubble>();
             }
         }

@@ -42,7 +42,7 @@ public static partial class Vfx
             case "end":
                 QuadAt(Ground(at), Glow("fx_ring", hazeAmber), 0.8f, 9f, 0.45f, Face.Ground, 0f, 0.05f, 0.25f);
                 QuadAt(at + Vector3.up, Glow("fx_flare", hazeHot), 0.8f, 3.5f, 0.2f, Face.Camera, 0f, 0f, 0.2f);
-                InkPuff(at + Vector3.up * 0.8f, 5, SwordScale, 3f, 0.8f);
+                InkPuff(at + Vector3.up * 0.8f, 5, 1.8f, 3f, 0.8f);
                 Glint(at + Vector3.up, hazeAmber, 10f, 0.3f, 4f);
                 return null;
 
@@ -205,7 +205,7 @@ public static partial class Vfx
         if (Every("infernus_scorch", 0.2f))
         {
             // The soot outlasts the burn by a second, so it lingers after the glow fades.
-            Quad(root, Soft("fx_puff", Hex("160806", 0.75f)), radius * SwordScale, radius * 2.6f, life + 1f, Face.Ground, 0f, 0.05f, 0.7f, default(Vector3), Random.Range(0f, 360f), 0f, false);
+            Quad(root, Soft("fx_puff", Hex("160806", 0.75f)), radius * 1.8f, radius * 2.6f, life + 1f, Face.Ground, 0f, 0.05f, 0.7f, default(Vector3), Random.Range(0f, 360f), 0f, false);
             Quad(root, Glow("fx_glow_soft", Hex("EA6A15", 0.7f)), radius * 2.2f, radius * 2.6f, life + 0.4f, Face.Ground, 12f, 0.1f, 0.75f, Vector3.up * 0.05f, 0f, 0f, false);
         }
         // The ember rate grows with the radius. Radius 6 gives 12 per second at full quality.

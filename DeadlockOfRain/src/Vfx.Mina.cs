@@ -257,7 +257,7 @@ namespace DeadlockOfRain {
           Burst(at, "mat_glow", minaBlood, 4, 0.35f, 0, 3, 0.2f);
           Shake(at, 25, 3, 0.4f);
           GameObject burstHeld = Root(at, 1.4f);
-          Swarm(burstHeld, MaxStains, at, null, 0.8f, circle: true).Burst(12, 1.1f);
+          Swarm(burstHeld, 30, at, null, 0.8f, circle: true).Burst(12, 1.1f);
           return burstHeld;
         // the bank, held
         case "loop":

@@ -40,7 +40,7 @@ namespace DeadlockOfRain {
                     var root = Root(at, 0f, follow);
                     Emit(root, new P {
                         Mat = Mat("mat_spark", sandEdge), Rate = 60f, Max = 26, LifeMin = 0.3f, LifeMax = 0.36f,
-                        SizeMin = MuzzleGap, SizeMax = 0.11f, A = Hex("FFE1C5", 1f), B = sandEdge,
+                        SizeMin = 0.07f, SizeMax = 0.11f, A = Hex("FFE1C5", 1f), B = sandEdge,
                         Radius = 2.2f, Radial = -6.2f, Stretch = 2f, World = false
                     }, "grains");
                     Quad(root, Glow("fx_ring_spiral", Hex("E28420", 1f)), 1.7f, 1.7f, 1f, Face.Camera,
@@ -117,7 +117,7 @@ namespace DeadlockOfRain {
                     var stream = new GameObject("trail");
                     stream.transform.SetParent(root.transform, false);
                     Emit(stream, new P {
-                        Mat = Soft("fx_cloud", Color.white), Max = MaxStains, Rate = 6f, LifeMin = 1f, LifeMax = 1.4f,
+                        Mat = Soft("fx_cloud", Color.white), Max = 30, Rate = 6f, LifeMin = 1f, LifeMax = 1.4f,
                         SpeedMin = 0.1f, SpeedMax = 0.4f, SizeMin = 1.6f, SizeMax = 2.2f,
                         A = new Color(moSandMid.r, moSandMid.g, moSandMid.b, 0.5f), B = moSandEnd,
                         Shape = Shape.Box, Box = new Vector3(radius, 0.4f, 0.4f), Size0 = 0.6f, Size1 = 1.4f,
@@ -232,7 +232,7 @@ namespace DeadlockOfRain {
                         20f, 0.03f, 0.3f, 0f, 0f);
                     QuadAt(at + Vector3.up, Glow("fx_star", new Color(1f, 0.52f, 0.24f, 0.8f)), core * 0.4f, core * 1.3f,
                         0.2f, Face.Camera, 0f, 0f, 0.2f, 0f, 0f);
-                    MoDebris(at + Vector3.up * 0.3f, MaxStains, 15f, radius * 0.25f, 50f);
+                    MoDebris(at + Vector3.up * 0.3f, 30, 15f, radius * 0.25f, 50f);
                     Puff(at + Vector3.up * 0.3f, new P {
                         Mat = Mat("mat_spark", hotCrack), Count = 20, Max = 22, LifeMin = 0.3f, LifeMax = 0.7f,
                         SpeedMin = 5f, SpeedMax = 14f, SizeMin = 0.06f, SizeMax = 0.12f, A = Hex("FFC98A", 1f),

@@ -322,8 +322,8 @@ namespace DeadlockOfRain
                     return;
                 }
                 // next starts at 0, so bolts fire on the first frame. After that, Count bolts go
-                // out every HitGap to 0.12 s, each between half and full Radius long.
-                next = Time.time + Random.Range(Vfx.HitGap, 0.12f);
+                // out every 0.05 to 0.12 s, each between half and full Radius long.
+                next = Time.time + Random.Range(0.05f, 0.12f);
                 for (int i = 0; i < Count; i++)
                 {
                     Vector3 end = transform.position + Random.onUnitSphere * Radius * Random.Range(0.5f, 1f);
@@ -460,9 +460,9 @@ namespace DeadlockOfRain
                 if (Time.time >= next)
                 {
                     next = Time.time + Random.Range(0.15f, 0.6f);
-                    until = Time.time + Random.Range(Vfx.HitGap, 0.12f);
+                    until = Time.time + Random.Range(0.05f, 0.12f);
                 }
-                // Between flashes the light rests at 0.2. While Vfx.HitGap stays below 0.15, each
+                // Between flashes the light rests at 0.2. As 0.05 and 0.12 are below 0.15, each
                 // flash ends before the next one is scheduled.
                 l.intensity = Time.time < until ? Random.Range(1.2f, 2.5f) : 0.2f;
             }
@@ -609,7 +609,7 @@ namespace DeadlockOfRain
                     seed[i] = Random.Range(0f, 100f);
                 }
                 AnimationCurve strandCurve = new AnimationCurve(new Keyframe(0f, 0.35f), new Keyframe(0.5f, 1f), new Keyframe(0.85f, 0.9f), new Keyframe(1f, 0.25f));
-                AnimationCurve clawCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, Vfx.HitGap));
+                AnimationCurve clawCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0.05f));
                 Material dark = Vfx.Soft("fx_beam", Vfx.Hex("3A0A6B", 0.95f), null);
                 Material bright = Vfx.Soft("fx_beam", Vfx.Hex("5B1499", 0.9f), null);
                 strands = new LineRenderer[Count];

@@ -318,7 +318,7 @@ public static partial class Vfx
             case "hit":
                 PaigeLetterBurst(at, paigePale, 6, 0.55f, 3f, 0.22f);
                 Burst(at, "mat_glow", paigeGhost, 1, 0.15f, 0, 1f, 0.2f);
-                Burst(at, "mat_spark", paigeGhost, 6, 0.25f, 5f, HitGap, 0.2f);
+                Burst(at, "mat_spark", paigeGhost, 6, 0.25f, 5f, 0.05f, 0.2f);
                 Flash(at, paigeGhost, 3f, 0.1f, 2f);
                 // Hits and impacts are one-shot and clean themselves up, so there is nothing to
                 // return.
@@ -370,7 +370,7 @@ public static partial class Vfx
                 // The lane quad is centred halfway out and stretched to the full reach, so it
                 // spans from the caster to the ring. With the default life of 20: centre at 10,
                 // length 20, ring at 20.
-                lane.transform.localPosition = new Vector3(0, MuzzleGap, laneLength * 0.5f);
+                lane.transform.localPosition = new Vector3(0, 0.07f, laneLength * 0.5f);
                 var laneQ = PaigeQuad(lane, "paige_streak_tex", new Color(paigePale.r, paigePale.g, paigePale.b, 0.45f),
                     1f, false);
                 // After the quad is laid flat, its local Y runs along the lane, so Y carries the
@@ -469,7 +469,7 @@ public static partial class Vfx
             }
             case "hit":
                 Burst(at, "mat_glow", paigeGhost, 1, 0.2f, 0, 1.4f, 0.2f);
-                Burst(at, "mat_spark", paigePale, 10, 0.35f, 6f, HitGap, 0.2f);
+                Burst(at, "mat_spark", paigePale, 10, 0.35f, 6f, 0.05f, 0.2f);
                 PaigeLetterBurst(at, paigePale, 5, 0.6f, 2.5f, 0.22f);
                 return null;
             case "end":

@@ -28,12 +28,12 @@ namespace DeadlockOfRain
                     : hit.normal;
                 // The lift along the surface normal is applied even when the reported normal was
                 // replaced by down.
-                return hit.point + hit.normal * HitGap - centre;
+                return hit.point + hit.normal * 0.05f - centre;
             }
 
             // With no ground hit, the point stays at centre height and the normal is straight up.
             normal = Vector3.up;
-            return new Vector3(at.x, centre.y + HitGap, at.z) - centre;
+            return new Vector3(at.x, centre.y + 0.05f, at.z) - centre;
         }
 
         private static void Piece(Vector3 pos, Vector3 scale, Transform parent, float size, float ooze = 0.04f,
@@ -477,7 +477,7 @@ namespace DeadlockOfRain
                 Vfx.Emit(spin, new P
                 {
                     Mat = Vfx.Mat("mat_spark", sandEdge), Rate = 22f, LifeMin = 0.4f, LifeMax = 0.5f,
-                    SpeedMin = 0.2f, SpeedMax = 0.4f, SizeMin = MuzzleGap, SizeMax = 0.1f,
+                    SpeedMin = 0.2f, SpeedMax = 0.4f, SizeMin = 0.07f, SizeMax = 0.1f,
                     A = Hex("FFBF9A", 1f), B = Hex("EC9749", 1f), Shape = Vfx.Shape.Ring, Radius = radius * 1.2f,
                     World = false, Max = 12,
                 }, "grit");

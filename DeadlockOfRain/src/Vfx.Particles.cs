@@ -156,7 +156,7 @@ public static partial class Vfx
             // The star is added only for bursts of at least 3 when Rich is on.
             if (count >= 3 && Rich)
             {
-                QuadAt(at, M("fx_star", new Color(c.r, c.g, c.b, Mathf.Min(c.a, 0.7f))), w * 0.3f, w * 0.9f, Mathf.Max(0.08f, life * 0.7f), Face.Camera, 0, HitGap, 0.3f, Random.Range(0, 360f));
+                QuadAt(at, M("fx_star", new Color(c.r, c.g, c.b, Mathf.Min(c.a, 0.7f))), w * 0.3f, w * 0.9f, Mathf.Max(0.08f, life * 0.7f), Face.Camera, 0, 0.05f, 0.3f, Random.Range(0, 360f));
             }
             return;
         }
@@ -174,7 +174,7 @@ public static partial class Vfx
                 SpeedMin = speed * 0.4f, SpeedMax = speed, SizeMin = size * 0.7f, SizeMax = size * 1.1f,
                 A = new Color(c.r, c.g, c.b, ca), B = new Color(c.r * 0.85f, c.g * 0.85f, c.b * 0.85f, ca * 0.35f),
                 FadeIn = 0.08f, FadeOutFrom = 0.4f, Size0 = 0.5f, Size1 = 1.45f,
-                Shape = flat ? Shape.Ring : upward ? Shape.Up : Shape.Disc, Angle = 60f, Radius = Mathf.Max(HitGap, shapeRadius), Drag = 1.8f,
+                Shape = flat ? Shape.Ring : upward ? Shape.Up : Shape.Disc, Angle = 60f, Radius = Mathf.Max(0.05f, shapeRadius), Drag = 1.8f,
                 SpinMin = -0.5f, SpinMax = 0.5f, Max = n + 2,
             }, null);
             return;
@@ -269,7 +269,7 @@ public static partial class Vfx
         Material m = Glow(width >= 0.8f ? "fx_ring_thick" : "fx_ring", c);
         if (vertical)
         {
-            QuadAt(at, m, from * 2f, to * 2f, life, Face.Camera, 0, HitGap, 0.3f, 0);
+            QuadAt(at, m, from * 2f, to * 2f, life, Face.Camera, 0, 0.05f, 0.3f, 0);
             return;
         }
         Vector3 hi = at + Vector3.up * 0.5f;
@@ -278,10 +278,10 @@ public static partial class Vfx
         // life.
         if (Physics.Raycast(hi, Vector3.down, 1.7f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
         {
-            QuadAt(at, m, from * 2f, to * 2f, life, Face.Ground, 0, HitGap, 0.3f, 0);
+            QuadAt(at, m, from * 2f, to * 2f, life, Face.Ground, 0, 0.05f, 0.3f, 0);
             return;
         }
-        Quad(Root(at, life + 0.1f), m, from * 2f, to * 2f, life, Face.Ground, 0, HitGap, 0.3f);
+        Quad(Root(at, life + 0.1f), m, from * 2f, to * 2f, life, Face.Ground, 0, 0.05f, 0.3f);
     }
 
     // A forking arc between two points, animated by BoltFx.
@@ -543,7 +543,7 @@ public static partial class Vfx
             {
                 Mat = Raw("abrams_paper_tex"), Rate = 16f, LifeMin = 1.1f, LifeMax = 1.7f, SpeedMin = 0.1f, SpeedMax = 0.4f,
                 SizeMin = 0.55f, SizeMax = 0.8f, A = Hex("C0D7FF"), B = Hex("7F9BFF"), FadeIn = 0.1f, FadeOutFrom = 0.7f, Shape = Shape.Ring, Radius = 1.5f,
-                Velocity = Vector3.up * 1.1f, Orbit = 3.2f, Noise = 0.4f, SpinMin = -3, SpinMax = 3, TilesX = 4, TilesY = 4, Animate = true, World = false, Max = MaxStains,
+                Velocity = Vector3.up * 1.1f, Orbit = 3.2f, Noise = 0.4f, SpinMin = -3, SpinMax = 3, TilesX = 4, TilesY = 4, Animate = true, World = false, Max = 30,
             }, "pages");
             Quad(feet, Glow("fx_ring_soft", Hex("105CD0", 0.6f)), reach * 2f, reach * 2f, 1f, Face.Ground, 12, 0.08f, 0.3f, Vector3.up * 0.1f, 0, 0, true);
             Light(feet, abBlue, 7, 1.6f, Vector3.up * 1.2f);
@@ -558,8 +558,8 @@ public static partial class Vfx
         // 18 and the thin ring from 0.6 to 12.6.
         float rr = Mathf.Clamp(radius, 4f, 9f);
         Vector3 hc = Ground(at, 0.08f);
-        QuadAt(hc, Glow("fx_ring_thick", Hex("105CD0")), 1f, rr * 2f, 0.6f, Face.Ground, 0, HitGap, 0.3f, 0);
-        QuadAt(hc, Glow("fx_ring", Hex("208CBF")), 0.6f, rr * 1.4f, 0.45f, Face.Ground, 0, HitGap, 0.3f, 0, 0.08f);
+        QuadAt(hc, Glow("fx_ring_thick", Hex("105CD0")), 1f, rr * 2f, 0.6f, Face.Ground, 0, 0.05f, 0.3f, 0);
+        QuadAt(hc, Glow("fx_ring", Hex("208CBF")), 0.6f, rr * 1.4f, 0.45f, Face.Ground, 0, 0.05f, 0.3f, 0, 0.08f);
         QuadAt(at + Vector3.up * 1.2f, Glow("fx_flare", Hex("1F5DE2")), 0.8f, 3.2f, 0.25f, Face.Camera, 0, 0, 0.2f, 0);
         Puff(at + Vector3.up * 2.6f, new P
         {
@@ -571,7 +571,7 @@ public static partial class Vfx
         {
             Mat = Glow("fx_glow", Hex("1F5DE2")), Count = 28, LifeMin = 0.8f, LifeMax = 1.6f, SpeedMin = 0.2f, SpeedMax = 1.2f,
             SizeMin = 0.06f, SizeMax = 0.14f, A = Hex("1F5DE2"), B = Hex("1443C7"), Shape = Shape.Disc, Radius = 1.4f,
-            Velocity = Vector3.up * 1.8f, Noise = 0.7f, Max = MaxStains,
+            Velocity = Vector3.up * 1.8f, Noise = 0.7f, Max = 30,
         }, null);
         Puff(at + Vector3.up * 1.2f, new P
         {

@@ -72,7 +72,7 @@ public static partial class Vfx
                     Beam(at + dir + Vector3.up * 0.2f, at + dir * 1.6f + Vector3.up * Random.Range(5f, 8f), Glow("fx_beam", ratAmber), ray, 0.26f, Random.Range(0.4f, 0.6f));
                 }
                 DustPuffs(at + Vector3.up * 0.3f, 16, 2.6f, radius * 0.9f, 1.6f, ratDust, ratDustDark, true, 1.5f);
-                RatSparks(at + Vector3.up * 0.3f, N(MaxStains), 16f, 1f, 60f);
+                RatSparks(at + Vector3.up * 0.3f, N(30), 16f, 1f, 60f);
                 Cracks(at, radius * 0.45f, 9);
                 Flash(at + Vector3.up * 2f, ratAmber, radius * 2f, 0.5f, 6f);
                 Shake(at, radius * 3f, 3f, 0.6f);
@@ -266,7 +266,7 @@ public static partial class Vfx
                 Bolt(at, to.Value, sevenZap, 0.7f, 0.12f, 8, 0.9f, true);
                 if (Every("seven_ball_hit", HitGap))
                 {
-                    QuadAt(to.Value, Glow("fx_flare", sevenGold), 0.5f, SwordScale, 0.14f, Face.Camera, fadeIn: 0.25f);
+                    QuadAt(to.Value, Glow("fx_flare", sevenGold), 0.5f, 1.8f, 0.14f, Face.Camera, fadeIn: 0.25f);
                     Puff(to.Value, new P { Mat = Mat("mat_spark", sevenAmber), Count = 7, LifeMin = 0.25f, LifeMax = 0.5f, SpeedMin = 3f, SpeedMax = 8f, SizeMin = 0.05f, SizeMax = 0.08f, A = Hex("F38116"), B = Hex("E96915"), Stretch = 3f, Gravity = 1f, Max = 8 });
                 }
                 // nextBallImpact is shared with SevenFlight's hits, so impacts from both effects
@@ -314,7 +314,7 @@ public static partial class Vfx
                 var crackle = root.AddComponent<Crackle>();
                 crackle.Color = sevenAmber;
                 crackle.Recolor = true;
-                crackle.Radius = SwordScale;
+                crackle.Radius = 1.8f;
                 crackle.Count = 3;
                 // The light's range follows the area radius, so a larger shell lights a larger
                 // area.

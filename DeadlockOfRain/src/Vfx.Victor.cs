@@ -33,8 +33,8 @@ public static partial class Vfx {
         var gd = Ground(at, 0.08f);
         QuadAt(gd, Glow("fx_ring", Hex("FFC061", 1f)), 1f, radius*2, 0.4f, Face.Ground, 0f, 0.05f, 0.3f, 0f, 0f);
         QuadAt(gd, Glow("fx_ring_burst", Hex("F97C39", 1f)), 0.8f, radius*1.3f, 0.3f, Face.Ground, 0f, 0.05f, 0.3f, 0f, 0f);
-        QuadAt(at + Vector3.up, Glow("fx_glow", Hex("FFD58A", 1f)), radius*0.5f, radius*SwordScale, 0.3f, Face.Camera, 0f, 0f, 0.2f, 0f, 0f);
-        Puff(at, new P { Mat = Mat("mat_spark", sevenAmber), Count = MaxStains, LifeMin = 0.3f, LifeMax = 0.75f, SpeedMin = 5, SpeedMax = 17, SizeMin = 0.08f, SizeMax = 0.14f, A = Hex("FFB77F", 1f), B = Hex("F97C39", 1f), Shape = Shape.Up, Angle = 65, Stretch = 3.5f, Gravity = 1.6f, Max = 32 });
+        QuadAt(at + Vector3.up, Glow("fx_glow", Hex("FFD58A", 1f)), radius*0.5f, radius*1.8f, 0.3f, Face.Camera, 0f, 0f, 0.2f, 0f, 0f);
+        Puff(at, new P { Mat = Mat("mat_spark", sevenAmber), Count = 30, LifeMin = 0.3f, LifeMax = 0.75f, SpeedMin = 5, SpeedMax = 17, SizeMin = 0.08f, SizeMax = 0.14f, A = Hex("FFB77F", 1f), B = Hex("F97C39", 1f), Shape = Shape.Up, Angle = 65, Stretch = 3.5f, Gravity = 1.6f, Max = 32 });
         Arcs(at + Vector3.up * 0.8f, Hex("EE851D", 1f), Hex("FA7625", 1f), 4, radius*0.6f, radius*0.3f, 0.25f);
         if (Rich) QuadAt(at + Vector3.up, Glow("fx_arc", Hex("69B0FF", 1f), arcA), radius*0.4f, radius*0.8f, 0.2f, Face.Camera, 0f, 0f, 0.3f, UnityEngine.Random.Range(0f, 360f), 0f);
         Flash(at + Vector3.up * 3, sevenGold, radius*3, 0.25f, 10); Shake(at, radius*3, 1.5f, 0.3f);
@@ -131,7 +131,7 @@ public static partial class Vfx {
           var orig = target + Vector3.up * UnityEngine.Random.Range(9f, 14f) + UnityEngine.Random.insideUnitSphere * 1.2f;
           Bolt(orig, target, victorBolt, 0.22f, 0.35f, 12, 0.9f, true);
           Bolt(c, target, victorArc, 0.1f, 0.4f, 12, 0.45f, true, true);
-          Burst(target, "mat_spark", victorBolt, 8, 0.35f, 6, HitGap, 0.2f, false, true);
+          Burst(target, "mat_spark", victorBolt, 8, 0.35f, 6, 0.05f, 0.2f, false, true);
         }
         Ring(c, victorBolt, 0.4f, r, 0.3f, 0.6f);
         Ring(c + Vector3.up * 0.05f, victorArc, 0.2f, r*0.9f, 0.5f, 0.25f);
@@ -145,7 +145,7 @@ public static partial class Vfx {
       case "zap": {
         // Without a target, the bolt runs from the hit point to itself.
         Bolt(to ?? at, at, victorBolt, 0.12f, 0.25f, 10, 0.5f, true);
-        Burst(at, "mat_spark", victorArc, 10, 0.3f, 6, HitGap, 0.3f);
+        Burst(at, "mat_spark", victorArc, 10, 0.3f, 6, 0.05f, 0.3f);
         Burst(at, "mat_glow", victorBolt, 1, 0.25f, 0, 1.2f, 0.2f);
         return null;
       }
@@ -157,7 +157,7 @@ public static partial class Vfx {
         Bolt(origin, target, Color.white, 0.55f, 0.3f, 18, 1.2f);
         // This bolt lands on the anchor rather than the target, so the strike shows at both the
         // ground point and the target.
-        Bolt(origin, at, victorBolt, 0.9f, 0.35f, 16, SwordScale, true);
+        Bolt(origin, at, victorBolt, 0.9f, 0.35f, 16, 1.8f, true);
         Bolt(origin + UnityEngine.Random.insideUnitSphere * 2, target, victorArc, 0.35f, 0.4f, 14, 2.2f, true);
         // There are six ground arcs in 60 degree slots, each jittered by up to 0.3 radians (about
         // 17 degrees).
@@ -165,7 +165,7 @@ public static partial class Vfx {
           Bolt(at + Vector3.up * 0.1f, at + new Vector3(Mathf.Cos(a), 0.1f, Mathf.Sin(a)) * 2.5f, victorBolt, 0.12f, 0.3f, 10, 0.3f, true, true);
         }
         Ring(at + Vector3.up * 0.15f, victorBolt, 0.3f, 3, 0.4f, 0.35f);
-        Burst(at + Vector3.up * 0.2f, "mat_spark", victorArc, MaxStains, 0.4f, 10, MuzzleGap, 0.4f);
+        Burst(at + Vector3.up * 0.2f, "mat_spark", victorArc, 30, 0.4f, 10, 0.07f, 0.4f);
         Burst(target, "mat_glow", victorBolt, 2, 0.3f, 0, 2.2f, 0.2f);
         Flash(target, victorBolt, 12, 0.3f, 7); Shake(at, 8, 0.6f, 0.2f);
         return null;
@@ -177,7 +177,7 @@ public static partial class Vfx {
         Bolt(at, b, Color.white, 0.25f, 0.18f, 8, 0.25f);
         for (int i = 0; i < 3; i++) Bolt(at, b + UnityEngine.Random.insideUnitSphere * 0.5f, victorArc, 0.2f, 0.1f, 6, 0.3f);
         for (int i = 0; i < 3; i++) Bolt(b, b + UnityEngine.Random.onUnitSphere * 1.2f, victorViolet, 0.15f, 0.08f, 5, 0.35f);
-        Burst(at, "mat_spark", victorArc, 14, 0.25f, 7, HitGap, 0.2f);
+        Burst(at, "mat_spark", victorArc, 14, 0.25f, 7, 0.05f, 0.2f);
         Burst(b, "mat_glow", victorViolet, 1, 0.15f, 0, 1.4f, 0.2f);
         Flash(b, victorViolet, 6, 0.15f, 3);
         return null;
@@ -200,7 +200,7 @@ public static partial class Vfx {
         return root;
       }
       case "hit": {
-        Burst(at, "mat_spark", victorRed, 5, 0.22f, 4, HitGap, 0.2f);
+        Burst(at, "mat_spark", victorRed, 5, 0.22f, 4, 0.05f, 0.2f);
         Burst(at, "mat_glow", victorRed, 1, 0.1f, 0, 0.25f, 0.2f);
         return null;
       }
@@ -237,7 +237,7 @@ public static partial class Vfx {
         return null;
       }
       case "hit": {
-        Burst(at, "mat_spark", victorArc, 24, 0.4f, 10, MuzzleGap, 0.3f);
+        Burst(at, "mat_spark", victorArc, 24, 0.4f, 10, 0.07f, 0.3f);
         Burst(at, "mat_glow", victorViolet, 3, 0.3f, 0, radius*0.9f, 0.2f);
         Ring(at + Vector3.up * 0.2f, victorViolet, 0.3f, radius, 0.35f, 0.25f);
         // Five bolts run outward in random directions, each exactly radius long.
@@ -301,7 +301,7 @@ public static partial class Vfx {
         var b = to ?? at;
         Bolt(b, at, victorBolt, 0.2f, 0.2f, 16, 0.35f, true);
         Bolt(b, at, victorArc, 0.07f, 0.15f, 12, 0.45f, true);
-        Burst(at, "mat_spark", victorArc, 8, 0.2f, 6, HitGap, 0.2f);
+        Burst(at, "mat_spark", victorArc, 8, 0.2f, 6, 0.05f, 0.2f);
         return null;
       }
       case "mark": {

@@ -265,8 +265,8 @@ public static partial class Vfx
         if ((bool)sink)
         {
             sink.After = hold;
-            // The shrink is never shorter than HitGap, even when 0 is asked for.
-            sink.Over = Mathf.Max(HitGap, shrink);
+            // The shrink is never shorter than 0.05, even when 0 is asked for.
+            sink.Over = Mathf.Max(0.05f, shrink);
         }
     }
 
@@ -648,7 +648,7 @@ public static partial class Vfx
                 }, "spiral");
                 Drops(root, gooSheen, 0f, 14, 0.7f, 4f, 0.25f, 0.8f, true, 0.5f);
                 QuadAt(Ground(at, 0.08f), Glow("fx_ring_spiral", gooRim), 3.4f, 0.6f,
-                    0.4f, Face.Ground, -300f, HitGap, 0.5f);
+                    0.4f, Face.Ground, -300f, 0.05f, 0.5f);
                 QuadAt(at + Vector3.up, Glow("fx_glow", new(gooFlash.r, gooFlash.g, gooFlash.b, 0.7f)), 0.8f, 2.6f,
                     0.25f, Face.Camera, 0f, 0f, 0.2f);
                 Glint(at + Vector3.up, gooRim, 6f, 0.3f, 3f);

@@ -202,8 +202,8 @@ namespace DeadlockOfRain
             }
             Fx.Impact("helfire_ignite", body.corePosition, 1f, null);
             // Sizes use the body radius with a floor of 1. A radius of 0.5 still gives a flame
-            // size of 1.8 (SwordScale).
-            Burst(body.corePosition, "mat_fire_large", fireOrange, 18, 0.7f, 4f, SwordScale * Mathf.Max(1f, body.radius), body.radius * 0.6f, false, true, 0f);
+            // size of 1.8.
+            Burst(body.corePosition, "mat_fire_large", fireOrange, 18, 0.7f, 4f, 1.8f * Mathf.Max(1f, body.radius), body.radius * 0.6f, false, true, 0f);
             Burst(body.corePosition, "mat_fire_puff", fireYellow, 10, 0.5f, 6f, 0.9f * Mathf.Max(1f, body.radius), 0.2f, false, true, 0f);
             InfernusIgnite(body.corePosition, Mathf.Max(1f, body.radius));
             return null;
@@ -422,7 +422,7 @@ namespace DeadlockOfRain
             if (moment == "loop")
             {
                 var loop = Root(at, 0f, follow);
-                InfernusEmbers(loop, 30f, 1.4f, SwordScale);
+                InfernusEmbers(loop, 30f, 1.4f, 1.8f);
                 Particles(loop, "mat_fire_puff", fireOrange, 10f, 0, 0.5f, 0.6f, 0.9f, 1f,
                     true, true, false, false, 0f, 0f, false);
                 Quad(loop, Glow("fx_ring_spiral", Hex("FD953A", 1f), null, false), 3.6f, 3.6f, 1f, Face.Ground, 200f, 0.08f, 0.3f, Vector3.up * 0.12f, 0f, 0f, true);

@@ -392,8 +392,8 @@ namespace DeadlockOfRain.States
 
             hopVel = dir * (distance / airTime);
             // The steering floor is the larger of this hop's speed and a normal hop's speed. A
-            // normal hop's air time is floored at EnemyDrop.
-            hopCap = Mathf.Max(hopVel.magnitude, row.Range / Mathf.Max(EnemyDrop, 2f * Mathf.Sqrt(2f * gravity * row.Speed) / gravity));
+            // normal hop's air time is floored at 0.3.
+            hopCap = Mathf.Max(hopVel.magnitude, row.Range / Mathf.Max(0.3f, 2f * Mathf.Sqrt(2f * gravity * row.Speed) / gravity));
             // Without forcing unground, the motor could snap back to the floor on the same tick
             // and cancel the jump.
             characterMotor.Motor.ForceUnground(0.1f);
