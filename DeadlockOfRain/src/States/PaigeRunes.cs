@@ -438,17 +438,19 @@ namespace DeadlockOfRain.States
             var hit = new HashSet<HealthComponent>();
             foreach (var p in patches)
                 foreach (HurtBox hb in Fx.Enemies(owner, p.Key, row.Radius))
-                    if (!(hb.healthComponent.body && hb.healthComponent.body.footPosition.y - p.Key.y > 3f) && hit.Add(hb.healthComponent))
+                {
+                    CharacterBody b = hb.healthComponent.body;
+                    // Only bodies whose feet are more than 3 units above this patch are skipped,
+                    // before they count as hit, so a later patch they stand in still burns them.
+                    if (b && b.footPosition.y - p.Key.y > 3f) continue; // above the fire
+                    if (hit.Add(hb.healthComponent))
                     {
-                        CharacterBody b = hb.healthComponent.body;
-                        // Only bodies whose feet are more than 3 units above this patch are
-                        // skipped.
-                        if (b && b.footPosition.y - p.Key.y > 3f) continue; // above the fire
                         float proc = row.TickProc;
                         // SplashPct is a per-second rate scaled to the tick length: SplashPct 50
                         // with Interval 0.5 deals 0.25 of damage per tick, or 0.5 per second.
                         Fx.Hit(owner, hb, row.SplashPct / 100f * row.Interval, proc, b ? b.corePosition : hb.transform.position, default, DamageColorIndex.Item);
                     }
+                }
         }
         /// <summary>
         /// Loops are also stopped here, which covers destruction before the glide or burn has
