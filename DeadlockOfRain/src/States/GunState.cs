@@ -91,10 +91,7 @@ namespace DeadlockOfRain.States
         private void StartReload()
         {
             if (rt == null || rt.Reloading) return;
-            float spd = attackSpeedStat;
-            // Divides out the full-auto attack-speed bonus so that buff speeds firing but not
-            // reloading. Example: attack speed 1.5 with AttackSpeedAdd 0.5 reloads at 1.0.
-            if (FullAutoOn(characterBody)) spd /= 1f + (Sheet.Buff(FullAutoBuff)?.AttackSpeedAdd ?? 0f);
+            float spd = ReloadSpeed(characterBody, attackSpeedStat);
             rt.BeginReload(row, spd);
             if (anim) anim.Gesture("reload", ReloadClipSpeed(anim, characterBody, row, spd));
             Relay.Reload(characterBody, 0);
@@ -104,6 +101,12 @@ namespace DeadlockOfRain.States
         public static string FullAutoBuff => fullAuto?.Buff ?? "none";
         public static bool FullAutoOn(CharacterBody body) =>
             body && fullAuto != null && Buffs.Count(body, fullAuto.Buff) > 0;
+        /// <summary>
+        /// Divides out the full-auto attack-speed bonus so that buff speeds firing but not
+        /// reloading. Example: attack speed 1.5 with AttackSpeedAdd 0.5 reloads at 1.0.
+        /// </summary>
+        static float ReloadSpeed(CharacterBody body, float attackSpeed) =>
+            FullAutoOn(body) ? attackSpeed / (1f + (Sheet.Buff(FullAutoBuff)?.AttackSpeedAdd ?? 0f)) : attackSpeed;
         /// <summary>
         /// The floor of 1 means full auto can only raise recoil, never lower it.
         /// </summary>
@@ -155,8 +158,7 @@ namespace DeadlockOfRain.States
             var rh = body ? body.GetComponent<HeroRuntime>() : null;
             var g = Survivors.GunRow(body);
             if (!rh || g == null || rh.Reloading) return;
-            float spd = body.attackSpeed;
-            if (FullAutoOn(body)) spd /= 1f + (Sheet.Buff(FullAutoBuff)?.AttackSpeedAdd ?? 0f);
+            float spd = ReloadSpeed(body, body.attackSpeed);
             rh.BeginReload(g, spd);
             var anim = DeadlockAnimator.Of(body);
             if (anim) anim.Gesture("reload", ReloadClipSpeed(anim, body, g, spd));
@@ -173,9 +175,7 @@ namespace DeadlockOfRain.States
             var g = Survivors.GunRow(body);
             if (g == null) return;
             var anim = DeadlockAnimator.Of(body);
-            float spd = body.attackSpeed;
-            if (FullAutoOn(body)) spd /= 1f + (Sheet.Buff(FullAutoBuff)?.AttackSpeedAdd ?? 0f);
-            if (anim) anim.Gesture("reload", ReloadClipSpeed(anim, body, g, spd));
+            if (anim) anim.Gesture("reload", ReloadClipSpeed(anim, body, g, ReloadSpeed(body, body.attackSpeed)));
             Fx.Sound(g.Id, "reload", body.transform.position);
         }
         /// <summary>Speeds the reload clip up to fit the reload time when the hero's animation row asks for it.</summary>
