@@ -52,10 +52,8 @@ namespace DeadlockOfRain
                 portraits = Value(cfg, "portraits") ?? "";
                 survivorsMode = Value(cfg, "survivors") ?? "";
                 if (int.TryParse(Value(cfg, "repeat"), out int rp) && rp > 0) repeat = rp;
-                // Any value except "0" or false, including an empty one, turns these passes on. An
-                // absent key leaves them off.
-                ults = (Value(cfg, "ults") ?? "0") != "0" && !System.Text.RegularExpressions.Regex.IsMatch(cfg, "\"ults\"\\s*:\\s*false");
-                fps = (Value(cfg, "fps") ?? "0") != "0" && !System.Text.RegularExpressions.Regex.IsMatch(cfg, "\"fps\"\\s*:\\s*false");
+                ults = Switch(cfg, "ults");
+                fps = Switch(cfg, "fps");
                 string stage = Value(cfg, "stage");
                 if (!string.IsNullOrEmpty(stage)) fpsStage = stage;
                 shotsDir = Value(cfg, "shots") ?? "";
@@ -72,6 +70,11 @@ namespace DeadlockOfRain
         }
 
         // Tiny flat-json reader: the file holds strings and numbers only.
+        // Any value except "0" or false, including an empty one, turns a switch on. An absent key
+        // leaves it off.
+        static bool Switch(string json, string key) =>
+            (Value(json, key) ?? "0") != "0" && !System.Text.RegularExpressions.Regex.IsMatch(json, "\"" + key + "\"\\s*:\\s*false");
+
         static string Value(string json, string key)
         {
             // Finds the first quoted key anywhere in the text, so a value string that equals a key
